@@ -26,6 +26,9 @@ namespace LiveryStudio
     // once OnStart has given the part a moment to settle.
     public class ModuleLiveryMaster : PartModule
     {
+        // SCAFFOLD: replace with the real code.
+        internal static void ApplyDocumented(ShipConstruct craft, string presetToReuse, byte[] thumbnail, bool misorientedPaint) { throw new NotImplementedException("scaffold"); }
+
         /// <summary>
         /// Live pieces, each with its saved settings and, once built, its host object, meshes and
         /// materials; a piece's geometry belongs to it and is freed through ClearGeometry or

@@ -346,7 +346,7 @@ namespace LiveryStudio
             Widgets.Fill(head, Theme.Header);
             Widgets.Fill(new Rect(head.x, head.y, head.width, 1f), Theme.Border);
             if (canFold)
-                ui.DrawIcon(new Rect(head.x + 6f, head.y + 6f, 16f, 16f), open ? Icon.Down : Icon.Right, Widgets.C(Theme.Dim));
+                ui.DrawIcon(new Rect(head.x + 6f, head.y + 6f, 16f, 16f), open ? Icon.Down : Icon.ChevronRight, Widgets.C(Theme.Dim));
             Widgets.Label(new Rect(head.x + (canFold ? 26 : 12), head.y, head.width - 30f, head.height),
                 heading, Theme.Text, 13, true);
             // Callers must store the returned value. The arrow is drawn with the old state, so a
@@ -372,7 +372,7 @@ namespace LiveryStudio
         {
             // Every target from CamoA up is a camouflage slot, indexed by its offset from CamoA
             // into CamoNames.
-            if (t >= ColourTarget.CamoA) return "Camouflage " + CamoNames[(int)t - (int)ColourTarget.CamoA].ToLowerInvariant();
+            if (t >= ColourTarget.Camo1) return "Camouflage " + CamoNames[(int)t - (int)ColourTarget.Camo1].ToLowerInvariant();
             switch (t)
             {
                 case ColourTarget.TextOutline: return "Text outline";
@@ -391,7 +391,7 @@ namespace LiveryStudio
             // Paint, the second colour and camouflage slots belong to no object, so they return
             // null.
             if (colourTarget == ColourTarget.Paint || colourTarget == ColourTarget.End ||
-                colourTarget >= ColourTarget.CamoA) return null;
+                colourTarget >= ColourTarget.Camo1) return null;
             PaintObject o = Subject();
             if (o == null) return null;
             // Shape targets return the subject only when it is a shape, and text targets only when
@@ -408,7 +408,7 @@ namespace LiveryStudio
             PaintObject o = TargetObject();
             // o is not checked for null. The object cases rely on DrawColourPanel having already
             // moved colourTarget back to Paint when no fitting object exists.
-            if (colourTarget >= ColourTarget.CamoA) return camoColours[(int)colourTarget - (int)ColourTarget.CamoA];
+            if (colourTarget >= ColourTarget.Camo1) return camoColours[(int)colourTarget - (int)ColourTarget.Camo1];
             switch (colourTarget)
             {
                 case ColourTarget.End: return color2;
@@ -427,8 +427,8 @@ namespace LiveryStudio
             // Alpha is forced to 1, so picked colours are always opaque.
             c.a = 1f;
             PaintObject o = TargetObject();
-            if (colourTarget >= ColourTarget.CamoA)
-                { camoColours[(int)colourTarget - (int)ColourTarget.CamoA] = c; return; }
+            if (colourTarget >= ColourTarget.Camo1)
+                { camoColours[(int)colourTarget - (int)ColourTarget.Camo1] = c; return; }
             switch (colourTarget)
             {
                 case ColourTarget.End: color2 = c; return;
@@ -465,7 +465,7 @@ namespace LiveryStudio
             // is cleared while a shape fill was targeted; this also keeps TargetColour from
             // reading a null object.
             if (colourTarget != ColourTarget.Paint && colourTarget != ColourTarget.End &&
-                colourTarget < ColourTarget.CamoA && TargetObject() == null)
+                colourTarget < ColourTarget.Camo1 && TargetObject() == null)
                 colourTarget = ColourTarget.Paint;
             colourOpen = PanelHeader(box,
                 "Colour: " + TargetName(colourTarget), colourOpen, true);

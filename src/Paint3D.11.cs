@@ -31,7 +31,7 @@ namespace LiveryStudio
             // ProtectedParts during the loop without upsetting the iteration.
             List<string> rules = new List<string>(LiveryPainter.Instance.ProtectedParts);
             rules.Sort(StringComparer.Ordinal);
-            PanelHeader(box, "Mask");
+            PanelHeader(box, "Mask", true, false);
             Rect r = new Rect(box.x + 8f, box.y + FitRow + 4f, box.w - 8f, box.h - FitRow - 8f);
             // The header is already drawn, but the body is skipped below 20 px, so BeginScroll and
             // EndScroll stay paired.
@@ -168,7 +168,7 @@ namespace LiveryStudio
             // heading and one bulleted, wrapped paragraph per tip. Tools not matched below fall
             // back to the object selection tips.
             string[] tips;
-            if (tool == Tool.Paint)
+            if (tool == Tool.Brush)
             {
                 tips = new[]
                 {
@@ -400,7 +400,7 @@ namespace LiveryStudio
             }
             y += FitRow;
             if (ui.IconButton(new Rect(70f, y, 26f, 26f),
-                o.lockAspect ? Icon.Chain : Icon.ChainOpen,
+                o.lockAspect ? Icon.Lock : Icon.Unlock,
                 o.lockAspect ? "Proportions locked (click to stretch freely)"
                              : "Stretching freely (click to lock proportions)",
                 o.lockAspect))

@@ -56,7 +56,7 @@ namespace LiveryStudio
                 //  Eye: show or hide, without touching the object itself.
                 Rect eye = thumb;
                 ui.DrawIcon(new Rect(eye.x + 2, eye.y + 2, 18, 18),
-                            o.visible ? Icon.Visible : Icon.Hidden,
+                            o.visible ? Icon.Eye : Icon.EyeOff,
                             Widgets.C(o.visible ? Theme.Text : Theme.Dim));
                 ui.Hint(eye, o.visible ? "Hide" : "Show");
                 // The undo point is taken before the change, and the object is marked both before
@@ -592,7 +592,7 @@ namespace LiveryStudio
             if (mode == null) return;
             object m = method == null ? null : method.GetValue(EditorLogic.fetch);
             bool me, ma; int ctx;
-            Symmetry.FromEditor(Convert.ToInt32(mode.GetValue(EditorLogic.fetch)),
+            Symmetry.FromEditor(System.Convert.ToInt32(mode.GetValue(EditorLogic.fetch)),
                                 m == null || m.ToString() == "Radial", out me, out ma, out ctx);
             // When the editor reports no mirror, radialMode is still switched on, but RadialOn
             // also needs mirror, so symmetry stays off.

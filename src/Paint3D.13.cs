@@ -89,7 +89,7 @@ namespace LiveryStudio
                 copy.rotation = WrappedImageAngle(copy.wrap, copy.world, copy.view, Symmetry.Reflect(up, normal));
                 // On a wrap, shapes and text stop at the new rotation and keep their flip and
                 // crops.
-                if (from.kind != ObjKind.Picture) return;
+                if (from.kind != ObjKind.Image) return;
                 // Same handedness test as StampFlips, but measured in wrapped image space.
                 Vector3 sideways = Symmetry.Reflect(WrappedImageUp(from.wrap, from.world, from.view, from.rotation - 90f), normal);
                 MirrorPicture(copy, from, Vector3.Dot(sideways, WrappedImageUp(copy.wrap, copy.world, copy.view, copy.rotation - 90f)) < 0f);
@@ -98,7 +98,7 @@ namespace LiveryStudio
             if (LegacyMirror(normal))
             {
                 copy.rotation = from.rotation; // flat plane: no twist to conjugate
-                if (from.kind == ObjKind.Picture)
+                if (from.kind == ObjKind.Image)
                 {
                     // A picture that asks for mirror art takes the opposite turn before its crops
                     // and reflected state are mirrored.
@@ -120,7 +120,7 @@ namespace LiveryStudio
             LiveryFrame source = frames[from.view], target = frames[copy.view];
             bool handednessFlips = Vector3.Dot(Symmetry.Reflect(Symmetry.PictureUp(source.right, source.up, from.rotation - 90f), normal),
                                                Symmetry.PictureUp(target.right, target.up, copy.rotation - 90f)) < 0f;
-            if (from.kind == ObjKind.Picture) MirrorPicture(copy, from, handednessFlips);
+            if (from.kind == ObjKind.Image) MirrorPicture(copy, from, handednessFlips);
             else
             {
                 // Only where the copy's screen handedness differs is the flip bit
@@ -206,7 +206,7 @@ namespace LiveryStudio
         private static bool SamePicture(PaintObject a, PaintObject b)
         {
             if (a.path == b.path) return true;
-            if (a.kind != ObjKind.Picture || a.src == null || b.src == null
+            if (a.kind != ObjKind.Image || a.src == null || b.src == null
                 || a.sw != b.sw || a.sh != b.sh || a.src.Length != b.src.Length) return false;
             // Same dimensions but no shared path: compare coarse pixels
             for (int i = 0; i < a.src.Length; i += 7)

@@ -40,7 +40,7 @@ namespace LiveryStudio
             ToolButton(ref y, Icon.Eyedropper, "Eyedropper", Command.Eyedropper, tool == Tool.Picker, Tool.Picker);
             // Shape and FreeShape share this button. Clicking it while neither is active always
             // picks Shape, and the free-form icon shows only while FreeShape is on.
-            ToolButton(ref y, tool == Tool.FreeShape ? Icon.FreeShape : Icon.Square, "Shapes", Command.Shape, tool == Tool.Shape || tool == Tool.FreeShape, Tool.Shape, true);
+            ToolButton(ref y, tool == Tool.FreeShape ? Icon.FreeShape : Icon.Shapes, "Shapes", Command.Shape, tool == Tool.Shape || tool == Tool.FreeShape, Tool.Shape, true);
             ToolButton(ref y, Icon.Text, "Text", Command.Text, tool == Tool.Text, Tool.Text);
             // Image and Stamp share one button in the same way: a click from another tool picks
             // Image, and the stamp icon shows only while Stamp is active.
@@ -428,13 +428,13 @@ namespace LiveryStudio
 
         /// <summary>
         /// Draws the mask controls and returns the x after them. maskMode holds both kinds of mask:
-        /// values from MaskMode.Model up are surface modes, and values below are area modes. The
-        /// first control only reads which side of Model the current value is on.
+        /// values from MaskMode.Piece up are surface modes, and values below are area modes. The
+        /// first control only reads which side of Piece the current value is on.
         /// </summary>
         private float MaskOptions(float x, float y)
         {
             // The kind, then the shapes belonging to it.
-            int kind = maskMode >= MaskMode.Model ? 1 : 0;
+            int kind = maskMode >= MaskMode.Piece ? 1 : 0;
             int chosen = ui.Segments(new Rect(x, y, 200, FitRow), new[] { "Paint area", "Whole surface" }, kind,
                 new[] { "Mask an area of the surface, painted by hand or picked by shape and colour",
                         "Take a whole piece or mesh out of the paint" });
@@ -444,11 +444,11 @@ namespace LiveryStudio
             if (chosen != kind) maskMode = chosen == 1 ? lastSurfaceMask : lastAreaMask;
 
             MaskMode was = maskMode;
-            if (maskMode >= MaskMode.Model)
+            if (maskMode >= MaskMode.Piece)
             {
-                // Piece is MaskMode.Model and Mesh is Model + 1. The segment index is added to
-                // Model, and the current index passed in is maskMode minus Model.
-                maskMode = MaskMode.Model + ui.Segments(new Rect(x, y, 130, FitRow), new[] { "Piece", "Mesh" }, maskMode - MaskMode.Model,
+                // Piece is MaskMode.Piece and Mesh is Piece + 1. The segment index is added to
+                // Piece, and the current index passed in is maskMode minus Piece.
+                maskMode = MaskMode.Piece + ui.Segments(new Rect(x, y, 130, FitRow), new[] { "Piece", "Mesh" }, maskMode - MaskMode.Piece,
                     new[] { "Click one connected piece of a model. Click a highlighted surface to bring it back.",
                             "Click a whole mesh. Click a highlighted surface to bring it back." });
                 lastSurfaceMask = maskMode;

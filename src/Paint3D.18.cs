@@ -78,7 +78,7 @@ public sealed partial class Paint3D : MonoBehaviour
         } else if (tool == Tool.Protect) {
             // Mask modes are tested in order. Any mode not named here falls through to the final
             // surface-keeping hint.
-            tip = maskMode == MaskMode.None ? "Click a section to mask it, or a masked area to clear it.  Shift+click: add to the last one."
+            tip = maskMode == MaskMode.Wand ? "Click a section to mask it, or a masked area to clear it.  Shift+click: add to the last one."
                 : maskMode == MaskMode.Magic ? "Start on a colour and drag: only that colour is masked.  [ ]: brush size.  Higher Match takes more shades."
                 : maskMode == MaskMode.Brush || maskMode == MaskMode.Erase ? "Drag to " + (maskMode == MaskMode.Brush ? "mask" : "unmask") + ".  [ ]: brush size"
                 : maskMode == MaskMode.Polygon ? "Click around the area, then the first point.  Shift: sharp point.  Enter: apply"

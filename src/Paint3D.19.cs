@@ -483,7 +483,7 @@ namespace LiveryStudio
             PaintObject tmpl = templates[(int)kind];
             // A decal is previewed from the template itself and only once it has a source image, a
             // positive width and a path.
-            if (kind == ObjKind.Decal)
+            if (kind == ObjKind.Image)
                 return tmpl.src != null && tmpl.sw > 0 && !string.IsNullOrEmpty(tmpl.path) ? tmpl : null;
             if (ghost == null || ghost.kind != kind || Time.realtimeSinceStartup - ghostMade > .4f)
             {
@@ -503,7 +503,7 @@ namespace LiveryStudio
         {
             if (Event.current.type != EventType.Repaint || ModalOpen || ui.PopupOpen || !overView || tool == Tool.Select) return;
             bool objects = tool == Tool.Image || tool == Tool.Text || tool == Tool.Shape;
-            PaintObject draft = objects ? Placing(tool == Tool.Image ? ObjKind.Decal : tool == Tool.Text ? ObjKind.Text : ObjKind.Shape) : null;
+            PaintObject draft = objects ? Placing(tool == Tool.Image ? ObjKind.Image : tool == Tool.Text ? ObjKind.Text : ObjKind.Shape) : null;
             if (objects && draft == null) return;
             if (!objects && !mirror) return;
             Pick hit;
@@ -515,15 +515,15 @@ namespace LiveryStudio
                 ObjectTransform.Box draftBox = BoxOf(draft);
                 // A decal's preview height follows its source image's aspect: for example, a 2 m
                 // wide decal from a 400 by 100 image is 0.5 m tall.
-                if (draft.kind == ObjKind.Decal) draftBox.H = draft.widthM * draft.sh / (float)draft.sw;
-                int draftWrap = Wraps(draft.kind) ? (int)SurfaceFor(draft.kind) : (int)WrapSurface.Off;
-                bool draftWrings = draftWrap == (int)WrapSurface.Rings;
+                if (draft.kind == ObjKind.Image) draftBox.H = draft.widthM * draft.sh / (float)draft.sw;
+                int draftWrap = Wraps(draft.kind) ? (int)SurfaceFor(draft.kind) : (int)ImageSurface.Flat;
+                bool draftWrings = draftWrap == (int)ImageSurface.Wrap;
                 bool wrappedGhost = false;
                 bool wrappedLine = false;
                 var ghostColour = new Color(1f, 0.85f, 0.2f, 0.95f);
                 // A wrapping kind first tries to follow the surface; if TryWrap fails, or the
                 // outline cannot be drawn, the flat rectangle below is drawn instead.
-                if (draftWrap != (int)WrapSurface.Off && TryWrap(hit, draftWrings, out WrapSpot wrapSpot))
+                if (draftWrap != (int)ImageSurface.Flat && TryWrap(hit, draftWrings, out WrapSpot wrapSpot))
                 {
                     wrappedGhost = true;
                     bool spanFlat = draft.wrapAcross || wrapSpot.fromWing;

@@ -438,7 +438,7 @@ namespace LiveryStudio
           // autosave in the File menu.
           Ask("Delete this autosave?", "The unsaved work in it will be gone.",
             new Choice("Delete", delegate { AutosaveStore.Remove(info.Slot); status = "Autosave deleted."; }, Theme.Danger),
-            new Choice("Cancel"));
+            new Choice("Cancel", null));
         }, Theme.Danger),
         new Choice("Later", delegate { status = "Kept. It is under File > Recover autosaved work."; }));
     }

@@ -56,7 +56,7 @@ namespace LiveryStudio
 				foreach (LiveryPaintLayer l in Pictures(g))
 					any |= l.visible;
 				Rect eye = new Rect(6f, wy + 2f, MaskHeading, MaskHeading);
-				ui.DrawIcon(new Rect(eye.x + 2f, eye.y + 2f, 18f, 18f), any ? Icon.Visible : Icon.Hidden, Widgets.C(any ? Theme.Text : Theme.Dim));
+				ui.DrawIcon(new Rect(eye.x + 2f, eye.y + 2f, 18f, 18f), any ? Icon.Eye : Icon.EyeOff, Widgets.C(any ? Theme.Text : Theme.Dim));
 				if (ui.Clicked(eye, true))
 				{
 					gestureOpen = false;
@@ -166,7 +166,7 @@ namespace LiveryStudio
 			{
 				PaintObject o = list[i];
 				Rect eye = new Rect(6f, at + 2f, MaskHeading, MaskHeading);
-				ui.DrawIcon(new Rect(eye.x + 2f, eye.y + 2f, 18f, 18f), o.visible ? Icon.Visible : Icon.Hidden, Widgets.C(o.visible ? Theme.Text : Theme.Dim));
+				ui.DrawIcon(new Rect(eye.x + 2f, eye.y + 2f, 18f, 18f), o.visible ? Icon.Eye : Icon.EyeOff, Widgets.C(o.visible ? Theme.Text : Theme.Dim));
 				if (ui.Clicked(eye, true))
 				{
 					// The undo point comes first, and MarkObject is called on both sides of the
@@ -629,11 +629,11 @@ namespace LiveryStudio
 		{
 			if (Event.current.type != EventType.Repaint || ModalOpen || ui.PopupOpen || orbiting || panning)
 				return;
-			bool stroking = tool == Tool.Paint || tool == Tool.Eraser || tool == Tool.Line;
+			bool stroking = tool == Tool.Brush || tool == Tool.Eraser || tool == Tool.Line;
 			bool stamping = tool == Tool.Stamp && stampW > 0;
 			// Only mask modes from Brush through Boundary, in enum order, get an outline. The
 			// protect outline follows the surface as a ball.
-			bool protect = tool == Tool.Protect && maskMode >= MaskMode.Brush && maskMode <= MaskMode.Boundary;
+			bool protect = tool == Tool.Protect && maskMode >= MaskMode.Brush && maskMode <= MaskMode.Erase;
 			bool ball = protect;
 			if (!stroking && !stamping && !protect)
 				return;

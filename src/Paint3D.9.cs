@@ -562,9 +562,9 @@ namespace LiveryStudio
         {
             var row = new Rect(2f, y, w, rowHeight - 2f);
             // Relational operators bind tighter than ==, so the row is softened when the mask
-            // tool's mode kind matches it, with modes at or beyond PixelsOff being the surface
+            // tool's mode kind matches it, with modes at or beyond Piece being the surface
             // kind.
-            bool softened = tool == Tool.Protect && maskMode >= MaskMode.PixelsOff == surfaces;
+            bool softened = tool == Tool.Protect && maskMode >= MaskMode.Piece == surfaces;
             if (softened) Widgets.Fill(row, Theme.AccentSoft);
             else if (ui.Over(row)) Widgets.Fill(row, Theme.Hover);
 

@@ -924,7 +924,7 @@ namespace LiveryStudio
                            Enum.IsDefined(
                                typeof(ImageSurface), loadedSurface)
                 ? loadedSurface
-                : o.wrap != null ? ImageSurface.Straddle : ImageSurface.Flat;
+                : o.wrap != null ? ImageSurface.Wrap : ImageSurface.Flat;
             o.wrapAcross = B(n, "wrapAcross", false);
             // If rowOf is missing, TryParse leaves it at 0.
             int.TryParse(n.GetValue("rowOf"), out o.rowOf);

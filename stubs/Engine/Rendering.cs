@@ -1,0 +1,499 @@
+// Stand-in for the game engine: textures with real pixels, image files, render textures, cameras with
+// real view maths, and materials, shaders and lights that only hold what is set. Nothing is rendered:
+// Camera.Render clears its target to the background colour and Graphics.DrawMesh draws nothing.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
+
+    public class Texture : Object
+    {
+        protected int w, h;
+        public virtual int width { get => w; set => w = value; }
+        public virtual int height { get => h; set => h = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public int anisoLevel { get; set; } = 1;
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color32[] pixels;
+        public TextureFormat format { get; private set; }
+        public bool isReadable => true;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            w = Math.Max(1, width);
+            h = Math.Max(1, height);
+            this.format = format;
+            pixels = new Color32[w * h];
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(205, 205, 205, 205);
+        }
+
+        static Texture2D white;
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (white == null)
+                {
+                    white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
+                    for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = new Color32(255, 255, 255, 255);
+                }
+                return white;
+            }
+        }
+
+        Color32 Stored(Color32 c) => format == TextureFormat.RGB24 ? new Color32(c.r, c.g, c.b, 255) : c;
+
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        public Color32[] GetPixels32(int mip) => GetPixels32();
+        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
+        public Color[] GetPixels(int x, int y, int bw, int bh)
+        {
+            var r = new Color[bw * bh];
+            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = pixels[(y + j) * w + x + i];
+            return r;
+        }
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
+        }
+        public void SetPixels32(int x, int y, int bw, int bh, Color32[] colors)
+        {
+            if (colors == null || colors.Length < bw * bh) throw new ArgumentException("Array size must be at least width*height");
+            if (x < 0 || y < 0 || x + bw > w || y + bh > h) throw new ArgumentException("Texture rectangle is out of bounds");
+            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) pixels[(y + j) * w + x + i] = Stored(colors[j * bw + i]);
+        }
+        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
+        public void SetPixels(int x, int y, int bw, int bh, Color[] colors) => SetPixels32(x, y, bw, bh, colors.Select(c => (Color32)c).ToArray());
+        public Color GetPixel(int x, int y)
+        {
+            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
+            else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
+            return pixels[y * w + x];
+        }
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float fx = u * w - 0.5f, fy = v * h - 0.5f;
+            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
+            float tx = fx - x0, ty = fy - y0;
+            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
+            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
+            return Color.Lerp(a, b, ty);
+        }
+        public void SetPixel(int x, int y, Color c)
+        {
+            if (x < 0 || y < 0 || x >= w || y >= h) return;
+            pixels[y * w + x] = Stored(c);
+        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool Resize(int width, int height)
+        {
+            w = Math.Max(1, width);
+            h = Math.Max(1, height);
+            pixels = new Color32[w * h];
+            return true;
+        }
+        public bool Reinitialize(int width, int height) => Resize(width, height);
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) throw new InvalidOperationException("ReadPixels needs an active render texture in the stand-in.");
+            int sx = (int)source.x, sy = (int)source.y, sw = (int)source.width, sh = (int)source.height;
+            for (int j = 0; j < sh; j++)
+                for (int i = 0; i < sw; i++)
+                {
+                    int x = sx + i, y = sy + j, dx = destX + i, dy = destY + j;
+                    if (x < 0 || y < 0 || x >= rt.width || y >= rt.height || dx < 0 || dy < 0 || dx >= w || dy >= h) continue;
+                    pixels[dy * w + dx] = Stored(rt.pixels[y * rt.width + x]);
+                }
+        }
+        public byte[] GetRawTextureData() => pixels.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
+
+        internal override Object CloneObject()
+        {
+            var t = (Texture2D)base.CloneObject();
+            t.pixels = (Color32[])pixels.Clone();
+            return t;
+        }
+
+        internal void Replace(int width, int height, Color32[] px) { w = width; h = height; pixels = px; }
+    }
+
+    public class RenderTexture : Texture
+    {
+        internal Color32[] pixels;
+        public int depth { get; private set; }
+        public RenderTextureFormat format { get; private set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool created { get; private set; }
+        static readonly List<RenderTexture> pool = new List<RenderTexture>();
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            w = Math.Max(1, width);
+            h = Math.Max(1, height);
+            this.depth = depth;
+            this.format = format;
+            pixels = new Color32[w * h];
+        }
+
+        public static RenderTexture active { get; set; }
+        public bool Create() { created = true; return true; }
+        public bool IsCreated() => created;
+        public void Release() { created = false; }
+        public static RenderTexture GetTemporary(int width, int height, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default,
+            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
+        {
+            var rt = pool.FirstOrDefault(r => r.width == width && r.height == height);
+            if (rt != null) { pool.Remove(rt); return rt; }
+            return new RenderTexture(width, height, depth, format) { antiAliasing = antiAliasing };
+        }
+        public static void ReleaseTemporary(RenderTexture rt) { if (rt != null && !pool.Contains(rt)) pool.Add(rt); }
+        internal void Clear(Color c) { Color32 k = c; for (int i = 0; i < pixels.Length; i++) pixels[i] = k; }
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Decodes PNG, JPG, BMP, TGA or GIF into the texture, which takes the picture's size.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null || data.Length == 0) return false;
+            try
+            {
+                var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                int w = img.Width, h = img.Height;
+                var px = new Color32[w * h];
+                // Files run top row first; textures run bottom row first.
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        int s = ((h - 1 - y) * w + x) * 4;
+                        px[y * w + x] = new Color32(img.Data[s], img.Data[s + 1], img.Data[s + 2], img.Data[s + 3]);
+                    }
+                tex.Replace(w, h, px);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        static byte[] TopDown(Color32[] px, int w, int h, int channels)
+        {
+            var b = new byte[w * h * channels];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    var c = px[(h - 1 - y) * w + x];
+                    int d = (y * w + x) * channels;
+                    b[d] = c.r; b[d + 1] = c.g; b[d + 2] = c.b;
+                    if (channels == 4) b[d + 3] = c.a;
+                }
+            return b;
+        }
+
+        static byte[] Png(byte[] data, int w, int h, int channels)
+        {
+            using (var ms = new MemoryStream())
+            {
+                new StbImageWriteSharp.ImageWriter().WritePng(data, w, h,
+                    channels == 4 ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
+                return ms.ToArray();
+            }
+        }
+
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            int channels = tex.format == TextureFormat.RGB24 ? 3 : 4;
+            return Png(TopDown(tex.pixels, tex.width, tex.height, channels), tex.width, tex.height, channels);
+        }
+
+        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
+        {
+            using (var ms = new MemoryStream())
+            {
+                new StbImageWriteSharp.ImageWriter().WriteJpg(TopDown(tex.pixels, tex.width, tex.height, 3), tex.width, tex.height,
+                    StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>Encodes raw pixels (bottom row first, like textures) as PNG.</summary>
+        public static byte[] EncodeArrayToPNG(Array array, UnityEngine.Experimental.Rendering.GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
+        {
+            int w = (int)width, h = (int)height;
+            Color32[] px;
+            if (array is Color32[] c32) px = c32;
+            else if (array is byte[] bytes)
+            {
+                px = new Color32[w * h];
+                for (int i = 0; i < px.Length; i++) px[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
+            }
+            else throw new ArgumentException("Unsupported pixel array " + array?.GetType());
+            if (px.Length < w * h) throw new ArgumentException("Array too small for the picture");
+            return Png(TopDown(px, w, h, 4), w, h, 4);
+        }
+    }
+
+    public sealed class Shader : Object
+    {
+        internal Shader(string name) { this.name = name; }
+        static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (!known.TryGetValue(name, out var s)) known[name] = s = new Shader(name);
+            return s;
+        }
+        public bool isSupported => true;
+        public int renderQueue => 2000;
+        public static int PropertyToID(string name) => name.GetHashCode();
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            foreach (var kv in source.props) props[kv.Key] = kv.Value;
+            name = source.name;
+        }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public void SetColor(string n, Color c) => props[n] = c;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetFloat(string n, float f) => props[n] = f;
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
+        public void SetInt(string n, int i) => props[n] = (float)i;
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public bool HasProperty(string n) => props.ContainsKey(n);
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+        internal override Object CloneObject() => new Material(this);
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public void SetColor(string n, Color c) => props[n] = c;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
+        public void SetFloat(string n, float f) => props[n] = f;
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public bool isEmpty => props.Count == 0;
+        public void Clear() => props.Clear();
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var kv in o.props) props[kv.Key] = kv.Value; }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1;
+        public int cullingMask { get; set; } = -1;
+        public float range { get; set; } = 10;
+        public float shadowStrength { get; set; } = 1;
+    }
+
+    public sealed class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public string[] fontNames { get; set; } = new string[0];
+        public int fontSize { get; set; } = 13;
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
+        public static string[] GetOSInstalledFontNames() => new string[0];
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPreRender;
+        public static CameraCallback onPostRender;
+        static readonly List<Camera> cameras = new List<Camera>();
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public bool allowHDR { get; set; }
+        public bool allowMSAA { get; set; }
+        public bool stereoEnabled => false;
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public RenderTexture targetTexture { get; set; }
+        float? aspectSet;
+        public float aspect { get => aspectSet ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => aspectSet = value; }
+        public void ResetAspect() => aspectSet = null;
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
+
+        public static Camera main => cameras.FirstOrDefault(c => c && c.isActiveAndEnabled);
+        public static Camera[] allCameras => cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
+        public static int allCamerasCount => allCameras.Length;
+
+        Camera() { cameras.Add(this); }
+        internal override void OnDestroyed() => cameras.Remove(this);
+
+        // The engine's view space looks down -z.
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get
+            {
+                var m = Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+                var flip = Matrix4x4.Scale(new Vector3(1, 1, -1));
+                return flip * m;
+            }
+        }
+        Matrix4x4? projectionSet;
+        public Matrix4x4 projectionMatrix
+        {
+            get
+            {
+                if (projectionSet.HasValue) return projectionSet.Value;
+                if (orthographic)
+                {
+                    float hh = orthographicSize, hw = hh * aspect;
+                    return Matrix4x4.Ortho(-hw, hw, -hh, hh, nearClipPlane, farClipPlane);
+                }
+                return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+            }
+            set => projectionSet = value;
+        }
+        public void ResetProjectionMatrix() => projectionSet = null;
+        Matrix4x4? cullingSet;
+        public Matrix4x4 cullingMatrix { get => cullingSet ?? projectionMatrix * worldToCameraMatrix; set => cullingSet = value; }
+        public void ResetCullingMatrix() => cullingSet = null;
+
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            Vector3 v = worldToCameraMatrix.MultiplyPoint3x4(p);
+            Vector4 c = projectionMatrix * new Vector4(v.x, v.y, v.z, 1);
+            float w = Math.Abs(c.w) < 1e-12f ? 1e-12f : c.w;
+            return new Vector3((c.x / w + 1) * 0.5f, (c.y / w + 1) * 0.5f, -v.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            Vector3 v = WorldToViewportPoint(p);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+        public Ray ViewportPointToRay(Vector3 p)
+        {
+            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
+            float nx = p.x * 2 - 1, ny = p.y * 2 - 1;
+            Vector3 a = inv.MultiplyPoint(new Vector3(nx, ny, -1)), b = inv.MultiplyPoint(new Vector3(nx, ny, 1));
+            return new Ray(a, b - a);
+        }
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0));
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
+        public Vector3 ViewportToWorldPoint(Vector3 p)
+        {
+            Ray r = ViewportPointToRay(p);
+            Vector3 fwd = transform.forward;
+            float along = Vector3.Dot(r.direction, fwd);
+            float t = along > 1e-6f ? (p.z - Vector3.Dot(r.origin - transform.position, fwd)) / along : p.z;
+            return r.GetPoint(t);
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
+
+        /// <summary>Nothing is rendered: the target is cleared to the background colour.</summary>
+        public void Render()
+        {
+            onPreCull?.Invoke(this);
+            targetTexture?.Clear(backgroundColor);
+        }
+
+        internal static void RunCameras()
+        {
+            foreach (var c in cameras.ToArray())
+                if (c && c.isActiveAndEnabled)
+                {
+                    onPreCull?.Invoke(c);
+                    c.targetTexture?.Clear(c.backgroundColor);
+                }
+        }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Draws nothing: the stand-in has no renderer.</summary>
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
+            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source is Texture2D t && dest != null && t.width == dest.width && t.height == dest.height)
+                Array.Copy(t.pixels, dest.pixels, dest.pixels.Length);
+        }
+    }
+
+    public class AssetBundle : Object
+    {
+        readonly List<Object> assets = new List<Object>();
+
+        /// <summary>Reads a placeholder bundle: each non-empty line names one shader. Null for a missing file.</summary>
+        public static AssetBundle LoadFromFile(string path)
+        {
+            if (!File.Exists(path)) return null;
+            var b = new AssetBundle { name = Path.GetFileName(path) };
+            foreach (var line in File.ReadAllLines(path))
+            {
+                string n = line.Trim();
+                if (n.Length > 0 && !n.StartsWith("//") && !n.StartsWith("#")) b.assets.Add(Shader.Find(n));
+            }
+            return b;
+        }
+        public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
+        public Object[] LoadAllAssets() => assets.ToArray();
+        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4 }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+}
