@@ -1,20 +1,24 @@
-// SCAFFOLD: replace every throwing body with the real code.
+/*
+ * A 2D point or vector of floats, used for shape outlines, view-plane points and warp grids.
+ */
 using System;
-using System.Collections.Generic;
-using System.IO;
-using UnityEngine;
 
 namespace LiveryStudio
 {
     public struct P2
     {
-        public float x;
-        public float y;
-        public P2(float x, float y) { throw new NotImplementedException("scaffold"); }
-        public float Length { get { throw new NotImplementedException("scaffold"); } }
-        public float Dot(P2 o) { throw new NotImplementedException("scaffold"); }
-        public static P2 operator +(P2 a, P2 b) { throw new NotImplementedException("scaffold"); }
-        public static P2 operator -(P2 a, P2 b) { throw new NotImplementedException("scaffold"); }
-        public static P2 operator *(P2 a, float s) { throw new NotImplementedException("scaffold"); }
+        public float x, y;
+
+        public P2(float x, float y) { this.x = x; this.y = y; }
+
+        public float Length { get { return (float)Math.Sqrt(x * x + y * y); } }
+
+        public float Dot(P2 o) { return x * o.x + y * o.y; }
+
+        public static P2 operator +(P2 a, P2 b) { return new P2(a.x + b.x, a.y + b.y); }
+        public static P2 operator -(P2 a, P2 b) { return new P2(a.x - b.x, a.y - b.y); }
+        public static P2 operator *(P2 a, float s) { return new P2(a.x * s, a.y * s); }
+
+        public override string ToString() { return "(" + x + ", " + y + ")"; }
     }
 }
