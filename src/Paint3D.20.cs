@@ -592,7 +592,14 @@ namespace LiveryStudio {
         private bool polyRightMoved;
         private Vector2 maskListScroll;
         private const string PieceTip = "Pieces are cut from each view and stuck onto the parts.";
-        // ---- 6.4 Paint objects: image/text/shape/stamp, handles, wrap, free shapes, repeat rows, mirror copies (Paint3D.2/5/6/13/14/PaintObject.Tail) — incl. ObjectComposite, WrapSurface ----
+        // ------------------------------------------------------------------
+        // Paint objects: repeat rows, free shapes, corner edits, handles, wraps
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// A repeat drag: armed by the panel button, dragging once a span is measured, started
+        /// after its first fill. The eye and axes are the camera's at the press, the centre the
+        /// object's, both shifted like the camera.
+        /// </summary>
         private bool repeatStarted;
         private Vector2 repeatSpan;
         private float repeatFilledAt;
@@ -601,10 +608,16 @@ namespace LiveryStudio {
         private Vector3 repeatCentre;
         private Vector3 repeatRight;
         private Vector3 repeatUp;
+        /// <summary>
+        /// The first corner's hit of a free shape, whose view plane every later corner lies in.
+        /// </summary>
         private Pick freeStart;
         private bool freeHeld;
         private float lastFreeClick;
         private Vector2 lastFreeMouse;
+        /// <summary>
+        /// The id of the shape whose corners are being edited, 0 for none.
+        /// </summary>
         private int pointEdit;
         private Vector3 vertexOrigin;
         private List<P2> vertexStart = new List<P2>();
@@ -615,6 +628,11 @@ namespace LiveryStudio {
         private bool cropMode;
         private Vector3 repeatEye;
         private Vector3 repeatFacing;
+        /// <summary>
+        /// The row box as drawn (its low and high corners along the row's screen axes, the turn
+        /// handle, the object and view it was drawn for) and what a press on it started from;
+        /// rowDrag is 0 for none, 1 body, 2 corner, 3 turn.
+        /// </summary>
         private Vector2 rowLow;
         private Vector2 rowHigh;
         private Vector2 rowHandle;
@@ -632,13 +650,27 @@ namespace LiveryStudio {
         private float rowTurn;
         private float rowAngleAtPress;
         private int rowDrag;
+        /// <summary>
+        /// The surface fit new shapes, text and images take; Auto until chosen.
+        /// </summary>
         private ImageSurface shapeSurface;
         private ImageSurface textSurface;
         private ImageSurface imageSurface;
+        /// <summary>
+        /// The text or shape shown under the pointer before placing, remade every 0.4 s at most.
+        /// </summary>
         private PaintObject ghost;
         private float ghostMade;
+        /// <summary>
+        /// The stamp picture's size in pixels; the height is a float so stampH / stampW divides
+        /// exactly.
+        /// </summary>
         private int stampW;
         private float stampH;
+        /// <summary>
+        /// A handle drag's start: the object's and its partner's centres, its wrap offset, and the
+        /// Drag built from its box.
+        /// </summary>
         private Vector3 dragCentre;
         private Vector3 dragPairCentre;
         private Vector2 dragWrapOffset;
@@ -646,11 +678,23 @@ namespace LiveryStudio {
         private P2 wrapGrab;
         private int dragFromView;
         private float dragFromRotation;
+        /// <summary>
+        /// Set while ProfileFor measures a shell, so the maps it builds meanwhile don't ask again.
+        /// </summary>
         private bool measuring;
         private bool stampUsesPaint;
         private bool showCrop;
+        /// <summary>
+        /// Screen pixels within which a click closes a free shape or grabs a corner or handle.
+        /// </summary>
         private const float CloseRadius = 10f;
+        /// <summary>
+        /// The widest a round neighbour may be, in host radii, and still continue its shell.
+        /// </summary>
         private const float CrispLeastGain = 1.4f;
+        /// <summary>
+        /// The number of views, each with its own paint arrays.
+        /// </summary>
         private const int PAL = 4;
         private const int MaxRepeatRows = 8;
         // ---- 6.5 Layers (sheets), layer list, layer transform, part pictures (Paint3D.12/15) ----
@@ -735,13 +779,28 @@ namespace LiveryStudio {
         private const int SplinterBaseSeed = 1;
         private const string CamoLayer = "Camouflage";
         private const string AggressorBaselineId = "aggressor-baseline";
-        // ---- 6.8 Symmetry settings (Paint3D.12/19); symmetry maths is helper Symmetry (7) ----
+        // ------------------------------------------------------------------
+        // Symmetry settings
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The pivot of radial copies, the root part's position when the studio opens.
+        /// </summary>
         private Vector3 symmetryAxis;
         private bool symmetryAdvanced;
+        /// <summary>
+        /// Radial copies rather than a mirror when symmetry (mirror) is on.
+        /// </summary>
         private bool radialMode;
+        /// <summary>
+        /// The guides show until this time after a change, or always while pinned.
+        /// </summary>
         private float guidesUntil;
         private bool symmetryOpen;
         private bool symmetryGuides;
+        /// <summary>
+        /// The mirror's axis choice (0 across, 1 up, 2 along) with its turn and tilt in degrees;
+        /// radial symmetry keeps its own.
+        /// </summary>
         private int mirrorBasis;
         private float radialHeading;
         private float mirrorHeading;
