@@ -60,6 +60,13 @@ namespace LiveryStudio
             public int Sheets;
         }
         private readonly DragCache[] dragCache = new DragCache[4];
+        /// <summary>
+        /// The world points WrappedRectangle last placed for a wrapped object, and the object's
+        /// state they were placed for, so the four views of one MarkObject place them once.
+        /// </summary>
+        private object wrapSampleKey;
+        private Vector3[] wrapSamples;
+        private bool[] wrapSampled;
 
         // --- symmetry ------------------------------------------------------------------------
 
@@ -525,61 +532,66 @@ namespace LiveryStudio
         /// the shell at the two radii between which the map accepts points (0.77 and 1.27 of the
         /// radius), so every texel the raster can accept lies inside. Across objects reach onto
         /// other parts, so their grid is picked on the surface instead. The rectangle grows by
-        /// half the widest gap between neighbouring grid points plus 2 pixels.
+        /// half the widest gap between neighbouring grid points plus 2 pixels. The grid's world
+        /// points are kept for the object's state, so the four views of one MarkObject share them.
         /// </summary>
         private void WrappedRectangle(PaintObject o, int v, out int x0, out int y0, out int x1, out int y1)
         {
             x0 = y0 = 0;
             x1 = y1 = -1;
             if (o.wrap == null || o.wrap.part == null) return;
-            const int N = 6;
-            WrapMap map = Map(o);
-            float l, r, b, t;
-            LocalBox(o, out l, out r, out b, out t);
-            float cos = Mathf.Cos(o.rotation * Mathf.Deg2Rad), sin = Mathf.Sin(o.rotation * Mathf.Deg2Rad);
-            LiveryFrame frame = frames[v];
-            // Two layers of grid points, inner and outer radius, each (N + 1) squared.
-            Vector2[] at = new Vector2[2 * (N + 1) * (N + 1)];
-            bool[] on = new bool[at.Length];
-            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
-            for (int j = 0; j <= N; j++)
-                for (int i = 0; i <= N; i++)
-                {
-                    float lx = l + (r - l) * i / N, ly = b + (t - b) * j / N;
-                    float cx = lx * cos - ly * sin, cy = lx * sin + ly * cos;
-                    int slot = j * (N + 1) + i;
-                    for (int layer = 0; layer < 2; layer++)
+            const int N = 6, Layer = (N + 1) * (N + 1);
+            object key = (o, o.wrap, o.wrap.part, partsBuilt, o.view, o.world, o.wrapOffset, o.wrapAcross, o.wing.On, o.wing.Point, o.wing.Normal,
+                new Vector4(o.widthM, o.heightM, o.rotation, 0f), new Vector4(o.cropL, o.cropR, o.cropT, o.cropB));
+            if (!key.Equals(wrapSampleKey))
+            {
+                // Two layers of grid points, inner and outer radius, each (N + 1) squared.
+                wrapSamples = new Vector3[2 * Layer];
+                wrapSampled = new bool[2 * Layer];
+                wrapSampleKey = key;
+                WrapMap map = Map(o);
+                float l, r, b, t;
+                LocalBox(o, out l, out r, out b, out t);
+                float cos = Mathf.Cos(o.rotation * Mathf.Deg2Rad), sin = Mathf.Sin(o.rotation * Mathf.Deg2Rad);
+                for (int j = 0; j <= N; j++)
+                    for (int i = 0; i <= N; i++)
                     {
-                        Vector3 p;
+                        float lx = l + (r - l) * i / N, ly = b + (t - b) * j / N;
+                        float cx = lx * cos - ly * sin, cy = lx * sin + ly * cos;
+                        int slot = j * (N + 1) + i;
                         if (o.wrapAcross)
                         {
-                            if (layer == 1 || !WrappedObjectPoint(o, map, cx, cy, out p)) continue;
+                            wrapSampled[slot] = WrappedObjectPoint(o, map, cx, cy, out wrapSamples[slot]);
+                            continue;
                         }
-                        else
-                        {
-                            float x = cx + o.wrapOffset.x, y = cy + o.wrapOffset.y;
-                            WrapMap station = map.At(x, y);
-                            Vector3 origin, outward;
-                            if (!station.Direction(x, y, out origin, out outward)) continue;
-                            p = origin + outward * station.radius * (layer == 0 ? 0.77f : 1.27f);
-                        }
-                        Vector2 uv = UV(frame, p);
-                        Vector2 q = new Vector2(uv.x * cw[v], uv.y * ch[v]);
-                        int k = layer * (N + 1) * (N + 1) + slot;
-                        at[k] = q;
-                        on[k] = true;
-                        minX = Mathf.Min(minX, q.x); maxX = Mathf.Max(maxX, q.x);
-                        minY = Mathf.Min(minY, q.y); maxY = Mathf.Max(maxY, q.y);
+                        float x = cx + o.wrapOffset.x, y = cy + o.wrapOffset.y;
+                        WrapMap station = map.At(x, y);
+                        Vector3 origin, outward;
+                        if (!station.Direction(x, y, out origin, out outward)) continue;
+                        wrapSamples[slot] = origin + outward * station.radius * 0.77f;
+                        wrapSamples[Layer + slot] = origin + outward * station.radius * 1.27f;
+                        wrapSampled[slot] = wrapSampled[Layer + slot] = true;
                     }
-                }
+            }
+            LiveryFrame frame = frames[v];
+            Vector2[] at = new Vector2[2 * Layer];
+            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+            for (int k = 0; k < at.Length; k++)
+            {
+                if (!wrapSampled[k]) continue;
+                Vector2 uv = UV(frame, wrapSamples[k]);
+                at[k] = new Vector2(uv.x * cw[v], uv.y * ch[v]);
+                minX = Mathf.Min(minX, at[k].x); maxX = Mathf.Max(maxX, at[k].x);
+                minY = Mathf.Min(minY, at[k].y); maxY = Mathf.Max(maxY, at[k].y);
+            }
             if (minX > maxX) return;
             float gap = 0f;
             for (int k = 0; k < at.Length; k++)
             {
                 int i = k % (N + 1), j = k / (N + 1) % (N + 1);
-                if (!on[k]) continue;
-                if (i < N && on[k + 1]) gap = Mathf.Max(gap, (at[k + 1] - at[k]).magnitude);
-                if (j < N && on[k + N + 1]) gap = Mathf.Max(gap, (at[k + N + 1] - at[k]).magnitude);
+                if (!wrapSampled[k]) continue;
+                if (i < N && wrapSampled[k + 1]) gap = Mathf.Max(gap, (at[k + 1] - at[k]).magnitude);
+                if (j < N && wrapSampled[k + N + 1]) gap = Mathf.Max(gap, (at[k + N + 1] - at[k]).magnitude);
             }
             float margin = gap * 0.5f + 2f;
             x0 = Mathf.Max(0, Mathf.FloorToInt(minX - margin));
@@ -740,7 +752,7 @@ namespace LiveryStudio
         // --- composing -----------------------------------------------------------------------
 
         /// <summary>
-        /// While an object is dragged (moved, resized by a handle or reshaped by a corner), the
+        /// Once a dragged object has really moved (by the pointer, a handle or a corner), the
         /// view's base and visible sheets are laid once, for the whole view, and kept; every
         /// rectangle composed during the drag is then copied from them, so only the objects are
         /// laid again. The laid copy is made afresh when an undo step is added or taken back, or
@@ -749,7 +761,8 @@ namespace LiveryStudio
         /// </summary>
         private bool FromDragCache(int v, Color32[] dst, byte[] mi, int x0, int y0, int x1, int y1)
         {
-            if (!(objectDrag || handleDrag >= 0 || vertexDrag >= 0) || stroke != null || xf != null)
+            bool dragging = objectDrag && !movePending || handleDrag >= 0 && handleMoved || vertexDrag >= 0 && vertexMoved;
+            if (!dragging || stroke != null || xf != null)
             {
                 for (int i = 0; i < dragCache.Length; i++) dragCache[i] = null;
                 return false;
