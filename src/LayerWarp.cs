@@ -1,7 +1,8 @@
 /*
  * Warp grids for imported layers and pins. A grid is a float array: the box it was laid over,
- * west, south, east, north, then side x side points as x, y pairs, row by row from the south and
- * west to east in each row, so a 3 x 3 grid has 4 + 18 = 22 numbers. All values are view-frame
+ * west, south, east, north, then side x side points as x, y pairs, row by row from the north
+ * and west to east in each row (so k + 1 is east of k and k + side south of it); a 3 x 3 grid has
+ * 4 + 18 = 22 numbers. All values are view-frame
  * fractions measured from the frame centre (metres divided by the frame's width or height), the
  * units WarpOf, WarpShown and WarpHidden use. Each point is where the box's matching regular
  * point shows; inside the box a spot moves with the cell around it (bilinear between the cell's
@@ -78,7 +79,7 @@ namespace LiveryStudio
                 {
                     int k = 4 + 2 * (j * n + i);
                     if (Math.Abs(warp[k] - Lerp(warp[0], warp[2], i, n)) > 1e-5f
-                        || Math.Abs(warp[k + 1] - Lerp(warp[1], warp[3], j, n)) > 1e-5f) return false;
+                        || Math.Abs(warp[k + 1] - Lerp(warp[3], warp[1], j, n)) > 1e-5f) return false;
                 }
             return true;
         }
@@ -89,7 +90,8 @@ namespace LiveryStudio
             float w = warp[0], s = warp[1], e = warp[2], n = warp[3];
             if (!(p.x >= w && p.x <= e && p.y >= s && p.y <= n) || e <= w || n <= s) return p;
             int side = SideOf(warp);
-            float gx = (p.x - w) / (e - w) * (side - 1), gy = (p.y - s) / (n - s) * (side - 1);
+            // Rows count from the north, so gy grows southwards.
+            float gx = (p.x - w) / (e - w) * (side - 1), gy = (n - p.y) / (n - s) * (side - 1);
             int i = Mathf.Clamp((int)gx, 0, side - 2), j = Mathf.Clamp((int)gy, 0, side - 2);
             float tx = gx - i, ty = gy - j;
             P2 p00 = Point(warp, j * side + i), p10 = Point(warp, j * side + i + 1);
@@ -107,12 +109,12 @@ namespace LiveryStudio
                 {
                     int k = 4 + 2 * (j * count + i);
                     warp[k] = Lerp(w, e, i, count);
-                    warp[k + 1] = Lerp(s, n, j, count);
+                    warp[k + 1] = Lerp(n, s, j, count);
                 }
             return warp;
         }
 
-        /// <summary>Point i, counted row by row from the south-west corner.</summary>
+        /// <summary>Point i, counted row by row from the north-west corner.</summary>
         public static P2 Point(float[] warp, int i)
         {
             return new P2(warp[4 + 2 * i], warp[5 + 2 * i]);
@@ -258,7 +260,7 @@ namespace LiveryStudio
                             if (!Unbilinear(q, a, b, d, e, out float s, out float t)) continue;
                             int i = c % (side - 1), j = c / (side - 1);
                             from = new P2(Lerp(warp[0], warp[2], i, side) + s * (warp[2] - warp[0]) / (side - 1),
-                                          Lerp(warp[1], warp[3], j, side) + t * (warp[3] - warp[1]) / (side - 1));
+                                          Lerp(warp[3], warp[1], j, side) - t * (warp[3] - warp[1]) / (side - 1));
                             return true;
                         }
                 }
@@ -271,7 +273,7 @@ namespace LiveryStudio
                 return (int)Mathf.Clamp((float)Math.Floor((v - origin) / size), 0f, buckets - 1);
             }
 
-            /// <summary>Cell c's four points: south-west, south-east, north-west, north-east.</summary>
+            /// <summary>Cell c's four points: north-west, north-east, south-west, south-east.</summary>
             private void Quad(int c, out P2 a, out P2 b, out P2 d, out P2 e)
             {
                 int i = c % (side - 1), j = c / (side - 1);
