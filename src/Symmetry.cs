@@ -14,8 +14,9 @@ namespace LiveryStudio
 {
     public static class Symmetry
     {
-        /// <summary>The radial counts the chip and the panel offer, in the order they cycle.</summary>
-        public static int[] Counts = { 2, 3, 4, 6, 8 };
+        /// <summary>The radial counts the chip and the panel offer, in the order the chip cycles through
+        /// them after Off (three, so the chip has four steps).</summary>
+        public static int[] Counts = { 3, 4, 6 };
 
         /// <summary>A vector reflected through the plane across normal (through the origin); a zero
         /// normal leaves it as it is.</summary>
