@@ -1,13 +1,13 @@
 /*
- * Warp grids for imported layers and pins. A grid is a float array: the box it was laid over,
- * west, south, east, north, then side x side points as x, y pairs, row by row from the north
- * and west to east in each row (so k + 1 is east of k and k + side south of it); a 3 x 3 grid has
- * 4 + 18 = 22 numbers. All values are view-frame
- * fractions measured from the frame centre (metres divided by the frame's width or height), the
- * units WarpOf, WarpShown and WarpHidden use. Each point is where the box's matching regular
- * point shows; inside the box a spot moves with the cell around it (bilinear between the cell's
- * four points), outside the box nothing moves. Apply and Redraw resample pictures through the
- * grid by finding, for every output pixel, the warped cell that covers it.
+ * Warp grids for imported layers and pins. A grid is a float array: the box it was laid over
+ * (west, south, east, north), then side x side points as x, y pairs, row by row from the north,
+ * west to east in each row, so k + 1 is east of k and k + side south of it; a 3 x 3 grid has
+ * 4 + 18 = 22 numbers. All values are view-frame fractions measured from the frame centre
+ * (metres divided by the frame's width or height), the units WarpOf, WarpShown and WarpHidden
+ * use. Each point is where the box's matching regular point shows; inside the box a spot moves
+ * with the cell around it (bilinear between the cell's four points), outside the box nothing
+ * moves. Apply and Redraw resample pictures through the grid by finding, for every output pixel,
+ * the warped cell that covers it.
  */
 using System;
 using System.Collections.Generic;
