@@ -877,20 +877,49 @@ namespace UnityEngine
         public static void Queue(Event e) => queue.Enqueue(e);
         public static int Pending => queue.Count;
 
+        /// <summary>A mouse event at a screen point (top-left origin), as the engine makes it from the pointer.</summary>
+        public static Event Mouse(EventType type, Vector2 screen, int button, Vector2 delta) => new Event
+        {
+            type = type, rawType = type, screenPosition = screen, button = button, delta = delta,
+            clickCount = type == EventType.MouseDown || type == EventType.MouseUp ? 1 : 0, modifiers = HeldModifiers()
+        };
+        /// <summary>A key event; typed text comes as key events carrying a character.</summary>
+        public static Event Key(EventType type, KeyCode key, char character, EventModifiers modifiers) => new Event
+        {
+            type = type, rawType = type, keyCode = key, character = character, modifiers = modifiers,
+            screenPosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)
+        };
+
+        static EventModifiers HeldModifiers()
+        {
+            var m = EventModifiers.None;
+            if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) m |= EventModifiers.Shift;
+            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) m |= EventModifiers.Control;
+            if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) m |= EventModifiers.Alt;
+            if (Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand)) m |= EventModifiers.Command;
+            return m;
+        }
+
         internal static void Run(List<MonoBehaviour> behaviours)
         {
             behaviours = behaviours.OrderByDescending(b => b.GetInstanceID()).ToList();
             while (queue.Count > 0)
             {
                 var e = queue.Dequeue();
-                Pass(behaviours, Event.Make(EventType.Layout), e.screenPosition);
+                var before = Event.Make(EventType.Layout);
+                before.modifiers = e.modifiers;
+                Pass(behaviours, before, e.screenPosition);
                 Pass(behaviours, e, e.screenPosition);
             }
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-            Pass(behaviours, Event.Make(EventType.Layout), mouse);
+            var layout = Event.Make(EventType.Layout);
+            layout.modifiers = HeldModifiers();
+            Pass(behaviours, layout, mouse);
             GUI.nextTooltip = "";
             GUIRecord.Begin();
-            try { Pass(behaviours, Event.Make(EventType.Repaint), mouse); }
+            var repaint = Event.Make(EventType.Repaint);
+            repaint.modifiers = HeldModifiers();
+            try { Pass(behaviours, repaint, mouse); }
             finally { GUIRecord.End(); }
         }
 

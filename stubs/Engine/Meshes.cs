@@ -79,8 +79,8 @@ namespace UnityEngine
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
+            if (submesh < 0 || submesh >= subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
             Check(tris);
-            subMeshCount = Math.Max(subMeshCount, submesh + 1);
             subs[submesh] = (int[])tris.Clone();
         }
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
@@ -192,6 +192,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
+        internal override void CopyState(Component from, Func<Object, Object> map) => sharedMesh = ((MeshFilter)from).sharedMesh;
         public Mesh sharedMesh { get; set; }
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
@@ -201,11 +202,27 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         Material[] mats = new Material[0];
+        bool ownMaterials;
         MaterialPropertyBlock block;
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = value == null ? new Material[0] : new[] { value }; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        internal override void CopyState(Component from, Func<Object, Object> map)
+        {
+            var r = (Renderer)from;
+            enabled = r.enabled; mats = (Material[])r.mats.Clone(); shadowCastingMode = r.shadowCastingMode; receiveShadows = r.receiveShadows;
+            if (r.block != null) SetPropertyBlock(r.block);
+        }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set { mats = (Material[])(value ?? new Material[0]).Clone(); ownMaterials = false; } }
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = value == null ? new Material[0] : new[] { value }; ownMaterials = false; } }
+        /// <summary>The first read gives this renderer its own copies of its materials, as the engine does.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!ownMaterials) { mats = mats.Select(m => m == null ? null : Instantiate(m)).ToArray(); ownMaterials = true; }
+                return (Material[])mats.Clone();
+            }
+            set { sharedMaterials = value; ownMaterials = true; }
+        }
+        public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; ownMaterials = true; } }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
@@ -240,6 +257,7 @@ namespace UnityEngine
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        internal override void CopyState(Component from, Func<Object, Object> map) { base.CopyState(from, map); sharedMesh = ((SkinnedMeshRenderer)from).sharedMesh; }
         protected override Mesh ShownMesh => sharedMesh;
         /// <summary>No bones in the stand-in: the baked mesh is the shared mesh as it stands.</summary>
         public void BakeMesh(Mesh into)
@@ -266,6 +284,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+        internal override void CopyState(Component from, Func<Object, Object> map) { enabled = ((Collider)from).enabled; isTrigger = ((Collider)from).isTrigger; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -273,6 +292,11 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
+        internal override void CopyState(Component from, Func<Object, Object> map)
+        {
+            base.CopyState(from, map);
+            sharedMesh = ((MeshCollider)from).sharedMesh; convex = ((MeshCollider)from).convex;
+        }
         public override Bounds bounds
         {
             get
@@ -363,13 +387,14 @@ namespace UnityEngine
             return hits;
         }
 
-        // Moller-Trumbore, both faces.
+        // Moller-Trumbore; a front face winds clockwise seen from the ray's side.
         static bool Intersect(Ray r, Vector3 a, Vector3 b, Vector3 c, out float t, out float u, out float v)
         {
             t = u = v = 0;
             Vector3 e1 = b - a, e2 = c - a, p = Vector3.Cross(r.direction, e2);
             float det = Vector3.Dot(e1, p);
-            if (Math.Abs(det) < 1e-12f) return false;
+            // Back faces are not hit, as by default in the engine's physics.
+            if (det < 1e-12f) return false;
             float inv = 1f / det;
             Vector3 s = r.origin - a;
             u = Vector3.Dot(s, p) * inv;

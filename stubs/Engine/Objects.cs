@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = --nextId;
+        int id = --nextId;
         string objectName = "";
         internal bool destroyed;
         internal bool keepOnLoad;
@@ -48,13 +48,35 @@ namespace UnityEngine
             else if (!ReferenceEquals(o, null)) o.keepOnLoad = true;
         }
 
-        internal virtual Object CloneObject() => (Object)MemberwiseClone();
+        /// <summary>A copy of an asset (mesh, texture, material) with its own instance id.</summary>
+        internal virtual Object CloneObject()
+        {
+            var o = (Object)MemberwiseClone();
+            o.id = --nextId;
+            o.keepOnLoad = false;
+            return o;
+        }
 
+        /// <summary>Copies an asset, or a game object with its whole hierarchy (for a component: its game object's,
+        /// returning the copy's matching component), as the engine does.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is Component oc)
+            {
+                var map = ObjectCopier.Copy(oc.gameObject);
+                return (T)map[oc];
+            }
+            if (original is GameObject og) return (T)(Object)ObjectCopier.Copy(og)[og];
             var copy = (T)original.CloneObject();
             copy.name = original.name + "(Clone)";
+            return copy;
+        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            var copy = Instantiate(original);
+            var t = copy is Component c ? c.transform : copy is GameObject g ? g.transform : null;
+            t?.SetParent(parent, false);
             return copy;
         }
 
@@ -88,6 +110,7 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public bool activeSelf => selfActive;
+        internal void SetActiveQuiet(bool value) => selfActive = value;
         public bool activeInHierarchy
         {
             get
@@ -97,12 +120,25 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
+        /// <summary>Objects that become active in the hierarchy get Awake (the first time) and OnEnable;
+        /// those that stop being active get OnDisable.</summary>
         public void SetActive(bool value)
         {
             if (selfActive == value) return;
+            var before = transform.Descendants().Prepend(transform).Where(t => t.gameObject.activeInHierarchy).Select(t => t.gameObject).ToList();
             selfActive = value;
-            foreach (var c in components.ToArray())
-                if (c is Behaviour b && b.enabled) EngineLoop.Send(c, value ? "OnEnable" : "OnDisable");
+            if (value)
+            {
+                foreach (var t in transform.Descendants().Prepend(transform).ToList())
+                    if (t.gameObject.activeInHierarchy && !before.Contains(t.gameObject))
+                        foreach (var c in t.gameObject.components.ToArray()) EngineLoop.Activated(c);
+            }
+            else
+            {
+                foreach (var g in before)
+                    foreach (var c in g.components.ToArray())
+                        if (c is Behaviour b && b.enabled) EngineLoop.Send(c, "OnDisable");
+            }
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -142,12 +178,14 @@ namespace UnityEngine
             return default;
         }
 
-        internal override Object CloneObject() => throw new NotSupportedException("The stand-in does not copy game objects.");
+        internal override Object CloneObject() => ObjectCopier.Copy(this)[this];
     }
 
     public class Component : Object
     {
         internal GameObject owner;
+        /// <summary>Copies what the engine keeps of an engine component (its own state) onto a copy.</summary>
+        internal virtual void CopyState(Component from, Func<Object, Object> map) { }
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
         internal override string NameOf() => owner != null ? owner.name : base.NameOf();
@@ -165,6 +203,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool on = true;
+        internal override void CopyState(Component from, Func<Object, Object> map) => on = ((Behaviour)from).on;
         public bool enabled
         {
             get => on;
@@ -181,6 +220,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
+        internal bool awoken;
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -190,6 +230,12 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         Vector3 lp = Vector3.zero, ls = Vector3.one;
         Quaternion lr = Quaternion.identity;
+
+        internal override void CopyState(Component from, Func<Object, Object> map)
+        {
+            var t = (Transform)from;
+            lp = t.lp; lr = t.lr; ls = t.ls;
+        }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
@@ -338,10 +384,23 @@ namespace UnityEngine
 
         internal static void Added(Component c)
         {
-            if (!(c is MonoBehaviour mb)) return;
-            if (!c.gameObject.activeInHierarchy) return;
-            Send(c, "Awake");
-            if (mb.enabled) Send(c, "OnEnable");
+            if (c.gameObject.activeInHierarchy) Activated(c);
+        }
+
+        /// <summary>A behaviour on an object now active: Awake once, then OnEnable when enabled.</summary>
+        internal static void Activated(Component c)
+        {
+            if (!(c is MonoBehaviour mb) || mb.destroyed) return;
+            if (!mb.awoken) { mb.awoken = true; Send(c, "Awake"); }
+            if (mb.enabled && !mb.destroyed) Send(c, "OnEnable");
+        }
+
+        /// <summary>Awake for a behaviour on an inactive object, as the game forces it for modules added to prefabs.</summary>
+        public static void ForceAwake(MonoBehaviour b)
+        {
+            if (b.awoken) return;
+            b.awoken = true;
+            Send(b, "Awake");
         }
 
         static List<MonoBehaviour> Live() =>
@@ -394,9 +453,9 @@ namespace UnityEngine
         static void DestroyComponent(Component c)
         {
             if (c.destroyed) return;
-            if (c is MonoBehaviour b && b.gameObject.activeInHierarchy)
+            if (c is MonoBehaviour b && b.awoken)
             {
-                if (b.enabled) Send(c, "OnDisable");
+                if (b.enabled && b.gameObject.activeInHierarchy) Send(c, "OnDisable");
                 Send(c, "OnDestroy");
             }
             c.destroyed = true;
@@ -410,6 +469,90 @@ namespace UnityEngine
                 if (!g.destroyed && g.transform.parent == null && !g.keepOnLoad) DestroyNow(g);
         }
     }
+
+    /// <summary>Instantiate of a game object: the hierarchy is rebuilt, each component made anew (so its field
+    /// initialisers run) and given what the engine serialises: public and [SerializeField] fields of plain
+    /// values, engine structs, object references, and arrays or lists of them; references into the copied
+    /// hierarchy point at the copies. Awake runs once the whole copy exists, if it is active.</summary>
+    internal static class ObjectCopier
+    {
+        internal static Dictionary<Object, Object> Copy(GameObject original)
+        {
+            var map = new Dictionary<Object, Object>();
+            var made = new List<(Component from, Component to)>();
+            var root = Build(original, null, map, made);
+            Func<Object, Object> remap = o => !ReferenceEquals(o, null) && map.TryGetValue(o, out var c) ? c : o;
+            foreach (var (from, to) in made)
+            {
+                to.CopyState(from, remap);
+                if (!(from.GetType().Namespace ?? "").StartsWith("UnityEngine")) CopyFields(from, to, remap);
+            }
+            var rt = root.transform; var ot = original.transform;
+            rt.localPosition = ot.position; rt.localRotation = ot.rotation;
+            root.name = original.name + "(Clone)";
+            if (root.activeInHierarchy)
+                foreach (var (from, to) in made.ToList()) EngineLoop.Activated(to);
+            return map;
+        }
+
+        static GameObject Build(GameObject g, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> made)
+        {
+            var copy = new GameObject(g.name) { layer = g.layer, tag = g.tag };
+            copy.SetActiveQuiet(g.activeSelf);
+            map[g] = copy;
+            map[g.transform] = copy.transform;
+            made.Add((g.transform, copy.transform));
+            if (parent != null) copy.transform.SetParent(parent, false);
+            foreach (var c in g.components.Where(c => c.Alive && !(c is Transform)).ToArray())
+            {
+                var n = (Component)Activator.CreateInstance(c.GetType(), true);
+                n.owner = copy;
+                copy.components.Add(n);
+                map[c] = n;
+                made.Add((c, n));
+            }
+            foreach (var ch in g.transform.children.Where(t => t.Alive).ToArray()) Build(ch.gameObject, copy.transform, map, made);
+            return copy;
+        }
+
+        static void CopyFields(Component from, Component to, Func<Object, Object> remap)
+        {
+            for (var t = from.GetType(); t != null && (t.Namespace ?? "") != "UnityEngine"; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized) continue;
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (!Serialised(f.FieldType)) continue;
+                    f.SetValue(to, Value(f.GetValue(from), remap));
+                }
+        }
+
+        static bool Plain(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+            || (t.IsValueType && (t.Namespace ?? "").StartsWith("UnityEngine"));
+        static bool Serialised(Type t) => Plain(t) || (t.IsArray && Plain(t.GetElementType()))
+            || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Plain(t.GetGenericArguments()[0]));
+
+        static object Value(object v, Func<Object, Object> remap)
+        {
+            switch (v)
+            {
+                case null: return null;
+                case Object o: return remap(o);
+                case Array a:
+                    var na = (Array)a.Clone();
+                    for (int i = 0; i < na.Length; i++) if (na.GetValue(i) is Object e) na.SetValue(remap(e), i);
+                    return na;
+                case System.Collections.IList l when v.GetType().IsGenericType:
+                    var nl = (System.Collections.IList)Activator.CreateInstance(v.GetType());
+                    foreach (var e in l) nl.Add(e is Object eo ? remap(eo) : e);
+                    return nl;
+                default: return v;
+            }
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
 
     public static class Time
     {
@@ -455,18 +598,34 @@ namespace UnityEngine
     {
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        static readonly bool[] buttons = new bool[3];
+        static readonly bool[] buttons = new bool[3], pressed = new bool[3], released = new bool[3];
         static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> downThisFrame = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> downThisFrame = new HashSet<KeyCode>(), upThisFrame = new HashSet<KeyCode>();
         public static bool GetMouseButton(int b) => b >= 0 && b < 3 && buttons[b];
-        public static bool GetMouseButtonDown(int b) => false;
+        public static bool GetMouseButtonDown(int b) => b >= 0 && b < 3 && pressed[b];
+        public static bool GetMouseButtonUp(int b) => b >= 0 && b < 3 && released[b];
         public static bool GetKey(KeyCode k) => keys.Contains(k);
         public static bool GetKeyDown(KeyCode k) => downThisFrame.Contains(k);
+        public static bool GetKeyUp(KeyCode k) => upThisFrame.Contains(k);
         public static bool anyKey => keys.Count > 0 || buttons.Any(b => b);
         /// <summary>Set by the example.</summary>
-        public static void SetMouseButton(int b, bool down) => buttons[b] = down;
-        public static void SetKey(KeyCode k, bool down) { if (down) { keys.Add(k); downThisFrame.Add(k); } else keys.Remove(k); }
-        public static void EndFrame() => downThisFrame.Clear();
+        public static void SetMouseButton(int b, bool down)
+        {
+            if (buttons[b] == down) return;
+            buttons[b] = down;
+            if (down) pressed[b] = true; else released[b] = true;
+        }
+        public static void SetKey(KeyCode k, bool down)
+        {
+            if (down) { if (keys.Add(k)) downThisFrame.Add(k); }
+            else if (keys.Remove(k)) upThisFrame.Add(k);
+        }
+        public static void EndFrame()
+        {
+            downThisFrame.Clear(); upThisFrame.Clear();
+            for (int i = 0; i < 3; i++) pressed[i] = released[i] = false;
+            mouseScrollDelta = Vector2.zero;
+        }
     }
 
     public enum KeyCode

@@ -8,6 +8,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    public class UnityException : Exception { public UnityException(string message) : base(message) { } }
+
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
@@ -31,8 +33,18 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         internal Color32[] pixels;
+        bool readable = true;
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
+        /// <summary>False once Apply or LoadImage was told to free the CPU copy; reading pixels then throws.</summary>
+        public bool isReadable => readable;
+        Color32[] Px
+        {
+            get
+            {
+                if (!readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
+                return pixels;
+            }
+        }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
@@ -60,34 +72,36 @@ namespace UnityEngine
 
         Color32 Stored(Color32 c) => format == TextureFormat.RGB24 ? new Color32(c.r, c.g, c.b, 255) : c;
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        public Color32[] GetPixels32() => (Color32[])Px.Clone();
         public Color32[] GetPixels32(int mip) => GetPixels32();
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
+        public Color[] GetPixels() => Px.Select(p => (Color)p).ToArray();
         public Color[] GetPixels(int x, int y, int bw, int bh)
         {
             var r = new Color[bw * bh];
-            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = pixels[(y + j) * w + x + i];
+            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = Px[(y + j) * w + x + i];
             return r;
         }
         public void SetPixels32(Color32[] colors)
         {
-            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            if (colors == null || colors.Length != Px.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
         }
         public void SetPixels32(int x, int y, int bw, int bh, Color32[] colors)
         {
+            _ = Px;
             if (colors == null || colors.Length < bw * bh) throw new ArgumentException("Array size must be at least width*height");
             if (x < 0 || y < 0 || x + bw > w || y + bh > h) throw new ArgumentException("Texture rectangle is out of bounds");
             for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) pixels[(y + j) * w + x + i] = Stored(colors[j * bw + i]);
         }
         public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
         public void SetPixels(int x, int y, int bw, int bh, Color[] colors) => SetPixels32(x, y, bw, bh, colors.Select(c => (Color32)c).ToArray());
-        public Color GetPixel(int x, int y)
+        int At(int x, int y)
         {
             if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
             else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
-            return pixels[y * w + x];
+            return y * w + x;
         }
+        public Color GetPixel(int x, int y) => Px[At(x, y)];
         public Color GetPixelBilinear(float u, float v)
         {
             float fx = u * w - 0.5f, fy = v * h - 0.5f;
@@ -97,16 +111,14 @@ namespace UnityEngine
             Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
             return Color.Lerp(a, b, ty);
         }
-        public void SetPixel(int x, int y, Color c)
-        {
-            if (x < 0 || y < 0 || x >= w || y >= h) return;
-            pixels[y * w + x] = Stored(c);
-        }
+        /// <summary>Outside the texture the coordinates clamp or repeat by the wrap mode, as in the engine.</summary>
+        public void SetPixel(int x, int y, Color c) => Px[At(x, y)] = Stored(c);
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
         public bool Resize(int width, int height)
         {
+            _ = Px;
             w = Math.Max(1, width);
             h = Math.Max(1, height);
             pixels = new Color32[w * h];
@@ -116,6 +128,7 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
+            _ = Px;
             var rt = RenderTexture.active;
             if (rt == null) throw new InvalidOperationException("ReadPixels needs an active render texture in the stand-in.");
             int sx = (int)source.x, sy = (int)source.y, sw = (int)source.width, sh = (int)source.height;
@@ -127,7 +140,7 @@ namespace UnityEngine
                     pixels[dy * w + dx] = Stored(rt.pixels[y * rt.width + x]);
                 }
         }
-        public byte[] GetRawTextureData() => pixels.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
+        public byte[] GetRawTextureData() => Px.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
 
         internal override Object CloneObject()
         {
@@ -136,7 +149,8 @@ namespace UnityEngine
             return t;
         }
 
-        internal void Replace(int width, int height, Color32[] px) { w = width; h = height; pixels = px; }
+        internal void Replace(int width, int height, Color32[] px, bool keepReadable) { w = width; h = height; pixels = px; readable = keepReadable; }
+        internal Color32[] Readable => Px;
     }
 
     public class RenderTexture : Texture
@@ -191,7 +205,7 @@ namespace UnityEngine
                         int s = ((h - 1 - y) * w + x) * 4;
                         px[y * w + x] = new Color32(img.Data[s], img.Data[s + 1], img.Data[s + 2], img.Data[s + 3]);
                     }
-                tex.Replace(w, h, px);
+                tex.Replace(w, h, px, !markNonReadable);
                 return true;
             }
             catch (Exception)
@@ -228,7 +242,7 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
             int channels = tex.format == TextureFormat.RGB24 ? 3 : 4;
-            return Png(TopDown(tex.pixels, tex.width, tex.height, channels), tex.width, tex.height, channels);
+            return Png(TopDown(tex.Readable, tex.width, tex.height, channels), tex.width, tex.height, channels);
         }
 
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
@@ -236,7 +250,7 @@ namespace UnityEngine
         {
             using (var ms = new MemoryStream())
             {
-                new StbImageWriteSharp.ImageWriter().WriteJpg(TopDown(tex.pixels, tex.width, tex.height, 3), tex.width, tex.height,
+                new StbImageWriteSharp.ImageWriter().WriteJpg(TopDown(tex.Readable, tex.width, tex.height, 3), tex.width, tex.height,
                     StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
                 return ms.ToArray();
             }

@@ -282,10 +282,11 @@ namespace UnityEngine
         public Vector2 center { get => new Vector2(mx + mw / 2f, my + mh / 2f); set { mx = value.x - mw / 2f; my = value.y - mh / 2f; } }
         public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
         public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
-        public float xMin { get => Math.Min(mx, mx + mw); set { float old = xMax; mx = value; mw = old - mx; } }
-        public float yMin { get => Math.Min(my, my + mh); set { float old = yMax; my = value; mh = old - my; } }
-        public float xMax { get => Math.Max(mx, mx + mw); set => mw = value - mx; }
-        public float yMax { get => Math.Max(my, my + mh); set => mh = value - my; }
+        // As in the engine, min is the position and max the position plus the size, even for a negative size.
+        public float xMin { get => mx; set { float old = xMax; mx = value; mw = old - mx; } }
+        public float yMin { get => my; set { float old = yMax; my = value; mh = old - my; } }
+        public float xMax { get => mx + mw; set => mw = value - mx; }
+        public float yMax { get => my + mh; set => mh = value - my; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Contains(Vector3 p) => Contains(new Vector2(p.x, p.y));
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;

@@ -68,15 +68,16 @@ public static class HighLogic
     public static GUISkin Skin { get; set; } = new GUISkin { name = "KSP window" };
     public static GUISkin UISkin { get; set; } = new GUISkin { name = "KSP UI" };
 
-    /// <summary>Leaves the current scene and enters another: the request event, the unload,
-    /// the scene's own set-up, its add-ons, then the ready event.</summary>
+    /// <summary>Leaves the current scene and enters another: the request event, the unload, the scene's own
+    /// objects, its add-ons, the ready event, then the scene's start (a flight loads its vessel here; the editor
+    /// loads its craft when it starts on the next frame).</summary>
     public static void LoadScene(GameScenes scene)
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         EngineLoop.FlushDestroys();
         EngineLoop.UnloadScene();
         LoadedScene = scene;
-        SceneSetUp?.Invoke(scene);
+        GameScenesSetUp.Build(scene);
         switch (scene)
         {
             case GameScenes.EDITOR: AddonLoader.StartAddons(KSPAddon.Startup.EditorAny); break;
@@ -84,14 +85,9 @@ public static class HighLogic
             case GameScenes.SPACECENTER: AddonLoader.StartAddons(KSPAddon.Startup.SpaceCentre); break;
             case GameScenes.MAINMENU: AddonLoader.StartAddons(KSPAddon.Startup.MainMenu); break;
         }
-        SceneReady?.Invoke(scene);
         GameEvents.onLevelWasLoadedGUIReady.Fire(scene);
+        GameScenesSetUp.Started(scene);
     }
-
-    /// <summary>Builds the scene's own objects (editor, flight) before add-ons start.</summary>
-    public static Action<GameScenes> SceneSetUp;
-    /// <summary>Runs after the scene's add-ons have been made.</summary>
-    public static Action<GameScenes> SceneReady;
 }
 
 public class EventVoid

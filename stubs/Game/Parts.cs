@@ -27,10 +27,201 @@ public class AvailablePart
     public string category;
 }
 
+/// <summary>Part definitions made from the game database's PART nodes, each with its prefab: an inactive part kept
+/// across scenes, its model built from the stand-in MODEL nodes, its modules made and loaded from the MODULE nodes.</summary>
 public static class PartLoader
 {
     public static List<AvailablePart> LoadedPartsList = new List<AvailablePart>();
     public static AvailablePart getPartInfoByName(string name) => LoadedPartsList.FirstOrDefault(p => p.name == name);
+
+    /// <summary>Compiles every PART node of the database into a part definition.</summary>
+    public static void LoadParts()
+    {
+        LoadedPartsList = new List<AvailablePart>();
+        foreach (var url in GameDatabase.Instance.GetConfigs("PART"))
+        {
+            var cfg = url.config;
+            var ap = new AvailablePart
+            {
+                // The game turns underscores into dots: craft files separate the name from the id with one.
+                name = (cfg.GetValue("name") ?? "").Replace('_', '.'),
+                title = cfg.GetValue("title") ?? cfg.GetValue("name"),
+                category = cfg.GetValue("category") ?? "none",
+                partUrl = url.url,
+                partConfig = cfg
+            };
+            var go = new GameObject(ap.name);
+            go.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            var prefab = go.AddComponent<Part>();
+            prefab.partInfo = ap;
+            int.TryParse(cfg.GetValue("CrewCapacity"), out prefab.CrewCapacity);
+            PartModels.Build(prefab, cfg);
+            ap.partPrefab = prefab;
+            foreach (var module in cfg.GetNodes("MODULE")) prefab.AddModule(module, true);
+            LoadedPartsList.Add(ap);
+        }
+        Debug.Log("[PartLoader] " + LoadedPartsList.Count + " parts loaded");
+    }
+}
+
+/// <summary>The stand-in's part models: the game's model files can't be read, so a part's MODEL nodes name
+/// primitives instead: <c>primitive = cylinder | cone | box</c>, with <c>radius</c> (cylinder), <c>radiusBottom</c> and
+/// <c>radiusTop</c> (cone), <c>height</c>, <c>size = x,y,z</c> (box), <c>sides</c>, <c>position</c>, <c>rotation</c> (Euler
+/// degrees), <c>scale</c> and <c>name</c>. Each becomes a child of the part's "model" object with a mesh (normals,
+/// uvs, tangents), a mesh filter, a renderer and a mesh collider.</summary>
+public static class PartModels
+{
+    static Shader partShader;
+
+    public static void Build(Part part, ConfigNode cfg)
+    {
+        var model = new GameObject("model");
+        model.transform.SetParent(part.transform, false);
+        int i = 0;
+        foreach (var m in cfg.GetNodes("MODEL"))
+        {
+            var g = new GameObject(m.GetValue("name") ?? part.partInfo.name + "_mesh" + i++);
+            g.transform.SetParent(model.transform, false);
+            if (m.HasValue("position")) g.transform.localPosition = ConfigNode.ParseVector3(m.GetValue("position"));
+            if (m.HasValue("rotation")) g.transform.localRotation = Quaternion.Euler(ConfigNode.ParseVector3(m.GetValue("rotation")));
+            if (m.HasValue("scale")) g.transform.localScale = ConfigNode.ParseVector3(m.GetValue("scale"));
+            var mesh = Primitive(m);
+            mesh.name = g.name;
+            g.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = g.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = Material(m);
+            g.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
+    }
+
+    static Material Material(ConfigNode m)
+    {
+        if (partShader == null) partShader = Shader.Find("KSP/Bumped Specular");
+        var texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "part texture" };
+        Color colour = m.HasValue("color") ? ConfigNode.ParseColor(m.GetValue("color")) : new Color(0.8f, 0.8f, 0.8f, 1f);
+        var px = new Color32[16];
+        for (int k = 0; k < px.Length; k++) px[k] = colour;
+        texture.SetPixels32(px);
+        texture.Apply();
+        var material = new Material(partShader) { name = "part", mainTexture = texture };
+        material.SetColor("_Color", Color.white);
+        return material;
+    }
+
+    static float F(ConfigNode m, string key, float fallback) =>
+        float.TryParse(m.GetValue(key), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
+
+    static Mesh Primitive(ConfigNode m)
+    {
+        var b = new MeshBuilder();
+        int sides = Math.Max(3, (int)F(m, "sides", 16));
+        float height = F(m, "height", 1);
+        switch ((m.GetValue("primitive") ?? "box").Trim().ToLowerInvariant())
+        {
+            case "cylinder":
+                float r = F(m, "radius", 0.625f);
+                b.Tube(r, r, height, sides);
+                break;
+            case "cone":
+                b.Tube(F(m, "radiusBottom", 0.625f), F(m, "radiusTop", 0f), height, sides);
+                break;
+            default:
+                Vector3 size = m.HasValue("size") ? ConfigNode.ParseVector3(m.GetValue("size")) : Vector3.one;
+                b.Box(size);
+                break;
+        }
+        return b.Mesh();
+    }
+
+    /// <summary>Faces with their own vertices, wound clockwise seen from outside (the engine's front faces).</summary>
+    sealed class MeshBuilder
+    {
+        readonly List<Vector3> v = new List<Vector3>(), n = new List<Vector3>();
+        readonly List<Vector2> uv = new List<Vector2>();
+        readonly List<int> tris = new List<int>();
+
+        void Tri(int a, int b, int c, Vector3 outward)
+        {
+            if (Vector3.Dot(Vector3.Cross(v[b] - v[a], v[c] - v[a]), outward) >= 0) tris.AddRange(new[] { a, b, c });
+            else tris.AddRange(new[] { a, c, b });
+        }
+
+        int Vertex(Vector3 p, Vector3 normal, Vector2 t) { v.Add(p); n.Add(normal.normalized); uv.Add(t); return v.Count - 1; }
+
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal)
+        {
+            int i0 = Vertex(a, normal, new Vector2(0, 0)), i1 = Vertex(b, normal, new Vector2(1, 0)),
+                i2 = Vertex(c, normal, new Vector2(1, 1)), i3 = Vertex(d, normal, new Vector2(0, 1));
+            Tri(i0, i1, i2, normal);
+            Tri(i0, i2, i3, normal);
+        }
+
+        public void Box(Vector3 size)
+        {
+            Vector3 e = size * 0.5f;
+            foreach (var axis in new[] { Vector3.right, Vector3.up, Vector3.forward })
+                foreach (float sign in new[] { 1f, -1f })
+                {
+                    Vector3 normal = axis * sign;
+                    Vector3 u = axis == Vector3.up ? Vector3.right : Vector3.up, w = Vector3.Cross(axis, u);
+                    Vector3 c = Vector3.Scale(normal, e);
+                    Vector3 du = Vector3.Scale(u, e), dw = Vector3.Scale(w, e);
+                    Quad(c - du - dw, c + du - dw, c + du + dw, c - du + dw, normal);
+                }
+        }
+
+        /// <summary>A cylinder or cone along y, centred on the origin, with caps.</summary>
+        public void Tube(float bottom, float top, float height, int sides)
+        {
+            float y0 = -height / 2, y1 = height / 2;
+            float slope = (bottom - top) / Math.Max(1e-6f, height);
+            for (int s = 0; s <= sides; s++)
+            {
+                float a = s * 2 * Mathf.PI / sides;
+                var dir = new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
+                var normal = (dir + Vector3.up * slope).normalized;
+                Vertex(dir * bottom + Vector3.up * y0, normal, new Vector2((float)s / sides, 0));
+                Vertex(dir * top + Vector3.up * y1, normal, new Vector2((float)s / sides, 1));
+            }
+            for (int s = 0; s < sides; s++)
+            {
+                int a = s * 2, c = a + 2;
+                float mid = (s + 0.5f) * 2 * Mathf.PI / sides;
+                var outward = new Vector3(Mathf.Cos(mid), 0, Mathf.Sin(mid));
+                if (bottom > 0 && top > 0) { Tri(a, c, a + 1, outward); Tri(a + 1, c, c + 1, outward); }
+                else if (top <= 0) Tri(a, c, a + 1, outward);
+                else Tri(a + 1, c, c + 1, outward);
+            }
+            Cap(bottom, y0, -1, sides);
+            Cap(top, y1, 1, sides);
+        }
+
+        void Cap(float radius, float y, float sign, int sides)
+        {
+            if (radius <= 0) return;
+            var normal = Vector3.up * sign;
+            int centre = Vertex(new Vector3(0, y, 0), normal, new Vector2(0.5f, 0.5f));
+            for (int s = 0; s <= sides; s++)
+            {
+                float a = s * 2 * Mathf.PI / sides;
+                Vertex(new Vector3(Mathf.Cos(a) * radius, y, Mathf.Sin(a) * radius), normal, new Vector2(0.5f + Mathf.Cos(a) / 2, 0.5f + Mathf.Sin(a) / 2));
+            }
+            for (int s = 0; s < sides; s++) Tri(centre, centre + 1 + s, centre + 2 + s, normal);
+        }
+
+        public Mesh Mesh()
+        {
+            var mesh = new Mesh();
+            mesh.SetVertices(v);
+            mesh.SetNormals(n);
+            mesh.SetUVs(0, uv);
+            mesh.SetTriangles(tris, 0);
+            mesh.RecalculateTangents();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+    }
 }
 
 /// <summary>The config nodes of every .cfg file under GameData, with the file's url.</summary>
@@ -96,9 +287,9 @@ public class Part : MonoBehaviour
     public int CrewCapacity;
     public PartStates State = PartStates.IDLE;
     public string partName => partInfo?.name;
-    /// <summary>The attach node links read from or written to a craft file.</summary>
-    public List<string> attachLinks = new List<string>();
-    public string srfLink;
+    /// <summary>Stack links (attach node name and the part on it) and the surface link, kept for craft files.</summary>
+    internal readonly List<KeyValuePair<string, Part>> stackLinks = new List<KeyValuePair<string, Part>>();
+    internal Part surfaceParent;
 
     static readonly Dictionary<string, Type> moduleTypes = new Dictionary<string, Type>();
     static Type ModuleType(string name)
@@ -123,7 +314,8 @@ public class Part : MonoBehaviour
         m.part = this;
         m.moduleName = moduleName;
         Modules.Add(m);
-        m.OnAwake();
+        // Awake has run if the part is active; a prefab's module is woken when the caller forces it.
+        if (forceAwake) EngineLoop.ForceAwake(m);
         return m;
     }
     public PartModule AddModule(string moduleName) => AddModule(moduleName, false);
@@ -162,6 +354,13 @@ public class PartModule : MonoBehaviour
     public bool isEnabled = true;
     public Vessel vessel => part?.vessel;
 
+    protected void Awake()
+    {
+        if (part == null) part = GetComponent<Part>();
+        if (string.IsNullOrEmpty(moduleName)) moduleName = GetType().Name;
+        OnAwake();
+    }
+
     public virtual void OnAwake() { }
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
@@ -193,12 +392,16 @@ public class PartModule : MonoBehaviour
         OnLoad(node);
     }
 
-    /// <summary>Writes the module's name, its persistent fields, then whatever OnSave adds.</summary>
+    /// <summary>Writes the module's name, its persistent fields, the (here empty) event, action and upgrade
+    /// nodes, then whatever OnSave adds.</summary>
     public void Save(ConfigNode node)
     {
         node.AddValue("name", moduleName ?? GetType().Name);
         node.AddValue("isEnabled", isEnabled);
         foreach (var f in Persistent()) node.AddValue(f.Name, f.GetValue(this));
+        node.AddNode("EVENTS");
+        node.AddNode("ACTIONS");
+        node.AddNode("UPGRADESAPPLIED");
         OnSave(node);
     }
 }
@@ -224,7 +427,7 @@ public class FlagDecal : PartModule
 /// switchable texture set, with the section it colours and its recolouring data.</summary>
 public class KSPTextureSwitch : PartModule
 {
-    [KSPField(isPersistant = true)] public string sectionName = "";
+    [KSPField] public string sectionName = "";
     [KSPField(isPersistant = true)] public string currentTextureSet = "";
     [KSPField(isPersistant = true)] public string persistentData = "";
 }

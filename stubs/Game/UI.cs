@@ -133,10 +133,16 @@ namespace KSP.UI.Screens
         internal ApplicationLauncher.AppScenes scenes;
         public Texture texture;
         public bool IsOn { get; private set; }
-        /// <summary>Pressing the button toggles it and calls its on or off callback.</summary>
+        /// <summary>Pressing the button toggles it and calls its on or off callback; an exception from the callback
+        /// is logged, as the game's UI events do.</summary>
         public void Press() { if (IsOn) SetFalse(true); else SetTrue(true); }
-        public void SetTrue(bool makeCall) { IsOn = true; if (makeCall) onTrue?.Invoke(); }
-        public void SetFalse(bool makeCall) { IsOn = false; if (makeCall) onFalse?.Invoke(); }
+        public void SetTrue(bool makeCall) { IsOn = true; if (makeCall) Call(onTrue); }
+        public void SetFalse(bool makeCall) { IsOn = false; if (makeCall) Call(onFalse); }
+        static void Call(Callback c)
+        {
+            try { c?.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
     }
 
     public class ApplicationLauncher : MonoBehaviour
