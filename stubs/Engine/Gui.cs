@@ -604,7 +604,7 @@ namespace UnityEngine
         internal static void ResetState()
         {
             color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
-            enabled = true; matrix = Matrix4x4.identity; depth = 0; pendingName = null;
+            enabled = true; matrix = Matrix4x4.identity; pendingName = null; currentSkin = null;
             GUIClip.Reset();
         }
     }
@@ -900,26 +900,34 @@ namespace UnityEngine
             return m;
         }
 
+        /// <summary>Each behaviour's GUI.depth as its last OnGUI left it: lower depths are drawn later (on top) and
+        /// get input events first.</summary>
+        static readonly Dictionary<MonoBehaviour, int> depths = new Dictionary<MonoBehaviour, int>();
+
         internal static void Run(List<MonoBehaviour> behaviours)
         {
-            behaviours = behaviours.OrderByDescending(b => b.GetInstanceID()).ToList();
+            foreach (var gone in depths.Keys.Where(b => !b).ToList()) depths.Remove(gone);
+            // Drawing order: deepest first, then oldest first; input goes the other way round.
+            var drawing = behaviours.OrderByDescending(b => depths.TryGetValue(b, out var d) ? d : 0)
+                .ThenByDescending(b => b.GetInstanceID()).ToList();
+            var input = Enumerable.Reverse(drawing).ToList();
             while (queue.Count > 0)
             {
                 var e = queue.Dequeue();
                 var before = Event.Make(EventType.Layout);
                 before.modifiers = e.modifiers;
-                Pass(behaviours, before, e.screenPosition);
-                Pass(behaviours, e, e.screenPosition);
+                Pass(input, before, e.screenPosition);
+                Pass(input, e, e.screenPosition);
             }
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             var layout = Event.Make(EventType.Layout);
             layout.modifiers = HeldModifiers();
-            Pass(behaviours, layout, mouse);
+            Pass(drawing, layout, mouse);
             GUI.nextTooltip = "";
             GUIRecord.Begin();
             var repaint = Event.Make(EventType.Repaint);
             repaint.modifiers = HeldModifiers();
-            try { Pass(behaviours, repaint, mouse); }
+            try { Pass(drawing, repaint, mouse); }
             finally { GUIRecord.End(); }
         }
 
@@ -935,9 +943,11 @@ namespace UnityEngine
                 GUILayout.Reset();
                 GUIUtility.nextId = 0;
                 GUIUtility.idBase = (b.GetInstanceID() & 0x3fff) * 100000;
+                GUI.depth = depths.TryGetValue(b, out var d) ? d : 0;
                 Event.current = e;
                 try { EngineLoop.Send(b, "OnGUI"); }
                 catch (ExitGUIException) { }
+                depths[b] = GUI.depth;
             }
             GUI.ResetState();
             Event.current = null;

@@ -80,6 +80,8 @@ namespace UnityEngine
             return copy;
         }
 
+        /// <summary>Game objects active in the hierarchy and their components, as the engine finds them (no inactive
+        /// objects such as prefabs, no assets).</summary>
         public static Object[] FindObjectsOfType(Type type) =>
             EngineLoop.AllObjects().Where(o => type.IsInstanceOfType(o)).ToArray();
         public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().ToArray();
@@ -351,7 +353,7 @@ namespace UnityEngine
         {
             foreach (var g in objects.ToArray())
             {
-                if (g.destroyed) continue;
+                if (g.destroyed || !g.activeInHierarchy) continue;
                 yield return g;
                 foreach (var c in g.components.ToArray()) if (!c.destroyed) yield return c;
             }

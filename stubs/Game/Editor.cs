@@ -392,13 +392,18 @@ public static class CraftFiles
     }
 }
 
-/// <summary>What the game builds for each scene before its add-ons start (editor: the editor, app launcher and UI
-/// master; flight: the launcher and UI master), and the scene's own start once they are made.</summary>
+/// <summary>What the game builds for each scene before its add-ons start (editor: the editor, a camera, the app
+/// launcher and the UI master; flight: a camera, the launcher and the UI master), and the scene's own start
+/// once they are made.</summary>
 internal static class GameScenesSetUp
 {
     internal static void Build(GameScenes scene)
     {
         if (scene != GameScenes.EDITOR && scene != GameScenes.FLIGHT) return;
+        var camera = new GameObject(scene == GameScenes.EDITOR ? "Main Camera" : "Camera 00").AddComponent<Camera>();
+        camera.transform.position = new Vector3(9f, 6f, -12f);
+        camera.transform.rotation = Quaternion.LookRotation(-camera.transform.position);
+        camera.farClipPlane = 5000f;
         new GameObject("UIMaster").AddComponent<KSP.UI.UIMasterController>();
         new GameObject("ApplicationLauncher").AddComponent<KSP.UI.Screens.ApplicationLauncher>();
         if (scene == GameScenes.EDITOR) new GameObject("EditorLogic").AddComponent<EditorLogic>();
