@@ -134,12 +134,16 @@ static class Program
                 Console.WriteLine("  launcher " + (i + 1) + (ApplicationLauncher.Instance.Buttons[i].IsOn ? " (on)" : " (off)"));
     }
 
-    /// <summary>The centre of the drawn control with that text: an exact match first, then one that contains it.</summary>
+    /// <summary>The centre of the drawn control with that text: exact matches before partial ones, controls before
+    /// labels (some controls are drawn as a label over a clickable area), the last drawn (topmost) first.</summary>
     static Vector2 Find(string text)
     {
-        var all = GUIRecord.Last.Where(c => c.Kind != "label" && c.Kind != "window" && c.Kind != "texture").ToList();
-        var hit = all.LastOrDefault(c => c.Text == text) ?? all.LastOrDefault(c => c.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
-            ?? GUIRecord.Last.LastOrDefault(c => c.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+        var drawn = GUIRecord.Last.Where(c => c.Kind != "window").ToList();
+        bool Control(DrawnControl c) => c.Kind != "label" && c.Kind != "texture" && c.Kind != "box";
+        bool Exact(DrawnControl c) => c.Text == text;
+        bool Part(DrawnControl c) => c.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+        var hit = drawn.LastOrDefault(c => Control(c) && Exact(c)) ?? drawn.LastOrDefault(Exact)
+            ?? drawn.LastOrDefault(c => Control(c) && Part(c)) ?? drawn.LastOrDefault(Part);
         if (hit == null) throw new ArgumentException("nothing on the screen reads \"" + text + "\"");
         return hit.Rect.center;
     }

@@ -62,15 +62,24 @@ namespace UnityEngine
         public int[] triangles
         {
             get => subs.SelectMany(s => s).ToArray();
-            set { Check(value); subs = new List<int[]> { (int[])value.Clone() }; }
+            set { if (Check(value)) subs = new List<int[]> { (int[])value.Clone() }; }
         }
 
-        void Check(IEnumerable<int> idx)
+        /// <summary>As in the engine, bad indices are logged as an error and the triangles are not set.</summary>
+        bool Check(IEnumerable<int> idx)
         {
             foreach (int i in idx)
-                if (i < 0 || i >= verts.Length) throw new ArgumentException("Mesh.triangles: some indices are referencing out of bounds vertices.");
+                if (i < 0 || i >= verts.Length)
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. VertexCount: " + verts.Length);
+                    return false;
+                }
             if (indexFormat == IndexFormat.UInt16 && verts.Length > 65535)
-                throw new ArgumentException("Mesh with more than 65535 vertices needs IndexFormat.UInt32.");
+            {
+                Debug.LogError("Failed setting triangles. The number of supplied vertices exceeds the 16-bit index format; use IndexFormat.UInt32.");
+                return false;
+            }
+            return true;
         }
 
         public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
@@ -80,8 +89,7 @@ namespace UnityEngine
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
             if (submesh < 0 || submesh >= subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
-            Check(tris);
-            subs[submesh] = (int[])tris.Clone();
+            if (Check(tris)) subs[submesh] = (int[])tris.Clone();
         }
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
         public void SetIndices(int[] idx, MeshTopology topology, int submesh) => SetTriangles(idx, submesh);
