@@ -447,20 +447,21 @@ namespace UnityEngine
         }
         public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
 
-        /// <summary>Nothing is rendered: the target is cleared to the background colour.</summary>
+        /// <summary>Nothing is rendered: the target is cleared to the background colour (when the camera clears
+        /// colour at all).</summary>
         public void Render()
         {
             onPreCull?.Invoke(this);
-            targetTexture?.Clear(backgroundColor);
+            if (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox) targetTexture?.Clear(backgroundColor);
         }
 
         internal static void RunCameras()
         {
-            foreach (var c in cameras.ToArray())
+            foreach (var c in cameras.OrderBy(k => k.depth).ToArray())
                 if (c && c.isActiveAndEnabled)
                 {
-                    onPreCull?.Invoke(c);
-                    c.targetTexture?.Clear(c.backgroundColor);
+                    try { c.Render(); }
+                    catch (Exception e) { EngineLoop.OnException(e); }
                 }
         }
     }
