@@ -145,7 +145,7 @@ public static class FlightDriver
         FlightGlobals.ActiveVessel = vessel;
         Debug.Log("[FlightDriver] launched \"" + vessel.vesselName + "\" (" + vessel.parts.Count + " parts) from " +
             (StartupBehaviour == StartupBehaviours.NEW_FROM_CRAFT_NODE ? "a craft node" : newShipToLoadPath));
-        CraftFiles.Start(ship.parts, PartModule.StartState.PreLaunch);
+        CraftFiles.Start(ship.parts, PartModule.StartState.PreLaunch | PartModule.StartState.Landed);
         GameEvents.onVesselLoaded.Fire(vessel);
     }
 
@@ -196,17 +196,32 @@ public class ProtoVessel
                 CraftFiles.Attach(parts[i], parts[parent]);
             CraftFiles.LoadModules(parts[i], nodes[i]);
         }
+        int.TryParse(node.GetValue("root"), out int root);
+        var rootPart = root >= 0 && root < parts.Count ? parts[root] : null;
         parts = parts.Where(p => p != null).ToList();
         if (parts.Count == 0) return null;
-        int.TryParse(node.GetValue("root"), out int root);
-        var rootPart = root >= 0 && root < nodes.Length ? parts.FirstOrDefault(p => p.name == nodes[root].GetValue("name")) ?? parts[0] : parts[0];
+        rootPart = rootPart ?? parts[0];
         parts.Remove(rootPart);
         parts.Insert(0, rootPart);
         vesselRef = Vessel.Make(vesselName ?? "Vessel", parts);
         Debug.Log("[ProtoVessel] loaded \"" + vesselRef.vesselName + "\" (" + parts.Count + " parts)");
-        CraftFiles.Start(parts, PartModule.StartState.Flying);
+        CraftFiles.Start(parts, Situation(node.GetValue("sit")));
         GameEvents.onVesselLoaded.Fire(vesselRef);
         return vesselRef;
+    }
+
+    static PartModule.StartState Situation(string sit)
+    {
+        switch (sit)
+        {
+            case "PRELAUNCH": return PartModule.StartState.PreLaunch | PartModule.StartState.Landed;
+            case "LANDED": return PartModule.StartState.Landed;
+            case "SPLASHED": return PartModule.StartState.Splashed;
+            case "SUB_ORBITAL": return PartModule.StartState.SubOrbital;
+            case "ORBITING": case "ESCAPING": return PartModule.StartState.Orbital;
+            case "DOCKED": return PartModule.StartState.Docked;
+            default: return PartModule.StartState.Flying;
+        }
     }
 }
 
