@@ -9,8 +9,7 @@ public class ModuleLiveryMasterTests
 {
     static ModuleLiveryMaster NewModule()
     {
-        if (!AssemblyLoader.loadedAssemblies.Any(a => a.assembly == typeof(ModuleLiveryMaster).Assembly))
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(ModuleLiveryMaster).Assembly));
+        World.Start();
         var part = new GameObject("part").AddComponent<Part>();
         return (ModuleLiveryMaster)part.AddModule("ModuleLiveryMaster", true);
     }
@@ -70,10 +69,8 @@ public class ModuleLiveryMasterTests
     [Fact]
     public void ANewerPaintFormat_IsKeptUnread_AndThePlayerIsTold()
     {
-        string told = null;
-        var was = ScreenMessages.Sink;
-        ScreenMessages.Sink = s => told = s;
-        try
+        World.Start();
+        World.Log.Clear();
         {
             var node = new ConfigNode("MODULE");
             node.AddValue("name", "ModuleLiveryMaster");
@@ -81,12 +78,11 @@ public class ModuleLiveryMasterTests
             node.AddNode("SHAPES").AddValue("x", "1");
             var m = NewModule();
             m.OnLoad(node);
-            Assert.Equal(PaintFormat.Newer, told);
+            Assert.Contains("[screen] " + PaintFormat.Newer, World.Log);
             var saved = Saved(m);
             Assert.Equal("2", saved.GetValue("paintFormat"));
             Assert.Equal("1", saved.GetNode("SHAPES").GetValue("x"));
         }
-        finally { ScreenMessages.Sink = was; }
     }
 
     [Fact]
