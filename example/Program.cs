@@ -72,6 +72,7 @@ static class Program
                 Editor().ship.SaveShip().Save(path);
                 Print("[game] saved " + path);
                 break;
+            case "reroot": Editor().Reroot(Editor().ship.parts.Find(p => p.partInfo.name == rest) ?? throw new ArgumentException("no part " + rest)); Game.Frames(2); break;
             case "launch": Editor().launchVessel(); Game.Frames(3); break;
             case "editor":
                 string launched = Path.Combine(Game.Root, "saves", "default", "Ships", "SPH", "Auto-Saved Ship.craft");

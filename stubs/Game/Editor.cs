@@ -84,6 +84,26 @@ public class EditorLogic : MonoBehaviour
         return ship;
     }
 
+    /// <summary>The editor's re-root tool: the part becomes the root, the parent links between it and the old root
+    /// turn round, and the edit is announced as the editor announces it.</summary>
+    public void Reroot(Part newRoot)
+    {
+        if (newRoot == null || !ship.parts.Contains(newRoot) || newRoot == RootPart) return;
+        var chain = new List<Part>();
+        for (var p = newRoot; p != null; p = p.parent) chain.Add(p);
+        newRoot.transform.SetParent(null, true);
+        newRoot.parent = null;
+        for (int i = 1; i < chain.Count; i++)
+        {
+            chain[i].children.Remove(chain[i - 1]);
+            CraftFiles.Attach(chain[i], chain[i - 1]);
+        }
+        ship.parts.Remove(newRoot);
+        ship.parts.Insert(0, newRoot);
+        GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartRootSelected, newRoot);
+        GameEvents.onEditorShipModified.Fire(ship);
+    }
+
     /// <summary>Saves the ship as the game's auto-saved craft and starts a flight with it.</summary>
     public void launchVessel()
     {

@@ -92,4 +92,22 @@ public class ModuleLiveryMasterTests
         m.OnLoad(new ConfigNode("MODULE"));
         Assert.Equal(0, Saved(m).CountValues + Saved(m).CountNodes);
     }
+
+    [Fact]
+    public void InTheEditor_PaintMovesToTheNewRootPart()
+    {
+        World.Start();
+        EditorLogic.LoadShipFromFile(Game.CraftPath("Painted Plane"));
+        Game.Frames(2);
+        var parts = EditorLogic.fetch.ship.parts;
+        var oldRoot = parts[0];
+        var body = parts.Find(p => p.partInfo.name == "ex-fuselage");
+        EditorLogic.fetch.Reroot(body);
+        Game.Frames(2);
+        Assert.Equal(2, body.Modules.GetModule<ModuleLiveryMaster>().PieceCount);
+        Assert.Null(oldRoot.Modules.GetModule<ModuleLiveryMaster>());
+        var saved = EditorLogic.fetch.ship.SaveShip().GetNodes("PART")[0];
+        Assert.StartsWith("ex-fuselage_", saved.GetValue("part"));
+        Assert.Equal(2, saved.GetNodes("MODULE").Single(m => m.GetValue("name") == "ModuleLiveryMaster").GetNodes("PIECE").Length);
+    }
 }
