@@ -747,14 +747,26 @@ namespace LiveryStudio {
         private float mirrorHeading;
         private float radialTilt;
         private float mirrorTilt;
-        // ---- 6.9 Files: picture picker, library, stamps, fonts, explorer, ZIP export (Paint3D.4/5/8) — incl. NativeFileDialog ----
+        // ------------------------------------------------------------------
+        // Picture picker, library, stamps, fonts, livery explorer and ZIP export
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The explorer's scroll, hangar filter, sort (newest first unless by name), the one card
+        /// waiting for its thumbnail, the selected card, and whether its default action is Open and
+        /// fit rather than Open.
+        /// </summary>
         private Vector2 explorerScroll;
         private bool allHangars;
         private bool sortByName;
         private LiveryCard queuedThumbnail;
         private LiveryCard explorerSelection;
         private bool fitFromExplorer;
+        /// <summary>Whether a ZIP chosen in the built-in browser is opened, not only imported.</summary>
         private bool archiveOpens;
+        /// <summary>
+        /// The picker's modes: a livery ZIP, a font file or a stamp; none of them is a picture to
+        /// place. imageDir and imagesInLibrary keep the picture folder while a ZIP or font is chosen.
+        /// </summary>
         private bool filesForArchive;
         private bool filesForFont;
         private string imageDir;
@@ -764,6 +776,10 @@ namespace LiveryStudio {
         private bool filesOpen;
         private bool fontsOpen;
         private bool explorerOpen;
+        /// <summary>
+        /// The livery being exported; the export window is open while it is set. exportZip holds
+        /// the prepared bytes (null disables Save), exportResult the path written.
+        /// </summary>
         private string exportPath;
         private bool exportFonts;
         private string exportResult;
@@ -771,58 +787,108 @@ namespace LiveryStudio {
         private string exportError;
         private bool exportHasFonts;
         private string exportFolderChosen;
+        /// <summary>The folder last listed; null makes the next draw list browseDir again.</summary>
         private string fileFolderListed;
         private bool showRecent;
-        private List<string> libraryAll = new List<string>();
+        /// <summary>
+        /// Every library picture, walked once per opening of the picker: null until then, and
+        /// OpenFiles sets it back to null.
+        /// </summary>
+        private List<string> libraryAll;
+        /// <summary>The inputs the picker's tiles were laid out for; null forces a new layout.</summary>
         private string browseKey;
         private Vector2 fileScroll;
+        /// <summary>The folder the system file dialog last picked from.</summary>
         private string computerFolder;
         private List<string> libraryCategories = new List<string>();
         private float browseHeight;
         private string hoveredFile;
+        /// <summary>The stamp picture, readable; null when none is loaded.</summary>
         private Texture2D stamp;
-        private Dictionary<Part, List<Clone>> clonesByPart = new Dictionary<Part, List<Clone>>();
-        private static SortedDictionary<string, FileFont> fileFonts = new SortedDictionary<string, FileFont>();
+        /// <summary>Paintable clones grouped by part, built on first use; null until then.</summary>
+        private Dictionary<Part, List<Clone>> clonesByPart;
+        /// <summary>Fonts from files by FilePrefix plus name; null until scanned and after ForgetFonts.</summary>
+        private static SortedDictionary<string, FileFont> fileFonts;
+        /// <summary>The computer's font names; null until asked and after ForgetFonts.</summary>
         private string[] fontNames;
         private int fontTab;
         private Vector2 fontScroll;
         private GUIStyle sampleStyle;
+        /// <summary>
+        /// Pictures kept in the recent list. The same value is the depth-buffer bits of the fill
+        /// views' render textures and the count of ring rays.
+        /// </summary>
         private const int RecentLimit = 24;
+        /// <summary>The longer side of a picker thumbnail, in pixels.</summary>
         private const int ThumbPixels = 192;
+        /// <summary>The indent of a library category under the library in the picker's places.</summary>
         private const int PaintUndoLimit = 16;
+        /// <summary>Starts the key of a font from a file; keys without it are the computer's fonts.</summary>
         private const string FilePrefix = "file:";
         private const string PictureFilter = "Pictures|*.png;*.jpg;*.jpeg;*.bmp;*.tga;*.gif";
-        // ---- 6.10 Paint check findings (Paint3D.9/10) ----
-        private List<PaintFinding> findings = new List<PaintFinding>();
+        // ------------------------------------------------------------------
+        // Paint check
+        // ------------------------------------------------------------------
+        /// <summary>The last check's findings; null hides the check.</summary>
+        private List<PaintFinding> findings;
         private string sizeWarning;
         private bool showSpots;
-        private int findingPicked;
+        /// <summary>The finding shown on the craft and explained, -1 for none.</summary>
+        private int findingPicked = -1;
+        /// <summary>changeSerial when the check ran, so the panel can say the paint has changed since.</summary>
         private int findingsSerial;
-        private List<PaintFinding> seenList = new List<PaintFinding>();
+        /// <summary>
+        /// Which finding points the camera sees (seenMarks[finding][point]), worked out for the list
+        /// in seenList from the camera at seenFrom.
+        /// </summary>
+        private List<PaintFinding> seenList;
         private Matrix4x4 seenFrom;
         private bool[][] seenMarks;
-        // ---- 6.11 UI chrome: tool strip, options bar, colour/material/properties panels, status/modal/guide, layout constants (Paint3D.10/11/17/18) — incl. StudioLayout, Learn ----
-        private ColourTarget colourTarget;
+        // ------------------------------------------------------------------
+        // Studio frame: tool strip, options bar, side panels, status, guide
+        // ------------------------------------------------------------------
+        /// <summary>The colour the colour panel edits.</summary>
+        private ColourTarget colourTarget = ColourTarget.Paint;
         private bool materialOpen;
         private int colourTab;
+        /// <summary>The picker's hue, saturation and value, each 0 to 1.</summary>
         private float pickH;
         private float pickS;
         private float pickV;
         private Vector2 presetScroll;
         private Texture2D svTexture;
         private Texture2D hueTexture;
+        /// <summary>Whether paint takes spec, gloss and metal, or the plain decal material.</summary>
         private bool customMaterial;
         private float metal;
         private RenderTexture ballRt;
         private Vector2 propertyScroll;
+        /// <summary>
+        /// 12: the side panels' inset, the picker's margins, the warning's padding, and the count of
+        /// steps a Hermite span is cut into.
+        /// </summary>
         private const float CrispBudgetMs = 12f;
+        /// <summary>
+        /// 0.3: the alpha of a closing rubber-band line, the preview's specular grey, and a
+        /// tolerance in metres or host radii.
+        /// </summary>
         private const float CopySlack = 0.3f;
+        /// <summary>22: a list heading's height and a row icon's hit box.</summary>
         private const float MaskHeading = 22f;
+        /// <summary>0.1: the Shift nudge in metres, the camera's near plane, and a small threshold.</summary>
         private const float ProfileStep = 0.1f;
+        /// <summary>28: a row of controls, and a panel header.</summary>
         private const float FitRow = 28f;
+        /// <summary>2: the largest interface size and brush size, and a guide line's width.</summary>
         private const float UiLargest = 2f;
+        /// <summary>13: the font size of picker headings and the guide's lines.</summary>
         private const int MaxMaterials = 13;
+        /// <summary>
+        /// 100: the most copies in a repeat row, the shape index of a free shape, the drag code of a
+        /// whole box, the length of a search, and the shortcut list's height without rows.
+        /// </summary>
         private const int MaxRepeat = 100;
+        /// <summary>95: the width of the thumbnail-size control and of a camouflage button.</summary>
         private const int CrispLimit = 95;
 
         /// <summary>
