@@ -533,7 +533,9 @@ namespace LiveryStudio {
         private Step pinStep;
         private float changedAt;
         private int autosavedSerial;
-        // ---- 6.1 Brush/eraser, line, gradient, band (Paint3D.3, PaintObject.Tail line previews, DabInk) ----
+        // ------------------------------------------------------------------
+        // Brush, eraser, line, gradient and band
+        // ------------------------------------------------------------------
         private bool chainActive;
         private BrushTip tip;
         private bool lineConnected;
@@ -562,7 +564,9 @@ namespace LiveryStudio {
         private Vector2 lineEndMouse;
         private bool stroking;
         private const float SmoothMs = 20f;
-        // ---- 6.2 Fill and surface sections, wand (Paint3D.18) — incl. type SurfaceFill ----
+        // ------------------------------------------------------------------
+        // Fill, surface sections and the wand
+        // ------------------------------------------------------------------
         private bool turdFill;
         private SurfaceFill.View[] fillViews;
         private int sectionStep;
@@ -575,7 +579,9 @@ namespace LiveryStudio {
         private List<SurfaceFill.Region> previewSections = new List<SurfaceFill.Region>();
         private Vector2? previewPointer;
         private float fillRestingSince;
-        // ---- 6.3 Masks: area/polygon/surface masks, mask list, canopy glass (Paint3D.8/9/11/17/19) — incl. type CanopyGlass ----
+        // ------------------------------------------------------------------
+        // Masks and canopy glass
+        // ------------------------------------------------------------------
         private float polyKeySince;
         private bool polyClosed;
         private Vector2 freePointer;
@@ -591,6 +597,11 @@ namespace LiveryStudio {
         private bool polyUnmask;
         private bool polyRightMoved;
         private Vector2 maskListScroll;
+        /// <summary>
+        /// The colour shown under the first dab of a Magic mask drag; later dabs mask only pixels
+        /// within magicRange of it.
+        /// </summary>
+        private Color32 magicColour;
         private const string PieceTip = "Pieces are cut from each view and stuck onto the parts.";
         // ---- 6.4 Paint objects: image/text/shape/stamp, handles, wrap, free shapes, repeat rows, mirror copies (Paint3D.2/5/6/13/14/PaintObject.Tail) — incl. ObjectComposite, WrapSurface ----
         private bool repeatStarted;

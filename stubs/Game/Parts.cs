@@ -220,6 +220,13 @@ public class FlagDecal : PartModule
     [KSPField] public string textureQuadName = "";
 }
 
+/// <summary>One recolouring channel of that plug-in's texture sets: colour, specular, metallic, detail.</summary>
+public struct RecoloringData
+{
+    public Color color;
+    public float specular, metallic, detail;
+}
+
 /// <summary>Stand-in for the one other plug-in whose part module the painter reads by name: a part's
 /// switchable texture set, with the section it colours and its recolouring data.</summary>
 public class KSPTextureSwitch : PartModule
@@ -227,4 +234,29 @@ public class KSPTextureSwitch : PartModule
     [KSPField(isPersistant = true)] public string sectionName = "";
     [KSPField(isPersistant = true)] public string currentTextureSet = "";
     [KSPField(isPersistant = true)] public string persistentData = "";
+
+    public string[] getSectionNames() => new[] { sectionName };
+
+    /// <summary>The three channels (main, second, detail), kept in persistentData as
+    /// "r,g,b,a,specular,metallic,detail" per channel joined by ';'; white where none is kept.</summary>
+    public RecoloringData[] getSectionColors(string name)
+    {
+        var colours = new RecoloringData[3];
+        string[] kept = (persistentData ?? "").Split(';');
+        for (int c = 0; c < 3; c++)
+        {
+            float[] f = c < kept.Length ? kept[c].Split(',').Select(v => float.TryParse(v, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out float x) ? x : float.NaN).ToArray() : new float[0];
+            colours[c] = f.Length == 7 && !f.Any(float.IsNaN)
+                ? new RecoloringData { color = new Color(f[0], f[1], f[2], f[3]), specular = f[4], metallic = f[5], detail = f[6] }
+                : new RecoloringData { color = Color.white, detail = 1f };
+        }
+        return colours;
+    }
+
+    public void setSectionColors(string name, RecoloringData[] colors)
+    {
+        persistentData = string.Join(";", colors.Select(d => string.Join(",", new[] { d.color.r, d.color.g, d.color.b, d.color.a,
+            d.specular, d.metallic, d.detail }.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)))));
+    }
 }
