@@ -144,6 +144,11 @@ namespace LiveryStudio
                  + Math.Abs(a.b * a.a - b.b * b.a) / 255 + Math.Abs(a.a - b.a);
         }
 
+        private static bool Same(Color32 a, Color32 b)
+        {
+            return a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+        }
+
         private static Color32 PaintAt(SurfaceFill.View v, int i)
         {
             return v.Paint == null ? default(Color32) : v.Paint[i];
@@ -238,10 +243,12 @@ namespace LiveryStudio
                 // Depths of different views are measured along different normals, so the step is
                 // only compared inside one view.
                 if (sameView && from.Depth != null && Mathf.Abs(from.Depth[i] - to.Depth[j]) > rules.DepthStep) return true;
-                if (from.Facing != null && to.Facing != null && Cosine(from.Facing[i], to.Facing[j]) < rules.CreaseCosine) return true;
-                Color32 reference = rules.FollowShading ? PaintAt(from, i) : clicked;
-                if (Difference(reference, PaintAt(to, j)) > rules.PaintTolerance) return true;
-                if (rules.FollowShading && from.Look != null && to.Look != null
+                // Neighbours on one triangle, or in one flat paint, compare equal at once.
+                if (from.Facing != null && to.Facing != null && from.Facing[i] != to.Facing[j]
+                    && Cosine(from.Facing[i], to.Facing[j]) < rules.CreaseCosine) return true;
+                Color32 reference = rules.FollowShading ? PaintAt(from, i) : clicked, paint = PaintAt(to, j);
+                if (!Same(reference, paint) && Difference(reference, paint) > rules.PaintTolerance) return true;
+                if (rules.FollowShading && from.Look != null && to.Look != null && !Same(from.Look[i], to.Look[j])
                     && Difference(from.Look[i], to.Look[j]) > rules.PaintTolerance) return true;
                 int edge = to.Edges == null ? 0 : Mathf.Clamp(to.Edges[j], 0, EdgeTop);
                 Reach(u, j, Math.Max(level, edge));
@@ -282,6 +289,11 @@ namespace LiveryStudio
                     bool grown = stops.Count > 0 && size >= shown + Math.Max(64L, shown / 3);
                     if (first || grown) { stops.Add(c); shown = size; }
                 }
+                // What little the section still gains after the last stop belongs to it, so the
+                // coarsest stop is the whole of what the hard limits enclose.
+                if (size > shown)
+                    for (int c = EdgeTop; c >= 0; c--)
+                        if (reachedAt[c] > 0) { stops[stops.Count - 1] = c; break; }
                 int kept = 0;
                 float widest = -1f;
                 for (int k = 0; k < stops.Count; k++)
