@@ -604,7 +604,7 @@ namespace UnityEngine
         internal static void ResetState()
         {
             color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
-            enabled = true; matrix = Matrix4x4.identity; depth = 0; pendingName = null;
+            enabled = true; matrix = Matrix4x4.identity; pendingName = null; currentSkin = null;
             GUIClip.Reset();
         }
     }
@@ -877,20 +877,57 @@ namespace UnityEngine
         public static void Queue(Event e) => queue.Enqueue(e);
         public static int Pending => queue.Count;
 
+        /// <summary>A mouse event at a screen point (top-left origin), as the engine makes it from the pointer.</summary>
+        public static Event Mouse(EventType type, Vector2 screen, int button, Vector2 delta) => new Event
+        {
+            type = type, rawType = type, screenPosition = screen, button = button, delta = delta,
+            clickCount = type == EventType.MouseDown || type == EventType.MouseUp ? 1 : 0, modifiers = HeldModifiers()
+        };
+        /// <summary>A key event; typed text comes as key events carrying a character.</summary>
+        public static Event Key(EventType type, KeyCode key, char character, EventModifiers modifiers) => new Event
+        {
+            type = type, rawType = type, keyCode = key, character = character, modifiers = modifiers,
+            screenPosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)
+        };
+
+        static EventModifiers HeldModifiers()
+        {
+            var m = EventModifiers.None;
+            if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) m |= EventModifiers.Shift;
+            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) m |= EventModifiers.Control;
+            if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) m |= EventModifiers.Alt;
+            if (Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand)) m |= EventModifiers.Command;
+            return m;
+        }
+
+        /// <summary>Each behaviour's GUI.depth as its last OnGUI left it: lower depths are drawn later (on top) and
+        /// get input events first.</summary>
+        static readonly Dictionary<MonoBehaviour, int> depths = new Dictionary<MonoBehaviour, int>();
+
         internal static void Run(List<MonoBehaviour> behaviours)
         {
-            behaviours = behaviours.OrderByDescending(b => b.GetInstanceID()).ToList();
+            foreach (var gone in depths.Keys.Where(b => !b).ToList()) depths.Remove(gone);
+            // Drawing order: deepest first, then oldest first; input goes the other way round.
+            var drawing = behaviours.OrderByDescending(b => depths.TryGetValue(b, out var d) ? d : 0)
+                .ThenByDescending(b => b.GetInstanceID()).ToList();
+            var input = Enumerable.Reverse(drawing).ToList();
             while (queue.Count > 0)
             {
                 var e = queue.Dequeue();
-                Pass(behaviours, Event.Make(EventType.Layout), e.screenPosition);
-                Pass(behaviours, e, e.screenPosition);
+                var before = Event.Make(EventType.Layout);
+                before.modifiers = e.modifiers;
+                Pass(input, before, e.screenPosition);
+                Pass(input, e, e.screenPosition);
             }
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-            Pass(behaviours, Event.Make(EventType.Layout), mouse);
+            var layout = Event.Make(EventType.Layout);
+            layout.modifiers = HeldModifiers();
+            Pass(drawing, layout, mouse);
             GUI.nextTooltip = "";
             GUIRecord.Begin();
-            try { Pass(behaviours, Event.Make(EventType.Repaint), mouse); }
+            var repaint = Event.Make(EventType.Repaint);
+            repaint.modifiers = HeldModifiers();
+            try { Pass(drawing, repaint, mouse); }
             finally { GUIRecord.End(); }
         }
 
@@ -906,9 +943,11 @@ namespace UnityEngine
                 GUILayout.Reset();
                 GUIUtility.nextId = 0;
                 GUIUtility.idBase = (b.GetInstanceID() & 0x3fff) * 100000;
+                GUI.depth = depths.TryGetValue(b, out var d) ? d : 0;
                 Event.current = e;
                 try { EngineLoop.Send(b, "OnGUI"); }
                 catch (ExitGUIException) { }
+                depths[b] = GUI.depth;
             }
             GUI.ResetState();
             Event.current = null;
