@@ -546,6 +546,10 @@ namespace LiveryStudio {
         private bool lineTracking;
         private bool linePreview;
         private float lineLength;
+        /// <summary>
+        /// Where the line last touched the craft; a connected line goes on from here, and a stroke
+        /// keeps it as its chain.
+        /// </summary>
         private Vector3 lineLastHit;
         private bool lineHit;
         private Vector2 lastNormStart;
