@@ -1,13 +1,11 @@
 /*
- * The fill tools' clicks and the section searches they share with the mask wand. An area fill
+ * The fills' share of the section searches they have in common with the mask wand. An area fill
  * either takes the section the idle preview is showing (PreviewedSections) or floods the colour
  * under the pointer across every crease (FloodFill, the same search as a section with lines and
- * creases ignored). A part fill paints the clicked part and its symmetry copies, an aircraft fill
- * every part; in Part recolour mode both change the parts' own Textures Unlimited colours instead
- * (TurdFill), read and written through reflection, kept for Discard in recoloured and for undo on
- * the stroke. Canopy frame paints a band round the canopy glass. The eyedropper takes the shown
- * paint, and with Colour + material its material too. MaskedPatch finds the connected masked area
- * under a pick, for the wand to clear.
+ * creases ignored). In Part recolour mode the part and aircraft fills change the parts' own
+ * Textures Unlimited colours (TurdFill), read and written through reflection, kept for Discard in
+ * recoloured and for undo on the stroke. Canopy frame paints a band round the canopy glass.
+ * MaskedPatch finds the connected masked area under a pick, for the wand to clear.
  */
 using System;
 using System.Collections.Generic;
@@ -298,93 +296,6 @@ namespace LiveryStudio
                 if (rim) OtherViews(id, view, at, take);
             }
             return patch.Count == 0 ? null : patch;
-        }
-
-        /// <summary>
-        /// A click of Fill part or Fill aircraft: decal paint over every pixel of the clicked part
-        /// and its symmetry copies, or of the whole aircraft, leaving the mask alone; in Part
-        /// recolour mode the same parts are recoloured instead.
-        /// </summary>
-        private void PartFill(Pick p)
-        {
-            bool all = tool == Tool.FillAll;
-            var ids = new HashSet<int>();
-            var parts = new List<Part>();
-            if (all) parts.AddRange(partIndex);
-            else
-            {
-                ids.Add(p.clone.partId);
-                parts.Add(p.clone.part);
-                foreach (Pick q in SymmetryCopies(p))
-                    if (ids.Add(q.clone.partId)) parts.Add(q.clone.part);
-            }
-            if (turdFill)
-            {
-                TurdFill(parts);
-                return;
-            }
-            var made = new Color32((byte)(color.r * 255), (byte)(color.g * 255), (byte)(color.b * 255), (byte)(255 * opacity));
-            byte material = CurrentMaterial();
-            bool own = stroke == null;
-            if (own) BeginStroke();
-            long painted = 0;
-            for (int v = 0; v < PAL; v++)
-            {
-                int[] owners = owner[v];
-                if (owners == null) continue;
-                bool[] off = keepOff[v];
-                int w = cw[v], x0 = w, y0 = ch[v], x1 = -1, y1 = -1;
-                for (int i = 0; i < owners.Length; i++)
-                {
-                    if (owners[i] == 0 || !all && !ids.Contains(owners[i]) || off != null && off[i]) continue;
-                    if (x1 < 0) Snapshot(v);
-                    px[v][i] = made;
-                    mi[v][i] = material;
-                    painted++;
-                    int x = i % w, y = i / w;
-                    if (x < x0) x0 = x;
-                    if (y < y0) y0 = y;
-                    if (x > x1) x1 = x;
-                    if (y > y1) y1 = y;
-                }
-                if (x1 >= 0) Mark(v, x0, y0, x1, y1);
-            }
-            if (own) EndStroke();
-            chainActive = false;
-            status = painted == 0 ? "Nothing here takes paint." : all ? "Aircraft filled." : parts.Count > 1 ? "Parts filled." : "Part filled.";
-        }
-
-        /// <summary>
-        /// The eyedropper: the paint shown at the pick becomes the paint colour, and with Colour +
-        /// material its material becomes the current one (the plain material when it has none).
-        /// </summary>
-        private void PickColour(Pick p)
-        {
-            int v = p.view, at = PixelAt(p, cw[v], ch[v]);
-            Color32 shown = ShownOn(p.clone, v)[at];
-            if (shown.a == 0)
-            {
-                status = "No paint here to pick up.";
-                return;
-            }
-            SetColour(new Color(shown.r / 255f, shown.g / 255f, shown.b / 255f, 1f));
-            string finish = "";
-            if (pickMaterial && MaterialShaders)
-            {
-                PaintMat picked = mats[Mathf.Clamp(MaterialsShownOn(p.clone, v)[at], 0, mats.Count - 1)];
-                customMaterial = picked.spec >= 0f;
-                if (customMaterial) { spec = picked.spec; gloss = picked.gloss; metal = picked.metal; }
-                finish = customMaterial ? " and its " + MaterialLabelFor(spec, gloss, metal).ToLowerInvariant() + " finish" : " and the plain finish";
-            }
-            status = "Picked up #" + ColorUtility.ToHtmlStringRGB(new Color(shown.r / 255f, shown.g / 255f, shown.b / 255f)) + finish + ".";
-        }
-
-        /// <summary>The material bytes beside what ShownOn gives for the clone in view v.</summary>
-        private byte[] MaterialsShownOn(Clone clone, int v)
-        {
-            foreach (PartPicture picture in partPictures[v])
-                if (picture.Users.Contains(clone)) return picture.Materials;
-            return cmi[v];
         }
     }
 }
