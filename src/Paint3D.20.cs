@@ -516,7 +516,14 @@ namespace LiveryStudio {
         private bool frameWhenSized;
         private Light lamp;
         private bool canopyFound;
-        // ---- 5.2 Build and preview (Paint3D.cs BuildSteps/crisp overlays) ----
+        // ------------------------------------------------------------------
+        // Scene
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The layer the preview clones, their overlays, the camera, the light and the material
+        /// ball live on; the studio's raycasts test it alone (1 &lt;&lt; 28). It also serves as the
+        /// 28-pixel spacing of list rows.
+        /// </summary>
         private const int CloneLayer = 28;
         // ---- 5.4 Input dispatch, commands, top bar and menus (Paint3D.15/16) ----
         private bool orbiting;
@@ -527,9 +534,21 @@ namespace LiveryStudio {
         private int sourcesInline;
         private Vector2 menuScroll;
         private const string SourcesMenu = "Sources";
-        // ---- 5.5 Undo, strokes as undo steps, dirty marking ----
+        // ------------------------------------------------------------------
+        // Undo
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The step of the change under way, between BeginStroke and EndStroke; null otherwise.
+        /// </summary>
         private Step stroke;
+        /// <summary>
+        /// Moves on with every edit (MarkChanged); autosavedSerial and findingsSerial are compared
+        /// with it.
+        /// </summary>
         private int changeSerial;
+        /// <summary>
+        /// The undo step pinning saved its starting state in; null while no pins are applied.
+        /// </summary>
         private Step pinStep;
         private float changedAt;
         private int autosavedSerial;

@@ -1,21 +1,325 @@
-// SCAFFOLD: replace every throwing body with the real code.
+/*
+ * Undo and redo, the paint snapshots a stroke takes, and the dirty rectangles that bring the
+ * preview up to date. A Step holds what one change replaced; SwapStep trades it with what is
+ * live now, so the same record serves both ways: Undo swaps the newest step and files it under
+ * redo, Redo swaps it back. Pixels and materials are keyed sheet id * 4 + view. Painting marks
+ * rectangles per view; Flush recomposes a view's marked rectangle, uploads it and updates the
+ * part pictures, drafting objects at a coarser step while one is being dragged and finishing
+ * those rectangles once the drag is over.
+ */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using UnityEngine;
 
 namespace LiveryStudio
 {
     public sealed partial class Paint3D : MonoBehaviour
     {
-        private void Mark(int v, int x0, int y0, int x1, int y1) { throw new NotImplementedException("scaffold"); }
-        private void MarkAll(int v) { throw new NotImplementedException("scaffold"); }
-        private void Touch() { throw new NotImplementedException("scaffold"); }
-        private void TrimUndo() { throw new NotImplementedException("scaffold"); }
-        private void Undo() { throw new NotImplementedException("scaffold"); }
-        private void Snapshot(int v) { throw new NotImplementedException("scaffold"); }
-        private void Redo() { throw new NotImplementedException("scaffold"); }
-        private void Flush(int v, bool b) { throw new NotImplementedException("scaffold"); }
+        /// <summary>
+        /// Adds a rectangle (inclusive, in pixels) to what view v has to recompose. It is clamped
+        /// to the canvas, and an empty one, such as the box of an object off the canvas, adds
+        /// nothing.
+        /// </summary>
+        private void Mark(int v, int x0, int y0, int x1, int y1)
+        {
+            x0 = Mathf.Max(x0, 0);
+            y0 = Mathf.Max(y0, 0);
+            x1 = Mathf.Min(x1, cw[v] - 1);
+            y1 = Mathf.Min(y1, ch[v] - 1);
+            if (x1 < x0 || y1 < y0) return;
+            dx0[v] = Mathf.Min(dx0[v], x0);
+            dy0[v] = Mathf.Min(dy0[v], y0);
+            dx1[v] = Mathf.Max(dx1[v], x1);
+            dy1[v] = Mathf.Max(dy1[v], y1);
+        }
+
+        private void MarkAll(int v)
+        {
+            Mark(v, 0, 0, cw[v] - 1, ch[v] - 1);
+        }
+
+        /// <summary>
+        /// Notes an edit: the livery now differs from its file, and the change serial moves on
+        /// through MarkChanged, for the autosave and the paint check. changeStamp follows it, so
+        /// a fit adjustment knows the pixels it captured are out of date.
+        /// </summary>
+        private void Touch()
+        {
+            unsaved = true;
+            MarkChanged();
+            changeStamp = changeSerial;
+        }
+
+        /// <summary>
+        /// Bounds the undo list: at most 100 steps, and the pixel snapshots they hold together
+        /// under 400 MB. The oldest steps go first; the newest one always stays.
+        /// </summary>
+        private void TrimUndo()
+        {
+            const int MaxSteps = 100;
+            const long MaxBytes = 400L * 1024 * 1024;
+            long bytes = 0;
+            foreach (Step s in undo) bytes += StepBytes(s);
+            while (undo.Count > 1 && (undo.Count > MaxSteps || bytes > MaxBytes))
+            {
+                bytes -= StepBytes(undo[0]);
+                undo.RemoveAt(0);
+            }
+        }
+
+        /// <summary>
+        /// What a step's pixel, material and mask snapshots take in memory, four bytes a pixel.
+        /// </summary>
+        private static long StepBytes(Step s)
+        {
+            long bytes = 0;
+            foreach (Color32[] p in s.px.Values) if (p != null) bytes += 4L * p.Length;
+            foreach (byte[] m in s.mi.Values) if (m != null) bytes += m.Length;
+            foreach (bool[] k in s.keep.Values) if (k != null) bytes += k.Length;
+            return bytes;
+        }
+
+        /// <summary>
+        /// Takes back the newest step and keeps it for Redo. Undoing the step pinning started
+        /// ends the pinning, since the pins were made on what it held.
+        /// </summary>
+        private void Undo()
+        {
+            if (undo.Count == 0) { status = "Nothing to undo."; return; }
+            Step s = undo[undo.Count - 1];
+            undo.RemoveAt(undo.Count - 1);
+            if (s == pinStep) EndPins();
+            SwapStep(s);
+            redo.Add(s);
+            Touch();
+            status = "Undone. Redo puts it back.";
+        }
+
+        private void Redo()
+        {
+            if (redo.Count == 0) { status = "Nothing to redo."; return; }
+            Step s = redo[redo.Count - 1];
+            redo.RemoveAt(redo.Count - 1);
+            SwapStep(s);
+            undo.Add(s);
+            TrimUndo();
+            Touch();
+            status = "Redone.";
+        }
+
+        /// <summary>
+        /// Keeps view v of the active layer in the open stroke before its first change in it. Later
+        /// calls for the same layer and view keep that first copy, so the stroke goes back to how
+        /// the view was when it started. Without an open stroke there is nothing to keep it in.
+        /// </summary>
+        private void Snapshot(int v)
+        {
+            if (stroke == null) return;
+            int key = active.id * 4 + v;
+            if (stroke.px.ContainsKey(key)) return;
+            stroke.px[key] = (Color32[])px[v].Clone();
+            stroke.mi[key] = (byte[])mi[v].Clone();
+        }
+
+        /// <summary>
+        /// Trades everything a step holds with what is live now, so swapping it twice changes
+        /// nothing. Undo, Redo and the taking back of an open stroke (Swap) all go through here.
+        /// Pixels go back before the layer list: a merge's lower layer gets its own paint back
+        /// before the merged layer returns above it.
+        /// </summary>
+        private void SwapStep(Step s)
+        {
+            LiveryPainter painter = LiveryPainter.Instance;
+            bool[] views = new bool[4];
+            bool allViews = false;
+
+            // The protected surfaces, as one whole set; the scene is rebuilt for them.
+            if (s.protection != null && painter != null)
+            {
+                s.protection = KeepOffData.SwapGeometry(painter.ProtectedParts, s.protection);
+                rebuildPending = true;
+            }
+
+            // The painted masks, one per view.
+            if (s.keep.Count > 0)
+            {
+                foreach (int v in new List<int>(s.keep.Keys))
+                {
+                    bool[] now = keepOff[v];
+                    keepOff[v] = s.keep[v];
+                    s.keep[v] = now;
+                    views[v] = true;
+                }
+                maskSerial++;
+            }
+
+            // The layer list as it is now, taken before anything below can change it.
+            SheetList listNow = s.sheetList != null ? ListNow() : null;
+            foreach (int key in new List<int>(s.px.Keys))
+            {
+                Sheet sheet = SheetById(key / 4);
+                if (sheet == null) continue;
+                int v = key % 4;
+                Color32[] pixels = PixelsOf(sheet, v);
+                byte[] materials = MaterialsOf(sheet, v);
+                byte[] kept;
+                s.mi.TryGetValue(key, out kept);
+                SetPixels(sheet, v, s.px[key], kept);
+                s.px[key] = pixels;
+                s.mi[key] = materials;
+                views[v] = true;
+            }
+            if (s.sheetList != null)
+            {
+                RestoreList(s.sheetList);
+                s.sheetList = listNow;
+                allViews = true;
+            }
+
+            // Imported layers a conversion took out of the painter: put back when they are out,
+            // taken out again when they are back.
+            bool underlay = false;
+            if (painter != null)
+            {
+                foreach (int v in new List<int>(s.flat.Keys))
+                {
+                    List<LiveryPaintLayer> taken = s.flat[v];
+                    if (taken == null || taken.Count == 0) continue;
+                    if (painter.FlatLayersOf(v).Contains(taken[0])) s.flat[v] = painter.TakeFlatLayers(v);
+                    else painter.RestoreFlatLayers(v, taken);
+                    underlay = true;
+                }
+                foreach (int v in new List<int>(s.named.Keys))
+                {
+                    List<KeyValuePair<int, LiveryPaintLayer>> taken = s.named[v];
+                    if (taken == null || taken.Count == 0) continue;
+                    if (painter.FlatLayersOf(v).Contains(taken[0].Value)) s.named[v] = painter.TakeNamed(v, taken[0].Value.name);
+                    else painter.PutBack(v, taken);
+                    underlay = true;
+                }
+            }
+            if (underlay) RebuildUnderlay();
+
+            // Part colours: each entry holds the colours to put back, and takes the ones there now.
+            foreach (TuState state in s.tu)
+            {
+                Array now = TuColours(state.module, state.section);
+                TuSet(state.module, state.section, state.colors);
+                if (now != null) state.colors = now;
+            }
+
+            // The objects, in their stacking order. The step holds copies, so the live list and
+            // the kept one simply change places; the selection follows its object by id.
+            if (s.objs != null)
+            {
+                foreach (PaintObject o in paintObjects) MarkObject(o);
+                List<PaintObject> objs = paintObjects;
+                paintObjects = s.objs;
+                s.objs = objs;
+                foreach (PaintObject o in paintObjects) MarkObject(o);
+                if (selected != null)
+                {
+                    int id = selected.id;
+                    selected = paintObjects.Find(o => o.id == id);
+                }
+            }
+
+            // Where the imported layers sit; their pictures are drawn again.
+            if (s.placed != null)
+            {
+                List<LiveryPaintLayer> layers = new List<LiveryPaintLayer>();
+                foreach (Placed p in s.placed) layers.Add(p.Layer);
+                List<Placed> now = PlacementsOf(layers);
+                RestorePlacements(s.placed);
+                s.placed = now;
+                for (int v = 0; v < 4; v++) underStale[v] = true;
+            }
+
+            if (s.fitBox != null)
+            {
+                float[][] now = FitBoxCopy();
+                for (int v = 0; v < 4; v++) fitBox[v] = s.fitBox[v];
+                s.fitBox = now;
+            }
+
+            // The camouflage card follows its settings node; its pixels are on its layer above.
+            if (s.hasCamo && painter != null)
+            {
+                ConfigNode now = painter.CamoSettings;
+                painter.CamoSettings = s.camo;
+                s.camo = now;
+                RecallCamo();
+            }
+
+            // Whether a line chain was open and where it went on from.
+            bool chained = chainActive;
+            Vector3 chainEnd = lineLastHit;
+            chainActive = s.hasChain;
+            lineLastHit = s.chain;
+            s.hasChain = chained;
+            s.chain = chainEnd;
+
+            for (int v = 0; v < 4; v++) if (allViews || views[v]) MarkAll(v);
+        }
+
+        /// <summary>
+        /// The colours a texture-switch module shows on one section now, read through its
+        /// getSectionColors, or null when the module has none.
+        /// </summary>
+        private static Array TuColours(PartModule m, string section)
+        {
+            if (m == null) return null;
+            System.Reflection.MethodInfo get = m.GetType().GetMethod("getSectionColors", new[] { typeof(string) });
+            return get == null ? null : get.Invoke(m, new object[] { section }) as Array;
+        }
+
+        /// <summary>
+        /// Brings view v's preview up to date with what was marked. The marked rectangle is
+        /// recomposed, uploaded and passed to the part pictures. While an object, handle, corner,
+        /// layer or group drag is held, a quick flush composes objects every dragStep pixels and
+        /// keeps the rectangle as a draft; the first flush after the drag, or any flush that is
+        /// not quick, composes the drafts again at full detail. dragStep grows when a quick flush
+        /// is slow and shrinks when it is fast.
+        /// </summary>
+        private void Flush(int v, bool quick)
+        {
+            bool dragging = quick && MouseHeld && (objectDrag || handleDrag >= 0 || vertexDrag >= 0 || sheetDrag >= 0 || groupDrag >= 0);
+            int x0 = dx0[v], y0 = dy0[v], x1 = dx1[v], y1 = dy1[v];
+            if (!dragging && draft[v])
+            {
+                x0 = Mathf.Min(x0, draftX0[v]);
+                y0 = Mathf.Min(y0, draftY0[v]);
+                x1 = Mathf.Max(x1, draftX1[v]);
+                y1 = Mathf.Max(y1, draftY1[v]);
+                ClearDraft(v);
+            }
+            if (x1 < x0 || y1 < y0) return;
+            int step = dragging ? Mathf.Max(1, dragStep) : 1;
+            if (step > 1)
+            {
+                if (!draft[v])
+                {
+                    draft[v] = true;
+                    draftX0[v] = x0; draftY0[v] = y0; draftX1[v] = x1; draftY1[v] = y1;
+                }
+                else
+                {
+                    draftX0[v] = Mathf.Min(draftX0[v], x0); draftY0[v] = Mathf.Min(draftY0[v], y0);
+                    draftX1[v] = Mathf.Max(draftX1[v], x1); draftY1[v] = Mathf.Max(draftY1[v], y1);
+                }
+            }
+            dragTimer.Reset();
+            dragTimer.Start();
+            RecompositeRect(v, x0, y0, x1, y1, step);
+            ShowRect(v, x0, y0, x1, y1, step);
+            UpdatePartPictures(v, x0, y0, x1, y1, step);
+            ResetDirty(v);
+            dragTimer.Stop();
+            if (!dragging) return;
+            // Aims at about 10 to 30 ms a flush while dragging, with steps of 1 to 8 pixels.
+            long ms = dragTimer.ElapsedMilliseconds;
+            if (ms > 30 && dragStep < 8) dragStep *= 2;
+            else if (ms < 10 && dragStep > 1) dragStep /= 2;
+        }
     }
 }
