@@ -40,14 +40,12 @@ namespace LiveryStudio
 
         /// <summary>
         /// Notes an edit: the livery now differs from its file, and the change serial moves on
-        /// through MarkChanged, for the autosave and the paint check. changeStamp follows it, so
-        /// a fit adjustment knows the pixels it captured are out of date.
+        /// through MarkChanged, for the autosave, the paint check and the fit's captured pixels.
         /// </summary>
         private void Touch()
         {
             unsaved = true;
             MarkChanged();
-            changeStamp = changeSerial;
         }
 
         /// <summary>
