@@ -595,7 +595,8 @@ namespace LiveryStudio
         /// <summary>
         /// Tints the triangles that protection takes out of a paintable mesh, so a masked surface
         /// shows as masked rather than as bare: a child of the clone holding just those triangles,
-        /// drawn red and see-through over the clone. Without any, an earlier tint is removed.
+        /// drawn red and see-through over the clone. Without any, an earlier tint is removed. A
+        /// canopy is kept out for its glass and shows as it is.
         /// </summary>
         private void ShowExcluded(Clone c, List<int> l)
         {
@@ -604,7 +605,7 @@ namespace LiveryStudio
                 Destroy(c.excluded.gameObject);
                 c.excluded = null;
             }
-            if (l.Count == 0) return;
+            if (l.Count == 0 || c.canopy) return;
             int[] tris = c.mesh.triangles;
             var picked = new int[l.Count * 3];
             for (int k = 0; k < l.Count; k++)
