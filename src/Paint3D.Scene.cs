@@ -256,7 +256,7 @@ namespace LiveryStudio
                     int v = clone.triView[t];
                     if (v < 0) continue;
                     bool seen;
-                    int covered = Cover(v, frames[v], world.MultiplyPoint3x4(verts[tris[t * 3]]),
+                    int covered = CoverPixels(v, frames[v], world.MultiplyPoint3x4(verts[tris[t * 3]]),
                         world.MultiplyPoint3x4(verts[tris[t * 3 + 1]]), world.MultiplyPoint3x4(verts[tris[t * 3 + 2]]),
                         clone.partId, 0, false, out seen);
                     if (covered == 0 || seen) continue;
@@ -479,7 +479,7 @@ namespace LiveryStudio
             Vector3 flat = Vector3.Cross(b - a, c - a).normalized;
             if (Vector3.Dot(flat, f.normal) < 0f) flat = -flat;
             bool seen;
-            Cover(view, f, a, b, c, partId, SurfaceFill.Pack(flat), true, out seen);
+            CoverPixels(view, f, a, b, c, partId, SurfaceFill.Pack(flat), true, out seen);
         }
 
         /// <summary>
@@ -488,7 +488,7 @@ namespace LiveryStudio
         /// seen tells whether the triangle shows at any of them: the pixel's owner is the part and
         /// its depth within DepthSlack of the triangle's.
         /// </summary>
-        private int Cover(int view, LiveryFrame f, Vector3 a, Vector3 b, Vector3 c, int partId, int facing, bool write, out bool seen)
+        private int CoverPixels(int view, LiveryFrame f, Vector3 a, Vector3 b, Vector3 c, int partId, int facing, bool write, out bool seen)
         {
             seen = false;
             int w = cw[view], h = ch[view];
