@@ -602,6 +602,10 @@ namespace LiveryStudio
         {
             if (c.excluded != null)
             {
+                // A rebuild of the views replaces the tint; its mesh and material go with it.
+                MeshFilter tinted = c.excluded.GetComponent<MeshFilter>();
+                if (tinted != null && tinted.sharedMesh != null) Destroy(tinted.sharedMesh);
+                if (c.excluded.sharedMaterial != null) Destroy(c.excluded.sharedMaterial);
                 Destroy(c.excluded.gameObject);
                 c.excluded = null;
             }

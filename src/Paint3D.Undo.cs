@@ -1,14 +1,12 @@
 /*
  * Undo and redo, the paint snapshots a stroke takes, and the dirty rectangles that bring the
- * preview up to date. A Step holds what one change replaced; SwapStep trades it with what is
- * live now, so the same record serves both ways: Undo swaps the newest step and files it under
- * redo, Redo swaps it back. Pixels and materials are keyed sheet id * 4 + view. Painting marks
+ * preview up to date. A Step holds what one change replaced; Swap trades it with what is live
+ * now, so the same record serves both ways: Undo swaps the newest step and files it under redo,
+ * Redo swaps it back. Pixels and materials are keyed sheet id * 4 + view. Painting marks
  * rectangles per view; Flush recomposes a view's marked rectangle, uploads it and updates the
  * part pictures, drafting objects at a coarser step while one is being dragged and finishing
  * those rectangles once the drag is over.
  */
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace LiveryStudio
@@ -87,7 +85,7 @@ namespace LiveryStudio
             Step s = undo[undo.Count - 1];
             undo.RemoveAt(undo.Count - 1);
             if (s == pinStep) EndPins();
-            SwapStep(s);
+            Swap(s);
             redo.Add(s);
             Touch();
             status = "Undone. Redo puts it back.";
@@ -98,7 +96,7 @@ namespace LiveryStudio
             if (redo.Count == 0) { status = "Nothing to redo."; return; }
             Step s = redo[redo.Count - 1];
             redo.RemoveAt(redo.Count - 1);
-            SwapStep(s);
+            Swap(s);
             undo.Add(s);
             TrimUndo();
             Touch();
@@ -117,158 +115,6 @@ namespace LiveryStudio
             if (stroke.px.ContainsKey(key)) return;
             stroke.px[key] = (Color32[])px[v].Clone();
             stroke.mi[key] = (byte[])mi[v].Clone();
-        }
-
-        /// <summary>
-        /// Trades everything a step holds with what is live now, so swapping it twice changes
-        /// nothing. Undo, Redo and the taking back of an open stroke (Swap) all go through here.
-        /// Pixels go back before the layer list: a merge's lower layer gets its own paint back
-        /// before the merged layer returns above it.
-        /// </summary>
-        private void SwapStep(Step s)
-        {
-            LiveryPainter painter = LiveryPainter.Instance;
-            bool[] views = new bool[4];
-            bool allViews = false;
-
-            // The protected surfaces, as one whole set; the scene is rebuilt for them.
-            if (s.protection != null && painter != null)
-            {
-                s.protection = KeepOffData.SwapGeometry(painter.ProtectedParts, s.protection);
-                rebuildPending = true;
-            }
-
-            // The painted masks, one per view.
-            if (s.keep.Count > 0)
-            {
-                foreach (int v in new List<int>(s.keep.Keys))
-                {
-                    bool[] now = keepOff[v];
-                    keepOff[v] = s.keep[v];
-                    s.keep[v] = now;
-                    views[v] = true;
-                }
-                maskSerial++;
-            }
-
-            // The layer list as it is now, taken before anything below can change it.
-            SheetList listNow = s.sheetList != null ? ListNow() : null;
-            foreach (int key in new List<int>(s.px.Keys))
-            {
-                Sheet sheet = SheetById(key / 4);
-                if (sheet == null) continue;
-                int v = key % 4;
-                Color32[] pixels = PixelsOf(sheet, v);
-                byte[] materials = MaterialsOf(sheet, v);
-                byte[] kept;
-                s.mi.TryGetValue(key, out kept);
-                SetPixels(sheet, v, s.px[key], kept);
-                s.px[key] = pixels;
-                s.mi[key] = materials;
-                views[v] = true;
-            }
-            if (s.sheetList != null)
-            {
-                RestoreList(s.sheetList);
-                s.sheetList = listNow;
-                allViews = true;
-            }
-
-            // Imported layers a conversion took out of the painter: put back when they are out,
-            // taken out again when they are back.
-            bool underlay = false;
-            if (painter != null)
-            {
-                foreach (int v in new List<int>(s.flat.Keys))
-                {
-                    List<LiveryPaintLayer> taken = s.flat[v];
-                    if (taken == null || taken.Count == 0) continue;
-                    if (painter.FlatLayersOf(v).Contains(taken[0])) s.flat[v] = painter.TakeFlatLayers(v);
-                    else painter.RestoreFlatLayers(v, taken);
-                    underlay = true;
-                }
-                foreach (int v in new List<int>(s.named.Keys))
-                {
-                    List<KeyValuePair<int, LiveryPaintLayer>> taken = s.named[v];
-                    if (taken == null || taken.Count == 0) continue;
-                    if (painter.FlatLayersOf(v).Contains(taken[0].Value)) s.named[v] = painter.TakeNamed(v, taken[0].Value.name);
-                    else painter.PutBack(v, taken);
-                    underlay = true;
-                }
-            }
-            if (underlay) RebuildUnderlay();
-
-            // Part colours: each entry holds the colours to put back, and takes the ones there now.
-            foreach (TuState state in s.tu)
-            {
-                Array now = TuColours(state.module, state.section);
-                TuSet(state.module, state.section, state.colors);
-                if (now != null) state.colors = now;
-            }
-
-            // The objects, in their stacking order. The step holds copies, so the live list and
-            // the kept one simply change places; the selection follows its object by id.
-            if (s.objs != null)
-            {
-                foreach (PaintObject o in paintObjects) MarkObject(o);
-                List<PaintObject> objs = paintObjects;
-                paintObjects = s.objs;
-                s.objs = objs;
-                foreach (PaintObject o in paintObjects) MarkObject(o);
-                if (selected != null)
-                {
-                    int id = selected.id;
-                    selected = paintObjects.Find(o => o.id == id);
-                }
-            }
-
-            // Where the imported layers sit; their pictures are drawn again.
-            if (s.placed != null)
-            {
-                List<LiveryPaintLayer> layers = new List<LiveryPaintLayer>();
-                foreach (Placed p in s.placed) layers.Add(p.Layer);
-                List<Placed> now = PlacementsOf(layers);
-                RestorePlacements(s.placed);
-                s.placed = now;
-                for (int v = 0; v < 4; v++) underStale[v] = true;
-            }
-
-            if (s.fitBox != null)
-            {
-                float[][] now = FitBoxCopy();
-                for (int v = 0; v < 4; v++) fitBox[v] = s.fitBox[v];
-                s.fitBox = now;
-            }
-
-            // The camouflage card follows its settings node; its pixels are on its layer above.
-            if (s.hasCamo && painter != null)
-            {
-                ConfigNode now = painter.CamoSettings;
-                painter.CamoSettings = s.camo;
-                s.camo = now;
-                RecallCamo();
-            }
-
-            // Whether a line chain was open and where it went on from.
-            bool chained = chainActive;
-            Vector3 chainEnd = lineLastHit;
-            chainActive = s.hasChain;
-            lineLastHit = s.chain;
-            s.hasChain = chained;
-            s.chain = chainEnd;
-
-            for (int v = 0; v < 4; v++) if (allViews || views[v]) MarkAll(v);
-        }
-
-        /// <summary>
-        /// The colours a texture-switch module shows on one section now, read through its
-        /// getSectionColors, or null when the module has none.
-        /// </summary>
-        private static Array TuColours(PartModule m, string section)
-        {
-            if (m == null) return null;
-            System.Reflection.MethodInfo get = m.GetType().GetMethod("getSectionColors", new[] { typeof(string) });
-            return get == null ? null : get.Invoke(m, new object[] { section }) as Array;
         }
 
         /// <summary>
