@@ -653,21 +653,36 @@ namespace LiveryStudio {
         private const float CrispLeastGain = 1.4f;
         private const int PAL = 4;
         private const int MaxRepeatRows = 8;
-        // ---- 6.5 Layers (sheets), layer list, layer transform, part pictures (Paint3D.12/15) ----
+        // ------------------------------------------------------------------
+        // Layer list, layer move and renaming
+        // ------------------------------------------------------------------
+        /// <summary>The sheet a layer move started from, so the panel still names it if another becomes active.</summary>
         private Sheet xfAnchor;
-        private List<XfCanvas> xf = new List<XfCanvas>();
+        /// <summary>
+        /// The untouched copies of every painted view of the layers being moved. Null while no
+        /// move is open: setting it is what opens one.
+        /// </summary>
+        private List<XfCanvas> xf;
         private PaintObject renaming;
         private Sheet renamingSheet;
+        /// <summary>The point the moved layers turn and scale about, and how far they have moved.</summary>
         private Vector3 xfPivot;
         private Vector3 xfMove;
+        /// <summary>The live pixels lag the move and wait for RedrawTransform.</summary>
         private bool xfStale;
+        /// <summary>
+        /// The view and plane a drag of the move box was pressed in, the press itself and the
+        /// move, scale and turn it started from; each drag step is measured from these.
+        /// </summary>
         private int sheetView;
         private Vector3 sheetPress;
         private P2 sheetPressLocal;
         private Vector3 sheetStartMove;
         private float sheetStartScale;
         private float sheetStartTurn;
+        /// <summary>The rename field in top-level coordinates, so a click outside it ends the rename.</summary>
         private Rect renameArea;
+        /// <summary>The last row clicked and when, so a second click within 0.4 s renames.</summary>
         private Sheet lastSheetClicked;
         private float lastSheetClick;
         private PaintObject draggedLayer;
@@ -676,21 +691,36 @@ namespace LiveryStudio {
         private Vector2 layerScroll;
         private PaintObject lastLayerClicked;
         private float lastLayerClick;
-        // ---- 6.6 Imported livery groups, fit box, pins and matching (Paint3D.4/7/Overlay/Pins) — incl. type MatchMap ----
+
+        // ------------------------------------------------------------------
+        // Imported layer groups, fit box, pins and match points
+        // ------------------------------------------------------------------
         private bool fitPanel;
+        /// <summary>ApplyPins is running, and when it last ran and how long it took.</summary>
         private bool pinApplying;
         private float pinLast;
         private long lastPinMs;
         private bool pinning;
         private Pin pinPicked;
+        /// <summary>The fit flow opens on the next pass of the fit panel.</summary>
         private bool fitPending;
         private Vector2 fitScroll;
         private bool bothSides;
-        private Dictionary<int, Color32[]> fitBasePx = new Dictionary<int, Color32[]>();
-        private Dictionary<int, byte[]> fitBaseMi = new Dictionary<int, byte[]>();
+        /// <summary>
+        /// The sheets' pixels and materials when the whole-livery fit began, keyed sheet id * 4 +
+        /// view; null until the first fit drag captures them.
+        /// </summary>
+        private Dictionary<int, Color32[]> fitBasePx;
+        private Dictionary<int, byte[]> fitBaseMi;
         private bool matching;
+        /// <summary>The first point of a match pair still waiting for its second.</summary>
         private P2? pending;
+        /// <summary>Group edits pull warp points instead of the box.</summary>
         private bool warpMode;
+        /// <summary>
+        /// The view, press and starting turn, move and scale of a drag on a group's box, and
+        /// whether it has moved past SameSpot.
+        /// </summary>
         private int groupView;
         private bool groupMoved;
         private Vector3 groupPress;
@@ -698,6 +728,11 @@ namespace LiveryStudio {
         private float groupStartTurn;
         private Vector3 groupStartMove;
         private float groupStartScale;
+        /// <summary>
+        /// A drag of the fit box: the box it started from, the view and plane it was pressed in,
+        /// the group it acts on (null for the whole livery), the anchor and move it has made, and
+        /// whether a corner scales both directions alike.
+        /// </summary>
         private float[] fitDragBox;
         private bool fitDragged;
         private int fitDragView;
@@ -707,32 +742,50 @@ namespace LiveryStudio {
         private Vector3 fitDragPlane;
         private P2 fitPress;
         private bool fitDragAll;
+        /// <summary>
+        /// changeStamp when fitBasePx was taken. changeStamp follows every change, so another edit
+        /// since then makes the next fit capture the sheets afresh.
+        /// </summary>
         private int fitBaseStamp;
-        private int changeStamp;
+        private int changeStamp => changeSerial;
         private Vector3 fitShift;
         private Pin pinDrag;
         private bool pinMoved;
+        /// <summary>How far, in metres on a view's plane, a press must move before it counts as a drag.</summary>
         private const float SameSpot = 0.02f;
+        /// <summary>Points along each side of the warp grid pins pull, after 9 and 17 for smaller spans.</summary>
         private const int PinGrid = 33;
-        // ---- 6.7 Camouflage (Paint3D.3/Overlay/20) — incl. type CamoPattern ----
+
+        // ------------------------------------------------------------------
+        // Camouflage
+        // ------------------------------------------------------------------
+        /// <summary>The Patches style, shown as "Flow", is chosen.</summary>
         private bool camoFlow;
-        private List<CamoPattern.CamoShape> camoShapes = new List<CamoPattern.CamoShape>();
+        /// <summary>The splinter shapes in painting order; null for the other styles or before any are placed.</summary>
+        private List<CamoPattern.CamoShape> camoShapes;
+        /// <summary>Splinter as older liveries stored it, with no patch field.</summary>
         private bool camoLegacyPatches;
         private bool camoArctic;
+        /// <summary>PlaceKey and LookKey as the camouflage was last painted.</summary>
         private string camoPlaced;
         private bool camoWoodland;
         private bool camoAggressorBaseline;
+        /// <summary>The picked shape's turn as edited and as shown.</summary>
         private float pickTurn;
         private float shownTurn;
         private string camoLook;
+        /// <summary>The CAMO node last read or written, so RecallCamo reads each node once.</summary>
         private ConfigNode camoSeen;
         private CamoPattern camoPattern;
         private bool camoPressing;
+        /// <summary>Part ids of the fins, whose paint the pattern reads unfolded.</summary>
         private HashSet<int> camoFins = new HashSet<int>();
+        /// <summary>Where a shape was pressed, 0 to 1 across the view.</summary>
         private Vector2 camoPressed;
         private const float SplinterBaseScale = 0.8f;
         private const int FlowBaseSeed = 127;
         private const int SplinterBaseSeed = 1;
+        /// <summary>The camouflage layer's name and the card's title; saved liveries look for it by name.</summary>
         private const string CamoLayer = "Camouflage";
         private const string AggressorBaselineId = "aggressor-baseline";
         // ---- 6.8 Symmetry settings (Paint3D.12/19); symmetry maths is helper Symmetry (7) ----

@@ -447,9 +447,8 @@ namespace LiveryStudio
 
     private bool FlowMode
     {
-      // Flow applies only to splinter, so a camoFlow left set under another style reads as false
-      // here.
-      get { return camoStyle == CamoPattern.Style.Splinter && camoFlow; }
+      // Flow is the Patches style, shown as "Flow" on the card.
+      get { return camoStyle == CamoPattern.Style.Patches; }
     }
 
     /// <summary>Whether the card's colours in use match the given palette,
@@ -595,7 +594,8 @@ namespace LiveryStudio
       float f;
       if (float.TryParse(node.GetValue("size"), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) { camoScale = Mathf.Clamp(f, 0.5f, 2f); }
       if (float.TryParse(node.GetValue("density"), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) { camoDensity = Mathf.Clamp(f, 0.5f, 1.8f); }
-      camoFlow = camoStyle == CamoPattern.Style.Splinter && node.GetValue("patchField") == "flow";
+      if (camoStyle == CamoPattern.Style.Splinter && node.GetValue("patchField") == "flow") { camoStyle = CamoPattern.Style.Patches; }
+      camoFlow = camoStyle == CamoPattern.Style.Patches;
       // Legacy means splinter with patchField missing or set to anything other than "saddles" or
       // "flow".
       camoLegacyPatches = camoStyle == CamoPattern.Style.Splinter && !camoFlow && node.GetValue("patchField") != "saddles";

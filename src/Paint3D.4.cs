@@ -82,8 +82,10 @@ namespace LiveryStudio
 				wy += FitRow;
 			}
 			EndScroll();
-			if (FitButton(r.x + 8f, r.yMax - 34f, 120f, "pinstart", "Pins", true))
+			if (FitButton(r.x + 8f, r.yMax - 34f, 56f, "pinstart", "Pins", true))
 				StartPins();
+			if (FitButton(r.x + 68f, r.yMax - 34f, 96f, "matchstart", "Match points", true))
+				StartMatching();
 			// The markings step is offered only when paint objects exist. Without any, the fit
 			// finishes here.
 			bool markings = paintObjects.Count > 0;

@@ -802,6 +802,7 @@ namespace LiveryStudio
                 if (!Raycast(ViewRay(normalised), out hit)) { status = "Press on the aircraft."; return true; }
                 // A hit with no valid view falls back to the view facing the camera.
                 int v = hit.view >= 0 && hit.view < 4 ? hit.view : FacingView(null);
+                if (v < 0) { status = "Turn the view to face that part of the paint, then pin it."; return true; }
                 P2 at = OnView(v, hit.point);
                 // A part of the craft seen at a shallow angle is no use for pinning.
                 if (Vector3.Dot(frames[v].normal, -cam.transform.forward) < 0.35f)

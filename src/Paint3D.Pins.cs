@@ -455,6 +455,7 @@ namespace LiveryStudio
                 return true;
             }
             if (matchView < 0) matchView = FacingView(null);
+            if (matchView < 0) { status = "Turn to a side, top or bottom first."; return true; }
             AddMatchPoint(OnView(matchView, hit.point));
             return true;
         }
