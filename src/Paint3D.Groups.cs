@@ -3,8 +3,7 @@
  * painter that carries the same name, on whichever of the four views it lies; the painter keeps
  * the layers, and the studio only reads and places them. This file lists the groups and their
  * pictures, finds the view a group faces and its box there, keeps and puts back their placements
- * for undo, selects a group, rebuilds the imported underlay, and hands back to the painter the
- * layers a conversion to paint took from it.
+ * for undo, selects a group and rebuilds the imported underlay.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -186,36 +185,6 @@ namespace LiveryStudio
             {
             }
             for (int v = 0; v < 4; v++) underStale[v] = false;
-        }
-
-        /// <summary>
-        /// The layers of a conversion to paint (ImportFlatLayers), for undo and redo alike: the
-        /// layers a step took go back into the painter, each where it stood, and layers that are
-        /// back are taken again. The step then holds what the way back needs. Called with the
-        /// step's pixels, which the conversion's stroke keeps as any other.
-        /// </summary>
-        private void SwapFlatLayers(Step s)
-        {
-            if (s.flat.Count == 0 && s.named.Count == 0) return;
-            LiveryPainter painter = LiveryPainter.Instance;
-            foreach (int v in new List<int>(s.flat.Keys))
-            {
-                List<LiveryPaintLayer> now = painter.TakeFlatLayers(v);
-                painter.RestoreFlatLayers(v, s.flat[v]);
-                s.flat[v] = now;
-            }
-            foreach (int v in new List<int>(s.named.Keys))
-            {
-                List<KeyValuePair<int, LiveryPaintLayer>> taken = s.named[v];
-                if (taken.Count == 0) continue;
-                // The same list serves both ways: its layers are either out of the painter, and
-                // go back, or in it, and are taken again by their name.
-                if (painter.FlatLayersOf(v).Contains(taken[0].Value))
-                    s.named[v] = painter.TakeNamed(v, taken[0].Value.name);
-                else
-                    painter.PutBack(v, taken);
-            }
-            RebuildUnderlay();
         }
     }
 }
