@@ -96,7 +96,6 @@ namespace LiveryStudio
                 MarkAll(view);
             }
             EndStroke();
-            Touch();
             RememberCamo(true);
             status = made ? "Camouflage painted on its own layer, " + CamoLayer + ". Undo takes it off."
                           : "Camouflage updated. Undo puts the last one back.";
