@@ -26,8 +26,18 @@ namespace LiveryStudio
     // once OnStart has given the part a moment to settle.
     public class ModuleLiveryMaster : PartModule
     {
-        // SCAFFOLD: replace with the real code.
-        internal static void ApplyDocumented(ShipConstruct craft, string presetToReuse, byte[] thumbnail, bool misorientedPaint) { throw new NotImplementedException("scaffold"); }
+        /// <summary>
+        /// The studio's apply of an unchanged livery already on file: the painter's own apply is
+        /// asked for, bound to this craft and to the prompts the studio put before it, and reuses the
+        /// saved preset instead of saving it again. A linked livery that is missing was confirmed in
+        /// the studio before this is reached, so it goes along as confirmed.
+        /// </summary>
+        internal static void ApplyDocumented(ShipConstruct craft, string presetToReuse, byte[] thumbnail, bool misorientedPaint)
+        {
+            LiveryPainter painter = LiveryPainter.Instance;
+            if (painter == null) throw new InvalidOperationException("Open the Livery Painter first");
+            painter.RequestStudioApply(craft, painter.MissingLivery, misorientedPaint, presetToReuse, thumbnail);
+        }
 
         /// <summary>
         /// Live pieces, each with its saved settings and, once built, its host object, meshes and

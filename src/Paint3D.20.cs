@@ -466,12 +466,21 @@ namespace LiveryStudio {
         private static readonly string[] MenuNames = { "File", "Edit", "View", "Craft", "Help" };
         private static readonly Color32 FillTint = new Color32(60, 220, 255, 255);
 
-        // ---- 5.1 State and shared fields (Paint3D.20 area; used across the studio) ----
+        // ------------------------------------------------------------------
+        // Studio state
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The preview camera and the target it renders into; SizeView keeps the target the size of
+        /// the view on screen.
+        /// </summary>
         private Camera cam;
         private RenderTexture rt;
         private string objectStatus;
         private PaintObject selected;
         private string group;
+        /// <summary>
+        /// Starts as Brush, the first tool, until a carry or the user picks another.
+        /// </summary>
         private Tool tool;
         private Widgets ui;
         private Vector3 target;
@@ -479,9 +488,15 @@ namespace LiveryStudio {
         private int importedLayers;
         private bool objectDrag;
         private bool partsBuilt;
+        /// <summary>
+        /// Made again by every OnGUI pass; null until the first pass, so the frame waits for it.
+        /// </summary>
         private StudioLayout layout;
         private string menu;
         private bool unsaved;
+        /// <summary>
+        /// Set once the scene is built and the carry applied; nothing is drawn or run before.
+        /// </summary>
         private bool ready;
         private bool gestureOpen;
         private PaintObject pointRender;
@@ -500,12 +515,22 @@ namespace LiveryStudio {
         private bool handleMoved;
         private bool baselineUnsaved;
         private bool movePending;
+        /// <summary>
+        /// The painter's state when the studio opened or last saved, which Discard returns to.
+        /// </summary>
         private LiveryPainter.State baseline;
         private bool missingNoticePending;
         private bool discarding;
         private bool applying;
+        /// <summary>
+        /// Static, so it outlives the studio that a livery switch destroys; the next opening applies
+        /// it and clears it.
+        /// </summary>
         private static Carry carry;
         private PaintObject pendingRender;
+        /// <summary>
+        /// A Shift stroke whose straight direction is still to be fixed by its first real move.
+        /// </summary>
         private bool shiftPending;
         private static bool? lmpChoice;
         private static bool? lmpLoaded;
@@ -513,17 +538,25 @@ namespace LiveryStudio {
         private float mirrorX;
         private bool glassMaskDone;
         private GameObject root;
+        /// <summary>
+        /// Set at the end of the build, so the craft is framed once the view has its real size.
+        /// </summary>
         private bool frameWhenSized;
         private Light lamp;
         private bool canopyFound;
         // ---- 5.2 Build and preview (Paint3D.cs BuildSteps/crisp overlays) ----
         private const int CloneLayer = 28;
-        // ---- 5.4 Input dispatch, commands, top bar and menus (Paint3D.15/16) ----
+        // ------------------------------------------------------------------
+        // Camera drags and menus
+        // ------------------------------------------------------------------
         private bool orbiting;
         private bool panning;
         private float menuX;
         private float menuY;
         private float menuShortcuts;
+        /// <summary>
+        /// The first picture source left to the Sources menu; those before it have their own buttons.
+        /// </summary>
         private int sourcesInline;
         private Vector2 menuScroll;
         private const string SourcesMenu = "Sources";

@@ -161,9 +161,10 @@ namespace LiveryStudio
 
         public static Paint3D Instance { get; private set; }
         /// <summary>
-        /// The last Paint3D to wake becomes Instance; ResetDraft runs before LoadPresets.
+        /// The last Paint3D to wake becomes Instance; ResetDraft runs before LoadPresets, and the
+        /// preferences are read last.
         /// </summary>
-        private void Awake() { Instance = this; ResetDraft(); LoadPresets(); }
+        private void Awake() { Instance = this; ResetDraft(); LoadPresets(); LoadPrefs(); }
 
         private static string StampDir
         {
