@@ -187,6 +187,12 @@ namespace LiveryStudio
             {
                 if (c.overlay != null) Destroy(c.overlay);
                 if (c.skin != null) foreach (Material m in c.skin) if (m != null) Destroy(m);
+                if (c.excluded != null)
+                {
+                    MeshFilter tinted = c.excluded.GetComponent<MeshFilter>();
+                    if (tinted != null && tinted.sharedMesh != null) Destroy(tinted.sharedMesh);
+                    if (c.excluded.sharedMaterial != null) Destroy(c.excluded.sharedMaterial);
+                }
             }
             cloneOrder.Clear();
             byCollider.Clear();
@@ -297,12 +303,17 @@ namespace LiveryStudio
                 for (int i = 0; i < depth[v].Length; i++) depth[v][i] = float.MinValue;
             }
             int skipped = 0;
+            // Surfaces under others are found again from the new owners, so the old marks go first.
+            foreach (Clone c in cloneOrder) c.stacked = null;
             foreach (Clone c in cloneOrder) skipped += AssignViews(c);
             SeparateStacked();
             HideUnseenSides();
-            // The fill views were pictured from the old owners, so they are made again on the next fill.
+            OverlapSeams();
+            // The fill views were pictured from the old owners, so they are made again on the next fill,
+            // and the imported livery is drawn again onto the new owners.
             fillViews = null;
             ClearFillPreview();
+            RebuildUnderlay();
             for (int v = 0; v < 4; v++) MarkAll(v);
             Debug.Log("[Studio] views rebuilt for the masked surfaces, " + skipped + " triangles left out");
         }
@@ -603,13 +614,6 @@ namespace LiveryStudio
             set.Invoke(m, new object[] { section, colours });
         }
 
-        /// <summary>The colours a module's section shows now, through its getSectionColors; null when it can't say.</summary>
-        private static Array TuGet(PartModule m, string section)
-        {
-            MethodInfo get = m == null ? null : m.GetType().GetMethod("getSectionColors", BindingFlags.Public | BindingFlags.Instance);
-            return get == null ? null : get.Invoke(m, new object[] { section }) as Array;
-        }
-
         /// <summary>
         /// Trades everything a Step holds with the live state, so the same Step undoes a change and,
         /// swapped again, redoes it. Pixels come before the layer list, so a merge gets its lower
@@ -662,7 +666,10 @@ namespace LiveryStudio
             }
             foreach (TuState state in s.tu)
             {
-                Array live = TuGet(state.module, state.section);
+                // The colours there now are read the way TuSet writes them, so the step can put them back.
+                MethodInfo get = state.module == null ? null
+                    : state.module.GetType().GetMethod("getSectionColors", BindingFlags.Public | BindingFlags.Instance);
+                Array live = get == null ? null : get.Invoke(state.module, new object[] { state.section }) as Array;
                 TuSet(state.module, state.section, state.colors);
                 if (live != null) state.colors = live;
             }
@@ -695,6 +702,7 @@ namespace LiveryStudio
                 int picked = selected != null ? selected.id : 0;
                 selected = picked == 0 ? null : paintObjects.Find(o => o.id == picked);
                 pointRender = pendingRender = null;
+                renaming = null;
                 for (int v = 0; v < 4; v++) touched[v] = true;
             }
             if (s.placed != null)
@@ -744,8 +752,6 @@ namespace LiveryStudio
         private bool viewPressed;
         /// <summary>Where a Shift stroke is measured from, and the direction it locked to (zero until fixed).</summary>
         private Vector2 strokeOrigin, strokeAxis;
-        /// <summary>The colour a Magic mask stroke started on.</summary>
-        private Color32 magicColour;
         /// <summary>Where the right button went down, so a right-click can be told from a right-drag.</summary>
         private Vector2 rightPress;
 
@@ -835,6 +841,9 @@ namespace LiveryStudio
         /// <summary>A left press in the view, given to the first gesture that takes it.</summary>
         private void LeftDown(Event e, Vector2 mouse, Vector2 normalised, Rect view)
         {
+            // A release Unity lost may have left these set; a new press starts without them.
+            rowDrag = 0;
+            polyDrag = -1;
             if (pasteOnClick) { PasteAtPointer(mouse); return; }
             if (MatchDown(normalised)) return;
             if (PinDown(mouse, normalised, view)) return;
@@ -901,7 +910,6 @@ namespace LiveryStudio
                     AreaFill(p, new List<Pick>(SymmetryCopies(p)));
                     EndStroke();
                     RememberColour(color);
-                    Touch();
                     return;
                 case Tool.FillPart:
                 case Tool.FillAll:
@@ -918,15 +926,12 @@ namespace LiveryStudio
                     else if (maskMode >= MaskMode.Piece) ToggleSurface(normalised);
                     else
                     {
-                        // Brush, Erase and Magic paint the mask as strokes.
+                        // Brush, Erase and Magic paint the mask in strokes, through the same dabs.
                         BeginStroke();
                         stroking = true;
-                        if (maskMode == MaskMode.Magic)
-                        {
-                            magicColour = default(Color32);
-                            if (Raycast(ViewRay(normalised), out p)) magicColour = ShownOn(p.clone, p.view)[PixelAt(p, cw[p.view], ch[p.view])];
-                        }
-                        MaskAt(normalised, true);
+                        strokeAxis = Vector2.zero;
+                        shiftPending = false;
+                        StrokeAt(normalised, true);
                         lastScreen = mouse;
                     }
                     return;
@@ -954,12 +959,6 @@ namespace LiveryStudio
             }
             if (ToolMouseDrag(mouse, norm)) return;
             if (!stroking) return;
-            if (tool == Tool.Protect)
-            {
-                StrokeTo(lastScreen, mouse, view, false, MaskAt);
-                lastScreen = mouse;
-                return;
-            }
             Vector2 to = mouse;
             if (shiftPending)
             {
@@ -990,7 +989,7 @@ namespace LiveryStudio
             rowDrag = 0;
             polyDrag = -1;
             freeHeld = false;
-            if (stroking && (tool == Tool.Brush || tool == Tool.Eraser)) { if (tool == Tool.Brush) RememberColour(color); Touch(); }
+            if (stroking && tool == Tool.Brush) RememberColour(color);
             if (stroking && tool == Tool.Protect) maskSerial++;
             FinishDrag();
         }
@@ -1029,70 +1028,6 @@ namespace LiveryStudio
             if (CanStroke(p, first)) Dab(p, first);
             foreach (Pick q in new List<Pick>(SymmetryCopies(p)))
                 if (CanStroke(q, false)) Dab(q, false);
-        }
-
-        /// <summary>One mask dab at a view point, with its symmetry copies.</summary>
-        private void MaskAt(Vector2 normalised, bool first)
-        {
-            Pick p;
-            if (!Raycast(ViewRay(normalised), out p))
-            {
-                if (first) ClickedUnpainted(normalised);
-                return;
-            }
-            MaskBall(p);
-            foreach (Pick q in new List<Pick>(SymmetryCopies(p))) MaskBall(q);
-        }
-
-        /// <summary>
-        /// Masks (Brush, Magic) or unmasks (Erase) every painted pixel, in every view, that lies
-        /// within a ball of half the brush size round the pick, so the mask follows the surface round
-        /// edges. Magic takes only pixels close in colour to the one the stroke started on, within
-        /// the Match range. It writes through MaskToChange, so the open stroke can undo it.
-        /// </summary>
-        private void MaskBall(Pick p)
-        {
-            float radius = Mathf.Max(0.006f, size * 0.5f);
-            bool on = maskMode != MaskMode.Erase;
-            bool magic = maskMode == MaskMode.Magic;
-            for (int v = 0; v < 4; v++)
-            {
-                LiveryFrame f = frames[v];
-                int w = cw[v], h = ch[v];
-                Vector3 rel = p.point - f.centre;
-                float ux = (Vector3.Dot(rel, f.right) / f.width + 0.5f) * w;
-                float uy = (Vector3.Dot(rel, f.up) / f.height + 0.5f) * h;
-                float rx = radius / f.width * w, ry = radius / f.height * h;
-                int x0 = Mathf.Max(0, Mathf.FloorToInt(ux - rx)), x1 = Mathf.Min(w - 1, Mathf.CeilToInt(ux + rx));
-                int y0 = Mathf.Max(0, Mathf.FloorToInt(uy - ry)), y1 = Mathf.Min(h - 1, Mathf.CeilToInt(uy + ry));
-                if (x0 > x1 || y0 > y1) continue;
-                bool[] off = null;
-                int mx0 = int.MaxValue, my0 = int.MaxValue, mx1 = -1, my1 = -1;
-                for (int y = y0; y <= y1; y++)
-                    for (int x = x0; x <= x1; x++)
-                    {
-                        int i = y * w + x;
-                        if (owner[v][i] == 0 || (PixelWorld(v, x, y) - p.point).sqrMagnitude > radius * radius) continue;
-                        if (magic && !SameColour(cx[v][i], magicColour)) continue;
-                        if (off == null) off = MaskToChange(v);
-                        if (off[i] == on) continue;
-                        off[i] = on;
-                        mx0 = Mathf.Min(mx0, x); mx1 = Mathf.Max(mx1, x);
-                        my0 = Mathf.Min(my0, y); my1 = Mathf.Max(my1, y);
-                    }
-                if (mx1 >= 0) Mark(v, mx0, my0, mx1, my1);
-            }
-        }
-
-        /// <summary>
-        /// Whether a pixel matches the Magic mask's colour: unpainted matches unpainted, and painted
-        /// colours match within the Match range of distance in 0..255 RGB.
-        /// </summary>
-        private bool SameColour(Color32 c, Color32 start)
-        {
-            if (start.a == 0 || c.a == 0) return start.a == 0 && c.a == 0;
-            float dr = c.r - start.r, dg = c.g - start.g, db = c.b - start.b;
-            return dr * dr + dg * dg + db * db <= magicRange * magicRange;
         }
 
         /// <summary>
@@ -1147,7 +1082,6 @@ namespace LiveryStudio
             lastAreaFill = stroke;
             EndStroke();
             maskSerial++;
-            if (changed > 0) Touch();
             status = changed == 0 ? "Nothing to " + (clear ? "clear" : "mask") + " here."
                 : clear ? "Mask cleared from that section." : "Section masked. Shift+click adds more to it.";
         }
@@ -1223,7 +1157,6 @@ namespace LiveryStudio
             }
             EndStroke();
             RememberColour(color);
-            Touch();
             status = all ? "Filled the aircraft." : "Filled " + (ids.Count == 1 ? "the part." : ids.Count + " parts.");
         }
 
@@ -1288,7 +1221,6 @@ namespace LiveryStudio
             BeginStroke();
             foreach (PaintObject o in made) BakeObjectPixels(o);
             EndStroke();
-            Touch();
             status = made.Count == 1 ? "Stamped." : "Stamped " + made.Count + " times.";
         }
 
