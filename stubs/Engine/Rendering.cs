@@ -448,11 +448,12 @@ namespace UnityEngine
         public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
 
         /// <summary>Nothing is rendered: the target is cleared to the background colour (when the camera clears
-        /// colour at all).</summary>
+        /// colour at all), between the engine's pre-cull and post-render callbacks.</summary>
         public void Render()
         {
             onPreCull?.Invoke(this);
             if (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox) targetTexture?.Clear(backgroundColor);
+            onPostRender?.Invoke(this);
         }
 
         internal static void RunCameras()
