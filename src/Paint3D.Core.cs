@@ -666,10 +666,7 @@ namespace LiveryStudio
             }
             foreach (TuState state in s.tu)
             {
-                // The colours there now are read the way TuSet writes them, so the step can put them back.
-                MethodInfo get = state.module == null ? null
-                    : state.module.GetType().GetMethod("getSectionColors", BindingFlags.Public | BindingFlags.Instance);
-                Array live = get == null ? null : get.Invoke(state.module, new object[] { state.section }) as Array;
+                Array live = TuGet(state.module, state.section);
                 TuSet(state.module, state.section, state.colors);
                 if (live != null) state.colors = live;
             }
@@ -1127,7 +1124,6 @@ namespace LiveryStudio
                 if (all) parts.AddRange(partIndex);
                 else foreach (Pick spot in spots) if (!parts.Contains(spot.clone.part)) parts.Add(spot.clone.part);
                 TurdFill(parts);
-                Touch();
                 return;
             }
             if (!CanPaint()) return;
@@ -1140,12 +1136,14 @@ namespace LiveryStudio
             {
                 int w = cw[v], h = ch[v];
                 int x0 = w, y0 = h, x1 = -1, y1 = -1;
+                // Masked pixels keep what they have, as they do under the brush.
+                bool[] off = keepOff[v];
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
                     {
                         int i = y * w + x;
                         int who = owner[v][i];
-                        if (who == 0 || (!all && !ids.Contains(who))) continue;
+                        if (who == 0 || (!all && !ids.Contains(who)) || (off != null && off[i])) continue;
                         if (x1 < 0) Snapshot(v);
                         if (opacity >= 1f) px[v][i] = made;
                         else Blend(ref px[v][i], new Color32(made.r, made.g, made.b, 255), opacity);
@@ -1178,7 +1176,11 @@ namespace LiveryStudio
             string what = "#" + ColorUtility.ToHtmlStringRGB(picked);
             if (pickMaterial && MaterialShaders)
             {
-                PaintMat mat = mats[Mathf.Clamp(cmi[v][i], 0, mats.Count - 1)];
+                // The material beside the colour the clone shows: its part picture's, or the view's.
+                byte[] materials = cmi[v];
+                foreach (PartPicture picture in partPictures[v])
+                    if (picture.Users.Contains(p.clone)) { materials = picture.Materials; break; }
+                PaintMat mat = mats[Mathf.Clamp(materials[i], 0, mats.Count - 1)];
                 customMaterial = mat.spec >= 0f;
                 if (customMaterial)
                 {
