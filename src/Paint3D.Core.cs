@@ -620,7 +620,7 @@ namespace LiveryStudio
         /// layer's pixels back before the upper layer returns to the list. Each kind of content is
         /// exchanged in place: pixels and materials per layer and view, masks per view, the layer
         /// list, part colours, taken imported layers, objects, placements, camouflage, the masked
-        /// surfaces, the fit box and the line chain's end.
+        /// surfaces, the fit box and whether a line chain was open and where it went on from.
         /// </summary>
         private void Swap(Step s)
         {
@@ -716,6 +716,8 @@ namespace LiveryStudio
                 ConfigNode live = painter.CamoSettings;
                 painter.CamoSettings = s.camo;
                 s.camo = live;
+                // The card takes up the settings that are live again.
+                RecallCamo();
             }
             if (s.protection != null && painter != null)
             {
@@ -731,12 +733,13 @@ namespace LiveryStudio
                     s.fitBox[v] = live;
                 }
             }
-            if (s.hasChain)
-            {
-                Vector3 live = lineLastHit;
-                lineLastHit = s.chain;
-                s.chain = live;
-            }
+            // Whether a line chain was open and where it went on from, as BeginStroke recorded them.
+            bool chained = chainActive;
+            Vector3 chainEnd = lineLastHit;
+            chainActive = s.hasChain;
+            lineLastHit = s.chain;
+            s.hasChain = chained;
+            s.chain = chainEnd;
             if (underlay) RebuildUnderlay();
             for (int v = 0; v < 4; v++) if (touched[v]) MarkAll(v);
         }
