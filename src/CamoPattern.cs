@@ -172,15 +172,16 @@ namespace LiveryStudio
                     float block = size * 0.08f;
                     float bx = Mathf.Floor(x / block) * block, bz = Mathf.Floor(z / block) * block;
                     float n = 0.6f * Noise(bx, bz, size * 0.9f, 0) + 0.4f * Noise(bx, bz, size * 0.35f, 1);
-                    return Band((n - 0.5f) * 2.6f + 0.5f);
+                    return Band((n - 0.5f) * 2.6f + 0.5f, (Noise(bx, bz, size * 0.7f, 4) - 0.5f) * 2.6f + 0.5f);
                 }
                 case Style.Aggressor:
                 {
                     // Broad shapes with hard edges, their outlines bent by a second noise.
-                    float bend = size * 1.5f;
+                    float bend = size * 0.9f;
                     float wx = x + (Noise(x, z, size * 1.1f, 7) - 0.5f) * bend;
                     float wz = z + (Noise(x + 31.7f, z - 17.3f, size * 1.1f, 8) - 0.5f) * bend;
-                    return Band((Noise(wx, wz, size * 2.2f, 2) - 0.5f) * 3f + 0.5f);
+                    return Band((Noise(wx, wz, size * 1.4f, 2) - 0.5f) * 2.2f + 0.5f,
+                                (Noise(wx, wz, size * 1.8f, 9) - 0.5f) * 2.2f + 0.5f);
                 }
                 default:
                 {
@@ -198,15 +199,15 @@ namespace LiveryStudio
         }
 
         /// <summary>
-        /// A value 0..1 (clamped) to a colour: the lowest share is the base colour, the rest is
-        /// split evenly among the others. Density shrinks the base colour's share.
+        /// Two values 0..1 (clamped) to a colour: where t is in its lowest share the base colour
+        /// shows, elsewhere pick chooses among the others, so each has patches of its own rather
+        /// than rims round another's. Density shrinks the base colour's share.
         /// </summary>
-        private int Band(float t)
+        private int Band(float t, float pick)
         {
-            t = Mathf.Clamp01(t);
             float share = Mathf.Clamp((Shares ? 0.3f : 0.45f) / density, 0.1f, 0.85f);
-            if (t < share || colours < 2) return 0;
-            return Mathf.Min(colours - 1, 1 + (int)((t - share) / (1f - share) * (colours - 1)));
+            if (Mathf.Clamp01(t) < share || colours < 2) return 0;
+            return 1 + Mathf.Min(colours - 2, (int)(Mathf.Clamp01(pick) * (colours - 1)));
         }
 
         /// <summary>Smooth value noise 0..1 with features about `scale` metres apart.</summary>
