@@ -466,12 +466,21 @@ namespace LiveryStudio {
         private static readonly string[] MenuNames = { "File", "Edit", "View", "Craft", "Help" };
         private static readonly Color32 FillTint = new Color32(60, 220, 255, 255);
 
-        // ---- 5.1 State and shared fields (Paint3D.20 area; used across the studio) ----
+        // ------------------------------------------------------------------
+        // Studio state
+        // ------------------------------------------------------------------
+        /// <summary>
+        /// The preview camera and the target it renders into; SizeView keeps the target the size of
+        /// the view on screen.
+        /// </summary>
         private Camera cam;
         private RenderTexture rt;
         private string objectStatus;
         private PaintObject selected;
         private string group;
+        /// <summary>
+        /// Starts as Brush, the first tool, until a carry or the user picks another.
+        /// </summary>
         private Tool tool;
         private Widgets ui;
         private Vector3 target;
@@ -479,9 +488,15 @@ namespace LiveryStudio {
         private int importedLayers;
         private bool objectDrag;
         private bool partsBuilt;
+        /// <summary>
+        /// Made again by every OnGUI pass; null until the first pass, so the frame waits for it.
+        /// </summary>
         private StudioLayout layout;
         private string menu;
         private bool unsaved;
+        /// <summary>
+        /// Set once the scene is built and the carry applied; nothing is drawn or run before.
+        /// </summary>
         private bool ready;
         private bool gestureOpen;
         private PaintObject pointRender;
@@ -500,12 +515,22 @@ namespace LiveryStudio {
         private bool handleMoved;
         private bool baselineUnsaved;
         private bool movePending;
+        /// <summary>
+        /// The painter's state when the studio opened or last saved, which Discard returns to.
+        /// </summary>
         private LiveryPainter.State baseline;
         private bool missingNoticePending;
         private bool discarding;
         private bool applying;
+        /// <summary>
+        /// Static, so it outlives the studio that a livery switch destroys; the next opening applies
+        /// it and clears it.
+        /// </summary>
         private static Carry carry;
         private PaintObject pendingRender;
+        /// <summary>
+        /// A Shift stroke whose straight direction is still to be fixed by its first real move.
+        /// </summary>
         private bool shiftPending;
         private static bool? lmpChoice;
         private static bool? lmpLoaded;
@@ -513,6 +538,9 @@ namespace LiveryStudio {
         private float mirrorX;
         private bool glassMaskDone;
         private GameObject root;
+        /// <summary>
+        /// Set at the end of the build, so the craft is framed once the view has its real size.
+        /// </summary>
         private bool frameWhenSized;
         private Light lamp;
         private bool canopyFound;
@@ -525,12 +553,17 @@ namespace LiveryStudio {
         /// 28-pixel spacing of list rows.
         /// </summary>
         private const int CloneLayer = 28;
-        // ---- 5.4 Input dispatch, commands, top bar and menus (Paint3D.15/16) ----
+        // ------------------------------------------------------------------
+        // Camera drags and menus
+        // ------------------------------------------------------------------
         private bool orbiting;
         private bool panning;
         private float menuX;
         private float menuY;
         private float menuShortcuts;
+        /// <summary>
+        /// The first picture source left to the Sources menu; those before it have their own buttons.
+        /// </summary>
         private int sourcesInline;
         private Vector2 menuScroll;
         private const string SourcesMenu = "Sources";
@@ -731,21 +764,36 @@ namespace LiveryStudio {
         /// </summary>
         private const int PAL = 4;
         private const int MaxRepeatRows = 8;
-        // ---- 6.5 Layers (sheets), layer list, layer transform, part pictures (Paint3D.12/15) ----
+        // ------------------------------------------------------------------
+        // Layer list, layer move and renaming
+        // ------------------------------------------------------------------
+        /// <summary>The sheet a layer move started from, so the panel still names it if another becomes active.</summary>
         private Sheet xfAnchor;
-        private List<XfCanvas> xf = new List<XfCanvas>();
+        /// <summary>
+        /// The untouched copies of every painted view of the layers being moved. Null while no
+        /// move is open: setting it is what opens one.
+        /// </summary>
+        private List<XfCanvas> xf;
         private PaintObject renaming;
         private Sheet renamingSheet;
+        /// <summary>The point the moved layers turn and scale about, and how far they have moved.</summary>
         private Vector3 xfPivot;
         private Vector3 xfMove;
+        /// <summary>The live pixels lag the move and wait for RedrawTransform.</summary>
         private bool xfStale;
+        /// <summary>
+        /// The view and plane a drag of the move box was pressed in, the press itself and the
+        /// move, scale and turn it started from; each drag step is measured from these.
+        /// </summary>
         private int sheetView;
         private Vector3 sheetPress;
         private P2 sheetPressLocal;
         private Vector3 sheetStartMove;
         private float sheetStartScale;
         private float sheetStartTurn;
+        /// <summary>The rename field in top-level coordinates, so a click outside it ends the rename.</summary>
         private Rect renameArea;
+        /// <summary>The last row clicked and when, so a second click within 0.4 s renames.</summary>
         private Sheet lastSheetClicked;
         private float lastSheetClick;
         private PaintObject draggedLayer;
@@ -754,21 +802,36 @@ namespace LiveryStudio {
         private Vector2 layerScroll;
         private PaintObject lastLayerClicked;
         private float lastLayerClick;
-        // ---- 6.6 Imported livery groups, fit box, pins and matching (Paint3D.4/7/Overlay/Pins) — incl. type MatchMap ----
+
+        // ------------------------------------------------------------------
+        // Imported layer groups, fit box, pins and match points
+        // ------------------------------------------------------------------
         private bool fitPanel;
+        /// <summary>ApplyPins is running, and when it last ran and how long it took.</summary>
         private bool pinApplying;
         private float pinLast;
         private long lastPinMs;
         private bool pinning;
         private Pin pinPicked;
+        /// <summary>The fit flow opens on the next pass of the fit panel.</summary>
         private bool fitPending;
         private Vector2 fitScroll;
         private bool bothSides;
-        private Dictionary<int, Color32[]> fitBasePx = new Dictionary<int, Color32[]>();
-        private Dictionary<int, byte[]> fitBaseMi = new Dictionary<int, byte[]>();
+        /// <summary>
+        /// The sheets' pixels and materials when the whole-livery fit began, keyed sheet id * 4 +
+        /// view; null until the first fit drag captures them.
+        /// </summary>
+        private Dictionary<int, Color32[]> fitBasePx;
+        private Dictionary<int, byte[]> fitBaseMi;
         private bool matching;
+        /// <summary>The first point of a match pair still waiting for its second.</summary>
         private P2? pending;
+        /// <summary>Group edits pull warp points instead of the box.</summary>
         private bool warpMode;
+        /// <summary>
+        /// The view, press and starting turn, move and scale of a drag on a group's box, and
+        /// whether it has moved past SameSpot.
+        /// </summary>
         private int groupView;
         private bool groupMoved;
         private Vector3 groupPress;
@@ -776,6 +839,11 @@ namespace LiveryStudio {
         private float groupStartTurn;
         private Vector3 groupStartMove;
         private float groupStartScale;
+        /// <summary>
+        /// A drag of the fit box: the box it started from, the view and plane it was pressed in,
+        /// the group it acts on (null for the whole livery), the anchor and move it has made, and
+        /// whether a corner scales both directions alike.
+        /// </summary>
         private float[] fitDragBox;
         private bool fitDragged;
         private int fitDragView;
@@ -785,32 +853,50 @@ namespace LiveryStudio {
         private Vector3 fitDragPlane;
         private P2 fitPress;
         private bool fitDragAll;
+        /// <summary>
+        /// changeStamp when fitBasePx was taken. changeStamp follows every change, so another edit
+        /// since then makes the next fit capture the sheets afresh.
+        /// </summary>
         private int fitBaseStamp;
-        private int changeStamp;
+        private int changeStamp => changeSerial;
         private Vector3 fitShift;
         private Pin pinDrag;
         private bool pinMoved;
+        /// <summary>How far, in metres on a view's plane, a press must move before it counts as a drag.</summary>
         private const float SameSpot = 0.02f;
+        /// <summary>Points along each side of the warp grid pins pull, after 9 and 17 for smaller spans.</summary>
         private const int PinGrid = 33;
-        // ---- 6.7 Camouflage (Paint3D.3/Overlay/20) — incl. type CamoPattern ----
+
+        // ------------------------------------------------------------------
+        // Camouflage
+        // ------------------------------------------------------------------
+        /// <summary>The Patches style, shown as "Flow", is chosen.</summary>
         private bool camoFlow;
-        private List<CamoPattern.CamoShape> camoShapes = new List<CamoPattern.CamoShape>();
+        /// <summary>The splinter shapes in painting order; null for the other styles or before any are placed.</summary>
+        private List<CamoPattern.CamoShape> camoShapes;
+        /// <summary>Splinter as older liveries stored it, with no patch field.</summary>
         private bool camoLegacyPatches;
         private bool camoArctic;
+        /// <summary>PlaceKey and LookKey as the camouflage was last painted.</summary>
         private string camoPlaced;
         private bool camoWoodland;
         private bool camoAggressorBaseline;
+        /// <summary>The picked shape's turn as edited and as shown.</summary>
         private float pickTurn;
         private float shownTurn;
         private string camoLook;
+        /// <summary>The CAMO node last read or written, so RecallCamo reads each node once.</summary>
         private ConfigNode camoSeen;
         private CamoPattern camoPattern;
         private bool camoPressing;
+        /// <summary>Part ids of the fins, whose paint the pattern reads unfolded.</summary>
         private HashSet<int> camoFins = new HashSet<int>();
+        /// <summary>Where a shape was pressed, 0 to 1 across the view.</summary>
         private Vector2 camoPressed;
         private const float SplinterBaseScale = 0.8f;
         private const int FlowBaseSeed = 127;
         private const int SplinterBaseSeed = 1;
+        /// <summary>The camouflage layer's name and the card's title; saved liveries look for it by name.</summary>
         private const string CamoLayer = "Camouflage";
         private const string AggressorBaselineId = "aggressor-baseline";
         // ------------------------------------------------------------------
