@@ -25,7 +25,7 @@ static class Program
         ScreenMessages.Sink = s => Print("[screen] " + s);
         EngineLoop.OnException = e => Debug.LogException(e);
 
-        Game.Start(Path.Combine(Path.GetTempPath(), "liverystudio-example-game"));
+        Game.Start(Path.Combine(Path.GetTempPath(), "liverystudio-example-game-" + Environment.ProcessId));
 
         var input = args.Length > 0 ? File.ReadAllLines(args[0]) : ReadStdin();
         foreach (var raw in input)

@@ -1,7 +1,11 @@
 // The game and engine stand-ins keep one static world (objects, scenes, paths), so test classes
-// run one after another, and the game is started once, as the example starts it.
+// run one after another, and the game is started once, as the example starts it. The studio is
+// opened and closed the way a person does it: the launcher button, and File > Close studio.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using KSP.UI.Screens;
+using LiveryStudio;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -23,4 +27,43 @@ static class World
         Game.Start(Path.Combine(Path.GetTempPath(), "liverystudio-tests-" + System.Environment.ProcessId));
         StartLog = new List<string>(Log);
     }
+
+    /// <summary>The editor with that craft loaded and no studio open.</summary>
+    public static void Editor(string craft = Game.SampleCraft)
+    {
+        Start();
+        if (EditorLogic.fetch == null) { EditorDriver.StartAndLoadVessel(Game.CraftPath(craft), EditorFacility.SPH); Game.Frames(3); }
+        CloseStudio();
+        EditorLogic.LoadShipFromFile(Game.CraftPath(craft));
+        Game.Frames(3);
+        Log.Clear();
+    }
+
+    /// <summary>Opens the 3D studio from the launcher button on the craft, and waits until it shows.</summary>
+    public static Paint3D OpenStudio(string craft = Game.SampleCraft)
+    {
+        Editor(craft);
+        var button = ApplicationLauncher.Instance.Buttons[0];
+        if (button.IsOn) button.SetFalse(true);
+        Game.Launcher(1);
+        for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
+        Game.Frames(2);
+        if (Shows("Close guide")) Click("Close guide");
+        return Paint3D.Instance;
+    }
+
+    /// <summary>File > Close studio, discarding what is unsaved.</summary>
+    public static void CloseStudio()
+    {
+        if (Paint3D.Instance == null) return;
+        Game.Frames(1);
+        if (Shows("Close guide")) Click("Close guide");
+        Click("File");
+        Click("Close studio");
+        if (Shows("Discard")) Click("Discard");
+        for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
+    }
+
+    public static bool Shows(string text) => GUIRecord.Last.Any(c => c.Text == text);
+    public static void Click(string text) => Game.Click(Game.Find(text));
 }
