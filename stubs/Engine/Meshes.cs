@@ -187,6 +187,14 @@ namespace UnityEngine
 
         internal Vector3[] RawVertices => verts;
         internal IEnumerable<int> AllIndices => subs.SelectMany(s => s);
+        /// <summary>The index arrays of the sub-meshes as they are now (setters replace them, never change them).</summary>
+        internal int[][] RawSubMeshes => subs.ToArray();
+        internal bool SameSubMeshes(int[][] seen)
+        {
+            if (seen.Length != subs.Count) return false;
+            for (int i = 0; i < seen.Length; i++) if (seen[i] != subs[i]) return false;
+            return true;
+        }
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
@@ -305,6 +313,22 @@ namespace UnityEngine
             base.CopyState(from, map);
             sharedMesh = ((MeshCollider)from).sharedMesh; convex = ((MeshCollider)from).convex;
         }
+
+        // The world-space triangles and their box, kept between ray casts while the mesh data and the pose are the same.
+        Mesh castMesh; Vector3[] castSource; int[][] castSubs; Matrix4x4 castPose;
+        internal Vector3[] CastVertices; internal int[] CastTriangles; internal Bounds CastBox;
+
+        internal void PrepareCast()
+        {
+            var mx = transform.localToWorldMatrix;
+            if (castMesh == sharedMesh && castSource == sharedMesh.RawVertices && castPose == mx && sharedMesh.SameSubMeshes(castSubs)) return;
+            var subs = sharedMesh.RawSubMeshes;
+            castMesh = sharedMesh; castSource = sharedMesh.RawVertices; castSubs = subs; castPose = mx;
+            CastVertices = castSource.Select(v => mx.MultiplyPoint3x4(v)).ToArray();
+            CastTriangles = subs.SelectMany(t => t).ToArray();
+            CastBox = new Bounds(CastVertices.Length > 0 ? CastVertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var w in CastVertices) CastBox.Encapsulate(w);
+        }
         public override Bounds bounds
         {
             get
@@ -371,12 +395,11 @@ namespace UnityEngine
                 if (!mc.enabled || mc.sharedMesh == null || !mc.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << mc.gameObject.layer)) == 0) continue;
                 if (mc.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
-                var mx = mc.transform.localToWorldMatrix;
-                var v = mc.sharedMesh.RawVertices;
-                var w = new Vector3[v.Length];
-                for (int i = 0; i < v.Length; i++) w[i] = mx.MultiplyPoint3x4(v[i]);
-                var tris = mc.sharedMesh.triangles;
+                mc.PrepareCast();
+                var w = mc.CastVertices;
+                var tris = mc.CastTriangles;
                 float best = maxDistance;
+                if (!Reaches(ray, mc.CastBox, best)) continue;
                 RaycastHit? found = null;
                 for (int t = 0; t + 2 < tris.Length; t += 3)
                 {
@@ -393,6 +416,24 @@ namespace UnityEngine
                 if (found.HasValue) hits.Add(found.Value);
             }
             return hits;
+        }
+
+        // Slab test: can the ray meet the box within the distance?
+        public static double FindT, PrepT, TriT; public static long Preps, Tests; public static long Rays, Cols;
+        static bool Reaches(Ray r, Bounds box, float maxDistance)
+        {
+            float near = 0, far = maxDistance;
+            Vector3 lo = box.min, hi = box.max;
+            for (int a = 0; a < 3; a++)
+            {
+                float o = r.origin[a], d = r.direction[a];
+                if (Math.Abs(d) < 1e-12f) { if (o < lo[a] - 1e-4f || o > hi[a] + 1e-4f) return false; continue; }
+                float t1 = (lo[a] - 1e-4f - o) / d, t2 = (hi[a] + 1e-4f - o) / d;
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                near = Math.Max(near, t1); far = Math.Min(far, t2);
+                if (near > far) return false;
+            }
+            return true;
         }
 
         // Moller-Trumbore; a front face winds clockwise seen from the ray's side.

@@ -84,7 +84,7 @@ namespace UnityEngine
         /// objects such as prefabs, no assets).</summary>
         public static Object[] FindObjectsOfType(Type type) =>
             EngineLoop.AllObjects().Where(o => type.IsInstanceOfType(o)).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllOf<T>();
         public static T FindObjectOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().FirstOrDefault();
 
         internal virtual void OnDestroyed() { }
@@ -357,6 +357,19 @@ namespace UnityEngine
                 yield return g;
                 foreach (var c in g.components.ToArray()) if (!c.destroyed) yield return c;
             }
+        }
+
+        /// <summary>AllObjects of one type, gathered in one pass (nothing runs meanwhile, so no copies are needed).</summary>
+        internal static T[] AllOf<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (var g in objects)
+            {
+                if (g.destroyed || !g.activeInHierarchy) continue;
+                if (g is T self) found.Add(self);
+                foreach (var c in g.components) if (!c.destroyed && c is T t) found.Add(t);
+            }
+            return found.ToArray();
         }
 
         public static IEnumerable<GameObject> Roots => objects.Where(g => !g.destroyed && g.transform.parent == null).ToArray();
