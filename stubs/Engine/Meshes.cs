@@ -419,7 +419,6 @@ namespace UnityEngine
         }
 
         // Slab test: can the ray meet the box within the distance?
-        public static double FindT, PrepT, TriT; public static long Preps, Tests; public static long Rays, Cols;
         static bool Reaches(Ray r, Bounds box, float maxDistance)
         {
             float near = 0, far = maxDistance;
