@@ -916,7 +916,8 @@ namespace LiveryStudio
                 ownReload = false;
                 ResetColourMemory();
                 for (var i = 0; i < 4; i++) if (backgrounds[i] != null) { UnityEngine.Object.Destroy(backgrounds[i]); backgrounds[i] = null; }
-                status += " Save the craft to keep it.";
+                // An apply's notice already ends with the reminder.
+                if (!status.EndsWith(" Save the craft to keep it.", StringComparison.Ordinal)) status += " Save the craft to keep it.";
             }
             // Input.mousePosition counts y from the bottom of the screen and GUI rectangles from
             // the top, hence Screen.height minus y.
