@@ -427,6 +427,7 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.Advance(SecondsPerFrame);
+            Graphics.Drawn.Clear();
             foreach (var b in Live())
                 if (!b.started && !b.destroyed) { b.started = true; Send(b, "Start"); }
             foreach (var b in Live()) if (b.started) Send(b, "Update");

@@ -467,12 +467,19 @@ namespace UnityEngine
         }
     }
 
+    public struct DrawnMesh { public Mesh Mesh; public Matrix4x4 Matrix; public Material Material; public Camera Camera; }
+
     public static class Graphics
     {
-        /// <summary>Draws nothing: the stand-in has no renderer.</summary>
+        /// <summary>What DrawMesh was asked to draw in the current (or, between frames, the last) frame; the camera is null
+        /// for every camera.</summary>
+        public static readonly List<DrawnMesh> Drawn = new List<DrawnMesh>();
+
+        /// <summary>Draws nothing (the stand-in has no renderer) but notes the call in Drawn.</summary>
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
-            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) =>
+            Drawn.Add(new DrawnMesh { Mesh = mesh, Matrix = matrix, Material = material, Camera = camera });
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) => DrawMesh(mesh, matrix, material, layer, null, 0, null, false, true);
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (source is Texture2D t && dest != null && t.width == dest.width && t.height == dest.height)
