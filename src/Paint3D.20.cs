@@ -658,7 +658,11 @@ namespace LiveryStudio {
         /// within magicRange of it.
         /// </summary>
         private Color32 magicColour;
-        private const string PieceTip = "Pieces are cut from each view and stuck onto the parts.";
+        /// <summary>
+        /// The hint under the piece count where material shaders are present: part fills then
+        /// recolour the parts themselves.
+        /// </summary>
+        private const string PieceTip = "Part fills recolour the parts themselves and add no pieces.";
         // ------------------------------------------------------------------
         // Paint objects: repeat rows, free shapes, corner edits, handles, wraps
         // ------------------------------------------------------------------
