@@ -441,7 +441,7 @@ public class KSPTextureSwitch : PartModule
     public string[] getSectionNames() => new[] { sectionName };
 
     /// <summary>The three channels (main, second, detail), kept in persistentData as
-    /// "r,g,b,a,specular,metallic,detail" per channel joined by ';'; white where none is kept.</summary>
+    /// "r,g,b,specular,metallic,detail" per channel joined by ';', as the crafts hold them; white where none is kept.</summary>
     public RecoloringData[] getSectionColors(string name)
     {
         var colours = new RecoloringData[3];
@@ -450,8 +450,8 @@ public class KSPTextureSwitch : PartModule
         {
             float[] f = c < kept.Length ? kept[c].Split(',').Select(v => float.TryParse(v, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float x) ? x : float.NaN).ToArray() : new float[0];
-            colours[c] = f.Length == 7 && !f.Any(float.IsNaN)
-                ? new RecoloringData { color = new Color(f[0], f[1], f[2], f[3]), specular = f[4], metallic = f[5], detail = f[6] }
+            colours[c] = f.Length == 6 && !f.Any(float.IsNaN)
+                ? new RecoloringData { color = new Color(f[0], f[1], f[2], 1f), specular = f[3], metallic = f[4], detail = f[5] }
                 : new RecoloringData { color = Color.white, detail = 1f };
         }
         return colours;
@@ -459,7 +459,7 @@ public class KSPTextureSwitch : PartModule
 
     public void setSectionColors(string name, RecoloringData[] colors)
     {
-        persistentData = string.Join(";", colors.Select(d => string.Join(",", new[] { d.color.r, d.color.g, d.color.b, d.color.a,
+        persistentData = string.Join(";", colors.Select(d => string.Join(",", new[] { d.color.r, d.color.g, d.color.b,
             d.specular, d.metallic, d.detail }.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)))));
     }
 }
