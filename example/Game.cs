@@ -97,12 +97,13 @@ public static class Game
         Frames(2);
     }
 
-    public static void Drag(Vector2 from, Vector2 to)
+    /// <summary>Drags with a mouse button (0 left, 1 right, 2 middle) from one point to another.</summary>
+    public static void Drag(Vector2 from, Vector2 to, int button = 0)
     {
         Point(from);
         EngineLoop.Frame();
-        Input.SetMouseButton(0, true);
-        GUIPass.Queue(GUIPass.Mouse(EventType.MouseDown, from, 0, Vector2.zero));
+        Input.SetMouseButton(button, true);
+        GUIPass.Queue(GUIPass.Mouse(EventType.MouseDown, from, button, Vector2.zero));
         EngineLoop.Frame();
         const int steps = 8;
         Vector2 last = from;
@@ -110,12 +111,12 @@ public static class Game
         {
             Vector2 p = Vector2.Lerp(from, to, i / (float)steps);
             Point(p);
-            GUIPass.Queue(GUIPass.Mouse(EventType.MouseDrag, p, 0, p - last));
+            GUIPass.Queue(GUIPass.Mouse(EventType.MouseDrag, p, button, p - last));
             last = p;
             EngineLoop.Frame();
         }
-        Input.SetMouseButton(0, false);
-        GUIPass.Queue(GUIPass.Mouse(EventType.MouseUp, to, 0, Vector2.zero));
+        Input.SetMouseButton(button, false);
+        GUIPass.Queue(GUIPass.Mouse(EventType.MouseUp, to, button, Vector2.zero));
         Frames(2);
     }
 

@@ -61,7 +61,7 @@ static class Program
                 else Game.Click(Game.Find(rest), 0);
                 break;
             case "rclick": Game.Click(new Vector2(F(w[1]), F(w[2])), 1); break;
-            case "drag": Game.Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4]))); break;
+            case "drag": Game.Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4])), w.Length > 5 ? int.Parse(w[5]) : 0); break;
             case "key": Game.Key(rest); break;
             case "type": Game.Type(rest); break;
             case "wheel": Game.Wheel(new Vector2(F(w[1]), F(w[2])), F(w[3])); break;
