@@ -475,7 +475,8 @@ namespace LiveryStudio {
         /// </summary>
         private Camera cam;
         private RenderTexture rt;
-        private string objectStatus;
+        /// <summary>What an object or tool operation has to say (a band or gradient applied, a picture refused); it is shown in the status line.</summary>
+        private string objectStatus { get { return status; } set { status = value; } }
         private PaintObject selected;
         private string group;
         /// <summary>
