@@ -812,8 +812,9 @@ namespace LiveryStudio
                     }
                     if (panning && e.button == 2)
                     {
-                        // One screen unit moves the target by what it spans at the target's distance.
-                        float perUnit = 2f * dist * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Max(1f, view.height);
+                        // One screen pixel moves the target by what it spans at the target's distance:
+                        // the drag's delta is in screen pixels, the view in layout units.
+                        float perUnit = 2f * dist * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Max(1f, view.height * layout.Scale);
                         target += (-cam.transform.right * e.delta.x + cam.transform.up * e.delta.y) * perUnit;
                         UpdateCamera();
                         e.Use();
