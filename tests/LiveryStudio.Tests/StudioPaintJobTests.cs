@@ -241,15 +241,8 @@ public class StudioPaintJobTests
     }
 
     [Fact]
-    public void Closing_WithoutChanges_DoesNotAsk_EscapeCancelsTheQuestion_AndKeptWorkOpensAgain()
+    public void KeptWork_GoesToThePainter_AndOpensAgainStillUnsaved_AndEscapeCancelsTheQuestion()
     {
-        World.OpenStudio();
-        World.Click("File");
-        World.Click("Close studio");
-        Game.Frames(6);
-        Assert.Null(Paint3D.Instance);
-        Assert.False(InputLockManager.lockStack.ContainsKey("LiveryStudio"));
-
         Studio();
         Game.Drag(Wing(-3.2f, 0.3f), Wing(-1f, 0.3f));
         World.Click("File");
@@ -264,14 +257,18 @@ public class StudioPaintJobTests
             Assert.True(World.Shows("Changes kept for this session. Apply or save to make them permanent."));
 
             // Opened again on the same craft, the kept paint is there to pick up with the eyedropper.
-            Studio();
+            World.OpenStudio();
             Assert.Contains(World.Log, l => l.Contains("3D paint layers read into"));
+            Game.Key("1");
             Game.Key("z");
             Assert.True(World.Shows("141F5C"));
             Game.Key("i");
             Game.Click(Wing(-2.1f, 0.3f));
             Assert.True(World.Shows("D61717"));
-            World.CloseStudio();
+            // The work is still unsaved, so the close button asks again.
+            Game.Click(new Vector2(1583, 16));
+            Assert.True(World.Shows("Close Livery Studio?"));
+            World.Click("Discard");
         }
         finally { ForgetKeptWork(); }
     }
@@ -610,5 +607,219 @@ public class StudioPaintJobTests
                 AssertNear(Red, kept[v].At(new Vector3(0.62f, 0f, 0.75f)));
         }
         finally { ForgetKeptWork(); }
+    }
+
+    // ------------------------------------------------------------------
+    // Job 23: undo, shortcuts, menus, views, lighting, interface size, guide, list, report
+    // ------------------------------------------------------------------
+
+    /// <summary>The options bar's caption: the name of the tool in hand.</summary>
+    static string Caption => GUIRecord.Last.Last(c => c.Kind == "label" && c.Rect.x < 20 && c.Rect.y > 30 && c.Rect.y < 60).Text;
+
+    static Vector3 Looking => StudioCamera.transform.forward;
+
+    static void AssertDirection(Vector3 want, Vector3 got) => Assert.True(Vector3.Angle(want, got) < 6f, "looking " + got + ", not " + want);
+
+    [Fact]
+    public void Shortcuts_SwitchToolsAndViews_AndTheHelpMenuShowsTheGuideTheShortcutListAndTheReport()
+    {
+        World.OpenStudio();
+        var tools = new[] { ("v", "Move"), ("e", "Eraser"), ("g", "Fill"), ("i", "Eyedropper"), ("u", "Shape"), ("shift+u", "Line"),
+                            ("t", "Text"), ("p", "Image"), ("shift+p", "Stamp"), ("k", "Mask"), ("l", "Free-form"), ("b", "Brush") };
+        foreach (var (key, caption) in tools)
+        {
+            Game.Key(key);
+            Assert.Equal(caption, Caption);
+        }
+        Game.Key("shift+g");
+        Assert.True(Caption == "Fill" && World.Shows("Linear") && World.Shows("Radial"));
+        Game.Key("b");
+        Game.Key("RightBracket");
+        Assert.True(World.Shows("Brush 0.30 m"));
+        Game.Key("LeftBracket");
+        Assert.True(World.Shows("Brush 0.25 m"));
+        Game.Key("z");
+        Assert.True(World.Shows("141F5C"));
+        Game.Key("x");
+        Assert.True(World.Shows("Off"));
+        Game.Key("x");
+        Assert.True(World.Shows("Mirror"));
+
+        Game.Key("1");
+        AssertDirection(Vector3.down, Looking);
+        Game.Key("2");
+        AssertDirection(Vector3.right, Looking);
+        Game.Key("3");
+        AssertDirection(Vector3.left, Looking);
+        Game.Key("5");
+        AssertDirection(Vector3.up, Looking);
+        Game.Key("4");
+        Assert.True(Looking.y < -0.2f && Looking.x > 0.2f && Looking.z > 0.2f);
+
+        // The shortcut list names every binding; Escape closes it.
+        Game.Key("F1");
+        Assert.True(World.Shows("Keyboard shortcuts"));
+        foreach (var b in Shortcuts.All) Assert.True(World.Shows(b.Label), b.Label);
+        Game.Key("Escape");
+        Assert.False(World.Shows("Keyboard shortcuts"));
+        Game.Key("ctrl+shift+s");
+        Assert.True(World.Shows("Save livery as"));
+        Game.Key("Escape");
+        Game.Key("ctrl+o");
+        Assert.True(World.Shows("Livery explorer"));
+        Game.Key("Escape");
+        Assert.False(World.Shows("Livery explorer"));
+
+        World.Click("Help");
+        World.Click("Getting started guide");
+        Assert.True(World.Shows("Page 1 of 5"));
+        for (int page = 2; page <= 5; page++) { World.Click("Next"); Assert.True(World.Shows("Page " + page + " of 5")); }
+        World.Click("Back");
+        Assert.True(World.Shows("Page 4 of 5"));
+        World.Click("Close guide");
+        Assert.False(World.Shows("Page 4 of 5"));
+        World.Click("Help");
+        World.Click("Keyboard shortcuts");
+        Assert.True(World.Shows("Keyboard shortcuts") && World.Shows("Shortcut list"));
+        World.Click("Close");
+        World.Log.Clear();
+        World.Click("Help");
+        World.Click("Write diagnostic report to KSP.log");
+        Assert.Contains(World.Log, l => l.StartsWith("[Studio] report: screen 1600x900") && l.Contains("tool Brush size 0.25 mirror True") && l.Contains("parts 6"));
+        World.CloseStudio();
+    }
+
+    [Fact]
+    public void UndoAndRedo_WorkFromKeysButtonsAndTheEditMenu_AndANewStrokeDropsWhatCouldBeRedone()
+    {
+        Studio();
+        Vector2[] at = { Wing(-3.2f, 0.3f), Wing(-1f, 0.3f), Wing(-3.2f, -0.5f), Wing(-1f, -0.5f), Wing(1f, 0f), Wing(3f, 0f) };
+        var first = Track(at[0], at[1]);
+        var second = Track(at[2], at[3]);
+        var third = Track(at[4], at[5]);
+        Game.Drag(at[0], at[1]);
+        Game.Drag(at[2], at[3]);
+        Game.Key("ctrl+z");
+        Game.Key("ctrl+shift+z");
+        Assert.Equal("Redone.", Status);
+        World.Click("Undo");
+        World.Click("Edit");
+        World.Click("Undo");
+        Game.Key("ctrl+z");
+        Assert.Equal("Nothing to undo.", Status);
+        World.Click("Redo");
+        Game.Drag(at[4], at[5]);
+        Game.Key("ctrl+y");
+        Assert.Equal("Nothing to redo.", Status);
+        World.Click("Edit");
+        World.Click("Undo");
+        World.Click("Edit");
+        World.Click("Redo");
+        try
+        {
+            var top = KeepAndClose()[0];
+            Assert.All(first.Concat(third), p => Assert.Equal(Red, top.At(p)));
+            Assert.All(second, p => Assert.Equal(0, top.At(p).a));
+        }
+        finally { ForgetKeptWork(); }
+    }
+
+    [Fact]
+    public void TheViewButtons_Orbit_Pan_Zoom_AndFraming_MoveTheCameraAndPaintNothing()
+    {
+        World.OpenStudio();
+        foreach (var (button, item, look) in new[] { ("Top", "Top", Vector3.down), ("Left", "Left side", Vector3.right),
+                                                     ("Right", "Right side", Vector3.left), ("Under", "Under", Vector3.up) })
+        {
+            World.Click("4");
+            World.Click(button);
+            AssertDirection(look, Looking);
+            World.Click("3/4");
+            World.Click("View");
+            World.Click(item);
+            AssertDirection(look, Looking);
+        }
+        World.Click("3/4");
+        Vector3 before = Looking;
+        Game.Drag(new Vector2(600, 470), new Vector2(700, 470), 1);
+        Assert.InRange(Vector3.Angle(before, Looking), 30f, 50f);
+        Assert.Equal(before.y, Looking.y, 3);
+        // The craft's middle, where the camera aims, follows a middle-button drag.
+        var parts = EditorLogic.fetch.ship.parts.SelectMany(p => p.FindModelComponents<MeshRenderer>()).Select(m => m.bounds).ToList();
+        Bounds all = parts[0];
+        foreach (var b in parts) all.Encapsulate(b);
+        Vector2 seen = OnScreen(all.center);
+        Game.Drag(new Vector2(600, 470), new Vector2(650, 440), 2);
+        Assert.True((OnScreen(all.center) - seen - new Vector2(50, -30)).magnitude < 3f, "panned from " + seen + " to " + OnScreen(all.center));
+        float far = (StudioCamera.transform.position - SceneOffset()).magnitude;
+        Game.Wheel(new Vector2(600, 470), 1);
+        Assert.True((StudioCamera.transform.position - SceneOffset()).magnitude > far);
+
+        // F frames the whole aircraft from where the camera looks.
+        Game.Key("f");
+        var r = ViewOnScreen();
+        foreach (var b in parts)
+            for (int corner = 0; corner < 8; corner++)
+            {
+                var p = OnScreen(b.center + Vector3.Scale(b.extents, new Vector3(corner & 1, (corner >> 1) & 1, (corner >> 2) & 1) * 2f - Vector3.one));
+                Assert.True(r.Contains(p), b + " outside the view at " + p);
+            }
+        // Looking round changes nothing: the studio closes without asking.
+        World.Click("File");
+        World.Click("Close studio");
+        Assert.False(World.Shows("Close Livery Studio?"));
+    }
+
+    [Fact]
+    public void InterfaceSize_AndLighting_ComeFromKeysWheelAndViewMenu_AndStayForTheNextOpening()
+    {
+        World.OpenStudio();
+        try
+        {
+            float height = GUIRecord.Last.Last(c => c.Text == "File").Rect.height;
+            Game.Key("ctrl+Equals");
+            Assert.Equal("Interface size 110 %.", Status);
+            Assert.Equal(height * 1.1f, GUIRecord.Last.Last(c => c.Text == "File").Rect.height, 1);
+            Game.Key("ctrl+Minus");
+            Game.Key("ctrl+Minus");
+            Assert.Equal("Interface size 90 %.", Status);
+            Input.SetKey(KeyCode.LeftControl, true);
+            Game.Wheel(new Vector2(600, 470), -1);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Assert.Equal("Interface size 100 %.", Status);
+            Game.Key("ctrl+KeypadPlus");
+            Assert.Equal("Interface size 110 %.", Status);
+            Game.Key("ctrl+0");
+            Assert.Equal("Interface size 100 %.", Status);
+            World.Click("View");
+            World.Click("100 %");
+            for (int i = 0; i < 6; i++) Game.Key("Backspace");
+            Game.Type("120");
+            Game.Key("Return");
+            Game.Frames(2);
+            Assert.Equal("Interface size 120 %.", Status);
+            Game.Key("Escape");
+
+            // Flat lighting shines along the view; soft lighting from above and to the side.
+            var lamp = UnityEngine.Object.FindObjectsOfType<Light>().Single(l => l.name == "Paint3DLight");
+            Assert.True(Quaternion.Angle(lamp.transform.rotation, StudioCamera.transform.rotation) < 0.5f);
+            World.Click("View");
+            World.Click("Soft lighting (material preview)");
+            Game.Frames(1);
+            Assert.True(Quaternion.Angle(lamp.transform.rotation, StudioCamera.transform.rotation) > 20f);
+
+            World.CloseStudio();
+            World.OpenStudio();
+            Assert.Equal(height * 1.2f, GUIRecord.Last.Last(c => c.Text == "File").Rect.height, 1);
+            lamp = UnityEngine.Object.FindObjectsOfType<Light>().Single(l => l.name == "Paint3DLight");
+            Assert.True(Quaternion.Angle(lamp.transform.rotation, StudioCamera.transform.rotation) > 20f);
+        }
+        finally
+        {
+            Game.Key("ctrl+0");
+            World.Click("View");
+            World.Click("Flat lighting (true paint colours)");
+            World.CloseStudio();
+        }
     }
 }
