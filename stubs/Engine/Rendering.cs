@@ -347,7 +347,50 @@ namespace UnityEngine
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; set; } = 13;
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new string[0];
+        /// <summary>The family names of the fonts in the computer's font folders, each once, read from the files' name tables.</summary>
+        public static string[] GetOSInstalledFontNames()
+        {
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var folders = new[] { Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "/usr/share/fonts", "/usr/local/share/fonts",
+                "/Library/Fonts", "/System/Library/Fonts", Path.Combine(home, ".fonts"), Path.Combine(home, ".local/share/fonts") };
+            var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var folder in folders.Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f)).Distinct())
+                foreach (var file in Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories))
+                {
+                    string ext = Path.GetExtension(file).ToLowerInvariant();
+                    string family = ext == ".ttf" || ext == ".otf" ? FamilyName(file) : null;
+                    if (!string.IsNullOrEmpty(family)) names.Add(family);
+                }
+            return names.ToArray();
+        }
+
+        // Name id 1 of the font's name table, a Windows US English string first.
+        static string FamilyName(string file)
+        {
+            try
+            {
+                byte[] d = File.ReadAllBytes(file);
+                int U16(int o) => d[o] << 8 | d[o + 1];
+                for (int t = 0, count = U16(4); t < count; t++)
+                {
+                    int r = 12 + t * 16;
+                    if (System.Text.Encoding.ASCII.GetString(d, r, 4) != "name") continue;
+                    int table = U16(r + 8) << 16 | U16(r + 10), strings = table + U16(table + 4);
+                    string found = null;
+                    for (int i = 0, n = U16(table + 2); i < n; i++)
+                    {
+                        int e = table + 6 + i * 12, platform = U16(e), language = U16(e + 4);
+                        if (U16(e + 6) != 1) continue;
+                        int length = U16(e + 8), at = strings + U16(e + 10);
+                        string s = (platform == 1 ? System.Text.Encoding.ASCII.GetString(d, at, length) : System.Text.Encoding.BigEndianUnicode.GetString(d, at, length)).Trim();
+                        if (s.Length > 0 && (found == null || platform == 3 && language == 0x0409)) found = s;
+                    }
+                    return found;
+                }
+            }
+            catch (Exception) { }
+            return null;
+        }
     }
 
     public sealed class Camera : Behaviour
