@@ -881,8 +881,24 @@ namespace UnityEngine
         public static Event Mouse(EventType type, Vector2 screen, int button, Vector2 delta) => new Event
         {
             type = type, rawType = type, screenPosition = screen, button = button, delta = delta,
-            clickCount = type == EventType.MouseDown || type == EventType.MouseUp ? 1 : 0, modifiers = HeldModifiers()
+            clickCount = ClickCount(type, screen, button), modifiers = HeldModifiers()
         };
+
+        static int clicks, lastButton = -1;
+        static float lastPress = -1f;
+        static Vector2 lastAt;
+
+        /// <summary>A press within half a second of the last one, on the same spot with the same button, counts on
+        /// from it, as the engine counts double clicks; a release carries the count of its press.</summary>
+        static int ClickCount(EventType type, Vector2 at, int button)
+        {
+            if (type == EventType.MouseUp) return Math.Max(1, clicks);
+            if (type != EventType.MouseDown) return 0;
+            float now = Time.realtimeSinceStartup;
+            clicks = button == lastButton && now - lastPress < 0.5f && (at - lastAt).magnitude < 4f ? clicks + 1 : 1;
+            lastPress = now; lastAt = at; lastButton = button;
+            return clicks;
+        }
         /// <summary>A key event; typed text comes as key events carrying a character.</summary>
         public static Event Key(EventType type, KeyCode key, char character, EventModifiers modifiers) => new Event
         {
