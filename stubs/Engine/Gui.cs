@@ -888,13 +888,13 @@ namespace UnityEngine
         static float lastPress = -1f;
         static Vector2 lastAt;
 
-        /// <summary>A press within half a second of the last one, on the same spot with the same button, counts on
-        /// from it, as the engine counts double clicks; a release carries the count of its press.</summary>
+        /// <summary>A press within half a second of the last one (on the frames' clock), on the same spot with the
+        /// same button, counts on from it, as the engine counts double clicks; a release carries the count of its press.</summary>
         static int ClickCount(EventType type, Vector2 at, int button)
         {
             if (type == EventType.MouseUp) return Math.Max(1, clicks);
             if (type != EventType.MouseDown) return 0;
-            float now = Time.realtimeSinceStartup;
+            float now = Time.unscaledTime;
             clicks = button == lastButton && now - lastPress < 0.5f && (at - lastAt).magnitude < 4f ? clicks + 1 : 1;
             lastPress = now; lastAt = at; lastButton = button;
             return clicks;

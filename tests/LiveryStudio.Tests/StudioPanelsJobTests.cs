@@ -94,10 +94,14 @@ public class StudioPanelsJobTests
 
         World.Click("Reset warp");
         World.Click("Reset layer");
-        Assert.True(World.Shows("Stripe"));
+        // The eye left of the group's row in Layers hides it, for applying too.
+        Vector2 eye = GUIRecord.Last.Last(c => c.Text == "Stripe").Rect.position + new Vector2(-16, 10);
+        Game.Click(eye);
         Save("Group moves");
         layer = Layers(path).Single(l => l.GetValue("name") == "Stripe");
         Assert.False(layer.HasValue("placeMove"));
+        Assert.Equal("False", layer.GetValue("visible"));
+        Game.Click(eye);
 
         World.Click("Convert to paint");
         Assert.False(World.Shows("Loaded livery (1 layers)"));
