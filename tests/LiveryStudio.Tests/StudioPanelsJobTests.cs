@@ -4,8 +4,8 @@
  * picture browser, fonts and the colour and material panels (26), and picture sources other
  * plug-ins add through StudioApi (27); then the maps and rules those rest on. Liveries with flat
  * layers are written the way LiveryPainter saves them, with the view frames of the craft they
- * were made on. Every point clicked on the aircraft is in the studio's top view of the example
- * plane (or the longer plane), where the fuselage runs down the middle of the view.
+ * were made on. The points clicked on the aircraft are where the example plane (or the longer
+ * one) shows its fuselage or wing, in the studio's first view or its top view.
  */
 using System;
 using System.Collections.Generic;
@@ -419,7 +419,7 @@ public class StudioPanelsJobTests
     // ---- the maps fitting rests on ----
 
     [Fact]
-    public void MatchPoints_LandExactly_PinsLeaveFarPaint_AndAMirroringMatchIsRefused()
+    public void MatchPointsLandExactly_PinsLeaveFarPaint_AMirroringMatchIsRefused_AndAWarpMovesOnlyInsideItsBox()
     {
         var from = new[] { new P2(-2, 0), new P2(2, 0.2f), new P2(0, 1.5f) };
         var to = new[] { new P2(-3, 0.1f), new P2(3.2f, 0), new P2(0.3f, 2f) };
