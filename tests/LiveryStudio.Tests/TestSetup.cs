@@ -26,6 +26,7 @@ static class World
         ScreenMessages.Sink = s => Log.Add("[screen] " + s);
         Game.Start(Path.Combine(Path.GetTempPath(), "liverystudio-tests-" + System.Environment.ProcessId));
         StartLog = new List<string>(Log);
+        System.AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Game.Root, true); } catch (IOException) { } };
     }
 
     /// <summary>The editor with that craft loaded and no studio open.</summary>
