@@ -212,6 +212,7 @@ public class StudioPaintJobTests
         // The scene: a camera and a lamp of its own and a copy of every mesh of the craft, with
         // a canvas per view (the log names the four frames); the window is drawn every frame.
         Assert.True(InputLockManager.IsLocked(ControlTypes.All));
+        Assert.False(KSP.UI.UIMasterController.Instance.uiShown);
         var objects = UnityEngine.Object.FindObjectsOfType<GameObject>();
         Assert.Single(objects, g => g.name == "Paint3DCamera");
         Assert.Single(objects, g => g.name == "Paint3DLight");
@@ -235,6 +236,7 @@ public class StudioPaintJobTests
         Game.Frames(6);
         Assert.Null(Paint3D.Instance);
         Assert.False(InputLockManager.lockStack.ContainsKey("LiveryStudio"));
+        Assert.True(KSP.UI.UIMasterController.Instance.uiShown);
         Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), g => g.layer == 28 || g.name == "Paint3DCamera");
         Assert.All(Enumerable.Range(0, 4), v => Assert.Equal(0, Canvas.Of(v).Painted));
         Assert.False(ApplicationLauncher.Instance.Buttons[0].IsOn);
