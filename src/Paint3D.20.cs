@@ -475,7 +475,8 @@ namespace LiveryStudio {
         /// </summary>
         private Camera cam;
         private RenderTexture rt;
-        private string objectStatus;
+        /// <summary>What an object or tool operation has to say (a band or gradient applied, a picture refused); it is shown in the status line.</summary>
+        private string objectStatus { get { return status; } set { status = value; } }
         private PaintObject selected;
         private string group;
         /// <summary>
@@ -658,7 +659,11 @@ namespace LiveryStudio {
         /// within magicRange of it.
         /// </summary>
         private Color32 magicColour;
-        private const string PieceTip = "Pieces are cut from each view and stuck onto the parts.";
+        /// <summary>
+        /// The hint under the piece count where material shaders are present: part fills then
+        /// recolour the parts themselves.
+        /// </summary>
+        private const string PieceTip = "Part fills recolour the parts themselves and add no pieces.";
         // ------------------------------------------------------------------
         // Paint objects: repeat rows, free shapes, corner edits, handles, wraps
         // ------------------------------------------------------------------
