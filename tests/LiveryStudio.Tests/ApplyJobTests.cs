@@ -18,6 +18,8 @@ public class ApplyJobTests : IDisposable
     public ApplyJobTests()
     {
         World.Start();
+        // Another test class points the game at a folder of its own and leaves it so.
+        KSPUtil.ApplicationRootPath = Game.Root + Path.DirectorySeparatorChar;
         libraryBefore = Directory.GetFileSystemEntries(Library);
         craftsBefore = Directory.GetFiles(Path.GetDirectoryName(Game.CraftPath(Game.SampleCraft)));
     }
@@ -38,7 +40,8 @@ public class ApplyJobTests : IDisposable
     static void Until(Func<bool> done, string what, int frames = 4000)
     {
         for (int i = 0; i < frames && !done(); i++) Game.Frames(1);
-        Assert.True(done(), "waited for " + what);
+        Assert.True(done(), "waited for " + what + "; the log:\n" + string.Join("\n", World.Log.TakeLast(30))
+            + "\non the screen:\n" + string.Join("\n", GUIRecord.Last.Where(c => c.Kind != "texture").Select(c => c.ToString())));
     }
 
     static ConfigNode[] Pieces(ConfigNode craft) => craft.GetNodes("PART").SelectMany(p => p.GetNodes("MODULE"))
@@ -270,6 +273,9 @@ public class ApplyJobTests : IDisposable
         OpenFlatLayers();
         World.Click("Paint");
         World.Click("Start from a ready-made livery");
+        // The list scrolls when the library holds many liveries.
+        var list = Game.Find("Start from a ready-made livery");
+        for (int i = 0; i < 20 && !World.Shows("Wings only"); i++) Game.Wheel(list + new Vector2(0, 60), 3);
         World.Click("Wings only");
         Until(() => !BusyJob.Active, "the livery");
         BackToStudio();
