@@ -105,8 +105,12 @@ public class ApplyJobTests : IDisposable
         Assert.Equal(pieces.Length, Pieces(EditorLogic.fetch.ship.SaveShip()).Length);
         Assert.Contains(GUIRecord.Last, c => c.Text == "Applied " + pieces.Length + " paint pieces. Save the craft to keep it.");
 
-        // Undo apply, from the flat-layer window's footer.
-        World.OpenStudio();
+        // Undo apply, from the flat-layer window's footer: the studio opened on the painted craft.
+        Game.Launcher(1);
+        Until(() => Paint3D.Instance != null && Paint3D.Instance.Visible && !BusyJob.Active, "the studio");
+        Game.Frames(2);
+        if (World.Shows("Close guide")) World.Click("Close guide");
+        Assert.Equal(pieces.Length, Pieces(EditorLogic.fetch.ship.SaveShip()).Length);
         World.Click("File");
         World.Click("Advanced: flat layers and 2D editor");
         Until(() => !BusyJob.Active && World.Shows("Undo apply"), "the flat-layer window");
@@ -373,12 +377,15 @@ public class ApplyJobTests : IDisposable
         World.Click("Check size for LunaMultiplayer when applying");
         try
         {
-            // Painted in the studio, applied from the flat-layer window's footer.
+            // A stroke in the studio and a flat layer over the whole top view, applied from the
+            // flat-layer window's footer: the notice says how much paint missed the craft.
             Stroke();
             OpenFlatLayers();
+            FilledFlatLayer("Top");
             World.Click("Apply to this craft");
             Until(() => !BusyJob.Active && World.Shows("Large painted craft"), "the size warning");
             Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("LunaMultiplayer would send about 8.5"));
+            Assert.Matches(@"^Applied \d+ paint pieces\. 24\.\d\d m² of your paint did not reach the craft: open Livery Studio and press Check paint\. Save the craft to keep it\.$", Notice());
             Assert.NotEmpty(Pieces(EditorLogic.fetch.ship.SaveShip()));
             World.Click("Undo apply");
             Game.Frames(2);
