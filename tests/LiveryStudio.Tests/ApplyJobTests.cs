@@ -340,9 +340,7 @@ public class ApplyJobTests : IDisposable
         Until(() => !BusyJob.Active && Notice() != null && Notice().StartsWith("Apply"), "the apply");
         Assert.StartsWith("Apply failed: This craft's livery \"Example livery\" isn't in the Liveries folder", Notice());
         Assert.Equal(2, Pieces(EditorLogic.fetch.ship.SaveShip()).Length);
-        World.Click("Back to Livery Studio");
-        Until(() => Paint3D.Instance != null && Paint3D.Instance.Visible && !BusyJob.Active, "the studio");
-        Game.Frames(2);
+        BackToStudio();
         if (World.Shows("OK")) World.Click("OK");
         World.Click("Apply to craft");
         Assert.True(World.Shows("Replace this aircraft's paint?"));
