@@ -28,8 +28,8 @@ public class ApplyJobTests : IDisposable
     /// crafts as they were.</summary>
     public void Dispose()
     {
-        FreshStudio();
         World.CloseStudio();
+        LiveryPainter.Instance?.NewLivery();
         foreach (var entry in Directory.GetFileSystemEntries(Library).Except(libraryBefore))
             if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
         foreach (var craft in Directory.GetFiles(Path.GetDirectoryName(Game.CraftPath(Game.SampleCraft))).Except(craftsBefore))
@@ -47,17 +47,12 @@ public class ApplyJobTests : IDisposable
     static ConfigNode[] Pieces(ConfigNode craft) => craft.GetNodes("PART").SelectMany(p => p.GetNodes("MODULE"))
         .Where(m => m.GetValue("name") == "ModuleLiveryMaster").SelectMany(m => m.GetNodes("PIECE")).ToArray();
 
-    /// <summary>The studio on the sample craft with a new, empty livery.</summary>
+    /// <summary>The studio on the craft with a new, empty livery.</summary>
     static Paint3D FreshStudio(string craft = Game.SampleCraft)
     {
-        World.OpenStudio(craft);
-        World.Click("File");
-        World.Click("New livery");
-        if (World.Shows("Discard")) World.Click("Discard");
-        Until(() => Paint3D.Instance != null && Paint3D.Instance.Visible && !BusyJob.Active, "the new livery");
-        Game.Frames(2);
-        if (World.Shows("Close guide")) World.Click("Close guide");
-        return Paint3D.Instance;
+        World.Editor(craft);
+        LiveryPainter.Instance.NewLivery();
+        return World.OpenStudio(craft);
     }
 
     /// <summary>A brush stroke across the middle of the default view.</summary>
@@ -122,35 +117,34 @@ public class ApplyJobTests : IDisposable
     }
 
     [Fact]
-    public void AfterAnApply_ThePaintModuleBuildsThePieces_AndDrawsThemForEachCameraThatSeesThem()
+    public void ThePaintModule_BuildsThePiecesOfALoadedCraft_BatchesSolidOnes_AndDrawsThemForEachCameraThatSeesThem()
     {
-        // Hard-edged fills seen from above and from below: two solid pieces on each part.
-        FreshStudio();
-        Game.Key("g");
-        World.Click("Top");
-        Game.Frames(5);
-        Game.Click(new Vector2(640, 450));
-        World.Click("Under");
-        Game.Frames(5);
-        Game.Click(new Vector2(640, 450));
-        World.Click("Apply to craft");
-        Until(() => Paint3D.Instance == null && !BusyJob.Active && World.Log.Any(l => l.StartsWith("[LiveryMaster] built")), "the apply");
-
-        var parts = EditorLogic.fetch.ship.parts;
-        int pieces = parts[0].Modules.GetModule<ModuleLiveryMaster>().PieceCount;
-        Assert.True(pieces >= 8, pieces + " pieces");
-        string built = World.Log.Last(l => l.StartsWith("[LiveryMaster] built"));
-        Assert.StartsWith("[LiveryMaster] built " + pieces + ", kept 0, unresolved 0 of " + pieces + "; draws ", built);
+        // The painted sample craft (a top piece on the fuselage, one on a wing) with a second,
+        // bottom piece on the fuselage: loaded as Apply loads the painted craft.
+        World.Start();
+        var craft = ConfigNode.Load(Game.CraftPath("Painted Plane"));
+        var master = craft.GetNodes("PART")[0].GetNodes("MODULE").Single(m => m.GetValue("name") == "ModuleLiveryMaster");
+        var under = master.GetNodes("PIECE").Single(p => p.GetValue("parent").StartsWith("ex-fuselage_")).CreateCopy();
+        under.SetValue("pos", "0,0,0.7");
+        under.SetValue("rot", "0,1,0,0");
+        under.SetValue("layer", "Bottom");
+        under.SetValue("data", master.GetNodes("PIECE").Single(p => p.GetValue("parent").StartsWith("ex-wing_")).GetValue("data"));
+        master.AddNode(under);
+        craft.Save(Game.CraftPath("Two Sided Plane"));
+        World.Editor("Two Sided Plane");
+        Until(() => World.Log.Any(l => l.StartsWith("[LiveryMaster] built")), "the paint");
+        string built = World.Log.Single(l => l.StartsWith("[LiveryMaster] built"));
+        Assert.StartsWith("[LiveryMaster] built 3, kept 0, unresolved 0 of 3; draws ", built);
         int draws = int.Parse(built.Split("; draws ")[1].Split(';')[0]);
 
-        // Top and bottom pieces of a part share one batched material, so there are fewer draws than
-        // pieces; each draw is for the editor's camera and lies on a part of the craft.
-        Assert.InRange(draws, 1, pieces - 1);
+        // Each draw is for the editor's camera and lies on a part of the craft; the fuselage's two
+        // pieces share one material holding both pictures.
+        var parts = EditorLogic.fetch.ship.parts;
         var main = UnityEngine.Object.FindObjectsOfType<Camera>().Single(c => c.name == "Main Camera");
         Game.Frames(1);
         var drawn = Graphics.Drawn.Where(d => d.Camera == main).ToList();
         Assert.Equal(draws, drawn.Count);
-        Assert.All(drawn, d => Assert.Equal("LiveryStudio/Cutout4", d.Material.shader.name));
+        Assert.Contains(drawn, d => d.Material.shader.name == "LiveryStudio/Cutout4" && d.Material.GetTexture("_Tex0") != d.Material.GetTexture("_Tex1"));
         var surfaces = parts.SelectMany(p => p.FindModelComponents<Renderer>()).Select(r => r.bounds).ToList();
         foreach (var d in drawn)
             foreach (var v in d.Mesh.vertices)
@@ -158,6 +152,14 @@ public class ApplyJobTests : IDisposable
                 var world = d.Matrix.MultiplyPoint3x4(v);
                 Assert.Contains(surfaces, b => { b.Expand(0.05f); return b.Contains(world); });
             }
+        // In the fuselage's combined mesh, each picture's slot covers one side: one above the
+        // axis, the other below.
+        var fuselage = drawn.First(d => d.Material.shader.name == "LiveryStudio/Cutout4" && d.Material.GetTexture("_Tex0") != d.Material.GetTexture("_Tex1"));
+        var heights = fuselage.Mesh.vertices.Select(v => fuselage.Matrix.MultiplyPoint3x4(v).y).ToArray();
+        var slots = fuselage.Mesh.uv2.Select(uv => Mathf.RoundToInt(uv.y)).ToArray();
+        var sides = Enumerable.Range(0, 2).Select(slot => Enumerable.Range(0, heights.Length).Where(i => slots[i] == slot).Select(i => heights[i]).ToList()).ToList();
+        Assert.All(sides, side => Assert.NotEmpty(side));
+        Assert.True(sides[0].Max() < 0.01f && sides[1].Min() > -0.01f || sides[1].Max() < 0.01f && sides[0].Min() > -0.01f);
 
         // Another camera looking at the craft draws the same; one looking away, or one that leaves
         // out the default layer, draws nothing.
@@ -206,9 +208,9 @@ public class ApplyJobTests : IDisposable
         Game.Frames(2);
     }
 
-    static void CheckPaint(string button = "Check paint")
+    static void CheckPaint()
     {
-        World.Click(button);
+        World.Click("Check paint");
         Until(() => !BusyJob.Active && World.Log.Any(l => l.StartsWith("[Studio] check: ")), "the paint check");
         Game.Frames(2);
     }
@@ -240,15 +242,6 @@ public class ApplyJobTests : IDisposable
         Assert.True(World.Shows(PaintLoss.Explain(LossReason.OffCraft, null, "")));
         World.Click(rows[1]);
         Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("Here the craft's surface faces the Left view") || c.Text.StartsWith("Here the craft's surface faces the Right view"));
-
-        // With the multiplayer size check on, the size is measured against its limit.
-        World.Click("Craft");
-        World.Click("Check size for LunaMultiplayer when applying");
-        World.Log.Clear();
-        CheckPaint("Check again");
-        Assert.Contains(GUIRecord.Last, c => c.Text == "Painted craft: about 0.02 MB of LMP's 10.24 MB");
-        World.Click("Craft");
-        World.Click("Check size for LunaMultiplayer when applying");
     }
 
     [Fact]
@@ -378,6 +371,10 @@ public class ApplyJobTests : IDisposable
             // A stroke in the studio and a flat layer over the whole top view, applied from the
             // flat-layer window's footer: the notice says how much paint missed the craft.
             Stroke();
+            // The paint check measures it against that limit too.
+            CheckPaint();
+            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("Painted craft: about 8.") && c.Text.EndsWith(" of LMP's 10.24 MB"));
+            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("LunaMultiplayer would send about 8.") && c.Text.EndsWith("It is close: flight data could push it over."));
             OpenFlatLayers();
             FilledFlatLayer("Top");
             World.Click("Apply to this craft");
