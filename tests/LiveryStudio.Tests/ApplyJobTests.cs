@@ -343,10 +343,14 @@ public class ApplyJobTests : IDisposable
     }
 
     [Fact]
-    public void CancellingAnApply_LeavesTheCraftUnchanged()
+    public void ApplyingASavedLivery_UsesItsFileAsItIs_AndCancellingLeavesTheCraftUnchanged()
     {
         FreshStudio();
         Stroke();
+        Game.Key("ctrl+s");
+        Until(() => !BusyJob.Active && World.Log.Any(l => l.StartsWith("[Studio] Saving the livery")), "the save");
+        string file = Directory.GetFiles(Library, "*.cfg").Except(libraryBefore).Single();
+        var saved = File.GetLastWriteTimeUtc(file);
         World.Click("Apply to craft");
         Until(() => Paint3D.Instance == null && World.Shows("Applying the livery") && World.Shows("Cancel"), "the apply's progress");
         World.Click("Cancel");
@@ -355,6 +359,8 @@ public class ApplyJobTests : IDisposable
         Assert.Equal("Apply cancelled. The craft is unchanged.", Notice());
         Assert.Empty(Pieces(EditorLogic.fetch.ship.SaveShip()));
         Assert.DoesNotContain(World.Log, l => l.StartsWith("[ShipConstruction] loaded"));
+        Assert.Equal(saved, File.GetLastWriteTimeUtc(file));
+        Assert.Single(World.Log, l => l.StartsWith("[Studio] Saving the livery"));
     }
 
     [Fact]
