@@ -894,10 +894,10 @@ namespace LiveryStudio
                 var count = EditorLogic.fetch == null || EditorLogic.fetch.ship == null ? 0 : EditorLogic.fetch.ship.parts.Count;
                 if (count != notedPartCount) { notedPartCount = count; NoteColours(); }
             }
-            // Added once the launcher is ready; turning it on hides this window and opens the 3D
-            // studio, turning it off hides this window.
+            // Added once the launcher is ready; turning it on hides this window, ends any painting
+            // and opens the 3D studio, turning it off hides this window.
             if (button == null && KSP.UI.Screens.ApplicationLauncher.Ready)
-                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
+                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; EndPainting(); Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
             // Apply waits until no other job runs; the approval is taken and cleared before the
             // job starts, so a later request queues a fresh one.
             if (applyPending && !BusyJob.Active)
@@ -1010,7 +1010,7 @@ namespace LiveryStudio
             GUILayout.Label("Livery name");
             title = GUILayout.TextField(title, 64);
             GUILayout.Space(8);
-            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; Guard(Paint3D.Open); }
+            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; EndPainting(); Guard(Paint3D.Open); }
             GUILayout.Label("Paint straight onto the aircraft: brush, fills, PNG stamps, metallic and gloss materials, and part recolours.", smallText);
             GUILayout.Space(10);
             var ready = new List<string>();
