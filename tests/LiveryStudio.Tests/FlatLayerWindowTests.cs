@@ -334,7 +334,7 @@ public class FlatLayerWindowTests
     // ----------------------------------------------------- the paint window's rules
 
     [Fact]
-    public void PixelTools_PencilSprayEraserFillPickerAndMirror_PaintWhereTheyShould()
+    public void PixelTools_PencilSprayEraserFillPickerMirrorAndTheirSettings_PaintWhereTheyShould()
     {
         OpenPaint();
         World.Click("Pencil");
@@ -369,9 +369,44 @@ public class FlatLayerWindowTests
         Game.Click(At(25, 25));
         Assert.True(World.Shows("#1A1A1AFF"));
 
-        // Mirrors copy each dab across the centre lines.
+        // Tolerance 0 fills only the exact colour clicked, so a soft dab's faint rim stays; 300 takes it in.
         Side("Clear");
         World.Click("Brush");
+        SideSlider("Hardness", 0f);
+        Game.Click(At(32, 32));
+        World.Click("Fill");
+        SideSlider("Tolerance", 0f);
+        Game.Click(At(2, 2));
+        Assert.Contains(Canvas.GetPixels32(), p => p.a > 0 && p.a < 40);
+        Side("Clear");
+        World.Click("Brush");
+        Game.Click(At(32, 32));
+        World.Click("Fill");
+        SideSlider("Tolerance", 1f);
+        Game.Click(At(2, 2));
+        Assert.DoesNotContain(Canvas.GetPixels32(), p => p.a > 0 && p.a < 40);
+
+        // Keys pick tools and size the brush while the pointer is over the window; opacity thins the paint.
+        Side("Clear");
+        Game.Point(At(32, 32));
+        Game.Key("E");
+        Assert.Contains(GUIRecord.Last, c => c.Kind == "selected" && c.Text == "Eraser");
+        Game.Key("B");
+        for (int i = 0; i < 4; i++) Game.Key("RightBracket");
+        Assert.True(World.Shows("Size 17"));
+        SideSlider("Hardness", 1f);
+        SideSlider("Opacity", 0.5f);
+        Game.Click(At(32, 32));
+        Assert.InRange(Opaque(Canvas, (x, y) => y == 32), 15, 18);
+        Assert.InRange((int)Px(32, 32).a, 120, 136);
+
+        // Mirrors copy each dab across the centre lines.
+        Side("Clear");
+        SideSlider("Opacity", 1f);
+        Game.Key("LeftBracket");
+        Game.Key("LeftBracket");
+        Game.Key("LeftBracket");
+        Game.Key("LeftBracket");
         Side("Mirror left-right");
         Side("Mirror top-bottom");
         Game.Click(At(10, 10));
