@@ -1130,9 +1130,9 @@ namespace LiveryStudio
             GUILayout.Label("Liveries");
             if (GUILayout.Button("Edit this craft's saved livery")) Guard(LoadCraftPreset);
             if (GUILayout.Button("Save livery to a file")) Guard(SavePreset);
-            // Clears layers, colours, targets, exclusions and protected parts, and resets the
-            // title and status.
-            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
+            // Clears layers, colours, targets, exclusions and protected parts, forgets the saved
+            // livery the work came from, and resets the title and status.
+            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); presetName = null; presetCraft = null; presetBuilding = null; title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
         }
 
         private void Guard(Action action)

@@ -306,7 +306,7 @@ public class FlatLayerWindowTests
     }
 
     [Fact]
-    public void AReadyMadeLivery_LoadsBackItsLayers_AndANewEmptyLiveryClearsThem()
+    public void AReadyMadeLivery_LoadsBackItsLayersAndColours_AndANewEmptyLiveryClearsThem()
     {
         OpenPaint();
         Side("Fill all");
@@ -317,11 +317,31 @@ public class FlatLayerWindowTests
         for (int i = 0; i < 9; i++) Game.Key("Backspace");
         Game.Type("Ready Made");
         World.Click("Setup");
+        World.Click("Capture current part colours");
+        Assert.True(World.Shows("Captured 2 base-colour sections."));
         World.Click("Save livery to a file");
         World.Click("Start a new empty livery");
+        Assert.True(World.Shows("0 recolourable part sections stored"));
         World.Click("Paint");
         Assert.True(World.Shows("In progress: 0 3D paint layer(s), 0 flat layer(s)."));
         Assert.Equal("My livery", Painter.Title);
+
+        // The new livery is nobody's copy: saving it from the studio asks nothing about the last one.
+        World.Click("Back to Livery Studio");
+        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
+        Game.Frames(2);
+        World.Click("File");
+        World.Click("Save livery");
+        Game.Frames(2);
+        Assert.False(World.Shows("Update it"));
+        Assert.True(File.Exists(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg")));
+        // The name stays free for other tests.
+        File.Delete(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg"));
+        Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, "My livery"), true);
+        World.Click("File");
+        World.Click("Advanced: flat layers and 2D editor");
+        WaitForClassic();
+        World.Click("Paint");
 
         World.Click("Start from a ready-made livery");
         World.Click("Ready Made");
@@ -329,6 +349,8 @@ public class FlatLayerWindowTests
         Assert.True(World.Shows("In progress: 0 3D paint layer(s), 1 flat layer(s)."));
         Assert.Equal("Ready Made", Painter.Title);
         Assert.Equal(64 * 64, Opaque(Canvas));
+        World.Click("Setup");
+        Assert.True(World.Shows("2 recolourable part sections stored"));
     }
 
     // ----------------------------------------------------- the paint window's rules
