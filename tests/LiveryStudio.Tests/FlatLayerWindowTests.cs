@@ -245,13 +245,18 @@ public class FlatLayerWindowTests
         Game.Type(" stripe");
         Assert.Equal(new[] { "Layer 2", "*Paint stripe" }, Rows());
         Assert.Equal(new[] { "Paint stripe", "Layer 2" }, Painter.FlatLayersOf(0).Select(l => l.name).ToArray());
+        // The surface and detail choices belong to the selected layer.
+        World.Click("Wings");
+        World.Click("High detail (1024 px)");
+        Assert.Equal((2, true), (Painter.FlatLayersOf(0)[0].surface, Painter.FlatLayersOf(0)[0].detail));
+        Assert.Equal((0, false), (Painter.FlatLayersOf(0)[1].surface, Painter.FlatLayersOf(0)[1].detail));
         // Another view has its own stack.
         World.Click("Bottom");
         Assert.Empty(Rows());
     }
 
     [Fact]
-    public void Placement_SlidersRedrawThePreview_ResetPutsItBack_AndPaintingBakesAMovedLayer()
+    public void Placement_SlidersAndTheShowBoxRedrawThePreview_ResetPutsItBack_AndPaintingBakesAMovedLayer()
     {
         OpenPaint(small: false);
         Side("Fill all");
@@ -274,6 +279,13 @@ public class FlatLayerWindowTests
         Game.Frames(1);
         Assert.Equal(1f, layer.scale);
         Assert.Equal(full, Opaque(previews[0]));
+        // The box beside a row hides its layer.
+        Game.Wheel(new Vector2(250, 400), -20);
+        Game.Click(GUIRecord.Last.First(c => c.Kind == "toggle[x]" && c.Text == "").Rect.center);
+        Game.Frames(1);
+        Assert.Equal(0, Opaque(previews[0]));
+        Game.Click(GUIRecord.Last.First(c => c.Kind == "toggle[ ]" && c.Text == "").Rect.center);
+        Game.Wheel(new Vector2(250, 400), 20);
 
         // Painting a scaled layer first draws it at its true size.
         sliders = GUIRecord.Last.Where(c => c.Kind == "slider" && c.Rect.x < 500).Select(c => c.Rect).ToList();
