@@ -21,12 +21,26 @@ public class FlatLayerWindowTests
     static void OpenClassic()
     {
         World.OpenStudio();
+        AnswerRecovery();
         World.Click("File");
         World.Click("Advanced: flat layers and 2D editor");
         WaitForClassic();
         World.Click("Setup");
         World.Click("Start a new empty livery");
         World.Click("Paint");
+    }
+
+    /// <summary>Work left unsaved by an earlier studio (an autosave) is offered on opening; it is left for later.</summary>
+    static void AnswerRecovery()
+    {
+        if (World.Shows("Recover unsaved work?")) World.Click("Later");
+    }
+
+    static void WaitForStudio()
+    {
+        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
+        Game.Frames(2);
+        AnswerRecovery();
     }
 
     static void WaitForClassic()
@@ -115,7 +129,7 @@ public class FlatLayerWindowTests
         World.Editor();
         Assert.False(Launcher.IsOn);
         Game.Launcher(1);
-        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
+        WaitForStudio();
         Assert.True(StudioShown);
         Assert.True(Launcher.IsOn);
 
@@ -124,7 +138,7 @@ public class FlatLayerWindowTests
         Assert.False(Launcher.IsOn);
 
         Game.Launcher(1);
-        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
+        WaitForStudio();
         Assert.True(StudioShown);
         World.CloseStudio();
     }
@@ -189,6 +203,7 @@ public class FlatLayerWindowTests
     public void Launcher_WhileAJobRuns_SaysSoAndGoesBackOff_AndFromAPaintWindowEndsPaintingKeepingTheStroke()
     {
         World.OpenStudio();
+        AnswerRecovery();
         World.Click("File");
         World.Click("Advanced: flat layers and 2D editor");
         // The craft update after the studio closes is a job: the studio can't open during it.
@@ -207,7 +222,7 @@ public class FlatLayerWindowTests
         Game.Drag(At(10, 32), At(50, 32));
         Game.Launcher(1);
         Assert.Null(DrawWindow.Instance);
-        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
+        WaitForStudio();
         Assert.True(StudioShown);
         Assert.False(Painting);
         Assert.True(Opaque(Painter.FlatLayersOf(0).Last().canvas) > 0);
@@ -340,12 +355,11 @@ public class FlatLayerWindowTests
 
         // The new livery is nobody's copy: saving it from the studio asks nothing about the last one.
         World.Click("Back to Livery Studio");
-        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
-        Game.Frames(2);
+        WaitForStudio();
         World.Click("File");
         World.Click("Save livery");
-        Game.Frames(2);
         Assert.False(World.Shows("Update it"));
+        for (int i = 0; i < 300 && BusyJob.Active; i++) Game.Frames(1);
         Assert.True(File.Exists(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg")));
         // The name stays free for other tests.
         File.Delete(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg"));
@@ -356,6 +370,10 @@ public class FlatLayerWindowTests
         World.Click("Paint");
 
         World.Click("Start from a ready-made livery");
+        // The list holds every saved livery, so it may need scrolling.
+        var listed = new Rect(30, 97, 470, 360);
+        for (int i = 0; i < 30 && !GUIRecord.Last.Any(c => c.Text == "Ready Made" && listed.Contains(c.Rect.min) && listed.Contains(c.Rect.max)); i++)
+            Game.Wheel(listed.center, 3);
         World.Click("Ready Made");
         Assert.True(World.Shows("Loaded Ready Made. Layers remain editable; Apply fits this craft."));
         Assert.True(World.Shows("In progress: 0 3D paint layer(s), 1 flat layer(s)."));
