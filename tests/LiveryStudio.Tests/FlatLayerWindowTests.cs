@@ -359,11 +359,13 @@ public class FlatLayerWindowTests
         World.Click("File");
         World.Click("Save livery");
         Assert.False(World.Shows("Update it"));
+        if (World.Shows("Keep both")) World.Click("Keep both");
         for (int i = 0; i < 300 && BusyJob.Active; i++) Game.Frames(1);
-        Assert.True(File.Exists(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg")));
-        // The name stays free for other tests.
-        File.Delete(Path.Combine(LiveryPainter.DirectoryPath, "My livery.cfg"));
-        Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, "My livery"), true);
+        // Saved under its own name (a free one if another test saved "My livery"), which is then freed again.
+        Assert.StartsWith("My livery", Painter.Title);
+        Assert.True(File.Exists(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle + ".cfg")));
+        File.Delete(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle + ".cfg"));
+        Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle), true);
         World.Click("File");
         World.Click("Advanced: flat layers and 2D editor");
         WaitForClassic();
