@@ -1,0 +1,429 @@
+// Tests of the livery files (saving, saving as, opening, fitting to another aircraft, the library and
+// the old folder moved into it), the autosave and its recovery, and the parts' base colours stored in
+// a livery, run as a person uses them: the studio's menus, keys and dialogs, and the classic window.
+// Each test starts in a freshly entered editor, so the painter holds nothing from other tests, and
+// removes the liveries, crafts and autosaves it made.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LiveryStudio;
+using UnityEngine;
+using Xunit;
+
+public class LiveryFilesJobTests
+{
+    static string Library => LiveryPainter.DirectoryPath;
+    static string PluginData => Path.Combine(KSPUtil.ApplicationRootPath, "GameData/LiveryStudio/PluginData");
+
+    // ---------------------------------------------------------------- livery files --
+
+    [Fact]
+    public void ASavedLivery_IsItsFileFolderPicturesAndThumb_AndOpensAgainWithItsPaint()
+    {
+        Fresh();
+        try
+        {
+            World.OpenStudio();
+            Paint();
+            SaveAs("VF Red stripe");
+            var preset = Preset("VF Red stripe");
+            Assert.Equal("VF Red stripe", preset.GetValue("title"));
+            Assert.Equal("Example Plane", preset.GetValue("craft"));
+            var pictures = preset.GetNodes("LAYER").Select(l => l.GetValue("png")).ToList();
+            Assert.NotEmpty(pictures);
+            Assert.All(pictures, p => Assert.StartsWith("VF Red stripe/", p));
+            int painted = pictures.Sum(p => Opaque(Path.Combine(Library, p)));
+            Assert.True(painted > 1000, painted + " painted pixels");
+            Assert.True(Opaque(Path.Combine(Library, "VF Red stripe", "thumb.png")) > 0);
+
+            Menu("File", "New livery");
+            Settle();
+            Assert.True(TitleShows("My livery"));
+            Menu("File", "Open livery...");
+            World.Click("VF Red stripe");
+            World.Click("Open");
+            Settle();
+            Assert.True(TitleShows("VF Red stripe"));
+            // The paint came back with it: saving over its own file writes the same pictures again.
+            foreach (var p in pictures) File.Delete(Path.Combine(Library, p));
+            Game.Key("ctrl+s");
+            Settle();
+            Assert.True(World.Shows("Saved \"VF Red stripe\"."));
+            int again = Preset("VF Red stripe").GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png"))));
+            Assert.InRange(again, painted * 0.98, painted * 1.02);
+        }
+        finally { Forget("VF Red stripe"); }
+    }
+
+    [Fact]
+    public void ALiveryOfAnotherAircraft_OpensFittedAsTitleOnCraft_AndItsSourceIsNeverOverwrittenUnasked()
+    {
+        Fresh();
+        string wide = WriteCraft("VF Wide Plane", wings: 3.6f, fuselageSet: null);
+        try
+        {
+            World.OpenStudio();
+            Paint();
+            SaveAs("VF Fit source");
+            string source = File.ReadAllText(Path.Combine(Library, "VF Fit source.cfg"));
+
+            World.OpenStudio("VF Wide Plane");
+            Menu("File", "Open livery...");
+            World.Click("VF Fit source");
+            World.Click("Open");
+            Assert.True(World.Shows("This livery was made for a different aircraft"));
+            World.Click("Fit to this aircraft");
+            Settle();
+            Assert.True(TitleShows("VF Fit source on VF Wide Plane"));
+            Game.Key("ctrl+s");
+            Settle();
+            var fitted = Preset("VF Fit source on VF Wide Plane");
+            Assert.Equal("VF Wide Plane", fitted.GetValue("craft"));
+            // The top view is the wider span of this craft, and the paint was carried into it.
+            float span = ConfigNode.ParseVector2(fitted.GetNodes("FRAME").First(f => f.GetValue("view") == "Top").GetValue("size")).x;
+            Assert.InRange(span, 10f, 11f);
+            Assert.True(fitted.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+
+            // Saving this work under the source's name asks, and Keep both leaves the source alone.
+            Menu("File", "Save as...");
+            Retype("VF Fit source");
+            Game.Key("Return");
+            Assert.True(World.Shows("\"VF Fit source\" is already in use"));
+            World.Click("Keep both");
+            Settle();
+            Assert.Equal("VF Wide Plane", Preset("VF Fit source 2").GetValue("craft"));
+            Assert.Equal(source, File.ReadAllText(Path.Combine(Library, "VF Fit source.cfg")));
+        }
+        finally { Forget("VF Fit source", "VF Fit source on VF Wide Plane", "VF Fit source 2"); File.Delete(wide); }
+    }
+
+    [Fact]
+    public void TheOldLiveriesFolder_IsMovedIntoTheLibraryOnce_KeepingWhatWouldClash()
+    {
+        Fresh();
+        string old = Path.Combine(KSPUtil.ApplicationRootPath, "GameData/LiveryStudio/Liveries");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(old, "VF Old"));
+            File.WriteAllText(Path.Combine(old, "VF Old.cfg"), "LIVERY_PRESET\n{\n\tversion = 2\n\ttitle = VF Old\n}\n");
+            File.WriteAllBytes(Path.Combine(old, "VF Old", "thumb.png"), new byte[] { 1, 2, 3 });
+            File.WriteAllText(Path.Combine(Library, "VF Clash.cfg"), "library's own");
+            File.WriteAllText(Path.Combine(old, "VF Clash.cfg"), "old folder's");
+            // The move is made once a game; starting the game again is what lets it run here.
+            typeof(LiveryPainter).GetField("libraryMoved", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Fresh();
+            Assert.True(File.Exists(Path.Combine(Library, "VF Old.cfg")));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Library, "VF Old", "thumb.png")));
+            Assert.Equal("library's own", File.ReadAllText(Path.Combine(Library, "VF Clash.cfg")));
+            Assert.Equal(new[] { Path.Combine(old, "VF Clash.cfg") }, Directory.GetFileSystemEntries(old));
+            // Later editor visits leave the old folder alone.
+            File.Delete(Path.Combine(old, "VF Clash.cfg"));
+            File.WriteAllText(Path.Combine(old, "VF Late.cfg"), "late");
+            Fresh();
+            Assert.True(File.Exists(Path.Combine(old, "VF Late.cfg")));
+            Assert.False(File.Exists(Path.Combine(Library, "VF Late.cfg")));
+        }
+        finally { Forget("VF Old", "VF Clash"); if (Directory.Exists(old)) Directory.Delete(old, true); }
+    }
+
+    [Fact]
+    public void TheClassicWindow_CapturesColours_SavesALivery_AndStartsFromItInTheReadyMadeList()
+    {
+        Fresh();
+        try
+        {
+            World.OpenStudio();
+            Paint();
+            Menu("File", "Advanced: flat layers and 2D editor");
+            Settle();
+            World.Click("Setup");
+            World.Click("Capture current part colours");
+            Assert.True(World.Shows("2 recolourable part sections stored"));
+            World.Click("Paint");
+            Game.Click(Game.Find("My livery"));
+            Retype("VF Classic");
+            World.Click("Setup");
+            World.Click("Save livery to a file");
+            Assert.True(World.Shows("Saved layered preset VF Classic"));
+            var preset = Preset("VF Classic");
+            Assert.Equal(2, preset.GetNodes("BASECOLOR").Length);
+            Assert.True(preset.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+
+            World.Click("Start a new empty livery");
+            World.Click("Paint");
+            Assert.True(World.Shows("In progress: 0 3D paint layer(s), 0 flat layer(s)."));
+            World.Click("Start from a ready-made livery");
+            World.Click("VF Classic");
+            Assert.True(World.Shows("Loaded VF Classic. Layers remain editable; Apply fits this craft."));
+            Assert.True(World.Shows("In progress: " + preset.GetNodes("LAYER").Length + " 3D paint layer(s), 0 flat layer(s)."));
+            World.Click("Setup");
+            Assert.True(World.Shows("2 recolourable part sections stored"));
+        }
+        finally { Forget("VF Classic"); }
+    }
+
+    // ---------------------------------------------------------------- autosave --
+
+    [Fact]
+    public void UnsavedWork_IsAutosavedAfterAMinute_OfferedAfterACrash_AndRecovered()
+    {
+        Fresh();
+        try
+        {
+            World.OpenStudio();
+            Paint();
+            Wait(75);
+            Assert.Contains(World.Log, l => l.StartsWith("[Studio] autosave started"));
+            string slot = Assert.Single(Slots());
+            var saved = ConfigNode.Load(Path.Combine(slot, "autosave.cfg")).GetNode("LIVERY_PRESET");
+            var note = saved.GetNode("AUTOSAVE");
+            Assert.Equal("My livery", note.GetValue("title"));
+            Assert.Equal("Example Plane", note.GetValue("craft"));
+            Assert.True(saved.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(slot, l.GetValue("png")))) > 1000);
+
+            // The game goes away without the studio being closed, and the editor is entered anew.
+            EditorDriver.StartAndLoadVessel(Game.CraftPath(Game.SampleCraft), EditorFacility.SPH);
+            Game.Frames(3);
+            World.OpenStudio();
+            Assert.True(World.Shows("Recover unsaved work?"));
+            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("\"My livery\" was not saved. Autosaved " + note.GetValue("time") + " on Example Plane."));
+            World.Click("Recover");
+            Settle();
+            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("Recovered \"My livery\""));
+            SaveAs("VF Recovered");
+            Assert.True(Preset("VF Recovered").GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+            // Saved work needs its autosave no more.
+            Assert.Empty(Slots());
+        }
+        finally { Forget("VF Recovered"); }
+    }
+
+    [Fact]
+    public void Autosaving_KeepsTheNewestFiveSlots_AndDropsTheDraftsOfOtherSessions()
+    {
+        Fresh();
+        try
+        {
+            var made = new List<string>();
+            for (int n = 1; n <= 6; n++) made.Add(OldSlot("2020-01-0" + n + "_10-00-00", "Old work " + n, new DateTime(2020, 1, n, 10, 0, 0, DateTimeKind.Utc)));
+            string draft = Path.Combine(LiveryPainter.AutosaveRoot, "2020-01-07_10-00-00.draft");
+            Directory.CreateDirectory(draft);
+            World.OpenStudio();
+            // The newest leftover is offered, and the others are counted.
+            Assert.Contains(GUIRecord.Last, c => c.Text == "\"Old work 6\" was not saved. Autosaved 2020-01-06 10:00 on Example Plane. File > Recover autosaved work lists 5 more.");
+            World.Click("Later");
+            Paint();
+            Menu("File", "Close studio");
+            World.Click("Keep and close");
+            Settle();
+            while (LiveryPainter.Instance.AutosaveWriting) Game.Frames(1);
+            var kept = Slots();
+            Assert.Equal(5, kept.Count);
+            Assert.Contains(LiveryPainter.Instance.AutosaveSlot, kept);
+            Assert.Equal(made.Skip(2).ToArray(), kept.Where(s => s != LiveryPainter.Instance.AutosaveSlot).OrderBy(s => s).ToArray());
+            Assert.False(Directory.Exists(draft));
+        }
+        finally { Forget(); }
+    }
+
+    [Fact]
+    public void DeleteIt_RemovesTheOfferedAutosave_AndLater_KeepsItUnderTheFileMenu()
+    {
+        Fresh();
+        try
+        {
+            string slot = OldSlot("2021-03-04_05-06-07", "Old work", new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc));
+            World.OpenStudio();
+            Assert.True(World.Shows("Recover unsaved work?"));
+            World.Click("Later");
+            Assert.True(World.Shows("Kept. It is under File > Recover autosaved work."));
+            Menu("File", "Recover autosaved work...", "Old work  2021-03-04 05:06");
+            World.Click("Delete it");
+            Assert.True(World.Shows("Delete this autosave?"));
+            World.Click("Delete");
+            Assert.False(Directory.Exists(slot));
+            Assert.True(World.Shows("Autosave deleted."));
+            Menu("File", "Recover autosaved work...");
+            Assert.DoesNotContain(GUIRecord.Last, c => c.Text.StartsWith("Old work"));
+        }
+        finally { Forget(); }
+    }
+
+    // ---------------------------------------------------------------- part base colours --
+
+    [Fact]
+    public void StoredPartColours_AreSavedInTheLivery_AndUseSavedColoursPutsThemBackOnApply()
+    {
+        Fresh();
+        try
+        {
+            World.OpenStudio();
+            var fuselage = EditorLogic.fetch.ship.parts.First(p => p.partInfo.name == "ex-fuselage");
+            var original = Switches(fuselage).Select(m => m.persistentData).ToArray();
+            Menu("Craft", "Use the livery's saved part colours");
+            Assert.True(World.Shows("This livery has no saved file yet."));
+            Menu("Craft", "Store current part colours in livery");
+            SaveAs("VF Colours");
+            var stored = Preset("VF Colours").GetNodes("BASECOLOR");
+            Assert.Equal(new[] { "Main", "Stripe" }, stored.Select(c => c.GetValue("section")));
+            Assert.All(stored, c => Assert.Equal("ex-fuselage", c.GetValue("part")));
+            Assert.Equal(new[] { "ex-white", "ex-stripe" }, stored.Select(c => c.GetNode("MODULE").GetValue("currentTextureSet")));
+            Assert.Equal(original, stored.Select(c => c.GetNode("MODULE").GetValue("persistentData")));
+
+            // The fuselage takes the paint colour, then the livery's saved colours are chosen again.
+            World.Click("Top");
+            Game.Key("g");
+            World.Click("Part");
+            World.Click("Part recolour");
+            Game.Click(new Vector2(660, 450));
+            Assert.True(World.Shows("Recoloured 1 part."));
+            Assert.NotEqual(original[0], Switches(fuselage)[0].persistentData);
+            Menu("Craft", "Use the livery's saved part colours");
+            World.Click("Apply to craft");
+            Settle();
+            Assert.Contains(World.Log, l => l.StartsWith("[Studio] apply message:"));
+            var applied = ConfigNode.Load(Path.Combine(PluginData, "applied-livery.craft")).GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
+            Assert.Equal(original, applied.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("persistentData")));
+            fuselage = EditorLogic.fetch.ship.parts.First(p => p.partInfo.name == "ex-fuselage");
+            Assert.Equal(original, Switches(fuselage).Select(m => m.persistentData));
+        }
+        finally { Forget("VF Colours"); }
+    }
+
+    [Fact]
+    public void ALiveryFittedToAnotherAircraft_BringsItsPartColours_OverThatCraftsOwnTextureSet()
+    {
+        Fresh();
+        string metal = WriteCraft("VF Wide Metal", wings: 3.6f, fuselageSet: "ex-metal");
+        try
+        {
+            World.OpenStudio();
+            Menu("Craft", "Store current part colours in livery");
+            SaveAs("VF Colour source");
+            World.OpenStudio("VF Wide Metal");
+            Assert.Equal("ex-metal", Switches(EditorLogic.fetch.ship.parts.First(p => p.partInfo.name == "ex-fuselage"))[0].currentTextureSet);
+            Menu("File", "Open livery...");
+            World.Click("VF Colour source");
+            World.Click("Open");
+            World.Click("Fit to this aircraft");
+            Settle();
+            World.Click("Apply to craft");
+            Settle();
+            var applied = ConfigNode.Load(Path.Combine(PluginData, "applied-livery.craft"));
+            Assert.Equal("VF Wide Metal", applied.GetValue("ship"));
+            var fuselage = applied.GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
+            Assert.Equal(new[] { "ex-white", "ex-stripe" }, fuselage.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("currentTextureSet")));
+        }
+        finally { Forget("VF Colour source", "VF Colour source on VF Wide Metal"); File.Delete(metal); }
+    }
+
+    // ---------------------------------------------------------------- helpers --
+
+    /// <summary>
+    /// A newly entered editor with the craft and no autosaves, so the painter starts empty. Entering
+    /// the editor again also ends a studio left open in any state.
+    /// </summary>
+    static void Fresh(string craft = Game.SampleCraft)
+    {
+        World.Start();
+        if (Directory.Exists(LiveryPainter.AutosaveRoot)) Directory.Delete(LiveryPainter.AutosaveRoot, true);
+        EditorDriver.StartAndLoadVessel(Game.CraftPath(craft), EditorFacility.SPH);
+        Game.Frames(3);
+        World.Log.Clear();
+    }
+
+    /// <summary>A stroke across the aircraft in the studio's opening view.</summary>
+    static void Paint() => Game.Drag(new Vector2(700, 450), new Vector2(900, 460));
+
+    static void Menu(params string[] items) { foreach (var item in items) World.Click(item); }
+
+    /// <summary>Frames until the bar of a long job is gone and any studio it opens shows.</summary>
+    static void Settle()
+    {
+        Game.Frames(2);
+        for (int i = 0; i < 3000 && (BusyJob.Active || Paint3D.Instance != null && !Paint3D.Instance.Visible); i++) Game.Frames(1);
+        Game.Frames(2);
+    }
+
+    /// <summary>Empties the text field that has the keyboard, or the last one drawn, and types the text.</summary>
+    static void Retype(string text)
+    {
+        var field = GUIRecord.Last.LastOrDefault(c => c.Kind == "field*") ?? GUIRecord.Last.Last(c => c.Kind.StartsWith("field"));
+        if (field.Kind != "field*") Game.Click(field.Rect.center);
+        // Backspace pressed as fast as typing goes, one key after another within the frame.
+        for (int i = 0; i < field.Text.Length; i++) GUIPass.Queue(GUIPass.Key(EventType.KeyDown, KeyCode.Backspace, '\0', EventModifiers.None));
+        Game.Type(text);
+    }
+
+    static void SaveAs(string name)
+    {
+        Menu("File", "Save as...");
+        Retype(name);
+        Game.Key("Return");
+        Settle();
+    }
+
+    static bool TitleShows(string title) => GUIRecord.Last.Any(c => c.Kind.StartsWith("field") && c.Text == title);
+
+    static ConfigNode Preset(string name) => ConfigNode.Load(Path.Combine(Library, name + ".cfg")).GetNode("LIVERY_PRESET");
+
+    static int Opaque(string png)
+    {
+        var picture = new Texture2D(2, 2);
+        Assert.True(picture.LoadImage(File.ReadAllBytes(png)), png);
+        return picture.GetPixels32().Count(p => p.a > 0);
+    }
+
+    /// <summary>Removes the liveries and autosaves a test made, and leaves a fresh editor behind it.</summary>
+    static void Forget(params string[] names)
+    {
+        Fresh();
+        foreach (var name in names)
+        {
+            File.Delete(Path.Combine(Library, name + ".cfg"));
+            if (Directory.Exists(Path.Combine(Library, name))) Directory.Delete(Path.Combine(Library, name), true);
+        }
+        if (Directory.Exists(LiveryPainter.AutosaveRoot)) Directory.Delete(LiveryPainter.AutosaveRoot, true);
+    }
+
+    /// <summary>A minute or more passing with the studio idle: the engine's clock runs fast meanwhile.</summary>
+    static void Wait(float seconds)
+    {
+        float until = Time.realtimeSinceStartup + seconds;
+        float was = EngineLoop.SecondsPerFrame;
+        EngineLoop.SecondsPerFrame = 5f;
+        try { for (int i = 0; i < 2000 && Time.realtimeSinceStartup < until; i++) Game.Frames(1); }
+        finally { EngineLoop.SecondsPerFrame = was; }
+        while (LiveryPainter.Instance.AutosaveWriting) Game.Frames(1);
+    }
+
+    /// <summary>Published autosave slots.</summary>
+    static List<string> Slots() => !Directory.Exists(LiveryPainter.AutosaveRoot) ? new List<string>()
+        : Directory.GetDirectories(LiveryPainter.AutosaveRoot).Where(d => File.Exists(Path.Combine(d, "autosave.cfg"))).Select(Path.GetFullPath).ToList();
+
+    /// <summary>An autosave slot an earlier session left, saved at that time.</summary>
+    static string OldSlot(string name, string title, DateTime at)
+    {
+        string slot = Path.GetFullPath(Path.Combine(LiveryPainter.AutosaveRoot, name));
+        Directory.CreateDirectory(slot);
+        File.WriteAllText(Path.Combine(slot, "autosave.cfg"), "LIVERY_PRESET\n{\n\tversion = 2\n\ttitle = " + title + "\n\tAUTOSAVE\n\t{\n\t\ttitle = " + title +
+            "\n\t\tcraft = Example Plane\n\t\tpreset = \n\t\ttime = " + at.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "\n\t}\n}\n");
+        Directory.SetLastWriteTimeUtc(slot, at);
+        return slot;
+    }
+
+    /// <summary>The sample craft under another name, with its wings moved out and its fuselage's texture set changed.</summary>
+    static string WriteCraft(string name, float wings, string fuselageSet)
+    {
+        string text = File.ReadAllText(Game.CraftPath(Game.SampleCraft)).Replace("ship = Example Plane", "ship = " + name)
+            // Both wings: the left one's "-2.1,0,-0.2" holds the right one's position too.
+            .Replace("2.1,0,-0.2", wings.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0,-0.2");
+        if (fuselageSet != null) text = text.Replace("currentTextureSet = ex-white", "currentTextureSet = " + fuselageSet);
+        string path = Game.CraftPath(name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    static KSPTextureSwitch[] Switches(Part part) => part.Modules.OfType<KSPTextureSwitch>().ToArray();
+}
