@@ -2320,10 +2320,12 @@ namespace LiveryStudio
             targetParts.Clear(); foreach (var node in preset.GetNodes("TARGET")) if (node.HasValue("part")) targetParts.Add(node.GetValue("part"));
             colors.Clear(); foreach (var node in preset.GetNodes("BASECOLOR")) colors.Add(node.CreateCopy());
             status = "Loaded " + title + ". Layers remain editable; Apply fits this craft.";
+            // The file name without .cfg becomes the preset name, and the load counts as saved;
+            // set before the adoption, which compares the craft's link with it and marks adopted
+            // colours unsaved.
+            presetName = System.IO.Path.GetFileNameWithoutExtension(path); unsavedWork = false;
             craftReloaded = false; ResetColourMemory();
             if (!fit && !recovering) { AdoptCraftColours(); }
-            // The file name without .cfg becomes the preset name, and the load counts as saved.
-            presetName = System.IO.Path.GetFileNameWithoutExtension(path); unsavedWork = false;
             if (fit)
             {
                 // Fitted work belongs to this aircraft now: it gets a new name and is unsaved, so the
