@@ -60,7 +60,7 @@ public class LiveryFilesJobTests
     public void ALiveryOfAnotherAircraft_OpensFittedAsTitleOnCraft_AndItsSourceIsNeverOverwrittenUnasked()
     {
         Fresh();
-        string wide = WriteCraft("VF Wide Plane", wings: 3.6f, fuselageSet: null);
+        string wide = WriteCraft("VF Wide Plane", Game.SampleCraft, "VF Wide Plane", 3.6f, null);
         try
         {
             World.OpenStudio();
@@ -280,10 +280,7 @@ public class LiveryFilesJobTests
             Assert.True(World.Shows("Recoloured 1 part."));
             Assert.NotEqual(original[0], Switches(fuselage)[0].persistentData);
             Menu("Craft", "Use the livery's saved part colours");
-            World.Click("Apply to craft");
-            Settle();
-            Assert.Contains(World.Log, l => l.StartsWith("[Studio] apply message:"));
-            var applied = ConfigNode.Load(Path.Combine(PluginData, "applied-livery.craft")).GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
+            var applied = Apply().GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
             Assert.Equal(original, applied.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("persistentData")));
             fuselage = EditorLogic.fetch.ship.parts.First(p => p.partInfo.name == "ex-fuselage");
             Assert.Equal(original, Switches(fuselage).Select(m => m.persistentData));
@@ -295,7 +292,7 @@ public class LiveryFilesJobTests
     public void ALiveryFittedToAnotherAircraft_BringsItsPartColours_OverThatCraftsOwnTextureSet()
     {
         Fresh();
-        string metal = WriteCraft("VF Wide Metal", wings: 3.6f, fuselageSet: "ex-metal");
+        string metal = WriteCraft("VF Wide Metal", Game.SampleCraft, "VF Wide Metal", 3.6f, "ex-metal");
         try
         {
             World.OpenStudio();
@@ -308,14 +305,33 @@ public class LiveryFilesJobTests
             World.Click("Open");
             World.Click("Fit to this aircraft");
             Settle();
-            World.Click("Apply to craft");
-            Settle();
-            var applied = ConfigNode.Load(Path.Combine(PluginData, "applied-livery.craft"));
+            var applied = Apply();
             Assert.Equal("VF Wide Metal", applied.GetValue("ship"));
             var fuselage = applied.GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
             Assert.Equal(new[] { "ex-white", "ex-stripe" }, fuselage.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("currentTextureSet")));
         }
         finally { Forget("VF Colour source", "VF Colour source on VF Wide Metal"); File.Delete(metal); }
+    }
+
+    [Fact]
+    public void PartColoursChangedInTheGame_OnACraftWearingTheLivery_AreKeptWhenTheStudioOpensItAndApplies()
+    {
+        Fresh("Painted Plane");
+        // The same craft after its fuselage was switched to bare metal in the game and saved.
+        string metal = WriteCraft("VF Painted Metal", "Painted Plane", null, 0, "ex-metal");
+        try
+        {
+            World.OpenStudio("Painted Plane");
+            World.Click("OK");
+            Menu("Craft", "Store current part colours in livery");
+            SaveAs("Example livery");
+            Fresh("VF Painted Metal");
+            World.OpenStudio("VF Painted Metal");
+            var fuselage = Apply().GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
+            Assert.Equal("ex-metal", fuselage.GetNodes("MODULE").First(m => m.GetValue("name") == "KSPTextureSwitch").GetValue("currentTextureSet"));
+            Assert.Equal("ex-metal", Preset("Example livery").GetNodes("BASECOLOR").First(c => c.GetValue("section") == "Main").GetNode("MODULE").GetValue("currentTextureSet"));
+        }
+        finally { Forget("Example livery"); File.Delete(metal); }
     }
 
     // ---------------------------------------------------------------- helpers --
@@ -338,12 +354,28 @@ public class LiveryFilesJobTests
 
     static void Menu(params string[] items) { foreach (var item in items) World.Click(item); }
 
-    /// <summary>Frames until the bar of a long job is gone and any studio it opens shows.</summary>
+    /// <summary>
+    /// Frames until no long job has run for a few frames (one job can queue the next) and any
+    /// studio it opens shows.
+    /// </summary>
     static void Settle()
     {
-        Game.Frames(2);
-        for (int i = 0; i < 3000 && (BusyJob.Active || Paint3D.Instance != null && !Paint3D.Instance.Visible); i++) Game.Frames(1);
-        Game.Frames(2);
+        for (int i = 0, idle = 0; i < 3000 && idle < 3; i++)
+        {
+            Game.Frames(1);
+            idle = BusyJob.Active || Paint3D.Instance != null && !Paint3D.Instance.Visible ? 0 : idle + 1;
+        }
+    }
+
+    /// <summary>Apply to craft in the studio, with the craft file it writes made anew.</summary>
+    static ConfigNode Apply()
+    {
+        string applied = Path.Combine(PluginData, "applied-livery.craft");
+        File.Delete(applied);
+        World.Click("Apply to craft");
+        Settle();
+        Assert.True(File.Exists(applied), "no applied craft");
+        return ConfigNode.Load(applied);
     }
 
     /// <summary>Empties the text field that has the keyboard, or the last one drawn, and types the text.</summary>
@@ -413,14 +445,18 @@ public class LiveryFilesJobTests
         return slot;
     }
 
-    /// <summary>The sample craft under another name, with its wings moved out and its fuselage's texture set changed.</summary>
-    static string WriteCraft(string name, float wings, string fuselageSet)
+    /// <summary>
+    /// A craft file made from another craft: renamed unless ship is null, its wings moved out when
+    /// given, and its fuselage's texture set changed when given.
+    /// </summary>
+    static string WriteCraft(string file, string from, string ship, float wings, string fuselageSet)
     {
-        string text = File.ReadAllText(Game.CraftPath(Game.SampleCraft)).Replace("ship = Example Plane", "ship = " + name)
-            // Both wings: the left one's "-2.1,0,-0.2" holds the right one's position too.
-            .Replace("2.1,0,-0.2", wings.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0,-0.2");
+        string text = File.ReadAllText(Game.CraftPath(from));
+        if (ship != null) text = text.Replace("ship = " + Path.GetFileNameWithoutExtension(from), "ship = " + ship);
+        // Both wings: the left one's "-2.1,0,-0.2" holds the right one's position too.
+        if (wings != 0) text = text.Replace("2.1,0,-0.2", wings.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0,-0.2");
         if (fuselageSet != null) text = text.Replace("currentTextureSet = ex-white", "currentTextureSet = " + fuselageSet);
-        string path = Game.CraftPath(name);
+        string path = Game.CraftPath(file);
         File.WriteAllText(path, text);
         return path;
     }
