@@ -274,6 +274,9 @@ namespace LiveryStudio
             System.IO.Directory.CreateDirectory(folder);
             var files = new DeferredFiles(autosavePictures);
             var preset = new ConfigNode("LIVERY_PRESET");
+            // The saved file's craft and building go along, so recovered work still saves over its
+            // own file without asking, as it would have before.
+            if (presetCraft != null) { preset.AddValue("craft", presetCraft); preset.AddValue("building", presetBuilding ?? ""); }
             // The iterator is drained at once, without yielding. EffectiveColours includes colour
             // edits not yet committed without changing colors, so an autosave never changes what
             // Save would store.
