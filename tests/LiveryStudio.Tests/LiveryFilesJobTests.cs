@@ -50,7 +50,7 @@ public class LiveryFilesJobTests
             Game.Key("ctrl+s");
             Settle();
             Assert.True(World.Shows("Saved \"VF Red stripe\"."));
-            int again = Preset("VF Red stripe").GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png"))));
+            int again = Painted(Library, Preset("VF Red stripe"));
             Assert.InRange(again, painted * 0.98, painted * 1.02);
         }
         finally { Forget("VF Red stripe"); }
@@ -83,7 +83,7 @@ public class LiveryFilesJobTests
             // The top view is the wider span of this craft, and the paint was carried into it.
             float span = ConfigNode.ParseVector2(fitted.GetNodes("FRAME").First(f => f.GetValue("view") == "Top").GetValue("size")).x;
             Assert.InRange(span, 10f, 11f);
-            Assert.True(fitted.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+            Assert.True(Painted(Library, fitted) > 1000);
 
             // Saving this work under the source's name asks, and Keep both leaves the source alone.
             Menu("File", "Save as...");
@@ -148,7 +148,7 @@ public class LiveryFilesJobTests
             Assert.True(World.Shows("Saved layered preset VF Classic"));
             var preset = Preset("VF Classic");
             Assert.Equal(2, preset.GetNodes("BASECOLOR").Length);
-            Assert.True(preset.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+            Assert.True(Painted(Library, preset) > 1000);
 
             World.Click("Start a new empty livery");
             World.Click("Paint");
@@ -166,33 +166,39 @@ public class LiveryFilesJobTests
     // ---------------------------------------------------------------- autosave --
 
     [Fact]
-    public void UnsavedWork_IsAutosavedAfterAMinute_OfferedAfterACrash_AndRecovered()
+    public void UnsavedWork_IsAutosavedAfterAMinute_OfferedAfterACrash_AndRecoveredIntoItsOwnFile()
     {
         Fresh();
         try
         {
             World.OpenStudio();
             Paint();
+            SaveAs("VF Recovered");
+            int saved = Painted(Library, Preset("VF Recovered"));
+            Game.Drag(new Vector2(700, 520), new Vector2(900, 520));
             Wait(75);
             Assert.Contains(World.Log, l => l.StartsWith("[Studio] autosave started"));
             string slot = Assert.Single(Slots());
-            var saved = ConfigNode.Load(Path.Combine(slot, "autosave.cfg")).GetNode("LIVERY_PRESET");
-            var note = saved.GetNode("AUTOSAVE");
-            Assert.Equal("My livery", note.GetValue("title"));
-            Assert.Equal("Example Plane", note.GetValue("craft"));
-            Assert.True(saved.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(slot, l.GetValue("png")))) > 1000);
+            var autosave = ConfigNode.Load(Path.Combine(slot, "autosave.cfg")).GetNode("LIVERY_PRESET");
+            var note = autosave.GetNode("AUTOSAVE");
+            Assert.Equal(new[] { "VF Recovered", "Example Plane", "VF Recovered" }, new[] { note.GetValue("title"), note.GetValue("craft"), note.GetValue("preset") });
+            int autosaved = Painted(slot, autosave);
+            Assert.True(autosaved > saved, autosaved + " painted pixels autosaved, " + saved + " saved");
 
             // The game goes away without the studio being closed, and the editor is entered anew.
             EditorDriver.StartAndLoadVessel(Game.CraftPath(Game.SampleCraft), EditorFacility.SPH);
             Game.Frames(3);
             World.OpenStudio();
             Assert.True(World.Shows("Recover unsaved work?"));
-            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("\"My livery\" was not saved. Autosaved " + note.GetValue("time") + " on Example Plane."));
+            Assert.Contains(GUIRecord.Last, c => c.Text == "\"VF Recovered\" was not saved. Autosaved " + note.GetValue("time") + " on Example Plane.");
             World.Click("Recover");
             Settle();
-            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("Recovered \"My livery\""));
-            SaveAs("VF Recovered");
-            Assert.True(Preset("VF Recovered").GetNodes("LAYER").Sum(l => Opaque(Path.Combine(Library, l.GetValue("png")))) > 1000);
+            Assert.Contains(GUIRecord.Last, c => c.Text.StartsWith("Recovered \"VF Recovered\""));
+            // Still the work of its own file: saving updates it without asking.
+            Game.Key("ctrl+s");
+            Settle();
+            Assert.True(World.Shows("Saved \"VF Recovered\"."));
+            Assert.InRange(Painted(Library, Preset("VF Recovered")), autosaved * 0.99, autosaved * 1.01);
             // Saved work needs its autosave no more.
             Assert.Empty(Slots());
         }
@@ -406,6 +412,9 @@ public class LiveryFilesJobTests
         Assert.True(picture.LoadImage(File.ReadAllBytes(png)), png);
         return picture.GetPixels32().Count(p => p.a > 0);
     }
+
+    /// <summary>Painted pixels in all the layer pictures of a preset, whose paths start at root.</summary>
+    static int Painted(string root, ConfigNode preset) => preset.GetNodes("LAYER").Sum(l => Opaque(Path.Combine(root, l.GetValue("png"))));
 
     /// <summary>Removes the liveries and autosaves a test made, and leaves a fresh editor behind it.</summary>
     static void Forget(params string[] names)
