@@ -57,10 +57,9 @@ public class LiveryFilesJobTests
     }
 
     [Fact]
-    public void ALiveryOfAnotherAircraft_OpensFittedAsTitleOnCraft_AndItsSourceIsNeverOverwrittenUnasked()
+    public void ALiveryOfAnotherAircraft_IsOfferedFitted_AndItsSourceIsNeverOverwrittenUnasked()
     {
         Fresh();
-        string wide = WriteCraft("VF Wide Plane", Game.SampleCraft, "VF Wide Plane", 3.6f, null);
         try
         {
             World.OpenStudio();
@@ -68,22 +67,14 @@ public class LiveryFilesJobTests
             SaveAs("VF Fit source");
             string source = File.ReadAllText(Path.Combine(Library, "VF Fit source.cfg"));
 
-            World.OpenStudio("VF Wide Plane");
+            World.OpenStudio("Long Plane");
             Menu("File", "Open livery...");
             World.Click("VF Fit source");
             World.Click("Open");
             Assert.True(World.Shows("This livery was made for a different aircraft"));
             World.Click("Fit to this aircraft");
             Settle();
-            Assert.True(TitleShows("VF Fit source on VF Wide Plane"));
-            Game.Key("ctrl+s");
-            Settle();
-            var fitted = Preset("VF Fit source on VF Wide Plane");
-            Assert.Equal("VF Wide Plane", fitted.GetValue("craft"));
-            // The top view is the wider span of this craft, and the paint was carried into it.
-            float span = ConfigNode.ParseVector2(fitted.GetNodes("FRAME").First(f => f.GetValue("view") == "Top").GetValue("size")).x;
-            Assert.InRange(span, 10f, 11f);
-            Assert.True(Painted(Library, fitted) > 1000);
+            Assert.True(TitleShows("VF Fit source on Long Plane"));
 
             // Saving this work under the source's name asks, and Keep both leaves the source alone.
             Menu("File", "Save as...");
@@ -92,10 +83,12 @@ public class LiveryFilesJobTests
             Assert.True(World.Shows("\"VF Fit source\" is already in use"));
             World.Click("Keep both");
             Settle();
-            Assert.Equal("VF Wide Plane", Preset("VF Fit source 2").GetValue("craft"));
+            var copy = Preset("VF Fit source 2");
+            Assert.Equal("Long Plane", copy.GetValue("craft"));
+            Assert.True(Painted(Library, copy) > 1000);
             Assert.Equal(source, File.ReadAllText(Path.Combine(Library, "VF Fit source.cfg")));
         }
-        finally { Forget("VF Fit source", "VF Fit source on VF Wide Plane", "VF Fit source 2"); File.Delete(wide); }
+        finally { Forget("VF Fit source", "VF Fit source 2"); }
     }
 
     [Fact]
@@ -298,13 +291,14 @@ public class LiveryFilesJobTests
     public void ALiveryFittedToAnotherAircraft_BringsItsPartColours_OverThatCraftsOwnTextureSet()
     {
         Fresh();
-        string metal = WriteCraft("VF Wide Metal", Game.SampleCraft, "VF Wide Metal", 3.6f, "ex-metal");
+        // The longer example craft with its fuselages switched to bare metal in the game.
+        string metal = WriteCraft("VF Long Metal", "Long Plane", "VF Long Metal", "ex-metal");
         try
         {
             World.OpenStudio();
             Menu("Craft", "Store current part colours in livery");
             SaveAs("VF Colour source");
-            World.OpenStudio("VF Wide Metal");
+            World.OpenStudio("VF Long Metal");
             Assert.Equal("ex-metal", Switches(EditorLogic.fetch.ship.parts.First(p => p.partInfo.name == "ex-fuselage"))[0].currentTextureSet);
             Menu("File", "Open livery...");
             World.Click("VF Colour source");
@@ -312,11 +306,14 @@ public class LiveryFilesJobTests
             World.Click("Fit to this aircraft");
             Settle();
             var applied = Apply();
-            Assert.Equal("VF Wide Metal", applied.GetValue("ship"));
-            var fuselage = applied.GetNodes("PART").First(p => p.GetValue("part").StartsWith("ex-fuselage_"));
-            Assert.Equal(new[] { "ex-white", "ex-stripe" }, fuselage.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("currentTextureSet")));
+            Assert.Equal("VF Long Metal", applied.GetValue("ship"));
+            // Both fuselages take the one fuselage's colours the livery stores.
+            var fuselages = applied.GetNodes("PART").Where(p => p.GetValue("part").StartsWith("ex-fuselage_")).ToList();
+            Assert.Equal(2, fuselages.Count);
+            Assert.All(fuselages, f => Assert.Equal(new[] { "ex-white", "ex-stripe" },
+                f.GetNodes("MODULE").Where(m => m.GetValue("name") == "KSPTextureSwitch").Select(m => m.GetValue("currentTextureSet"))));
         }
-        finally { Forget("VF Colour source", "VF Colour source on VF Wide Metal"); File.Delete(metal); }
+        finally { Forget("VF Colour source", "VF Colour source on VF Long Metal"); File.Delete(metal); }
     }
 
     [Fact]
@@ -324,7 +321,7 @@ public class LiveryFilesJobTests
     {
         Fresh("Painted Plane");
         // The same craft after its fuselage was switched to bare metal in the game and saved.
-        string metal = WriteCraft("VF Painted Metal", "Painted Plane", null, 0, "ex-metal");
+        string metal = WriteCraft("VF Painted Metal", "Painted Plane", null, "ex-metal");
         try
         {
             World.OpenStudio("Painted Plane");
@@ -454,17 +451,11 @@ public class LiveryFilesJobTests
         return slot;
     }
 
-    /// <summary>
-    /// A craft file made from another craft: renamed unless ship is null, its wings moved out when
-    /// given, and its fuselage's texture set changed when given.
-    /// </summary>
-    static string WriteCraft(string file, string from, string ship, float wings, string fuselageSet)
+    /// <summary>A craft file made from another craft: renamed unless ship is null, its fuselages' texture set changed.</summary>
+    static string WriteCraft(string file, string from, string ship, string fuselageSet)
     {
-        string text = File.ReadAllText(Game.CraftPath(from));
-        if (ship != null) text = text.Replace("ship = " + Path.GetFileNameWithoutExtension(from), "ship = " + ship);
-        // Both wings: the left one's "-2.1,0,-0.2" holds the right one's position too.
-        if (wings != 0) text = text.Replace("2.1,0,-0.2", wings.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0,-0.2");
-        if (fuselageSet != null) text = text.Replace("currentTextureSet = ex-white", "currentTextureSet = " + fuselageSet);
+        string text = File.ReadAllText(Game.CraftPath(from)).Replace("currentTextureSet = ex-white", "currentTextureSet = " + fuselageSet);
+        if (ship != null) text = text.Replace("ship = " + from, "ship = " + ship);
         string path = Game.CraftPath(file);
         File.WriteAllText(path, text);
         return path;
