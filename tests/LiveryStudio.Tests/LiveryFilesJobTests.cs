@@ -159,7 +159,7 @@ public class LiveryFilesJobTests
     // ---------------------------------------------------------------- autosave --
 
     [Fact]
-    public void UnsavedWork_IsAutosavedAfterAMinute_OfferedAfterACrash_AndRecoveredIntoItsOwnFile()
+    public void UnsavedWork_IsAutosavedWhenItRests_OfferedAfterACrash_AndRecoveredIntoItsOwnFile()
     {
         Fresh();
         try
@@ -168,9 +168,16 @@ public class LiveryFilesJobTests
             Paint();
             SaveAs("VF Recovered");
             int saved = Painted(Library, Preset("VF Recovered"));
+            // Unsaved edits are autosaved, at most once a minute.
+            int before = Autosaves();
             Game.Drag(new Vector2(700, 520), new Vector2(900, 520));
-            Wait(75);
-            Assert.Contains(World.Log, l => l.StartsWith("[Studio] autosave started"));
+            for (int i = 0; i < 70 && Autosaves() == before; i++) Wait(1);
+            Assert.Equal(before + 1, Autosaves());
+            Game.Drag(new Vector2(700, 380), new Vector2(900, 380));
+            Wait(30);
+            Assert.Equal(before + 1, Autosaves());
+            Wait(35);
+            Assert.Equal(before + 2, Autosaves());
             string slot = Assert.Single(Slots());
             var autosave = ConfigNode.Load(Path.Combine(slot, "autosave.cfg")).GetNode("LIVERY_PRESET");
             var note = autosave.GetNode("AUTOSAVE");
@@ -425,7 +432,10 @@ public class LiveryFilesJobTests
         if (Directory.Exists(LiveryPainter.AutosaveRoot)) Directory.Delete(LiveryPainter.AutosaveRoot, true);
     }
 
-    /// <summary>A minute or more passing with the studio idle: the engine's clock runs fast meanwhile.</summary>
+    /// <summary>The autosaves the studio has started since the log was cleared.</summary>
+    static int Autosaves() => World.Log.Count(l => l.StartsWith("[Studio] autosave started"));
+
+    /// <summary>Seconds passing with the studio idle: the engine's clock runs fast meanwhile.</summary>
     static void Wait(float seconds)
     {
         float until = Time.realtimeSinceStartup + seconds;
