@@ -9,8 +9,24 @@ using LiveryStudio;
 using UnityEngine;
 using Xunit;
 
-public class FlatLayerWindowTests
+public class FlatLayerWindowTests : IDisposable
 {
+    /// <summary>After each test the classic window is closed (which ends painting) and what the tests saved is
+    /// removed: their liveries, drawings and the autosaves a new livery leaves behind.</summary>
+    public void Dispose()
+    {
+        if (LiveryPainter.Instance == null) return;
+        if (World.Shows("Flat layers") && !BusyJob.Active) Game.Click(GUIRecord.Last.Last(c => c.Text == "Close" && c.Rect.x < 500).Rect.center);
+        foreach (var name in new[] { "Classic Test", "Ready Made" })
+        {
+            File.Delete(Path.Combine(LiveryPainter.DirectoryPath, name + ".cfg"));
+            if (Directory.Exists(Path.Combine(LiveryPainter.DirectoryPath, name))) Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, name), true);
+        }
+        foreach (var name in new[] { "my-decal", "wide strip", "not a picture" }) File.Delete(Path.Combine(Drawings, name + ".png"));
+        while (LiveryPainter.Instance.AutosaveWriting) Game.Frames(1);
+        if (Directory.Exists(LiveryPainter.AutosaveRoot)) Directory.Delete(LiveryPainter.AutosaveRoot, true);
+    }
+
     static LiveryPainter Painter => LiveryPainter.Instance;
     static ApplicationLauncherButton Launcher => ApplicationLauncher.Instance.Buttons[0];
     static bool StudioShown => Paint3D.Instance != null && Paint3D.Instance.Visible;
