@@ -274,6 +274,9 @@ namespace LiveryStudio
             System.IO.Directory.CreateDirectory(folder);
             var files = new DeferredFiles(autosavePictures);
             var preset = new ConfigNode("LIVERY_PRESET");
+            // The saved file's craft and building go along, so recovered work still saves over its
+            // own file without asking, as it would have before.
+            if (presetCraft != null) { preset.AddValue("craft", presetCraft); preset.AddValue("building", presetBuilding ?? ""); }
             // The iterator is drained at once, without yielding. EffectiveColours includes colour
             // edits not yet committed without changing colors, so an autosave never changes what
             // Save would store.
@@ -894,10 +897,10 @@ namespace LiveryStudio
                 var count = EditorLogic.fetch == null || EditorLogic.fetch.ship == null ? 0 : EditorLogic.fetch.ship.parts.Count;
                 if (count != notedPartCount) { notedPartCount = count; NoteColours(); }
             }
-            // Added once the launcher is ready; turning it on hides this window and opens the 3D
-            // studio, turning it off hides this window.
+            // Added once the launcher is ready; turning it on hides this window, ends any painting
+            // and opens the 3D studio, turning it off hides this window.
             if (button == null && KSP.UI.Screens.ApplicationLauncher.Ready)
-                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
+                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; EndPainting(); Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
             // Apply waits until no other job runs; the approval is taken and cleared before the
             // job starts, so a later request queues a fresh one.
             if (applyPending && !BusyJob.Active)
@@ -1011,7 +1014,7 @@ namespace LiveryStudio
             GUILayout.Label("Livery name");
             title = GUILayout.TextField(title, 64);
             GUILayout.Space(8);
-            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; Guard(Paint3D.Open); }
+            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; EndPainting(); Guard(Paint3D.Open); }
             GUILayout.Label("Paint straight onto the aircraft: brush, fills, PNG stamps, metallic and gloss materials, and part recolours.", smallText);
             GUILayout.Space(10);
             var ready = new List<string>();
@@ -1131,9 +1134,9 @@ namespace LiveryStudio
             GUILayout.Label("Liveries");
             if (GUILayout.Button("Edit this craft's saved livery")) Guard(LoadCraftPreset);
             if (GUILayout.Button("Save livery to a file")) Guard(SavePreset);
-            // Clears layers, colours, targets, exclusions and protected parts, and resets the
-            // title and status.
-            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
+            // Clears layers, colours, targets, exclusions and protected parts, forgets the saved
+            // livery the work came from, and resets the title and status.
+            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); presetName = null; presetCraft = null; presetBuilding = null; title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
         }
 
         private void Guard(Action action)
@@ -2321,10 +2324,12 @@ namespace LiveryStudio
             targetParts.Clear(); foreach (var node in preset.GetNodes("TARGET")) if (node.HasValue("part")) targetParts.Add(node.GetValue("part"));
             colors.Clear(); foreach (var node in preset.GetNodes("BASECOLOR")) colors.Add(node.CreateCopy());
             status = "Loaded " + title + ". Layers remain editable; Apply fits this craft.";
+            // The file name without .cfg becomes the preset name, and the load counts as saved;
+            // set before the adoption, which compares the craft's link with it and marks adopted
+            // colours unsaved.
+            presetName = System.IO.Path.GetFileNameWithoutExtension(path); unsavedWork = false;
             craftReloaded = false; ResetColourMemory();
             if (!fit && !recovering) { AdoptCraftColours(); }
-            // The file name without .cfg becomes the preset name, and the load counts as saved.
-            presetName = System.IO.Path.GetFileNameWithoutExtension(path); unsavedWork = false;
             if (fit)
             {
                 // Fitted work belongs to this aircraft now: it gets a new name and is unsaved, so the
