@@ -85,10 +85,18 @@ namespace LiveryStudio
                     // panel's local coordinates.
                     renameArea = new Rect(label.position + ui.Offset, label.size);
                     string fixed_ = ui.TextBox("rename", label, o.name, 40);
+                    // The field takes the keyboard once it exists, or the typing would run shortcuts.
+                    if (renameFocus && key.type == EventType.Repaint)
+                    { GUI.FocusControl("rename"); renameFocus = false; }
                     // Each edited frame sets renamed and calls Touch, not just once per rename.
                     if (fixed_ != o.name)
                     { o.name = fixed_; o.renamed = true; Touch(); }
-                    if (finish) renaming = null;
+                    if (finish)
+                    {
+                        renaming = null;
+                        // The keyboard goes back to the shortcuts.
+                        if (GUI.GetNameOfFocusedControl() == "rename") GUIUtility.keyboardControl = 0;
+                    }
                 }
                 else
                 {
@@ -103,7 +111,7 @@ namespace LiveryStudio
                         // drag.
                         if (lastLayerClicked == o
                             && Time.realtimeSinceStartup - lastLayerClick < 0.4f)
-                            renaming = o;
+                        { renaming = o; renameFocus = true; }
                         lastLayerClicked = o;
                         lastLayerClick = Time.realtimeSinceStartup;
                         SetTool(Tool.Select);

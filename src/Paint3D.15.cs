@@ -593,6 +593,13 @@ namespace LiveryStudio
                     // raw mouse positions against it.
                     renameArea = new Rect(name.position + ui.Offset, name.size);
                     var text = ui.TextBox("renameSheet", name, sheet.name, 32, false);
+                    // The field takes the keyboard once it exists, or the typing would run shortcuts.
+                    if (renameFocus && e.type == EventType.Repaint)
+                    {
+                        GUI.FocusControl("renameSheet");
+                        renameFocus = false;
+                    }
+
                     if (text != sheet.name)
                     {
                         sheet.name = text;
@@ -605,6 +612,8 @@ namespace LiveryStudio
                     {
                         if (sheet.name.Trim().Length == 0) sheet.name = FreeName("Paint ");
                         renamingSheet = null;
+                        // The keyboard goes back to the shortcuts.
+                        if (GUI.GetNameOfFocusedControl() == "renameSheet") GUIUtility.keyboardControl = 0;
                     }
                 }
                 else
@@ -616,7 +625,10 @@ namespace LiveryStudio
                         // A second click on the same sheet within 0.4 s starts a rename. Every
                         // click also selects the sheet.
                         if (lastSheetClicked == sheet && Time.realtimeSinceStartup - lastSheetClick < 0.4f)
+                        {
                             renamingSheet = sheet;
+                            renameFocus = true;
+                        }
                         lastSheetClicked = sheet;
                         lastSheetClick = Time.realtimeSinceStartup;
                         SelectSheet(sheet);

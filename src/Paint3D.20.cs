@@ -776,6 +776,8 @@ namespace LiveryStudio {
         private List<XfCanvas> xf;
         private PaintObject renaming;
         private Sheet renamingSheet;
+        /// <summary>A rename has just opened: its field takes the keyboard on the next repaint.</summary>
+        private bool renameFocus;
         /// <summary>The point the moved layers turn and scale about, and how far they have moved.</summary>
         private Vector3 xfPivot;
         private Vector3 xfMove;

@@ -440,13 +440,16 @@ namespace UnityEngine
         static string pendingName;
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         internal static string focusRequest;
+        // Focus given by name selects a one-line field's whole text, as the engine's text editor does
+        // on focus (a click puts the caret instead), so the first typed key replaces it.
+        static int selectedAll;
         public static void SetNextControlName(string name) => pendingName = name;
         public static string GetNameOfFocusedControl() =>
             GUIUtility.keyboardControl != 0 && names.TryGetValue(GUIUtility.keyboardControl, out var n) ? n : "";
         public static void FocusControl(string name)
         {
             var hit = names.FirstOrDefault(kv => kv.Value == name);
-            if (hit.Key != 0) GUIUtility.keyboardControl = hit.Key;
+            if (hit.Key != 0) GUIUtility.keyboardControl = selectedAll = hit.Key;
             else if (string.IsNullOrEmpty(name)) GUIUtility.keyboardControl = 0;
             else focusRequest = name;
         }
@@ -457,7 +460,7 @@ namespace UnityEngine
             {
                 foreach (var k in names.Where(kv => kv.Value == pendingName && kv.Key != id).Select(kv => kv.Key).ToList()) names.Remove(k);
                 names[id] = pendingName;
-                if (focusRequest == pendingName) { GUIUtility.keyboardControl = id; focusRequest = null; }
+                if (focusRequest == pendingName) { GUIUtility.keyboardControl = selectedAll = id; focusRequest = null; }
                 pendingName = null;
             }
             return id;
@@ -479,7 +482,7 @@ namespace UnityEngine
             switch (e.type)
             {
                 case EventType.MouseDown:
-                    if (enabled && Over(r)) { GUIUtility.keyboardControl = id; GUIUtility.hotControl = id; e.Use(); }
+                    if (enabled && Over(r)) { GUIUtility.keyboardControl = id; GUIUtility.hotControl = id; selectedAll = 0; e.Use(); }
                     else if (GUIUtility.keyboardControl == id && e.type == EventType.MouseDown) GUIUtility.keyboardControl = 0;
                     break;
                 case EventType.MouseUp:
@@ -488,13 +491,16 @@ namespace UnityEngine
                 case EventType.KeyDown:
                     if (GUIUtility.keyboardControl != id || !enabled) break;
                     string before = text;
-                    if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
-                    else if (e.keyCode == KeyCode.Delete) { e.Use(); }
+                    bool all = selectedAll == id && !multiline;
+                    if (e.keyCode == KeyCode.Backspace) { text = all ? "" : text.Length > 0 ? text.Substring(0, text.Length - 1) : text; selectedAll = 0; e.Use(); }
+                    else if (e.keyCode == KeyCode.Delete) { if (all) text = ""; selectedAll = 0; e.Use(); }
                     else if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && !multiline) { }
                     else if (e.keyCode == KeyCode.Escape) { }
                     else if ((e.control || e.command) && e.keyCode != KeyCode.None) { }
                     else if (e.character != '\0' && (e.character != '\n' || multiline))
                     {
+                        if (all) text = "";
+                        selectedAll = 0;
                         if (maxLength < 0 || text.Length < maxLength) text += e.character;
                         e.Use();
                     }
