@@ -775,7 +775,9 @@ namespace LiveryStudio
             if (e.rawType == EventType.MouseUp)
             {
                 if (e.button == 0 && viewPressed) { viewPressed = false; LeftUp(mouse, normalised, norm); }
-                else if (e.button == 1 && orbiting) { orbiting = false; if (PolygonActive) PolyRightUp(); }
+                // The frame's Update has already ended the orbit once the button is up, so the
+                // release is not tied to it: PolyRightUp acts only on a point the press was on.
+                else if (e.button == 1) { orbiting = false; if (PolygonActive) PolyRightUp(); }
                 else if (e.button == 2) panning = false;
                 return;
             }
