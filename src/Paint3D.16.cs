@@ -403,7 +403,10 @@ namespace LiveryStudio
             }
             renaming = null;
             renamingSheet = null;
+            bool maskWasShown = MaskShown;
             tool = next;
+            // Entering or leaving the mask tool shows or hides the red mask at once.
+            if (MaskShown != maskWasShown) ShowMaskNow();
             fontsOpen = false;
             shapesOpen = false;
             colourTarget = ColourTarget.Paint;

@@ -516,7 +516,7 @@ namespace LiveryStudio
             // Always show is drawn for both kinds of mask. The last 108 px in the returned x cover
             // this button and its gap.
             if (ui.Button(new Rect(x, y, 100, FitRow), "Always show", "Keep both kinds of mask highlighted while using other tools", maskAlwaysShown))
-                maskAlwaysShown = !maskAlwaysShown;
+            { maskAlwaysShown = !maskAlwaysShown; ShowMaskNow(); }
             return x + 108;
         }
 

@@ -574,7 +574,7 @@ namespace LiveryStudio
             ui.Hint(eye, maskAlwaysShown ? "Stop highlighting masks in other tools" : "Highlight masks in red while using other tools");
             // The eye and bin return early, so the same click is not also taken by the row below,
             // which would open the mask tool.
-            if (ui.Clicked(eye, true)) { maskAlwaysShown = !maskAlwaysShown; return y + rowHeight; }
+            if (ui.Clicked(eye, true)) { maskAlwaysShown = !maskAlwaysShown; ShowMaskNow(); return y + rowHeight; }
 
             ui.DrawIcon(new Rect(38f, y + 7f, 18f, 18f), Icon.Mask, Widgets.C(Theme.Text));
 
