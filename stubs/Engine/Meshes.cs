@@ -186,6 +186,7 @@ namespace UnityEngine
         }
 
         internal Vector3[] RawVertices => verts;
+        internal List<int[]> Submeshes => subs;
         internal IEnumerable<int> AllIndices => subs.SelectMany(s => s);
     }
 
@@ -373,26 +374,75 @@ namespace UnityEngine
                 if (mc.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 var mx = mc.transform.localToWorldMatrix;
                 var v = mc.sharedMesh.RawVertices;
-                var w = new Vector3[v.Length];
-                for (int i = 0; i < v.Length; i++) w[i] = mx.MultiplyPoint3x4(v[i]);
-                var tris = mc.sharedMesh.triangles;
+                // A ray that misses the mesh's box misses its triangles: the box is tested first, in the mesh's space.
+                if (!HitsBox(mx.inverse.MultiplyPoint3x4(ray.origin), mx.inverse.MultiplyVector(ray.direction), LocalBox(v))) continue;
+                var w = WorldVertices(mc, mx, v);
                 float best = maxDistance;
                 RaycastHit? found = null;
-                for (int t = 0; t + 2 < tris.Length; t += 3)
+                int first = 0;
+                foreach (var tris in mc.sharedMesh.Submeshes)
                 {
-                    Vector3 a = w[tris[t]], b = w[tris[t + 1]], c = w[tris[t + 2]];
-                    if (!Intersect(ray, a, b, c, out float d, out float u, out float vv) || d > best) continue;
-                    best = d;
-                    Vector3 n = Vector3.Cross(b - a, c - a).normalized;
-                    found = new RaycastHit
+                    for (int t = 0; t + 2 < tris.Length; t += 3)
                     {
-                        point = ray.GetPoint(d), normal = n, distance = d, collider = mc, triangleIndex = t / 3,
-                        barycentricCoordinate = new Vector3(1 - u - vv, u, vv)
-                    };
+                        Vector3 a = w[tris[t]], b = w[tris[t + 1]], c = w[tris[t + 2]];
+                        if (!Intersect(ray, a, b, c, out float d, out float u, out float vv) || d > best) continue;
+                        best = d;
+                        Vector3 n = Vector3.Cross(b - a, c - a).normalized;
+                        found = new RaycastHit
+                        {
+                            point = ray.GetPoint(d), normal = n, distance = d, collider = mc, triangleIndex = (first + t) / 3,
+                            barycentricCoordinate = new Vector3(1 - u - vv, u, vv)
+                        };
+                    }
+                    first += tris.Length;
                 }
                 if (found.HasValue) hits.Add(found.Value);
             }
             return hits;
+        }
+
+        sealed class Placed { public Matrix4x4 Matrix; public Vector3[] Local, World; }
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<MeshCollider, Placed> placed =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<MeshCollider, Placed>();
+
+        /// <summary>A collider's vertices in world space, worked out again only when its mesh's vertices or its place change.</summary>
+        static Vector3[] WorldVertices(MeshCollider mc, Matrix4x4 mx, Vector3[] v)
+        {
+            var p = placed.GetOrCreateValue(mc);
+            if (p.Local != v || p.Matrix != mx)
+            {
+                var w = new Vector3[v.Length];
+                for (int i = 0; i < v.Length; i++) w[i] = mx.MultiplyPoint3x4(v[i]);
+                p.Local = v; p.Matrix = mx; p.World = w;
+            }
+            return p.World;
+        }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Vector3[], Vector3[]> boxes =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Vector3[], Vector3[]>();
+
+        /// <summary>The least and greatest corner of a vertex array, kept per array (a mesh's vertices are replaced, never written into).</summary>
+        static Vector3[] LocalBox(Vector3[] v) => boxes.GetValue(v, a =>
+        {
+            Vector3 lo = a.Length > 0 ? a[0] : Vector3.zero, hi = lo;
+            foreach (var p in a) { lo = Vector3.Min(lo, p); hi = Vector3.Max(hi, p); }
+            return new[] { lo - Vector3.one * 1e-4f, hi + Vector3.one * 1e-4f };
+        });
+
+        /// <summary>Whether the ray from origin along direction passes through the box (slab test).</summary>
+        static bool HitsBox(Vector3 origin, Vector3 direction, Vector3[] box)
+        {
+            float near = 0f, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = origin[i], d = direction[i], lo = box[0][i], hi = box[1][i];
+                if (Math.Abs(d) < 1e-12f) { if (o < lo || o > hi) return false; continue; }
+                float a = (lo - o) / d, b = (hi - o) / d;
+                near = Math.Max(near, Math.Min(a, b));
+                far = Math.Min(far, Math.Max(a, b));
+                if (near > far) return false;
+            }
+            return true;
         }
 
         // Moller-Trumbore; a front face winds clockwise seen from the ray's side.
