@@ -899,9 +899,13 @@ namespace LiveryStudio {
         private HashSet<int> camoFins = new HashSet<int>();
         /// <summary>Where a shape was pressed, 0 to 1 across the view.</summary>
         private Vector2 camoPressed;
-        private const float SplinterBaseScale = 0.8f;
+        /// <summary>
+        /// The splinter card's base size and seed, the ones a new card starts with (camoScale and
+        /// camoSeed above), which Reset and Baseline go back to.
+        /// </summary>
+        private const float SplinterBaseScale = 0.75f;
         private const int FlowBaseSeed = 127;
-        private const int SplinterBaseSeed = 1;
+        private const int SplinterBaseSeed = 108;
         /// <summary>The camouflage layer's name and the card's title; saved liveries look for it by name.</summary>
         private const string CamoLayer = "Camouflage";
         private const string AggressorBaselineId = "aggressor-baseline";
