@@ -139,15 +139,15 @@ public class StudioLayersMasksCamoTests
     /// <summary>The painted pixels of view 0 of a layer record, by colour (alpha left out).</summary>
     static Dictionary<string, int> Colours(Color32[] pixels)
     {
-        var counts = new Dictionary<string, int>();
-        if (pixels == null) return counts;
-        foreach (var c in pixels)
-            if (c.a > 0)
-            {
-                string key = c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-                counts[key] = counts.TryGetValue(key, out int n) ? n + 1 : 1;
-            }
-        return counts;
+        var counts = new Dictionary<int, int>();
+        if (pixels != null)
+            foreach (var c in pixels)
+                if (c.a > 0)
+                {
+                    int key = c.r << 16 | c.g << 8 | c.b;
+                    counts[key] = counts.TryGetValue(key, out int n) ? n + 1 : 1;
+                }
+        return counts.ToDictionary(c => c.Key.ToString("X6"), c => c.Value);
     }
 
     /// <summary>The paint the craft takes in a view: its "3D paint" layers laid together.</summary>
@@ -280,13 +280,11 @@ public class StudioLayersMasksCamoTests
         try
         {
             Open();
-            Stroke(WingFrom, WingTo);                                       // red on Paint 1, left as it is
-            Bar(0);
-            Colour(Blue);
-            Stroke(WingFrom, WingTo);                                       // blue on Paint 2
-            Bar(3);                                                         // and on its copy
-            Link("Paint 2");
-            Link("Paint 2 copy");
+            Stroke(WingFrom, WingTo);                                       // on Paint 1, left as it is
+            Bar(3);
+            Bar(3);                                                         // two copies of it
+            Link("Paint 1 copy");
+            Link("Paint 1 copy copy");
             World.Click("Move linked layers");
             float left = ViewLines().Min(r => r.x);
             Game.Click(Value("Right"));
@@ -309,7 +307,7 @@ public class StudioLayersMasksCamoTests
             int width = CanvasWidth(0);
             float perMetre = width / MetresWide(0);
             var red = Spread(Record("Paint 1").Pixels[0], width);
-            foreach (var moved in new[] { "Paint 2", "Paint 2 copy" })
+            foreach (var moved in new[] { "Paint 1 copy", "Paint 1 copy copy" })
             {
                 var blue = Spread(Record(moved).Pixels[0], width);
                 Assert.InRange(blue.mean - red.mean, 0.9f * perMetre, 1.1f * perMetre);
@@ -444,6 +442,235 @@ public class StudioLayersMasksCamoTests
             var blue = Record("Paint 1").Pixels[0];
             Assert.Contains(true, mask);
             Assert.DoesNotContain(Enumerable.Range(0, mask.Length), i => mask[i] && blue[i].a == 0);
+        }
+        finally { Clean(); }
+    }
+
+    [Fact]
+    public void StockCanopyGlass_StartsMasked_MaskGlassTogglesIt_AndPiecesAndMeshesLeaveAndRejoinThePaint()
+    {
+        var canopy = new Vector2(680, 240);
+        var wing = new Vector2(400, 560);
+        try
+        {
+            Open("Canopy Plane.craft");
+            Assert.True(World.Shows("Canopy glass (auto)"));
+            Dab(canopy);
+            Assert.Equal("This surface takes no paint.", Status);
+            Assert.Equal(0, PaintShown());
+            Game.Key("k");
+            World.Click("Mask glass");
+            Assert.False(World.Shows("Canopy glass (auto)"));
+            Game.Key("b");
+            Dab(canopy);
+            int painted = PaintShown();
+            Assert.True(painted > 0);
+            Game.Key("k");
+            World.Click("Mask glass");
+            Assert.True(World.Shows("Canopy glass (auto)"));
+
+            World.Click("Whole surface");
+            Game.Click(wing);
+            Assert.True(World.Shows("Example wing · piece 0"));
+            Game.Key("b");
+            Dab(wing);
+            Assert.Equal(painted, PaintShown());                            // the masked piece takes none
+            Game.Key("k");
+            Game.Click(Value("Example wing · piece 0"));                      // its Unmask button
+            Assert.False(World.Shows("Example wing · piece 0"));
+            Game.Key("b");
+            Dab(wing);
+            Assert.True(PaintShown() > painted);
+
+            Game.Key("k");
+            World.Click("Mesh");
+            Game.Click(wing);
+            Assert.True(World.Shows("Example wing · mesh wing"));
+            World.Click("Clear");
+            Assert.False(World.Shows("Example wing · mesh wing"));
+            Assert.True(World.Shows("Canopy glass (auto)"));                // Clear leaves the glass masked
+        }
+        finally { Clean(); }
+    }
+
+    // =============================== symmetry ===============================
+
+    [Fact]
+    public void MirrorSymmetry_CopiesAStrokeOnTheLeftWingOntoTheRightWing()
+    {
+        try
+        {
+            Open();
+            Assert.True(World.Shows("Mirror"));
+            Stroke(WingFrom, WingTo);
+            KeepAndClose();
+
+            int width = CanvasWidth(0);
+            var paint = Output(0);
+            var left = Enumerable.Range(0, paint.Length).Where(i => paint[i].a > 0 && i % width < width / 2).ToList();
+            var right = Enumerable.Range(0, paint.Length).Where(i => paint[i].a > 0 && i % width >= width / 2).ToList();
+            Assert.NotEmpty(left);
+            Assert.InRange(right.Count, left.Count * 0.95, left.Count * 1.05);
+            int mirrored = left.Count(i => paint[i - i % width + width - 1 - i % width].a > 0);
+            Assert.True(mirrored > left.Count * 0.95, mirrored + " of " + left.Count + " mirrored");
+        }
+        finally { Clean(); }
+    }
+
+    /// <summary>Runs frames until the given seconds have passed, as a person waits with the pointer off the view.</summary>
+    static void Wait(float seconds)
+    {
+        Away();
+        float until = Time.realtimeSinceStartup + seconds;
+        while (Time.realtimeSinceStartup < until) Game.Frames(1);
+    }
+
+    [Fact]
+    public void SymmetryOff_Radial_Axis_AndGuides()
+    {
+        try
+        {
+            Open();
+            World.Click("Mirror");                                          // the chip: off
+            Assert.Equal("Symmetry: off.", Status);
+            Stroke(WingFrom, WingTo);
+            var top = Shown(0);
+            int width = CanvasWidth(0);
+            Assert.Contains(Enumerable.Range(0, top.Length), i => top[i].a > 0 && i % width < width / 2);
+            Assert.DoesNotContain(Enumerable.Range(0, top.Length), i => top[i].a > 0 && i % width >= width / 2);
+
+            World.Click("...");
+            World.Click("Radial");
+            World.Click("x4");
+            World.Click("Advanced +");
+            World.Click("Length (Z)");
+            Assert.Equal("Symmetry: radial x4.", Status);
+            World.Click("X");
+            Wait(1.7f);
+            Assert.Empty(ViewLines());                                      // the guides show for a while only
+            World.Click("...");
+            World.Click("Guides");
+            World.Click("X");
+            Wait(1.7f);
+            Assert.NotEmpty(ViewLines());                                   // pinned
+
+            Game.Key("3");                                                  // the right side
+            Dab(new Vector2(600, 598));                                     // on the fuselage's side
+            for (int v = 1; v < 4; v++) Assert.True(PaintShown(v) > 0, "view " + v);
+            KeepAndClose();
+            var saved = Painter.SymmetrySettings;
+            Assert.Equal(("True", "True", "4", "2"), (saved.GetValue("enabled"), saved.GetValue("radial"), saved.GetValue("count"), saved.GetValue("radialAxis")));
+        }
+        finally { Clean(); }
+    }
+
+    // =============================== camouflage ===============================
+
+    /// <summary>The camouflage card's swatch above a colour's name.</summary>
+    static void Swatch(string name)
+    {
+        var label = GUIRecord.Last.Last(c => c.Kind == "label" && c.Text == name && c.Rect.x < 400).Rect;
+        Game.Click(new Vector2(label.x + 30 * Scale, label.y - 15 * Scale));
+    }
+
+    /// <summary>The colour panel's hex field.</summary>
+    static string Hex => GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > 1300 && c.Rect.y < 300).Text;
+
+    [Fact]
+    public void Camouflage_PaintsEveryPaintedPixelOfTheCraft_InTheCardsColours()
+    {
+        try
+        {
+            Open();
+            Game.Key("g");
+            World.Click("Aircraft");
+            Dab(new Vector2(400, 560));                                     // the whole craft red, on Paint 1
+            World.Click("Camo");
+            World.Click("Apply to the whole craft");
+            Assert.Equal("Camouflage painted on its own layer, Camouflage. Undo takes it off.", Status);
+            Assert.Equal(new[] { "Paint 1", "Camouflage" }, Layers());
+            Swatch("Primary");
+            Colour(Green);
+            Swatch("Second");
+            string second = Hex;
+            Swatch("Third");
+            string third = Hex;
+            Away();
+            Game.Frames(2);
+            KeepAndClose();
+
+            Assert.Equal(new[] { "Camouflage", "Paint 1" }, Painter.PaintSheets.Select(r => r.Name));
+            for (int v = 0; v < 4; v++)
+            {
+                var camo = Record("Camouflage").Pixels[v];
+                var fill = Record("Paint 1").Pixels[v];
+                Assert.DoesNotContain(Enumerable.Range(0, camo.Length), i => camo[i].a > 0 != fill[i].a > 0);
+                Assert.Equal(new[] { Green, second, third }.OrderBy(c => c), Colours(camo).Keys.OrderBy(c => c));
+            }
+        }
+        finally { Clean(); }
+    }
+
+    static int Changed(Color32[] a, Color32[] b) => Enumerable.Range(0, a.Length).Count(i => a[i].r != b[i].r || a[i].g != b[i].g || a[i].b != b[i].b || a[i].a != b[i].a);
+
+    [Fact]
+    public void CamouflageCard_AShapePickedRecolouredTurnedSizedAndDeleted_FlowShuffleBaselineUnderside_AndRemove()
+    {
+        try
+        {
+            Open();
+            Game.Key("g");
+            World.Click("Camo");
+            World.Click("Apply to the whole craft");
+            var first = Shown(0);
+
+            // A shape picked by clicking round the craft until one is under the pointer.
+            foreach (var at in new[] { new Vector2(680, 300), new Vector2(680, 450), new Vector2(400, 560), new Vector2(950, 540), new Vector2(680, 650), new Vector2(300, 600) })
+            {
+                Game.Click(at);
+                if (Status.StartsWith("Shape picked.")) break;
+            }
+            Assert.Equal("Shape picked. Drag to move it, or change it on the card.", Status);
+            Assert.True(World.Shows("Delete shape"));
+            World.Click("2");
+            var second = Shown(0);
+            World.Click("3");
+            var third = Shown(0);
+            var recoloured = Enumerable.Range(0, third.Length).Where(i => !second[i].Equals(third[i])).ToList();
+            Assert.NotEmpty(recoloured);
+            Assert.Single(recoloured.Select(i => third[i]).Distinct());      // the one shape, all in the third colour
+            Game.Click(Value("Turn", 60));
+            Type("45");
+            var turned = Shown(0);
+            Assert.True(Changed(third, turned) > 0);
+            Game.Click(Value("Size", 60));
+            Type("150");
+            var sized = Shown(0);
+            Assert.True(Changed(turned, sized) > 0);
+            World.Click("Delete shape");
+            Assert.True(Changed(sized, Shown(0)) > 0);
+            Assert.True(World.Shows("Click a shape to edit; drag to move"));
+
+            // Shuffle steps the seed and lays out another pattern; Baseline brings back the first.
+            World.Click("Shuffle");
+            Assert.True(World.Shows("109"));
+            Assert.True(Changed(first, Shown(0)) > first.Length / 10);
+            World.Click("Baseline");
+            Assert.True(World.Shows("108"));
+            Assert.Equal(0, Changed(first, Shown(0)));
+            World.Click("4");
+            Assert.Equal(4, Colours(Shown(0)).Count);
+            World.Click("Flow");
+            Assert.Equal(2, Colours(Shown(0)).Count);
+
+            int under = PaintShown(1);
+            World.Click("Underside");
+            Away();
+            Game.Frames(2);
+            Assert.True(PaintShown(1) < under / 10, PaintShown(1) + " of " + under + " left under");
+            World.Click("Remove");
+            Assert.Equal(new[] { "Paint 1" }, Layers());
+            Assert.Equal(0, PaintShown(0));
         }
         finally { Clean(); }
     }
