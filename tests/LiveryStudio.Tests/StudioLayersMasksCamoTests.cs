@@ -219,12 +219,14 @@ public class StudioLayersMasksCamoTests
             // Return gives the keyboard back: E picks the eraser again.
             Game.Key("e");
             Assert.True(World.Shows("Eraser"));
+            for (int i = 0; i < 7; i++) Bar(0);                             // eight at most
+            Assert.True(World.Shows("8 of 8 paint layers. Painting goes to this one."));
             KeepAndClose();
 
-            Assert.Equal(new[] { "Paint 1", "Stripes" }, Painter.PaintSheets.Select(r => r.Name));
+            Assert.Equal(new[] { "Paint 1", "Stripes" }, Painter.PaintSheets.Take(2).Select(r => r.Name));
+            Assert.Equal(8, Painter.PaintSheets.Count);
             Assert.Null(Record("Paint 1").Pixels[0]);
             Assert.Equal(new[] { Red }, Colours(Record("Stripes").Pixels[0]).Keys);
-            Assert.True(Record("Stripes").Active);
         }
         finally { Clean(); }
     }
@@ -243,6 +245,9 @@ public class StudioLayersMasksCamoTests
             Assert.Equal(new[] { "Paint 2 copy", "Paint 2", "Paint 1" }, Layers());
             Bar(2);
             Assert.Equal(new[] { "Paint 2", "Paint 2 copy", "Paint 1" }, Layers());
+            Bar(1);
+            Assert.Equal(new[] { "Paint 2 copy", "Paint 2", "Paint 1" }, Layers());
+            Bar(2);
             Bar(4);                                                         // the copy into Paint 1
             Assert.Equal(new[] { "Paint 2", "Paint 1" }, Layers());
             Game.Click(Row("Paint 2").center);
@@ -600,7 +605,7 @@ public class StudioLayersMasksCamoTests
             KeepAndClose();
 
             Assert.Equal(new[] { "Camouflage", "Paint 1" }, Painter.PaintSheets.Select(r => r.Name));
-            for (int v = 0; v < 4; v++)
+            foreach (int v in new[] { 0, 1 })                                  // the top and the underside
             {
                 var camo = Record("Camouflage").Pixels[v];
                 var fill = Record("Paint 1").Pixels[v];
@@ -614,7 +619,7 @@ public class StudioLayersMasksCamoTests
     static int Changed(Color32[] a, Color32[] b) => Enumerable.Range(0, a.Length).Count(i => a[i].r != b[i].r || a[i].g != b[i].g || a[i].b != b[i].b || a[i].a != b[i].a);
 
     [Fact]
-    public void CamouflageCard_AShapePickedRecolouredTurnedSizedAndDeleted_FlowShuffleBaselineUnderside_AndRemove()
+    public void CamouflageCard_AShapeRecolouredTurnedSizedDeletedAndRebuilt_ShuffleBaselineSeedColoursPresetFlowUnderside_AndRemove()
     {
         try
         {
@@ -650,6 +655,8 @@ public class StudioLayersMasksCamoTests
             World.Click("Delete shape");
             Assert.True(Changed(sized, Shown(0)) > 0);
             Assert.True(World.Shows("Click a shape to edit; drag to move"));
+            World.Click("Rebuild");                                         // the shapes placed again from the seed
+            Assert.Equal(0, Changed(first, Shown(0)));
 
             // Shuffle steps the seed and lays out another pattern; Baseline brings back the first.
             World.Click("Shuffle");
@@ -658,8 +665,14 @@ public class StudioLayersMasksCamoTests
             World.Click("Baseline");
             Assert.True(World.Shows("108"));
             Assert.Equal(0, Changed(first, Shown(0)));
+            Game.Click(Value("Seed", 60));
+            Type("5");
+            Assert.True(Changed(first, Shown(0)) > first.Length / 10);
             World.Click("4");
-            Assert.Equal(4, Colours(Shown(0)).Count);
+            var four = Colours(Shown(0)).Keys.ToList();
+            Assert.Equal(4, four.Count);
+            World.Click("Desert");
+            Assert.Equal(4, Colours(Shown(0)).Keys.Except(four).Count());      // a preset's four colours
             World.Click("Flow");
             Assert.Equal(2, Colours(Shown(0)).Count);
 
