@@ -897,10 +897,10 @@ namespace LiveryStudio
                 var count = EditorLogic.fetch == null || EditorLogic.fetch.ship == null ? 0 : EditorLogic.fetch.ship.parts.Count;
                 if (count != notedPartCount) { notedPartCount = count; NoteColours(); }
             }
-            // Added once the launcher is ready; turning it on hides this window and opens the 3D
-            // studio, turning it off hides this window.
+            // Added once the launcher is ready; turning it on hides this window, ends any painting
+            // and opens the 3D studio, turning it off hides this window.
             if (button == null && KSP.UI.Screens.ApplicationLauncher.Ready)
-                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
+                button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(() => { visible = false; EndPainting(); Paint3D.Open(); }, () => { visible = false; }, null, null, null, null, KSP.UI.Screens.ApplicationLauncher.AppScenes.SPH | KSP.UI.Screens.ApplicationLauncher.AppScenes.VAB, icon);
             // Apply waits until no other job runs; the approval is taken and cleared before the
             // job starts, so a later request queues a fresh one.
             if (applyPending && !BusyJob.Active)
@@ -1013,7 +1013,7 @@ namespace LiveryStudio
             GUILayout.Label("Livery name");
             title = GUILayout.TextField(title, 64);
             GUILayout.Space(8);
-            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; Guard(Paint3D.Open); }
+            if (GUILayout.Button("Back to Livery Studio", bigButton)) { visible = false; EndPainting(); Guard(Paint3D.Open); }
             GUILayout.Label("Paint straight onto the aircraft: brush, fills, PNG stamps, metallic and gloss materials, and part recolours.", smallText);
             GUILayout.Space(10);
             var ready = new List<string>();
@@ -1133,9 +1133,9 @@ namespace LiveryStudio
             GUILayout.Label("Liveries");
             if (GUILayout.Button("Edit this craft's saved livery")) Guard(LoadCraftPreset);
             if (GUILayout.Button("Save livery to a file")) Guard(SavePreset);
-            // Clears layers, colours, targets, exclusions and protected parts, and resets the
-            // title and status.
-            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
+            // Clears layers, colours, targets, exclusions and protected parts, forgets the saved
+            // livery the work came from, and resets the title and status.
+            if (GUILayout.Button("Start a new empty livery")) { EndPainting(); ClearLayers(); colors.Clear(); targetParts.Clear(); exclusions.Clear(); ProtectedParts.Clear(); presetName = null; presetCraft = null; presetBuilding = null; title = "My livery"; status = "New livery. Open the 3D painter or scan a view."; }
         }
 
         private void Guard(Action action)
