@@ -781,6 +781,8 @@ namespace LiveryStudio {
         private List<XfCanvas> xf;
         private PaintObject renaming;
         private Sheet renamingSheet;
+        /// <summary>A rename has just opened: its field takes the keyboard on the next repaint.</summary>
+        private bool renameFocus;
         /// <summary>The point the moved layers turn and scale about, and how far they have moved.</summary>
         private Vector3 xfPivot;
         private Vector3 xfMove;
@@ -898,9 +900,13 @@ namespace LiveryStudio {
         private HashSet<int> camoFins = new HashSet<int>();
         /// <summary>Where a shape was pressed, 0 to 1 across the view.</summary>
         private Vector2 camoPressed;
-        private const float SplinterBaseScale = 0.8f;
+        /// <summary>
+        /// The splinter card's base size and seed, the ones a new card starts with (camoScale and
+        /// camoSeed above), which Reset and Baseline go back to.
+        /// </summary>
+        private const float SplinterBaseScale = 0.75f;
         private const int FlowBaseSeed = 127;
-        private const int SplinterBaseSeed = 1;
+        private const int SplinterBaseSeed = 108;
         /// <summary>The camouflage layer's name and the card's title; saved liveries look for it by name.</summary>
         private const string CamoLayer = "Camouflage";
         private const string AggressorBaselineId = "aggressor-baseline";
