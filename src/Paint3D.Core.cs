@@ -513,7 +513,9 @@ namespace LiveryStudio
         /// <summary>
         /// Takes a picture offered by another mod and makes it the picture to place: a selected image
         /// takes it in place, otherwise the image tool gets it and the next click puts it on the
-        /// aircraft. False with a reason when the studio isn't ready or the bytes aren't a picture.
+        /// aircraft. The bytes are read as a picture file is, by ReadPicture, so other mods get the same
+        /// formats, refusals and shrinking. False with a reason when the studio isn't ready or the
+        /// picture can't be used.
         /// </summary>
         internal bool OfferImage(byte[] png, string name, out string problem)
         {
@@ -521,11 +523,7 @@ namespace LiveryStudio
             if (!Visible) { problem = "Livery Studio isn't open."; return false; }
             Color32[] pixels;
             int w, h;
-            if (png == null || png.Length == 0 || !LoadImageBytes(png, out pixels, out w, out h) || w <= 0 || h <= 0)
-            {
-                problem = "The picture couldn't be read.";
-                return false;
-            }
+            if (!ReadPicture(png, name, out pixels, out w, out h, out problem)) return false;
             string label = string.IsNullOrEmpty(name) ? "Picture" : name.Trim();
             if (label.Length == 0) label = "Picture";
             // A selected image is replaced in place, the same as choosing a file for it.

@@ -189,10 +189,12 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Decodes PNG, JPG, BMP, TGA or GIF into the texture, which takes the picture's size.</summary>
+        /// <summary>Decodes PNG or JPG into the texture, which takes the picture's size; like the engine, other
+        /// formats are refused.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (tex == null || data == null || data.Length == 0) return false;
+            if (tex == null || data == null || data.Length < 3) return false;
+            if (!(data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N') && !(data[0] == 0xFF && data[1] == 0xD8)) return false;
             try
             {
                 var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
