@@ -250,6 +250,7 @@ namespace LiveryStudio
                 LoadExplorerThumbnail();
                 RenderOneSample();
                 for (int v = 0; v < 4; v++) Flush(v, true);
+                UpdateCrisp();
                 UpdateCamera();
             }
             catch (Exception ex)

@@ -119,7 +119,8 @@ namespace LiveryStudio
 
         /// <summary>
         /// Brings view v's preview up to date with what was marked. The marked rectangle is
-        /// recomposed, uploaded and passed to the part pictures. While an object, handle, corner,
+        /// recomposed, the crisp pictures over it are dropped, and it is uploaded and passed to the
+        /// part pictures. While an object, handle, corner,
         /// layer or group drag is held, a quick flush composes objects every dragStep pixels and
         /// keeps the rectangle as a draft; the first flush after the drag, or any flush that is
         /// not quick, composes the drafts again at full detail. dragStep grows when a quick flush
@@ -155,6 +156,7 @@ namespace LiveryStudio
             dragTimer.Reset();
             dragTimer.Start();
             RecompositeRect(v, x0, y0, x1, y1, step);
+            DropCrisp(v, x0, y0, x1, y1);
             ShowRect(v, x0, y0, x1, y1, step);
             UpdatePartPictures(v, x0, y0, x1, y1, step);
             ResetDirty(v);

@@ -3,7 +3,8 @@
  * by step: it sizes four per-view canvases, restores saved paint, clones every readable part mesh
  * under one root, sorts renderers into glass and canopy, rasters each triangle into the canvas of
  * the view it faces, and then adds the camera and light. BuildCrisp and CropMesh show sharp
- * pictures by cutting each clone's per-view overlay submesh down to a picture's UV square. They
+ * pictures by cutting each clone's per-view overlay submesh down to a picture's UV square;
+ * UpdateCrisp picks the objects that get them and DropCrisp takes them away again. They
  * read cloneOrder, partIndex and the canvas arrays that BuildSteps fills, so they depend on a
  * finished build. Awake publishes the static Instance and loads the colour presets.
  */
@@ -92,6 +93,51 @@ namespace LiveryStudio
                 ShowRect(v, shown.x0, shown.y0, shown.x1, shown.y1, 1);
             }
             return shown;
+        }
+
+        /// <summary>
+        /// Gives each flat object whose own pixels are finer than its view's canvas, by
+        /// CrispLeastGain or more, a crisp picture at that gain, for up to CrispBudgetMs a frame and
+        /// never while the left button is held. An object that has one at the same gain is left as
+        /// it is; the pictures go again through DropCrisp when their box is recomposed.
+        /// </summary>
+        private void UpdateCrisp()
+        {
+            LiveryPainter painter = LiveryPainter.Instance;
+            if (MouseHeld || painter == null) return;
+            var timer = System.Diagnostics.Stopwatch.StartNew();
+            var cache = new Dictionary<Clone, OverlayData>();
+            foreach (PaintObject o in paintObjects)
+            {
+                if (!o.visible || o.src == null || o.wrap != null || o.widthM <= 0f) continue;
+                float gain = o.sw / (o.widthM * PxPerM(o.view));
+                CrispShown shown;
+                if (gain < CrispLeastGain || crispShown[o.view].TryGetValue(o.id, out shown) && shown.gain == gain) continue;
+                DropCrisp(o.view, o.id);
+                BuildCrisp(o.view, o, gain, painter, null, null, cache);
+                if (timer.ElapsedMilliseconds > CrispBudgetMs) return;
+            }
+        }
+
+        /// <summary>
+        /// Drops view v's crisp pictures whose padded box shares a pixel with the inclusive box
+        /// x0..x1 by y0..y1, as a recompose there may have moved or changed their objects, and
+        /// shows each box from the composite again.
+        /// </summary>
+        private void DropCrisp(int v, int x0, int y0, int x1, int y1)
+        {
+            foreach (KeyValuePair<int, CrispShown> entry in new List<KeyValuePair<int, CrispShown>>(crispShown[v]))
+                if (entry.Value.x0 <= x1 && x0 <= entry.Value.x1 && entry.Value.y0 <= y1 && y0 <= entry.Value.y1)
+                    DropCrisp(v, entry.Key);
+        }
+
+        private void DropCrisp(int v, int id)
+        {
+            CrispShown shown;
+            if (!crispShown[v].TryGetValue(id, out shown)) return;
+            crispShown[v].Remove(id);
+            foreach (UnityEngine.Object owned in shown.owned) if (owned != null) Destroy(owned);
+            ShowRect(v, shown.x0, shown.y0, shown.x1, shown.y1, 1);
         }
 
         // The part of a clone's overlay for one view that falls inside the
