@@ -404,7 +404,7 @@ public class StudioPanelsJobTests
             Assert.Equal(new[] { "test.many11" }, ran);
 
             Assert.False(StudioApi.OfferImage(new byte[] { 1, 2, 3 }, "x", out error));
-            Assert.Equal("The picture couldn't be read.", error);
+            Assert.Equal("That isn't a PNG, JPG, BMP, TGA or GIF picture.", error);
             StudioApi.RemoveImageSource("test.first");
             Game.Frames(2);
             Assert.False(World.Shows("Renamed"));
