@@ -47,6 +47,9 @@ public static class Game
     {
         var buttons = ApplicationLauncher.Instance == null ? new List<ApplicationLauncherButton>() : ApplicationLauncher.Instance.Buttons;
         if (n < 1 || n > buttons.Count) throw new ArgumentException("there are " + buttons.Count + " launcher buttons");
+        // The launcher is part of the game's UI: while that is hidden (as the studio hides it) no one can press it.
+        if (KSP.UI.UIMasterController.Instance != null && !KSP.UI.UIMasterController.Instance.uiShown)
+            throw new InvalidOperationException("the launcher is hidden with the game's UI");
         buttons[n - 1].Press();
         Frames(2);
     }
@@ -66,7 +69,8 @@ public static class Game
         foreach (var c in GUIRecord.Last) Console.WriteLine("  " + c);
         if (ApplicationLauncher.Instance != null)
             for (int i = 0; i < ApplicationLauncher.Instance.Buttons.Count; i++)
-                Console.WriteLine("  launcher " + (i + 1) + (ApplicationLauncher.Instance.Buttons[i].IsOn ? " (on)" : " (off)"));
+                Console.WriteLine("  launcher " + (i + 1) + (ApplicationLauncher.Instance.Buttons[i].IsOn ? " (on)" : " (off)")
+                    + (KSP.UI.UIMasterController.Instance != null && !KSP.UI.UIMasterController.Instance.uiShown ? ", hidden with the game's UI" : ""));
     }
 
     /// <summary>The centre of the drawn control with that text: exact matches before partial ones, controls before

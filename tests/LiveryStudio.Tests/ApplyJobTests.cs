@@ -101,7 +101,7 @@ public class ApplyJobTests : IDisposable
         Assert.Contains(GUIRecord.Last, c => c.Text == "Applied " + pieces.Length + " paint pieces. Save the craft to keep it.");
 
         // Undo apply, from the flat-layer window's footer: the studio opened on the painted craft.
-        Game.Launcher(1);
+        World.PressLauncher();
         Until(() => Paint3D.Instance != null && Paint3D.Instance.Visible && !BusyJob.Active, "the studio");
         Game.Frames(2);
         if (World.Shows("Close guide")) World.Click("Close guide");

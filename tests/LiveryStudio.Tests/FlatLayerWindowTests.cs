@@ -22,7 +22,7 @@ public class FlatLayerWindowTests : IDisposable
             File.Delete(Path.Combine(LiveryPainter.DirectoryPath, name + ".cfg"));
             if (Directory.Exists(Path.Combine(LiveryPainter.DirectoryPath, name))) Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, name), true);
         }
-        foreach (var name in new[] { "my-decal", "wide strip", "not a picture" }) File.Delete(Path.Combine(Drawings, name + ".png"));
+        if (Directory.Exists(Drawings)) foreach (var name in new[] { "my-decal", "wide strip", "not a picture" }) File.Delete(Path.Combine(Drawings, name + ".png"));
         while (LiveryPainter.Instance.AutosaveWriting) Game.Frames(1);
         if (Directory.Exists(LiveryPainter.AutosaveRoot)) Directory.Delete(LiveryPainter.AutosaveRoot, true);
     }
@@ -144,7 +144,7 @@ public class FlatLayerWindowTests : IDisposable
     {
         World.Editor();
         Assert.False(Launcher.IsOn);
-        Game.Launcher(1);
+        World.PressLauncher();
         WaitForStudio();
         Assert.True(StudioShown);
         Assert.True(Launcher.IsOn);
@@ -153,7 +153,7 @@ public class FlatLayerWindowTests : IDisposable
         Assert.Null(Paint3D.Instance);
         Assert.False(Launcher.IsOn);
 
-        Game.Launcher(1);
+        World.PressLauncher();
         WaitForStudio();
         Assert.True(StudioShown);
         World.CloseStudio();
@@ -218,17 +218,27 @@ public class FlatLayerWindowTests : IDisposable
     [Fact]
     public void Launcher_WhileAJobRuns_SaysSoAndGoesBackOff_AndFromAPaintWindowEndsPaintingKeepingTheStroke()
     {
-        World.OpenStudio();
-        AnswerRecovery();
-        World.Click("File");
-        World.Click("Advanced: flat layers and 2D editor");
-        // The craft update after the studio closes is a job: the studio can't open during it.
+        // An apply from the flat-layer window is a job that leaves the game's UI shown: the studio can't open during it.
+        OpenClassic();
+        World.WaitForUi();
+        string saved = Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle);
+        bool had = File.Exists(saved + ".cfg");
+        World.Click("Apply to this craft");
         Assert.True(BusyJob.Active);
         Game.Launcher(1);
         Assert.True(World.Shows("Livery Studio opens once the current job has finished."));
         Assert.False(Launcher.IsOn);
         Assert.Null(Paint3D.Instance);
+        World.Click("Cancel");
+        for (int i = 0; i < 300 && BusyJob.Active; i++) Game.Frames(1);
+        // The apply saves the livery first; the file it may have made is freed again.
+        if (!had && File.Exists(saved + ".cfg")) File.Delete(saved + ".cfg");
+        if (!had && Directory.Exists(saved)) Directory.Delete(saved, true);
 
+        World.PressLauncher();
+        WaitForStudio();
+        World.Click("File");
+        World.Click("Advanced: flat layers and 2D editor");
         WaitForClassic();
         World.Click("Flat layers");
         World.Click("Top");
@@ -236,7 +246,7 @@ public class FlatLayerWindowTests : IDisposable
         World.Click("Paint layer");
         Side("64");
         Game.Drag(At(10, 32), At(50, 32));
-        Game.Launcher(1);
+        World.PressLauncher();
         Assert.Null(DrawWindow.Instance);
         WaitForStudio();
         Assert.True(StudioShown);

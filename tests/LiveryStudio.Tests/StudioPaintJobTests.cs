@@ -205,7 +205,7 @@ public class StudioPaintJobTests
         World.Editor();
         Assert.False(InputLockManager.lockStack.ContainsKey("LiveryStudio"));
         ApplicationLauncher.Instance.Buttons[0].SetFalse(true);
-        Game.Launcher(1);
+        World.PressLauncher();
         for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
         if (World.Shows("Close guide")) World.Click("Close guide");
 

@@ -46,7 +46,7 @@ static class World
         Editor(craft);
         var button = ApplicationLauncher.Instance.Buttons[0];
         if (button.IsOn) button.SetFalse(true);
-        Game.Launcher(1);
+        PressLauncher();
         for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
         Game.Frames(2);
         if (Shows("Close guide")) Click("Close guide");
@@ -63,6 +63,19 @@ static class World
         Click("Close studio");
         if (Shows("Discard")) Click("Discard");
         for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
+    }
+
+    /// <summary>Waits for the game's UI, which the studio and its jobs hide, to come back.</summary>
+    public static void WaitForUi()
+    {
+        for (int i = 0; i < 300 && !KSP.UI.UIMasterController.Instance.uiShown; i++) Game.Frames(1);
+    }
+
+    /// <summary>Presses the launcher button once the game's UI is back.</summary>
+    public static void PressLauncher()
+    {
+        WaitForUi();
+        Game.Launcher(1);
     }
 
     public static bool Shows(string text) => GUIRecord.Last.Any(c => c.Text == text);
