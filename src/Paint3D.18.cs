@@ -469,9 +469,9 @@ public sealed partial class Paint3D : MonoBehaviour
     // copies of it that radial symmetry puts round the model.
     void PaintSection(SurfaceFill.Region section) {
         if (section.Count == 0) return;
-        // The colour channels become bytes, and alpha comes from opacity rather than from the
+        // The colour channels are rounded to bytes, and alpha comes from opacity rather than from the
         // colour.
-        var made = new Color32((byte)(color.r * 255), (byte)(color.g * 255), (byte)(color.b * 255), (byte)(255 * opacity));
+        var made = new Color32((byte)(color.r * 255 + 0.5f), (byte)(color.g * 255 + 0.5f), (byte)(color.b * 255 + 0.5f), (byte)(255 * opacity));
         byte material = CurrentMaterial();
         for (int v = 0; v < 4; v++) if (section.Mask[v] != null) {
             // Each touched view is snapshotted before any pixel in it changes.

@@ -1134,7 +1134,7 @@ namespace LiveryStudio
             if (!CanPaint()) return;
             HashSet<int> ids = new HashSet<int>();
             foreach (Pick spot in spots) ids.Add(spot.clone.partId);
-            Color32 made = new Color32((byte)(color.r * 255), (byte)(color.g * 255), (byte)(color.b * 255), (byte)(255 * opacity));
+            Color32 made = new Color32((byte)(color.r * 255 + 0.5f), (byte)(color.g * 255 + 0.5f), (byte)(color.b * 255 + 0.5f), (byte)(255 * opacity));
             byte material = CurrentMaterial();
             BeginStroke();
             for (int v = 0; v < 4; v++)

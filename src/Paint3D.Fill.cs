@@ -140,7 +140,7 @@ namespace LiveryStudio
         {
             var ids = new HashSet<int>();
             foreach (Part part in canopyParts) ids.Add(partIndex.IndexOf(part) + 1);
-            var made = new Color32((byte)(color.r * 255), (byte)(color.g * 255), (byte)(color.b * 255), (byte)(255 * opacity));
+            var made = new Color32((byte)(color.r * 255 + 0.5f), (byte)(color.g * 255 + 0.5f), (byte)(color.b * 255 + 0.5f), (byte)(255 * opacity));
             byte material = CurrentMaterial();
             bool own = stroke == null;
             if (own) BeginStroke();

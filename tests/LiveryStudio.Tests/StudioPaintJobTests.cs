@@ -469,7 +469,8 @@ public class StudioPaintJobTests
             Assert.Equal(all, inside);
             Assert.Equal(top.Painted, top.PaintedIn(LeftWing(top, -3f * px), out _));
             Assert.All(stripe, p => Assert.Equal(Red, top.At(p)));
-            AssertNear(Blue, top.At(new Vector3(-2f, 0.05f, -0.5f)));
+            // The chosen colour exactly: its channels are rounded to bytes, not cut.
+            Assert.Equal(Blue, top.At(new Vector3(-2f, 0.05f, -0.5f)));
             Assert.All(new[] { 1, 2, 3 }, v => Assert.Equal(0, kept[v].Painted));
         }
         finally { ForgetKeptWork(); }
