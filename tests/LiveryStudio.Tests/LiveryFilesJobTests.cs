@@ -16,6 +16,15 @@ public class LiveryFilesJobTests
     static string Library => LiveryPainter.DirectoryPath;
     static string PluginData => Path.Combine(KSPUtil.ApplicationRootPath, "GameData/LiveryStudio/PluginData");
 
+    /// <summary>Each test here starts from an empty library, whatever earlier tests saved in it.</summary>
+    public LiveryFilesJobTests()
+    {
+        World.Start();
+        if (!Directory.Exists(Library)) return;
+        foreach (var file in Directory.GetFiles(Library)) File.Delete(file);
+        foreach (var folder in Directory.GetDirectories(Library)) Directory.Delete(folder, true);
+    }
+
     // ---------------------------------------------------------------- livery files --
 
     [Fact]
