@@ -486,7 +486,8 @@ namespace LiveryStudio
         /// Walks the pixels whose centres a triangle covers in a view and returns how many. With
         /// write, each pixel where the triangle is nearer than the depth buffer takes it; without,
         /// seen tells whether the triangle shows at any of them: the pixel's owner is the part and
-        /// its depth within DepthSlack of the triangle's.
+        /// its depth within DepthSlack of the triangle's. The walk without write stops at the first
+        /// pixel where it shows, so the count is then only of the pixels walked so far.
         /// </summary>
         private int CoverPixels(int view, LiveryFrame f, Vector3 a, Vector3 b, Vector3 c, int partId, int facing, bool write, out bool seen)
         {
@@ -526,7 +527,11 @@ namespace LiveryStudio
                     int i = y * w + x;
                     if (!write)
                     {
-                        if (own[i] == partId && Mathf.Abs(deep[i] - d) <= slack) seen = true;
+                        if (own[i] == partId && Mathf.Abs(deep[i] - d) <= slack)
+                        {
+                            seen = true;
+                            return covered;
+                        }
                         continue;
                     }
                     if (d <= deep[i]) continue;
