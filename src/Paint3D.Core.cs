@@ -428,17 +428,21 @@ namespace LiveryStudio
             Flatten(v, out pixels, out materials);
             HideMasked(v, pixels, materials, 0, 0, w - 1, h - 1);
             AddByMaterial(made, v, pixels, materials, "3D paint", null);
-            Color32[] loose = new Color32[w * h];
-            byte[] looseMaterials = new byte[w * h];
-            bool anyLoose = false;
+            // The objects not tied to a part share one frame, made for the first of them.
+            Color32[] loose = null;
+            byte[] looseMaterials = null;
             foreach (PaintObject o in paintObjects)
             {
                 if (!o.visible || o.src == null || !PaintsView(o, v)) continue;
                 Part host = o.wrap != null ? o.wrap.part : null;
                 if (host == null)
                 {
+                    if (loose == null)
+                    {
+                        loose = new Color32[w * h];
+                        looseMaterials = new byte[w * h];
+                    }
                     CompositeObject(o, v, loose, looseMaterials, 0, 0, w - 1, h - 1, 1, 0);
-                    anyLoose = true;
                     continue;
                 }
                 Color32[] own = new Color32[w * h];
@@ -447,7 +451,7 @@ namespace LiveryStudio
                 HideMasked(v, own, ownMaterials, 0, 0, w - 1, h - 1);
                 AddByMaterial(made, v, own, ownMaterials, "3D paint objects", layer => painter.AnchorObjectLayer(layer, host));
             }
-            if (anyLoose)
+            if (loose != null)
             {
                 HideMasked(v, loose, looseMaterials, 0, 0, w - 1, h - 1);
                 AddByMaterial(made, v, loose, looseMaterials, "3D paint objects", null);
