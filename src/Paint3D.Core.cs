@@ -1245,10 +1245,8 @@ namespace LiveryStudio
         /// </summary>
         private void Label(string text, ref float y)
         {
-            // The column starts where DrawFileDialog puts it: CrispBudgetMs inside the centred window.
-            float left = (layout.Width - Mathf.Min(1000f, layout.Width - 32f)) / 2f + CrispBudgetMs;
             y += 8f;
-            Widgets.Label(new Rect(left + 10f, y, 170f, 18f), text, Theme.Dim, 11, true, TextAnchor.MiddleLeft, false);
+            Widgets.Label(new Rect(PlacesArea().x + 10f, y, 170f, 18f), text, Theme.Dim, 11, true, TextAnchor.MiddleLeft, false);
             y += 22f;
         }
 
