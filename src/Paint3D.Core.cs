@@ -507,11 +507,9 @@ namespace LiveryStudio
             int w = cw[view], h = ch[view];
             return (u, v) =>
             {
-                Vector3 world = frame.Point(u, v) - mine.centre;
-                float x = Vector3.Dot(world, mine.right) / mine.width + 0.5f;
-                float y = Vector3.Dot(world, mine.up) / mine.height + 0.5f;
-                if (x < 0f || x >= 1f || y < 0f || y >= 1f) return false;
-                return off[Mathf.Min(h - 1, (int)(y * h)) * w + Mathf.Min(w - 1, (int)(x * w))];
+                Vector2 at = UV(mine, frame.Point(u, v));
+                if (at.x < 0f || at.x >= 1f || at.y < 0f || at.y >= 1f) return false;
+                return off[Mathf.Min(h - 1, (int)(at.y * h)) * w + Mathf.Min(w - 1, (int)(at.x * w))];
             };
         }
 
