@@ -214,7 +214,7 @@ namespace LiveryStudio
             fileThumbs.Clear();
             foreach (Texture2D t in fontSamples.Values) if (t != null) Destroy(t);
             fontSamples.Clear();
-            foreach (LiveryCard card in liveries) if (card.Thumbnail != null) Destroy(card.Thumbnail);
+            ClearExplorerPictures();
             liveries.Clear();
             if (svTexture != null) Destroy(svTexture);
             if (hueTexture != null) Destroy(hueTexture);
