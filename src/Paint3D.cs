@@ -105,14 +105,20 @@ namespace LiveryStudio
         {
             LiveryPainter painter = LiveryPainter.Instance;
             if (MouseHeld || painter == null) return;
-            var timer = System.Diagnostics.Stopwatch.StartNew();
-            var cache = new Dictionary<Clone, OverlayData>();
+            // The clock and the overlay cache are made for the first picture to build; most frames have none.
+            System.Diagnostics.Stopwatch timer = null;
+            Dictionary<Clone, OverlayData> cache = null;
             foreach (PaintObject o in paintObjects)
             {
                 if (!o.visible || o.src == null || o.wrap != null || o.widthM <= 0f) continue;
                 float gain = o.sw / (o.widthM * PxPerM(o.view));
                 CrispShown shown;
                 if (gain < CrispLeastGain || crispShown[o.view].TryGetValue(o.id, out shown) && shown.gain == gain) continue;
+                if (cache == null)
+                {
+                    timer = System.Diagnostics.Stopwatch.StartNew();
+                    cache = new Dictionary<Clone, OverlayData>();
+                }
                 DropCrisp(o.view, o.id);
                 BuildCrisp(o.view, o, gain, painter, null, null, cache);
                 if (timer.ElapsedMilliseconds > CrispBudgetMs) return;
