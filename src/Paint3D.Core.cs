@@ -214,7 +214,7 @@ namespace LiveryStudio
             fileThumbs.Clear();
             foreach (Texture2D t in fontSamples.Values) if (t != null) Destroy(t);
             fontSamples.Clear();
-            foreach (LiveryCard card in liveries) if (card.Thumbnail != null) Destroy(card.Thumbnail);
+            ClearExplorerPictures();
             liveries.Clear();
             if (svTexture != null) Destroy(svTexture);
             if (hueTexture != null) Destroy(hueTexture);
@@ -428,17 +428,21 @@ namespace LiveryStudio
             Flatten(v, out pixels, out materials);
             HideMasked(v, pixels, materials, 0, 0, w - 1, h - 1);
             AddByMaterial(made, v, pixels, materials, "3D paint", null);
-            Color32[] loose = new Color32[w * h];
-            byte[] looseMaterials = new byte[w * h];
-            bool anyLoose = false;
+            // The objects not tied to a part share one frame, made for the first of them.
+            Color32[] loose = null;
+            byte[] looseMaterials = null;
             foreach (PaintObject o in paintObjects)
             {
                 if (!o.visible || o.src == null || !PaintsView(o, v)) continue;
                 Part host = o.wrap != null ? o.wrap.part : null;
                 if (host == null)
                 {
+                    if (loose == null)
+                    {
+                        loose = new Color32[w * h];
+                        looseMaterials = new byte[w * h];
+                    }
                     CompositeObject(o, v, loose, looseMaterials, 0, 0, w - 1, h - 1, 1, 0);
-                    anyLoose = true;
                     continue;
                 }
                 Color32[] own = new Color32[w * h];
@@ -447,7 +451,7 @@ namespace LiveryStudio
                 HideMasked(v, own, ownMaterials, 0, 0, w - 1, h - 1);
                 AddByMaterial(made, v, own, ownMaterials, "3D paint objects", layer => painter.AnchorObjectLayer(layer, host));
             }
-            if (anyLoose)
+            if (loose != null)
             {
                 HideMasked(v, loose, looseMaterials, 0, 0, w - 1, h - 1);
                 AddByMaterial(made, v, loose, looseMaterials, "3D paint objects", null);
@@ -503,11 +507,9 @@ namespace LiveryStudio
             int w = cw[view], h = ch[view];
             return (u, v) =>
             {
-                Vector3 world = frame.Point(u, v) - mine.centre;
-                float x = Vector3.Dot(world, mine.right) / mine.width + 0.5f;
-                float y = Vector3.Dot(world, mine.up) / mine.height + 0.5f;
-                if (x < 0f || x >= 1f || y < 0f || y >= 1f) return false;
-                return off[Mathf.Min(h - 1, (int)(y * h)) * w + Mathf.Min(w - 1, (int)(x * w))];
+                Vector2 at = UV(mine, frame.Point(u, v));
+                if (at.x < 0f || at.x >= 1f || at.y < 0f || at.y >= 1f) return false;
+                return off[Mathf.Min(h - 1, (int)(at.y * h)) * w + Mathf.Min(w - 1, (int)(at.x * w))];
             };
         }
 
@@ -1241,10 +1243,8 @@ namespace LiveryStudio
         /// </summary>
         private void Label(string text, ref float y)
         {
-            // The column starts where DrawFileDialog puts it: CrispBudgetMs inside the centred window.
-            float left = (layout.Width - Mathf.Min(1000f, layout.Width - 32f)) / 2f + CrispBudgetMs;
             y += 8f;
-            Widgets.Label(new Rect(left + 10f, y, 170f, 18f), text, Theme.Dim, 11, true, TextAnchor.MiddleLeft, false);
+            Widgets.Label(new Rect(PlacesArea().x + 10f, y, 170f, 18f), text, Theme.Dim, 11, true, TextAnchor.MiddleLeft, false);
             y += 22f;
         }
 
