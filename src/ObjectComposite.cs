@@ -100,19 +100,13 @@ namespace LiveryStudio
         public static void Put(Color32[] dst, byte[] dstMi, int i, Color32 c, byte material)
         {
             if (c.a == 0) return;
-            Color32 d = dst[i];
-            if (c.a == 255 || d.a == 0)
+            if (c.a == 255 || dst[i].a == 0)
             {
                 dst[i] = c;
                 dstMi[i] = material;
                 return;
             }
-            float a = c.a / 255f, da = d.a / 255f * (1f - a), outA = a + da;
-            dst[i] = new Color32(
-                (byte)((c.r * a + d.r * da) / outA + 0.5f),
-                (byte)((c.g * a + d.g * da) / outA + 0.5f),
-                (byte)((c.b * a + d.b * da) / outA + 0.5f),
-                (byte)(outA * 255f + 0.5f));
+            Paint3D.Blend(ref dst[i], c, c.a / 255f);
             if (c.a > 90) dstMi[i] = material;
         }
 
