@@ -710,7 +710,6 @@ namespace LiveryStudio
                 List<Placed> live = PlacementsOf(layers);
                 RestorePlacements(s.placed);
                 s.placed = live;
-                for (int v = 0; v < 4; v++) underStale[v] = true;
             }
             if (s.hasCamo && painter != null)
             {
