@@ -53,8 +53,8 @@ namespace LiveryStudio
 
         /// <summary>
         /// The editor's symmetry: mode is its count less one (0 is none, 1 is a pair, up to 7 for
-        /// eight), vab says its method is radial. on is false for no symmetry; a mirror-method pair
-        /// reads as a mirror, anything else as radial with the editor's count, 2 to 8.
+        /// eight), vab says its method is radial. on is false for no symmetry; the mirror method
+        /// reads as a mirror, the radial method as radial with the editor's count, 2 to 8.
         /// </summary>
         public static void FromEditor(int mode, bool vab, out bool on, out bool radial, out int count)
         {
