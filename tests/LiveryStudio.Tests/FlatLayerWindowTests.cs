@@ -38,9 +38,7 @@ public class FlatLayerWindowTests : IDisposable
     {
         World.OpenStudio();
         AnswerRecovery();
-        World.Click("File");
-        World.Click("Advanced: flat layers and 2D editor");
-        WaitForClassic();
+        Advanced();
         World.Click("Setup");
         World.Click("Start a new empty livery");
         World.Click("Paint");
@@ -59,16 +57,25 @@ public class FlatLayerWindowTests : IDisposable
         AnswerRecovery();
     }
 
-    static void WaitForClassic()
+    /// <summary>File > Advanced, and waits for the classic window.</summary>
+    static void Advanced()
     {
+        World.Click("File");
+        World.Click("Advanced: flat layers and 2D editor");
         for (int i = 0; i < 300 && (BusyJob.Active || !World.Shows("Flat layers")); i++) Game.Frames(1);
+    }
+
+    /// <summary>The classic window with a new empty livery, and a layer's paint window in it.</summary>
+    static void OpenPaint(bool small = true)
+    {
+        OpenClassic();
+        PaintNewLayer(small);
     }
 
     /// <summary>Flat layers tab, a new layer on the top view (the window keeps the view last chosen), and its
     /// paint window.</summary>
-    static void OpenPaint(bool small = true)
+    static void PaintNewLayer(bool small = true)
     {
-        OpenClassic();
         World.Click("Flat layers");
         World.Click("Top");
         World.Click("+ Layer");
@@ -125,6 +132,20 @@ public class FlatLayerWindowTests : IDisposable
         Game.Drag(track.center, new Vector2(track.x + track.width * fraction, track.center.y));
     }
 
+    /// <summary>Fill all in the paint window, which is then closed; on the Paint tab the title "My livery" is
+    /// replaced by this one; then the Setup tab.</summary>
+    static void FillAndName(string title)
+    {
+        Side("Fill all");
+        World.Click("Close");
+        Game.Frames(2);
+        World.Click("Paint");
+        Game.Click(GUIRecord.Last.First(c => c.Kind.StartsWith("field")).Rect.center);
+        for (int i = 0; i < 9; i++) Game.Key("Backspace");
+        Game.Type(title);
+        World.Click("Setup");
+    }
+
     static Color32 Px(int x, int y) => Pixel(Canvas, x, y);
     static Color32 Pixel(Texture2D t, int x, int y) => t.GetPixels32()[y * t.width + x];
     static int Opaque(Texture2D t) => t.GetPixels32().Count(p => p.a > 0);
@@ -172,15 +193,7 @@ public class FlatLayerWindowTests : IDisposable
         Assert.True(World.Shows("Top scanned. Paint a layer over the aircraft."));
         Assert.Equal((1024, 725), (Canvas.width, Canvas.height));
         World.Click("Paint layer");
-        Side("Fill all");
-        World.Click("Close");
-        Game.Frames(2);
-
-        World.Click("Paint");
-        Game.Click(GUIRecord.Last.First(c => c.Kind.StartsWith("field")).Rect.center);
-        for (int i = 0; i < 9; i++) Game.Key("Backspace");
-        Game.Type("Classic Test");
-        World.Click("Setup");
+        FillAndName("Classic Test");
         World.Click("Save livery to a file");
         Assert.True(World.Shows("Saved layered preset Classic Test"));
         string cfg = Path.Combine(LiveryPainter.DirectoryPath, "Classic Test.cfg");
@@ -237,14 +250,8 @@ public class FlatLayerWindowTests : IDisposable
 
         World.PressLauncher();
         WaitForStudio();
-        World.Click("File");
-        World.Click("Advanced: flat layers and 2D editor");
-        WaitForClassic();
-        World.Click("Flat layers");
-        World.Click("Top");
-        World.Click("+ Layer");
-        World.Click("Paint layer");
-        Side("64");
+        Advanced();
+        PaintNewLayer();
         Game.Drag(At(10, 32), At(50, 32));
         World.PressLauncher();
         Assert.Null(DrawWindow.Instance);
@@ -362,14 +369,7 @@ public class FlatLayerWindowTests : IDisposable
     public void AReadyMadeLivery_LoadsBackItsLayersAndColours_AndANewEmptyLiveryClearsThem()
     {
         OpenPaint();
-        Side("Fill all");
-        World.Click("Close");
-        Game.Frames(2);
-        World.Click("Paint");
-        Game.Click(GUIRecord.Last.First(c => c.Kind.StartsWith("field")).Rect.center);
-        for (int i = 0; i < 9; i++) Game.Key("Backspace");
-        Game.Type("Ready Made");
-        World.Click("Setup");
+        FillAndName("Ready Made");
         World.Click("Capture current part colours");
         Assert.True(World.Shows("Captured 2 base-colour sections."));
         World.Click("Save livery to a file");
@@ -392,9 +392,7 @@ public class FlatLayerWindowTests : IDisposable
         Assert.True(File.Exists(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle + ".cfg")));
         File.Delete(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle + ".cfg"));
         Directory.Delete(Path.Combine(LiveryPainter.DirectoryPath, Painter.SafeTitle), true);
-        World.Click("File");
-        World.Click("Advanced: flat layers and 2D editor");
-        WaitForClassic();
+        Advanced();
         World.Click("Paint");
 
         World.Click("Start from a ready-made livery");
