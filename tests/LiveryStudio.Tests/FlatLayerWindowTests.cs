@@ -52,8 +52,7 @@ public class FlatLayerWindowTests : IDisposable
 
     static void WaitForStudio()
     {
-        for (int i = 0; i < 900 && !StudioShown; i++) Game.Frames(1);
-        Game.Frames(2);
+        World.WaitForStudio();
         AnswerRecovery();
     }
 

@@ -206,7 +206,7 @@ public class StudioPaintJobTests
         Assert.False(InputLockManager.lockStack.ContainsKey("LiveryStudio"));
         ApplicationLauncher.Instance.Buttons[0].SetFalse(true);
         World.PressLauncher();
-        for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
+        World.WaitForStudio();
         if (World.Shows("Close guide")) World.Click("Close guide");
 
         // The scene: a camera and a lamp of its own and a copy of every mesh of the craft, with

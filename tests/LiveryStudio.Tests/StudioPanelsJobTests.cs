@@ -515,8 +515,7 @@ public class StudioPanelsJobTests
         World.Click("New livery");
         Game.Frames(2);
         if (World.Shows("Discard and open")) World.Click("Discard and open");
-        for (int i = 0; i < 600 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
-        Game.Frames(2);
+        World.WaitForStudio(600);
     }
 
     /// <summary>

@@ -47,10 +47,16 @@ static class World
         var button = ApplicationLauncher.Instance.Buttons[0];
         if (button.IsOn) button.SetFalse(true);
         PressLauncher();
-        for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
-        Game.Frames(2);
+        WaitForStudio();
         if (Shows("Close guide")) Click("Close guide");
         return Paint3D.Instance;
+    }
+
+    /// <summary>Waits, at most that many frames, until the studio shows, and two frames more.</summary>
+    public static void WaitForStudio(int frames = 900)
+    {
+        for (int i = 0; i < frames && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
+        Game.Frames(2);
     }
 
     /// <summary>File > Close studio, discarding what is unsaved.</summary>
