@@ -38,10 +38,7 @@ public class StudioLayersMasksCamoTests
     /// <summary>File > Close studio, keeping the work for the session.</summary>
     static void KeepAndClose()
     {
-        World.Click("File");
-        World.Click("Close studio");
-        if (World.Shows("Keep and close")) World.Click("Keep and close");
-        for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
+        World.CloseStudio("Keep and close");
         Assert.Null(Paint3D.Instance);
     }
 

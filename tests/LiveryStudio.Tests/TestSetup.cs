@@ -59,15 +59,15 @@ static class World
         Game.Frames(2);
     }
 
-    /// <summary>File > Close studio, discarding what is unsaved.</summary>
-    public static void CloseStudio()
+    /// <summary>File > Close studio, giving that answer if it asks about unsaved work (by default discarding it).</summary>
+    public static void CloseStudio(string answer = "Discard")
     {
         if (Paint3D.Instance == null) return;
         Game.Frames(1);
         if (Shows("Close guide")) Click("Close guide");
         Click("File");
         Click("Close studio");
-        if (Shows("Discard")) Click("Discard");
+        if (Shows(answer)) Click(answer);
         for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
     }
 
