@@ -46,8 +46,7 @@ public class StudioLayersMasksCamoTests
     static void Clean()
     {
         World.CloseStudio();
-        Painter?.ClearAutosave();
-        Painter?.NewLivery();
+        World.ForgetKeptWork();
     }
 
     static string Status => GUIRecord.Last.Where(c => c.Kind == "label" && c.Rect.y > Screen.height - 30 && c.Rect.x > 700 && c.Rect.x < 800)

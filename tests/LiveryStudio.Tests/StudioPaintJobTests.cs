@@ -47,16 +47,6 @@ public class StudioPaintJobTests
         return Enumerable.Range(0, 4).Select(Canvas.Of).ToArray();
     }
 
-    /// <summary>
-    /// Work kept for the session stays with the painter and would open in the next test; a new
-    /// livery without an autosave leaves the painter as a fresh start found it.
-    /// </summary>
-    static void ForgetKeptWork()
-    {
-        LiveryPainter.Instance.ClearAutosave();
-        LiveryPainter.Instance.NewLivery();
-    }
-
     static void Shift(bool down) => Input.SetKey(KeyCode.LeftShift, down);
 
     static string Status => GUIRecord.Last.Where(c => c.Kind == "label" && c.Rect.y > 860 && c.Rect.x > 700 && c.Rect.x < 800)
@@ -272,7 +262,7 @@ public class StudioPaintJobTests
             Assert.True(World.Shows("Close Livery Studio?"));
             World.Click("Discard");
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     // ------------------------------------------------------------------
@@ -299,7 +289,7 @@ public class StudioPaintJobTests
             Assert.All(second, p => Assert.Equal(0, top.At(p).a));
             Assert.All(new[] { 1, 2, 3 }, v => Assert.Equal(0, Canvas.Of(v).Painted));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -344,7 +334,7 @@ public class StudioPaintJobTests
             Assert.Equal(128, faint.Max(p => p.a));
             Assert.InRange(large.Count / (float)hard.Count, 1.2f * 1.2f * 0.93f, 1.2f * 1.2f * 1.07f);
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -374,7 +364,7 @@ public class StudioPaintJobTests
             Assert.All(erased.Where(p => painted.Any(q => (q - p).magnitude < 0.1f)), p => Assert.Equal(0, top.At(p).a));
             Assert.All(painted.Where(p => erased.All(q => (q - p).magnitude > 0.3f)), p => Assert.Equal(Red, top.At(p)));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -429,7 +419,7 @@ public class StudioPaintJobTests
             Assert.All(straight, p => Assert.Equal(Red, top.At(p)));
             Assert.Equal(0, top.Outside(dashedTrack.Concat(firstSegment).Concat(straight).ToList(), 0.125f + 1.5f / top.PerMetre));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     // ------------------------------------------------------------------
@@ -473,7 +463,7 @@ public class StudioPaintJobTests
             Assert.Equal(Blue, top.At(new Vector3(-2f, 0.05f, -0.5f)));
             Assert.All(new[] { 1, 2, 3 }, v => Assert.Equal(0, kept[v].Painted));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -509,7 +499,7 @@ public class StudioPaintJobTests
                 AssertNear(half, kept[v].At(new Vector3(0f, 1.23f, -0.9f)));
             }
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -563,7 +553,7 @@ public class StudioPaintJobTests
             AssertNear(Blue, top.At(new Vector3(0f, 0.62f, 0f)), 3);
             AssertNear(Blue, kept[2].At(new Vector3(0f, 1.23f, -0.9f)), 3);
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]
@@ -609,7 +599,7 @@ public class StudioPaintJobTests
             foreach (var v in new[] { 2, 3 })
                 AssertNear(Red, kept[v].At(new Vector3(0.62f, 0f, 0.75f)));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     // ------------------------------------------------------------------
@@ -724,7 +714,7 @@ public class StudioPaintJobTests
             Assert.All(first.Concat(third), p => Assert.Equal(Red, top.At(p)));
             Assert.All(second, p => Assert.Equal(0, top.At(p).a));
         }
-        finally { ForgetKeptWork(); }
+        finally { World.ForgetKeptWork(); }
     }
 
     [Fact]

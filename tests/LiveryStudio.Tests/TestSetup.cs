@@ -71,6 +71,16 @@ static class World
         for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
     }
 
+    /// <summary>
+    /// Work kept for the session stays with the painter and would open in the next test; a new
+    /// livery without an autosave leaves the painter as a fresh start found it.
+    /// </summary>
+    public static void ForgetKeptWork()
+    {
+        LiveryPainter.Instance?.ClearAutosave();
+        LiveryPainter.Instance?.NewLivery();
+    }
+
     /// <summary>Waits for the game's UI, which the studio and its jobs hide, to come back.</summary>
     public static void WaitForUi()
     {
