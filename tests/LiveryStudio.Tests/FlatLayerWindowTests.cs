@@ -139,9 +139,7 @@ public class FlatLayerWindowTests : IDisposable
         World.Click("Close");
         Game.Frames(2);
         World.Click("Paint");
-        Game.Click(GUIRecord.Last.First(c => c.Kind.StartsWith("field")).Rect.center);
-        for (int i = 0; i < 9; i++) Game.Key("Backspace");
-        Game.Type(title);
+        World.Retype(GUIRecord.Last.First(c => c.Kind.StartsWith("field")), title);
         World.Click("Setup");
     }
 

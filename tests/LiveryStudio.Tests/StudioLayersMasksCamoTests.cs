@@ -53,12 +53,10 @@ public class StudioLayersMasksCamoTests
         .Select(c => c.Text).FirstOrDefault() ?? "";
 
     /// <summary>Types a colour into the colour panel's hex field.</summary>
-    static void Colour(string hex)
-    {
-        Game.Click(GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > 1300 && c.Rect.y < 300).Rect.center);
-        for (int i = 0; i < 6; i++) Game.Key("Backspace");
-        Game.Type(hex);
-    }
+    static void Colour(string hex) => World.Retype(HexField, hex);
+
+    /// <summary>The colour panel's hex field.</summary>
+    static DrawnControl HexField => GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > 1300 && c.Rect.y < 300);
 
     static void Type(string text) { Game.Type(text); Game.Key("Return"); }
 
@@ -574,8 +572,8 @@ public class StudioLayersMasksCamoTests
         Game.Click(new Vector2(label.x + 30 * Scale, label.y - 15 * Scale));
     }
 
-    /// <summary>The colour panel's hex field.</summary>
-    static string Hex => GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > 1300 && c.Rect.y < 300).Text;
+    /// <summary>The colour panel's hex field's text.</summary>
+    static string Hex => HexField.Text;
 
     [Fact]
     public void Camouflage_PaintsEveryPaintedPixelOfTheCraft_InTheCardsColours()

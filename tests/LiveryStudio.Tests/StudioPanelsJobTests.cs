@@ -558,9 +558,7 @@ public class StudioPanelsJobTests
     {
         Rect label = GUIRecord.Last.Last(c => c.Text == "Search").Rect;
         DrawnControl box = GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > label.xMax && Mathf.Abs(c.Rect.y - label.y) < 3);
-        Game.Click(box.Rect.center);
-        for (int i = 0; i < box.Text.Length; i++) Game.Key("Backspace");
-        Game.Type(text);
+        World.Retype(box, text);
         Game.Frames(2);
     }
 
@@ -622,9 +620,7 @@ public class StudioPanelsJobTests
     static void TypeFolder(string folder)
     {
         DrawnControl box = GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Text.StartsWith("/"));
-        Game.Click(box.Rect.center);
-        for (int i = 0; i < box.Text.Length; i++) Game.Key("Backspace");
-        Game.Type(folder);
+        World.Retype(box, folder);
         Game.Frames(2);
     }
 

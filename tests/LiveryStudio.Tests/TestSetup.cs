@@ -94,6 +94,14 @@ static class World
         Game.Launcher(1);
     }
 
+    /// <summary>Clicks a text field, empties it with a Backspace for each character it shows, and types the text.</summary>
+    public static void Retype(DrawnControl field, string text)
+    {
+        Game.Click(field.Rect.center);
+        for (int i = 0; i < field.Text.Length; i++) Game.Key("Backspace");
+        Game.Type(text);
+    }
+
     public static bool Shows(string text) => GUIRecord.Last.Any(c => c.Text == text);
     public static void Click(string text) => Game.Click(Game.Find(text));
 }
