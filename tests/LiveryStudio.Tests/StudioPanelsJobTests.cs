@@ -515,8 +515,7 @@ public class StudioPanelsJobTests
         World.Click("New livery");
         Game.Frames(2);
         if (World.Shows("Discard and open")) World.Click("Discard and open");
-        for (int i = 0; i < 600 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
-        Game.Frames(2);
+        World.WaitForStudio(600);
     }
 
     /// <summary>
@@ -559,9 +558,7 @@ public class StudioPanelsJobTests
     {
         Rect label = GUIRecord.Last.Last(c => c.Text == "Search").Rect;
         DrawnControl box = GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Rect.x > label.xMax && Mathf.Abs(c.Rect.y - label.y) < 3);
-        Game.Click(box.Rect.center);
-        for (int i = 0; i < box.Text.Length; i++) Game.Key("Backspace");
-        Game.Type(text);
+        World.Retype(box, text);
         Game.Frames(2);
     }
 
@@ -623,9 +620,7 @@ public class StudioPanelsJobTests
     static void TypeFolder(string folder)
     {
         DrawnControl box = GUIRecord.Last.First(c => c.Kind.StartsWith("field") && c.Text.StartsWith("/"));
-        Game.Click(box.Rect.center);
-        for (int i = 0; i < box.Text.Length; i++) Game.Key("Backspace");
-        Game.Type(folder);
+        World.Retype(box, folder);
         Game.Frames(2);
     }
 

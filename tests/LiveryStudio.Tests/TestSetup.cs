@@ -47,22 +47,38 @@ static class World
         var button = ApplicationLauncher.Instance.Buttons[0];
         if (button.IsOn) button.SetFalse(true);
         PressLauncher();
-        for (int i = 0; i < 900 && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
-        Game.Frames(2);
+        WaitForStudio();
         if (Shows("Close guide")) Click("Close guide");
         return Paint3D.Instance;
     }
 
-    /// <summary>File > Close studio, discarding what is unsaved.</summary>
-    public static void CloseStudio()
+    /// <summary>Waits, at most that many frames, until the studio shows, and two frames more.</summary>
+    public static void WaitForStudio(int frames = 900)
+    {
+        for (int i = 0; i < frames && (Paint3D.Instance == null || !Paint3D.Instance.Visible); i++) Game.Frames(1);
+        Game.Frames(2);
+    }
+
+    /// <summary>File > Close studio, giving that answer if it asks about unsaved work (by default discarding it).</summary>
+    public static void CloseStudio(string answer = "Discard")
     {
         if (Paint3D.Instance == null) return;
         Game.Frames(1);
         if (Shows("Close guide")) Click("Close guide");
         Click("File");
         Click("Close studio");
-        if (Shows("Discard")) Click("Discard");
+        if (Shows(answer)) Click(answer);
         for (int i = 0; i < 300 && Paint3D.Instance != null; i++) Game.Frames(1);
+    }
+
+    /// <summary>
+    /// Work kept for the session stays with the painter and would open in the next test; a new
+    /// livery without an autosave leaves the painter as a fresh start found it.
+    /// </summary>
+    public static void ForgetKeptWork()
+    {
+        LiveryPainter.Instance?.ClearAutosave();
+        LiveryPainter.Instance?.NewLivery();
     }
 
     /// <summary>Waits for the game's UI, which the studio and its jobs hide, to come back.</summary>
@@ -76,6 +92,14 @@ static class World
     {
         WaitForUi();
         Game.Launcher(1);
+    }
+
+    /// <summary>Clicks a text field, empties it with a Backspace for each character it shows, and types the text.</summary>
+    public static void Retype(DrawnControl field, string text)
+    {
+        Game.Click(field.Rect.center);
+        for (int i = 0; i < field.Text.Length; i++) Game.Key("Backspace");
+        Game.Type(text);
     }
 
     public static bool Shows(string text) => GUIRecord.Last.Any(c => c.Text == text);
