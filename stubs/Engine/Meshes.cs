@@ -385,14 +385,18 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
+        // The mesh colliders on active objects, gathered anew for each ray into this one list.
+        static readonly List<MeshCollider> colliders = new List<MeshCollider>();
+
         /// <summary>Tests the ray against every triangle of every enabled mesh collider on an active object whose layer is in the mask;
         /// one hit per collider, the nearest.</summary>
         static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
-            foreach (var mc in Object.FindObjectsOfType<MeshCollider>())
+            EngineLoop.AllOf(colliders);
+            foreach (var mc in colliders)
             {
-                if (!mc.enabled || mc.sharedMesh == null || !mc.gameObject.activeInHierarchy) continue;
+                if (!mc.enabled || mc.sharedMesh == null) continue;
                 if ((layerMask & (1 << mc.gameObject.layer)) == 0) continue;
                 if (mc.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 mc.PrepareCast();

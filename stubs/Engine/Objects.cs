@@ -363,13 +363,20 @@ namespace UnityEngine
         internal static T[] AllOf<T>() where T : Object
         {
             var found = new List<T>();
+            AllOf(found);
+            return found.ToArray();
+        }
+
+        /// <summary>AllOf into a list the caller keeps, so that a ray cast allocates nothing for it.</summary>
+        internal static void AllOf<T>(List<T> found) where T : Object
+        {
+            found.Clear();
             foreach (var g in objects)
             {
                 if (g.destroyed || !g.activeInHierarchy) continue;
                 if (g is T self) found.Add(self);
                 foreach (var c in g.components) if (!c.destroyed && c is T t) found.Add(t);
             }
-            return found.ToArray();
         }
 
         public static IEnumerable<GameObject> Roots => objects.Where(g => !g.destroyed && g.transform.parent == null).ToArray();
