@@ -286,7 +286,14 @@ namespace UnityEngine
         }
         internal static bool Inside(Vector2 screenPoint) => stack.Count == 0 || stack.Peek().clip.Contains(screenPoint);
         internal static Vector2 ToScreen(Vector2 local) => GUI.matrix.MultiplyPoint3x4(local + Offset);
-        internal static Vector2 ToLocal(Vector2 screen) => (Vector2)GUI.matrix.inverse.MultiplyPoint3x4(screen) - Offset;
+        // The GUI matrix's inverse, worked out again only when the matrix changes: controls read the pointer's
+        // local position one after another.
+        static Matrix4x4 invertedFrom = Matrix4x4.identity, inverted = Matrix4x4.identity;
+        internal static Vector2 ToLocal(Vector2 screen)
+        {
+            if (GUI.matrix != invertedFrom) { invertedFrom = GUI.matrix; inverted = invertedFrom.inverse; }
+            return (Vector2)inverted.MultiplyPoint3x4(screen) - Offset;
+        }
         internal static Rect RectToScreen(Rect r)
         {
             Vector2 a = ToScreen(r.min), b = ToScreen(r.max);
