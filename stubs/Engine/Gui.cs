@@ -42,12 +42,9 @@ namespace UnityEngine
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
         public bool isMouse => t == EventType.MouseDown || t == EventType.MouseUp || t == EventType.MouseDrag || t == EventType.MouseMove;
         public bool isKey => t == EventType.KeyDown || t == EventType.KeyUp;
-        public bool isScrollWheel => t == EventType.ScrollWheel;
         public void Use() { if (t != EventType.Repaint && t != EventType.Layout) t = EventType.Used; }
-        public static Event KeyboardEvent(string key) => new Event { t = EventType.KeyDown, rawType = EventType.KeyDown, keyCode = (KeyCode)Enum.Parse(typeof(KeyCode), key, true) };
         internal static Event Make(EventType type) => new Event { t = type, rawType = type };
         public override string ToString() => "Event:" + t;
     }
@@ -96,7 +93,6 @@ namespace UnityEngine
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
         public RectOffset margin { get; set; } = new RectOffset(0, 0, 0, 0);
         public RectOffset border { get; set; } = new RectOffset(0, 0, 0, 0);
-        public RectOffset overflow { get; set; } = new RectOffset(0, 0, 0, 0);
         public TextAnchor alignment { get; set; }
         public TextClipping clipping { get; set; }
         public Font font { get; set; }
@@ -192,7 +188,6 @@ namespace UnityEngine
             return Math.Max(1, n);
         }
 
-        public void CalcMinMaxWidth(GUIContent c, out float min, out float max) { min = max = CalcSize(c).x; }
         public void Draw(Rect r, GUIContent c, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => GUIRecord.Add("style", c?.text, r);
     }
 
@@ -229,7 +224,6 @@ namespace UnityEngine
                 if (string.Equals(s?.name, name, StringComparison.OrdinalIgnoreCase)) return s;
             return null;
         }
-        public GUIStyle GetStyle(string name) => Find(name) ?? GUIStyle.none;
     }
 
     /// <summary>One control drawn in the last Repaint, in screen coordinates.</summary>
@@ -359,7 +353,6 @@ namespace UnityEngine
             Tip(c, r);
             return Clickable(id, r, "button", c?.text);
         }
-        public static bool RepeatButton(Rect r, string text) => Button(r, text);
 
         internal static bool Clickable(int id, Rect r, string kind, string text)
         {
@@ -479,7 +472,6 @@ namespace UnityEngine
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style) => Typed(r, text, maxLength, false, "field");
         public static string TextArea(Rect r, string text) => TextArea(r, text, -1, skin.textArea);
         public static string TextArea(Rect r, string text, int maxLength, GUIStyle style) => Typed(r, text, maxLength, true, "textarea");
-        public static string PasswordField(Rect r, string text, char mask) => TextField(r, text);
 
         static string Typed(Rect r, string text, int maxLength, bool multiline, string kind)
         {
@@ -525,8 +517,6 @@ namespace UnityEngine
         public static void BeginGroup(Rect r) { GUIClip.Push(r, Vector2.zero); GUILayout.PushArea(new Rect(0, 0, r.width, r.height)); }
         public static void BeginGroup(Rect r, GUIStyle style) => BeginGroup(r);
         public static void EndGroup() { GUILayout.PopArea(); GUIClip.Pop(); }
-        public static void BeginClip(Rect r) => BeginGroup(r);
-        public static void EndClip() => EndGroup();
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) =>
             BeginScrollView(position, scroll, view, false, false, skin.horizontalScrollbar, skin.verticalScrollbar);
@@ -561,7 +551,6 @@ namespace UnityEngine
         public static Rect Window(int id, Rect r, WindowFunction func, string title, GUIStyle style) => Window(id, r, func, new GUIContent(title), style);
         public static Rect Window(int id, Rect r, WindowFunction func, GUIContent title) => Window(id, r, func, title, skin.window);
         public static Rect Window(int id, Rect r, WindowFunction func, GUIContent title, GUIStyle style) => RunWindow(id, r, func, title?.text, false);
-        public static Rect ModalWindow(int id, Rect r, WindowFunction func, string title) => Window(id, r, func, title);
 
         internal static Rect RunWindow(int id, Rect r, WindowFunction func, string title, bool layout)
         {
@@ -610,9 +599,6 @@ namespace UnityEngine
                     break;
             }
         }
-        public static void BringWindowToFront(int id) { }
-        public static void FocusWindow(int id) { }
-        public static void UnfocusWindow() { }
 
         internal static void ResetState()
         {
@@ -628,23 +614,14 @@ namespace UnityEngine
         internal static int idBase;
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
-        public static string systemCopyBuffer { get; set; } = "";
         public static int GetControlID(FocusType focus) => idBase + (++nextId);
         public static int GetControlID(int hint, FocusType focus) => GetControlID(focus);
         public static Vector2 GUIToScreenPoint(Vector2 p) => GUIClip.ToScreen(p);
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => GUIClip.ToLocal(p);
-        public static Rect GUIToScreenRect(Rect r) => GUIClip.RectToScreen(r);
         public static void RotateAroundPivot(float angle, Vector2 pivot)
         {
             Vector2 s = GUIClip.ToScreen(pivot);
             GUI.matrix = Matrix4x4.Translate(s) * Matrix4x4.Rotate(Quaternion.Euler(0, 0, angle)) * Matrix4x4.Translate(-(Vector3)s) * GUI.matrix;
         }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot)
-        {
-            Vector2 s = GUIClip.ToScreen(pivot);
-            GUI.matrix = Matrix4x4.Translate(s) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1)) * Matrix4x4.Translate(-(Vector3)s) * GUI.matrix;
-        }
-        public static void ExitGUI() => throw new ExitGUIException();
     }
 
     public sealed class GUILayoutOption
@@ -744,23 +721,6 @@ namespace UnityEngine
             if (p.horizontal) { p.cursor += g.cursor; p.extent = Math.Max(p.extent, g.extent); }
             else { p.cursor += g.extent + Spacing; p.extent = Math.Max(p.extent, g.cursor); }
         }
-        public static void BeginVertical(params GUILayoutOption[] options) => BeginVertical(GUIStyle.none, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options)
-        {
-            var g = Top;
-            float w = Opt(options, GUILayoutOption.Kind.Width) ?? (g.horizontal ? 160 : g.area.width);
-            Rect r = g.horizontal ? new Rect(g.area.x + g.cursor, g.area.y, w, g.area.height)
-                                  : new Rect(g.area.x, g.area.y + g.cursor, w, Math.Max(0, g.area.height - g.cursor));
-            groups.Push(new Group { area = r, horizontal = false, extent = w });
-        }
-        public static void EndVertical()
-        {
-            if (groups.Count < 2) return;
-            var g = groups.Pop();
-            var p = Top;
-            if (p.horizontal) { p.cursor += g.area.width + Spacing; p.extent = Math.Max(p.extent, g.cursor); }
-            else { p.cursor += g.cursor; }
-        }
 
         static readonly Dictionary<int, float> scrollHeights = new Dictionary<int, float>();
         static readonly Stack<(int id, Group inner, Rect view)> scrolls = new Stack<(int, Group, Rect)>();
@@ -796,7 +756,6 @@ namespace UnityEngine
             var g = Top;
             g.cursor += px;
         }
-        public static void FlexibleSpace() => Space(8);
 
         public static void Label(string text, params GUILayoutOption[] o) => Label(new GUIContent(text), GUI.skin.label, o);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => Label(new GUIContent(text), style, o);
@@ -823,7 +782,6 @@ namespace UnityEngine
             var s = style.CalcSize(c);
             return GUI.Button(Next(s.x, Math.Max(s.y, 21), o, true), c, style);
         }
-        public static bool RepeatButton(string text, params GUILayoutOption[] o) => Button(text, o);
 
         public static bool Toggle(bool v, string text, params GUILayoutOption[] o) => Toggle(v, new GUIContent(text), GUI.skin.toggle, o);
         public static bool Toggle(bool v, string text, GUIStyle style, params GUILayoutOption[] o) => Toggle(v, new GUIContent(text), style, o);
@@ -878,8 +836,6 @@ namespace UnityEngine
         public static Rect GetRect(float width, float height, params GUILayoutOption[] o) => GUILayout.Next(width, height, o, true);
         public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] o) => GUILayout.Next(width, height, o, true);
         public static Rect GetRect(GUIContent c, GUIStyle style, params GUILayoutOption[] o) { var s = style.CalcSize(c); return GUILayout.Next(s.x, s.y, o, true); }
-        static Rect last;
-        public static Rect GetLastRect() => last;
     }
 
     /// <summary>The GUI passes of one frame: each queued input event goes to every OnGUI (after a Layout pass),

@@ -13,7 +13,6 @@ namespace UnityEngine
         Vector3[] norms = new Vector3[0];
         Vector4[] tans = new Vector4[0];
         Vector2[] uv0 = new Vector2[0], uv1 = new Vector2[0];
-        Color32[] cols = new Color32[0];
         List<int[]> subs = new List<int[]> { new int[0] };
         Bounds b;
 
@@ -49,7 +48,6 @@ namespace UnityEngine
         public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Checked(value); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Checked(value); }
         public Vector2[] uv2 { get => (Vector2[])uv1.Clone(); set => uv1 = Checked(value); }
-        public Color32[] colors32 { get => (Color32[])cols.Clone(); set => cols = Checked(value); }
 
         T[] Checked<T>(T[] a)
         {
@@ -83,7 +81,6 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
@@ -92,23 +89,19 @@ namespace UnityEngine
             if (Check(tris)) subs[submesh] = (int[])tris.Clone();
         }
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
-        public void SetIndices(int[] idx, MeshTopology topology, int submesh) => SetTriangles(idx, submesh);
 
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(norms); }
-        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(channel == 0 ? uv0 : uv1); }
         public void GetTriangles(List<int> into, int submesh) { into.Clear(); into.AddRange(subs[submesh]); }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else uv2 = v.ToArray(); }
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
             verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0];
-            uv0 = new Vector2[0]; uv1 = new Vector2[0]; cols = new Color32[0];
+            uv0 = new Vector2[0]; uv1 = new Vector2[0];
             subs = new List<int[]> { new int[0] };
             b = default;
         }
@@ -121,22 +114,8 @@ namespace UnityEngine
             b = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            foreach (var s in subs)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 f = Vector3.Cross(verts[s[i + 1]] - verts[s[i]], verts[s[i + 2]] - verts[s[i]]);
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
-        }
 
         public void RecalculateTangents() { tans = new Vector4[verts.Length]; for (int i = 0; i < tans.Length; i++) tans[i] = new Vector4(1, 0, 0, 1); }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void MarkDynamic() { }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
@@ -197,8 +176,6 @@ namespace UnityEngine
         }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public struct CombineInstance
     {
         public Mesh mesh { get; set; }
@@ -216,7 +193,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         Material[] mats = new Material[0];
         bool ownMaterials;
         MaterialPropertyBlock block;
@@ -241,7 +217,6 @@ namespace UnityEngine
         public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; ownMaterials = true; } }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (block != null) dest.CopyFrom(block); else dest.Clear(); }
         public void SetPropertyBlock(MaterialPropertyBlock b)
         {
@@ -265,7 +240,6 @@ namespace UnityEngine
                 return wb;
             }
         }
-        public Bounds localBounds => ShownMesh?.bounds ?? default;
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -351,7 +325,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public int triangleIndex { get; set; }
-        public Vector2 textureCoord { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
     }
@@ -359,7 +332,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         public static void SyncTransforms() { }
 

@@ -39,7 +39,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.QueueDestroy(o); }
         public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.DestroyNow(o); }
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -223,7 +222,6 @@ namespace UnityEngine
     {
         internal bool started;
         internal bool awoken;
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable<Transform>
@@ -241,8 +239,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -267,7 +263,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = Quaternion.Normalize(value); }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix
@@ -307,10 +302,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void Translate(Vector3 d) => position += rotation * d;
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
@@ -379,7 +370,6 @@ namespace UnityEngine
             }
         }
 
-        public static IEnumerable<GameObject> Roots => objects.Where(g => !g.destroyed && g.transform.parent == null).ToArray();
 
         static MethodInfo Message(Type t, string name)
         {
@@ -583,7 +573,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float unscaledTime => time;
         /// <summary>Real time, but never behind the frames that have run.</summary>
         public static float realtimeSinceStartup => Math.Max((float)clock.Elapsed.TotalSeconds, time);
@@ -594,7 +583,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1600;
         public static int height { get; set; } = 900;
-        public static float dpi => 96f;
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
@@ -602,7 +590,6 @@ namespace UnityEngine
     public static class Application
     {
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
         public static void OpenURL(string url) => Debug.Log("[OpenURL] " + url);
     }
 
@@ -614,39 +601,25 @@ namespace UnityEngine
         public static void LogWarning(object m) => Sink("[WRN] " + (m?.ToString() ?? "Null"));
         public static void LogError(object m) => Sink("[ERR] " + (m?.ToString() ?? "Null"));
         public static void LogException(Exception e) => Sink("[EXC] " + e);
-        public static void LogFormat(string f, params object[] a) => Log(string.Format(f, a));
     }
 
     public static class Input
     {
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        static readonly bool[] buttons = new bool[3], pressed = new bool[3], released = new bool[3];
+        static readonly bool[] buttons = new bool[3];
         static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> downThisFrame = new HashSet<KeyCode>(), upThisFrame = new HashSet<KeyCode>();
         public static bool GetMouseButton(int b) => b >= 0 && b < 3 && buttons[b];
-        public static bool GetMouseButtonDown(int b) => b >= 0 && b < 3 && pressed[b];
-        public static bool GetMouseButtonUp(int b) => b >= 0 && b < 3 && released[b];
         public static bool GetKey(KeyCode k) => keys.Contains(k);
-        public static bool GetKeyDown(KeyCode k) => downThisFrame.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => upThisFrame.Contains(k);
-        public static bool anyKey => keys.Count > 0 || buttons.Any(b => b);
         /// <summary>Set by the example.</summary>
-        public static void SetMouseButton(int b, bool down)
-        {
-            if (buttons[b] == down) return;
-            buttons[b] = down;
-            if (down) pressed[b] = true; else released[b] = true;
-        }
+        public static void SetMouseButton(int b, bool down) => buttons[b] = down;
         public static void SetKey(KeyCode k, bool down)
         {
-            if (down) { if (keys.Add(k)) downThisFrame.Add(k); }
-            else if (keys.Remove(k)) upThisFrame.Add(k);
+            if (down) keys.Add(k);
+            else keys.Remove(k);
         }
         public static void EndFrame()
         {
-            downThisFrame.Clear(); upThisFrame.Clear();
-            for (int i = 0; i < 3; i++) pressed[i] = released[i] = false;
             mouseScrollDelta = Vector2.zero;
         }
     }

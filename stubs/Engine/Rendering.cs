@@ -27,7 +27,6 @@ namespace UnityEngine
         public virtual int height { get => h; set => h = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -74,13 +73,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])Px.Clone();
         public Color32[] GetPixels32(int mip) => GetPixels32();
-        public Color[] GetPixels() => Px.Select(p => (Color)p).ToArray();
-        public Color[] GetPixels(int x, int y, int bw, int bh)
-        {
-            var r = new Color[bw * bh];
-            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = Px[(y + j) * w + x + i];
-            return r;
-        }
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != Px.Length) throw new ArgumentException("Array size must be at least width*height");
@@ -101,16 +93,6 @@ namespace UnityEngine
             else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
             return y * w + x;
         }
-        public Color GetPixel(int x, int y) => Px[At(x, y)];
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
         /// <summary>Outside the texture the coordinates clamp or repeat by the wrap mode, as in the engine.</summary>
         public void SetPixel(int x, int y, Color c) => Px[At(x, y)] = Stored(c);
         public void Apply() { }
@@ -124,7 +106,6 @@ namespace UnityEngine
             pixels = new Color32[w * h];
             return true;
         }
-        public bool Reinitialize(int width, int height) => Resize(width, height);
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -140,7 +121,6 @@ namespace UnityEngine
                     pixels[dy * w + dx] = Stored(rt.pixels[y * rt.width + x]);
                 }
         }
-        public byte[] GetRawTextureData() => Px.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
 
         internal override Object CloneObject()
         {
@@ -174,7 +154,6 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
         public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
         public void Release() { created = false; }
         public static RenderTexture GetTemporary(int width, int height, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
@@ -287,7 +266,6 @@ namespace UnityEngine
         }
         public bool isSupported => true;
         public int renderQueue => 2000;
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -308,14 +286,8 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
-        public void SetInt(string n, int i) => props[n] = (float)i;
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void SetVector(string n, Vector4 v) => props[n] = v;
-        public bool HasProperty(string n) => props.ContainsKey(n);
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
         internal override Object CloneObject() => new Material(this);
     }
 
@@ -325,9 +297,7 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
         public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var kv in o.props) props[kv.Key] = kv.Value; }
     }
@@ -339,7 +309,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1;
         public int cullingMask { get; set; } = -1;
         public float range { get; set; } = 10;
-        public float shadowStrength { get; set; } = 1;
     }
 
     public sealed class Font : Object
@@ -399,7 +368,6 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
         static readonly List<Camera> cameras = new List<Camera>();
 
@@ -419,14 +387,11 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         float? aspectSet;
         public float aspect { get => aspectSet ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => aspectSet = value; }
-        public void ResetAspect() => aspectSet = null;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
 
         public static Camera main => cameras.FirstOrDefault(c => c && c.isActiveAndEnabled);
         public static Camera[] allCameras => cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         Camera() { cameras.Add(this); }
         internal override void OnDestroyed() => cameras.Remove(this);
@@ -456,10 +421,8 @@ namespace UnityEngine
             }
             set => projectionSet = value;
         }
-        public void ResetProjectionMatrix() => projectionSet = null;
         Matrix4x4? cullingSet;
         public Matrix4x4 cullingMatrix { get => cullingSet ?? projectionMatrix * worldToCameraMatrix; set => cullingSet = value; }
-        public void ResetCullingMatrix() => cullingSet = null;
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -481,16 +444,6 @@ namespace UnityEngine
             return new Ray(a, b - a);
         }
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Vector3 ViewportToWorldPoint(Vector3 p)
-        {
-            Ray r = ViewportPointToRay(p);
-            Vector3 fwd = transform.forward;
-            float along = Vector3.Dot(r.direction, fwd);
-            float t = along > 1e-6f ? (p.z - Vector3.Dot(r.origin - transform.position, fwd)) / along : p.z;
-            return r.GetPoint(t);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
 
         /// <summary>Nothing is rendered: the target is cleared to the background colour (when the camera clears
         /// colour at all), between the engine's pre-cull and post-render callbacks.</summary>
@@ -525,11 +478,6 @@ namespace UnityEngine
             MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) =>
             Drawn.Add(new DrawnMesh { Mesh = mesh, Matrix = matrix, Material = material, Camera = camera });
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) => DrawMesh(mesh, matrix, material, layer, null, 0, null, false, true);
-        public static void Blit(Texture source, RenderTexture dest)
-        {
-            if (source is Texture2D t && dest != null && t.width == dest.width && t.height == dest.height)
-                Array.Copy(t.pixels, dest.pixels, dest.pixels.Length);
-        }
     }
 
     public class AssetBundle : Object
@@ -551,7 +499,6 @@ namespace UnityEngine
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
         public Object[] LoadAllAssets() => assets.ToArray();
         public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 }
 

@@ -64,7 +64,6 @@ public static class HighLogic
     public static GameScenes LoadedScene { get; internal set; } = GameScenes.LOADING;
     public static bool LoadedSceneIsEditor => LoadedScene == GameScenes.EDITOR;
     public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
-    public static bool LoadedSceneIsGame => LoadedScene == GameScenes.EDITOR || LoadedScene == GameScenes.FLIGHT || LoadedScene == GameScenes.SPACECENTER;
     public static GUISkin Skin { get; set; } = new GUISkin { name = "KSP window" };
     public static GUISkin UISkin { get; set; } = new GUISkin { name = "KSP UI" };
 

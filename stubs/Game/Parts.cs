@@ -11,8 +11,6 @@ using UnityEngine;
 public class KSPField : Attribute
 {
     public bool isPersistant;
-    public string guiName;
-    public bool guiActive, guiActiveEditor;
 }
 
 public enum PartStates { IDLE = 0, ACTIVE = 1, DEACTIVATED = 2, DEAD = 3, PLACEMENT = 4 }
