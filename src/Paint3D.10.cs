@@ -370,7 +370,7 @@ namespace LiveryStudio
 
         private static string TargetName(ColourTarget t)
         {
-            // Every target from CamoA up is a camouflage slot, indexed by its offset from CamoA
+            // Every target from Camo1 up is a camouflage slot, indexed by its offset from Camo1
             // into CamoNames.
             if (t >= ColourTarget.Camo1) return "Camouflage " + CamoNames[(int)t - (int)ColourTarget.Camo1].ToLowerInvariant();
             switch (t)

@@ -633,7 +633,7 @@ namespace LiveryStudio
 				return;
 			bool stroking = tool == Tool.Brush || tool == Tool.Eraser || tool == Tool.Line;
 			bool stamping = tool == Tool.Stamp && stampW > 0;
-			// Only mask modes from Brush through Boundary, in enum order, get an outline. The
+			// Only mask modes from Brush through Erase, in enum order, get an outline. The
 			// protect outline follows the surface as a ball.
 			bool protect = tool == Tool.Protect && maskMode >= MaskMode.Brush && maskMode <= MaskMode.Erase;
 			bool ball = protect;

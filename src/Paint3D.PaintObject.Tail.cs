@@ -917,7 +917,7 @@ namespace LiveryStudio
 
             ImageSurface loadedSurface;
             // Enum.TryParse also accepts numeric strings, so IsDefined rejects numbers outside the
-            // enum. An unreadable value defaults to Straddle for wrapped objects and Flat
+            // enum. An unreadable value defaults to Wrap for wrapped objects and Flat
             // otherwise.
             o.surfaceFit = Enum.TryParse(
                                n.GetValue("surfaceFit"), out loadedSurface) &&
