@@ -54,7 +54,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextClipping { Overflow = 0, Clip = 1 }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
 
     public class GUIContent
@@ -86,10 +85,6 @@ namespace UnityEngine
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
         public RectOffset margin { get; set; } = new RectOffset(0, 0, 0, 0);
         public RectOffset border { get; set; } = new RectOffset(0, 0, 0, 0);
@@ -105,7 +100,6 @@ namespace UnityEngine
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
         public Vector2 contentOffset { get; set; }
-        public ImagePosition imagePosition { get; set; }
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle o)
@@ -113,13 +107,12 @@ namespace UnityEngine
             if (o == null) return;
             name = o.name;
             normal = Copy(o.normal); hover = Copy(o.hover); active = Copy(o.active); focused = Copy(o.focused);
-            onNormal = Copy(o.onNormal); onHover = Copy(o.onHover); onActive = Copy(o.onActive); onFocused = Copy(o.onFocused);
             padding = new RectOffset(o.padding.left, o.padding.right, o.padding.top, o.padding.bottom);
             margin = new RectOffset(o.margin.left, o.margin.right, o.margin.top, o.margin.bottom);
             border = new RectOffset(o.border.left, o.border.right, o.border.top, o.border.bottom);
             alignment = o.alignment; clipping = o.clipping; font = o.font; fontSize = o.fontSize; fontStyle = o.fontStyle;
             wordWrap = o.wordWrap; richText = o.richText; fixedWidth = o.fixedWidth; fixedHeight = o.fixedHeight;
-            stretchWidth = o.stretchWidth; stretchHeight = o.stretchHeight; contentOffset = o.contentOffset; imagePosition = o.imagePosition;
+            stretchWidth = o.stretchWidth; stretchHeight = o.stretchHeight; contentOffset = o.contentOffset;
         }
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
 
@@ -626,7 +619,7 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, MinWidth, MinHeight, MaxWidth, MaxHeight, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height }
         internal readonly Kind kind;
         internal readonly float value;
         internal GUILayoutOption(Kind k, float v) { kind = k; value = v; }
@@ -668,22 +661,19 @@ namespace UnityEngine
         {
             var g = Top;
             float fw = Opt(options, GUILayoutOption.Kind.Width) ?? -1, fh = Opt(options, GUILayoutOption.Kind.Height) ?? -1;
-            float minW = Opt(options, GUILayoutOption.Kind.MinWidth) ?? 0, maxW = Opt(options, GUILayoutOption.Kind.MaxWidth) ?? float.MaxValue;
-            float minH = Opt(options, GUILayoutOption.Kind.MinHeight) ?? 0;
-            bool expand = Opt(options, GUILayoutOption.Kind.ExpandWidth) is float ew ? ew > 0 : stretchWidth;
             if (fh >= 0) h = fh;
-            h = Math.Max(h, minH);
+            h = Math.Max(h, 0);
             Rect r;
             if (g.horizontal)
             {
-                float width = fw >= 0 ? fw : Math.Max(minW, Math.Min(w, maxW));
+                float width = fw >= 0 ? fw : Math.Max(0, w);
                 r = new Rect(g.area.x + g.cursor, g.area.y, width, h);
                 g.cursor += width + Spacing;
                 g.extent = Math.Max(g.extent, h);
             }
             else
             {
-                float width = fw >= 0 ? fw : expand ? g.area.width : Math.Max(minW, Math.Min(w, maxW));
+                float width = fw >= 0 ? fw : stretchWidth ? g.area.width : Math.Max(0, w);
                 r = new Rect(g.area.x, g.area.y + g.cursor, Math.Min(width, Math.Max(width, 0)), h);
                 g.cursor += h + Spacing;
                 g.extent = Math.Max(g.extent, width);
@@ -693,12 +683,6 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float w) => new GUILayoutOption(GUILayoutOption.Kind.Width, w);
         public static GUILayoutOption Height(float h) => new GUILayoutOption(GUILayoutOption.Kind.Height, h);
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, w);
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, w);
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, h);
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, h);
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, e ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool e) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, e ? 1 : 0);
 
         public static void BeginArea(Rect r) { GUIClip.Push(r, Vector2.zero); PushArea(new Rect(0, 0, r.width, r.height)); }
         public static void BeginArea(Rect r, GUIStyle style) => BeginArea(r);

@@ -165,7 +165,6 @@ namespace UnityEngine
         }
 
         internal Vector3[] RawVertices => verts;
-        internal IEnumerable<int> AllIndices => subs.SelectMany(s => s);
         /// <summary>The index arrays of the sub-meshes as they are now (setters replace them, never change them).</summary>
         internal int[][] RawSubMeshes => subs.ToArray();
         internal bool SameSubMeshes(int[][] seen)

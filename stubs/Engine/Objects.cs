@@ -84,7 +84,6 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) =>
             EngineLoop.AllObjects().Where(o => type.IsInstanceOfType(o)).ToArray();
         public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllOf<T>();
-        public static T FindObjectOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().FirstOrDefault();
 
         internal virtual void OnDestroyed() { }
     }
@@ -572,11 +571,10 @@ namespace UnityEngine
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime => time;
         /// <summary>Real time, but never behind the frames that have run.</summary>
         public static float realtimeSinceStartup => Math.Max((float)clock.Elapsed.TotalSeconds, time);
-        internal static void Advance(float dt) { frameCount++; deltaTime = dt; time += dt; }
+        internal static void Advance(float dt) { frameCount++; time += dt; }
     }
 
     public static class Screen

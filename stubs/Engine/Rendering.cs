@@ -226,17 +226,6 @@ namespace UnityEngine
             return Png(TopDown(tex.Readable, tex.width, tex.height, channels), tex.width, tex.height, channels);
         }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
-        {
-            using (var ms = new MemoryStream())
-            {
-                new StbImageWriteSharp.ImageWriter().WriteJpg(TopDown(tex.Readable, tex.width, tex.height, 3), tex.width, tex.height,
-                    StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
-                return ms.ToArray();
-            }
-        }
-
         /// <summary>Encodes raw pixels (bottom row first, like textures) as PNG.</summary>
         public static byte[] EncodeArrayToPNG(Array array, UnityEngine.Experimental.Rendering.GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
         {
@@ -443,7 +432,6 @@ namespace UnityEngine
             Vector3 a = inv.MultiplyPoint(new Vector3(nx, ny, -1)), b = inv.MultiplyPoint(new Vector3(nx, ny, 1));
             return new Ray(a, b - a);
         }
-        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0));
 
         /// <summary>Nothing is rendered: the target is cleared to the background colour (when the camera clears
         /// colour at all), between the engine's pre-cull and post-render callbacks.</summary>
@@ -498,7 +486,6 @@ namespace UnityEngine
         }
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
         public Object[] LoadAllAssets() => assets.ToArray();
-        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
     }
 }
 

@@ -51,12 +51,6 @@ namespace UnityEngine
         public string ToString(string f) => "(" + x.ToString(f, CultureInfo.InvariantCulture) + ", " + y.ToString(f, CultureInfo.InvariantCulture) + ")";
     }
 
-    public struct Vector2Int
-    {
-        public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-    }
-
     public struct Vector3 : IEquatable<Vector3>
     {
         public float x, y, z;

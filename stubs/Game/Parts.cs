@@ -264,7 +264,6 @@ public class PartModuleList : IEnumerable<PartModule>
     public bool Contains(string name) => list.Any(m => m != null && m.moduleName == name);
     public bool Contains<T>() where T : PartModule => list.Any(m => m is T);
     public T GetModule<T>() where T : PartModule => list.OfType<T>().FirstOrDefault();
-    public List<T> GetModules<T>() where T : PartModule => list.OfType<T>().ToList();
     public void Add(PartModule m) => list.Add(m);
     public void Remove(PartModule m) => list.Remove(m);
     public IEnumerator<PartModule> GetEnumerator() => list.ToList().GetEnumerator();
@@ -334,7 +333,6 @@ public class Part : MonoBehaviour
         var model = transform.Find("model");
         return model == null ? new List<T>() : model.gameObject.GetComponentsInChildren<T>(true).ToList();
     }
-    public T FindModelComponent<T>() where T : Component => FindModelComponents<T>().FirstOrDefault();
     public Transform FindModelTransform(string name)
     {
         var model = transform.Find("model");
@@ -356,10 +354,8 @@ public class PartModule : MonoBehaviour
     {
         if (part == null) part = GetComponent<Part>();
         if (string.IsNullOrEmpty(moduleName)) moduleName = GetType().Name;
-        OnAwake();
     }
 
-    public virtual void OnAwake() { }
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
     public virtual void OnStart(StartState state) { }

@@ -7,16 +7,9 @@ using UnityEngine;
 [Flags]
 public enum ControlTypes : ulong
 {
-    None = 0,
-    PAUSE = 1UL << 0, QUICKSAVE = 1UL << 1, QUICKLOAD = 1UL << 2, THROTTLE = 1UL << 3, STAGING = 1UL << 4,
-    CAMERACONTROLS = 1UL << 5, MAP = 1UL << 6, TOOLBAR = 1UL << 7,
-    EDITOR_ICON_HOVER = 1UL << 40, EDITOR_ICON_PICK = 1UL << 41, EDITOR_TAB_SWITCH = 1UL << 42, EDITOR_SAVE = 1UL << 43,
-    EDITOR_LOAD = 1UL << 44, EDITOR_LAUNCH = 1UL << 45, EDITOR_SOFT_LOCK = 1UL << 46, EDITOR_PAD_PICK_PLACE = 1UL << 47,
-    EDITOR_PAD_PICK_COPY = 1UL << 48, EDITOR_GIZMO_TOOLS = 1UL << 49, EDITOR_ROOT_REFLOW = 1UL << 50, EDITOR_SYM_SNAP_UI = 1UL << 51,
-    EDITOR_EDIT_STAGES = 1UL << 52, EDITOR_UI = 1UL << 53, EDITOR_MODE_SWITCH = 1UL << 54,
-    EDITOR_LOCK = EDITOR_ICON_HOVER | EDITOR_ICON_PICK | EDITOR_TAB_SWITCH | EDITOR_SAVE | EDITOR_LOAD | EDITOR_LAUNCH | EDITOR_SOFT_LOCK
-        | EDITOR_PAD_PICK_PLACE | EDITOR_PAD_PICK_COPY | EDITOR_GIZMO_TOOLS | EDITOR_ROOT_REFLOW | EDITOR_SYM_SNAP_UI | EDITOR_EDIT_STAGES
-        | EDITOR_UI | EDITOR_MODE_SWITCH,
+    TOOLBAR = 1UL << 7,
+    // The editor's controls, one bit each from 40 to 54.
+    EDITOR_LOCK = 0x7FFFUL << 40,
     All = ulong.MaxValue
 }
 
@@ -28,7 +21,7 @@ public static class InputLockManager
     public static bool IsLocked(ControlTypes t) => lockStack.Values.Any(l => (l & t) != 0);
 }
 
-public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER, UPPER_RIGHT, LOWER_CENTER }
+public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER }
 
 public static class ScreenMessages
 {
