@@ -18,8 +18,6 @@ public class ApplyJobTests : IDisposable
     public ApplyJobTests()
     {
         World.Start();
-        // Another test class points the game at a folder of its own and leaves it so.
-        KSPUtil.ApplicationRootPath = Game.Root + Path.DirectorySeparatorChar;
         libraryBefore = Directory.GetFileSystemEntries(Library);
         craftsBefore = Directory.GetFiles(Path.GetDirectoryName(Game.CraftPath(Game.SampleCraft)));
     }

@@ -12,7 +12,7 @@ using Xunit;
 
 public class LiveryArchiveTests : IDisposable
 {
-    readonly string root, library;
+    readonly string root, library, gameRoot = KSPUtil.ApplicationRootPath;
 
     public LiveryArchiveTests()
     {
@@ -22,7 +22,7 @@ public class LiveryArchiveTests : IDisposable
         Directory.CreateDirectory(library);
     }
 
-    public void Dispose() { Directory.Delete(root, true); }
+    public void Dispose() { Directory.Delete(root, true); KSPUtil.ApplicationRootPath = gameRoot; }
 
     static byte[] Png(int w, int h, byte shade)
     {

@@ -308,7 +308,12 @@ public class StudioPanelsJobTests
         Assert.True(World.Shows("DejaVu Sans Mono"));
         Game.Click(Game.Find("Search") + new Vector2(60, 0));
         Game.Type("serif");
-        Assert.Equal(new[] { "DejaVu Serif", "DejaVu Serif Condensed" }, GUIRecord.Last.Where(c => c.Text.StartsWith("DejaVu")).Select(c => c.Text));
+        // Each row of the computer's fonts is its name beside a drawn sample; whatever this computer has, the search keeps only names holding it.
+        var samples = GUIRecord.Last.Where(c => c.Text == "AB 054").ToList();
+        var listed = GUIRecord.Last.Where(c => c.Kind == "label" && c.Text != "AB 054"
+            && samples.Any(s => s.Rect.x > c.Rect.x && Mathf.Abs(s.Rect.center.y - c.Rect.center.y) < 2)).Select(c => c.Text).ToList();
+        Assert.All(listed, f => Assert.Contains("serif", f, StringComparison.OrdinalIgnoreCase));
+        Assert.Contains("DejaVu Serif", listed);
         World.Click("DejaVu Serif");
         Assert.Contains(GUIRecord.Last, c => c.Text == "DejaVu Serif" && c.Rect.x > 1300);
 
