@@ -79,10 +79,23 @@ static class Program
                 EditorDriver.StartAndLoadVessel(File.Exists(launched) ? launched : Game.CraftPath(Game.SampleCraft), EditorFacility.SPH);
                 Game.Frames(3);
                 break;
+            // Another plug-in's calls (StudioApi): a picture source that offers a file, its removal, and a picture offered at once.
+            case "source":
+                string[] s = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                LiveryStudio.StudioApi.AddImageSource(s[1], s[2], null, () => Offer(s[3]));
+                break;
+            case "unsource": LiveryStudio.StudioApi.RemoveImageSource(rest); break;
+            case "offer": Offer(rest); Game.Frames(2); break;
             case "resume": FlightDriver.StartAndFocusVessel(Path.IsPathRooted(rest) ? rest : Path.Combine(Game.Root, "saves", "default", rest), 0); Game.Frames(3); break;
             default: throw new ArgumentException("unknown command");
         }
         return true;
+    }
+
+    static void Offer(string file)
+    {
+        file = File.Exists(file) || Path.IsPathRooted(file) ? file : Path.Combine(Game.Root, file);
+        if (!LiveryStudio.StudioApi.OfferImage(File.ReadAllBytes(file), Path.GetFileName(file), out string error)) Print("[example] picture refused: " + error);
     }
 
     static EditorLogic Editor() => EditorLogic.fetch ?? throw new InvalidOperationException("not in the editor");
