@@ -264,6 +264,7 @@ public class StudioPanelsJobTests
         Game.Key("p");
         World.Click("Choose image...");
         Assert.True(World.Shows("LIBRARY"));
+        Assert.True(World.Shows("Markings"));   // a category the plug-in ships
         World.Click("Decals");
         Assert.True(World.Shows("stripe"));
         Assert.False(World.Shows("red-flag"));
