@@ -1189,6 +1189,7 @@ namespace LiveryStudio
             if (movingSel)
             {
                 movingSel = false;
+                RenderFloating();
                 Commit();
             }
         }
@@ -1466,10 +1467,11 @@ namespace LiveryStudio
         {
             try
             {
+                byte[] data = File.ReadAllBytes(path);
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 // The temporary texture is destroyed on every path that leaves this block
                 // normally, whether or not the load succeeded.
-                if (!PaintKit.LoadPng(tex, File.ReadAllBytes(path), false))
+                if (!PaintKit.LoadPng(tex, data, false))
                 {
                     status = "not a PNG";
                     Destroy(tex);

@@ -547,6 +547,9 @@ public class FlatLayerWindowTests : IDisposable
         int dot = Opaque(Canvas);
         World.Click("Select");
         Game.Drag(At(12, 12), At(28, 28));
+        // A click inside the marquee lifts the pixels and puts them straight back.
+        Game.Click(At(20, 20));
+        Assert.Equal(dot, Opaque(Canvas));
         // Dragging inside the marquee lifts the pixels and moves them.
         Game.Drag(At(20, 20), At(44, 20));
         Assert.Equal(0, Px(20, 20).a);
