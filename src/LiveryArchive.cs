@@ -75,9 +75,13 @@ namespace LiveryStudio
             int depth = 0;
             foreach (string raw in text.Split('\n')) {
                 string line = raw.Trim();
-                if (line == "{") depth++;
-                if (line == "}") depth--;
-                if (depth < 0 || depth > 24) throw new InvalidDataException("Invalid structure in " + name + ".");
+                int comment = line.IndexOf("//", StringComparison.Ordinal);
+                if (comment >= 0) line = line.Substring(0, comment);
+                foreach (char c in line) {
+                    if (c == '{') depth++;
+                    if (c == '}') depth--;
+                    if (depth < 0 || depth > 24) throw new InvalidDataException("Invalid structure in " + name + ".");
+                }
             }
             if (depth != 0) throw new InvalidDataException("Invalid structure in " + name + ".");
             ConfigNode data = ConfigNode.Parse(text);
