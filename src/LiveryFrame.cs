@@ -227,6 +227,7 @@ namespace LiveryStudio
             Dictionary<GameObject, int> was = new Dictionary<GameObject, int>();
             foreach (Part p in parts)
             {
+                if (p == null) continue;
                 foreach (Renderer r in p.FindModelComponents<Renderer>())
                 {
                     // A repeated object is skipped so its first recorded layer is not overwritten
