@@ -503,14 +503,18 @@ namespace LiveryStudio
                     host.AddValue("link", id);
 
                     craft.AddNode(part);
+                    master.RemoveNode(piece);
                     written++;
                 }
             }
 
-            // Holders are emptied only after every piece was written. Legacy holders are removed
+            // Holders are emptied only after every piece was written, and a holder keeps its
+            // module while any piece in it could not be written. Legacy holders are removed
             // whole and their links stripped; other holders just lose the module.
             foreach (ConfigNode holder in hosts)
             {
+                if (Module(holder, MasterModule).GetNodes("PIECE").Length > 0)
+                    continue;
                 if (IsLegacy(holder))
                 {
                     craft.RemoveNode(holder);

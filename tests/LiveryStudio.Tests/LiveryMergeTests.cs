@@ -67,6 +67,17 @@ public class LiveryMergeTests
     }
 
     [Fact]
+    public void Expand_KeepsAPieceWhoseHostIsGone_InItsHoldersModule()
+    {
+        var craft = new ConfigNode();
+        var wing = Part(craft, "wing_2");
+        Master(wing, "top", "left").GetNodes("PIECE")[1].SetValue("parent", "gone_9");
+        Assert.Equal(1, LiveryMerge.Expand(craft));
+        var kept = wing.GetNodes("MODULE").Single(m => m.GetValue("name") == LiveryMerge.MasterModule).GetNodes("PIECE");
+        Assert.Equal("left", kept.Single().GetValue("layer"));
+    }
+
+    [Fact]
     public void ACraftWithoutPaint_ComesThroughEveryConversionUnchanged()
     {
         var craft = new ConfigNode();
