@@ -276,9 +276,9 @@ namespace LiveryStudio
                 return;
             }
             Vector3 up, side; float waterline = TopAngle(out up, out side);
-            // The coordinate times arcSign plus the waterline's arc length; DistanceFromTop
+            // The coordinate times arcSign minus the waterline's arc length; DistanceFromTop
             // returns its absolute value.
-            float position = (arcHorizontal ? x : y) * arcSign + waterline * radius;
+            float position = (arcHorizontal ? x : y) * arcSign - waterline * radius;
             outwards = side * (position < 0f ? -1f : 1f);
             distance = Mathf.Abs(position);
             // Radius 1, distance 2 gives 1 + (2 - 1.571) ≈ 1.43.
@@ -292,7 +292,7 @@ namespace LiveryStudio
                 var m = At(x, y); return m.DistanceFromTop(x, y);
             }
             Vector3 up, side; float waterline = TopAngle(out up, out side);
-            return Mathf.Abs((arcHorizontal ? x : y) * arcSign + waterline * radius);
+            return Mathf.Abs((arcHorizontal ? x : y) * arcSign - waterline * radius);
         }
         // The point the pointer ray hits, around the craft or along the profile's run.
         public bool Pointer(Vector3 origin, Vector3 direction, out float x, out float y)
