@@ -147,7 +147,7 @@ namespace LiveryStudio
                 // line when there are more than nine findings, and 84 for the explanation of a
                 // picked spot.
                 return showSpots
-                    ? Mathf.Min(findings.Count, 9) * CloneLayer +
+                    ? Mathf.Min(findings.Count, 9) * FitRow +
                       (findings.Count > 9 ? 20f : 0f) +
                       (findingPicked >= 0 ? 84f : 0f)
                     : 0f;
@@ -471,7 +471,7 @@ namespace LiveryStudio
                 "Colour: " + TargetName(colourTarget), colourOpen, true);
             // The body is skipped when the panel is folded or shorter than 200.
             if (!colourOpen || box.h < 200f) return;
-            float x = box.x + CrispBudgetMs, y = box.y + FitRow + 8f, w = box.w - 24f;
+            float x = box.x + 12f, y = box.y + FitRow + 8f, w = box.w - 24f;
             colourTab = ui.Segments(new Rect(x, y, w + 2f, 22f),
                 new[] { "Picker", "Swatches", "Part paints" }, colourTab);
             y += 30f;
@@ -635,7 +635,7 @@ namespace LiveryStudio
             hueTexture = new Texture2D(1, 128, TextureFormat.RGBA32, false);
             hueTexture.wrapMode = TextureWrapMode.Clamp;
             for (int i = 0; i < 128; i++)
-                hueTexture.SetPixel(0, i, Color.HSVToRGB((FlowBaseSeed - i) / 128f, 1f, 1f));
+                hueTexture.SetPixel(0, i, Color.HSVToRGB((127 - i) / 128f, 1f, 1f));
             hueTexture.Apply();
             return hueTexture;
         }
@@ -650,7 +650,7 @@ namespace LiveryStudio
             string label = customMaterial ? MaterialLabelFor(spec, gloss, metal) : "Plain";
             materialOpen = PanelHeader(box, "Material: " + label, materialOpen, true);
             if (!materialOpen) return;
-            float x = box.x + CrispBudgetMs, y = box.y + FitRow + 8f, w = box.w - 24f;
+            float x = box.x + 12f, y = box.y + FitRow + 8f, w = box.w - 24f;
             Rect preview = new Rect(x, y, 80f, 80f);
             if (ballRt != null) GUI.DrawTexture(preview, ballRt, ScaleMode.ScaleToFit, false);
             // The |= operator is not short-circuiting, so all three fields are drawn, and an edit
