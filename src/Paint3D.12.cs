@@ -840,6 +840,7 @@ namespace LiveryStudio
             // The angle comes from the slot gap: edited slot 0 and member slot 2 of 4 give 180
             // degrees.
             float degrees = 360f * (q.slot - o.slot) / o.slots;
+            synced.wing = SpinFloor(o.wing, GroupPivot(o), GroupDirection(o), degrees);
             bool wrapped = o.wrap != null && o.wrap.part != null
                         && synced.wrap != null && synced.wrap.part != null;
             synced.rotation = wrapped
