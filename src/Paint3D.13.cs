@@ -283,6 +283,7 @@ namespace LiveryStudio
             Transform t = cam.transform;
             repeatEye = t.position; repeatRight = t.right; repeatUp = t.up; repeatFacing = t.forward;
             repeatCentre = CentreOf(o).point + Shift;
+            repeatAcross = o.reflected && Pair(o) != null;
         }
         /// <summary>
         /// Intersects the view ray with the plane through repeatCentre that faces repeatFacing. A
@@ -352,10 +353,12 @@ namespace LiveryStudio
             o.rowRows = Mathf.Clamp(rows, 1, MaxRepeatRows);
             o.rowSpan = span;
             // The eye is stored relative to the centre, so when the first object moves the rays
-            // start from the same relative position.
-            o.rowEye = repeatEye - repeatCentre;
-            o.rowRight = repeatRight;
-            o.rowUp = repeatUp;
+            // start from the same relative position. Aimed from the reflected side, they are
+            // mirrored over to this side.
+            Vector3 plane = repeatAcross ? GroupDirection(o) : Vector3.zero;
+            o.rowEye = Symmetry.Reflect(repeatEye - repeatCentre, plane);
+            o.rowRight = Symmetry.Reflect(repeatRight, plane);
+            o.rowUp = Symmetry.Reflect(repeatUp, plane);
             RowFill(o, true);
         }
         /// <summary>

@@ -699,6 +699,7 @@ namespace LiveryStudio {
         private float stampRotation;
         private bool cropMode;
         private Vector3 repeatEye;
+        private bool repeatAcross;
         private Vector3 repeatFacing;
         /// <summary>
         /// The row box as drawn (its low and high corners along the row's screen axes, the turn
