@@ -344,7 +344,7 @@ public sealed partial class Paint3D : MonoBehaviour
             cam.orthographic = wasOrtho;
             cam.orthographicSize = wasSize;
             cam.nearClipPlane = wasNear; cam.farClipPlane = wasFar;
-            if (wasTarget != null) cam.aspect = (float)wasTarget.width / wasTarget.height;
+            if (wasTarget != null) cam.aspect = (float)wasTarget.width / wasTarget.height; else cam.ResetAspect();
             cam.transform.position = wasPosition;
             cam.transform.rotation = wasRotation;
             RenderTexture.active = wasActive;

@@ -376,6 +376,7 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         float? aspectSet;
         public float aspect { get => aspectSet ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => aspectSet = value; }
+        public void ResetAspect() => aspectSet = null;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
