@@ -644,6 +644,7 @@ namespace LiveryStudio
             synced.view = partner.view;
             synced.wrap = partner.wrap;
             synced.wrapOffset = partner.wrapOffset;
+            synced.wing = partner.wing;
             synced.name = o.name;
             KeepRow(synced, partner);
             Mirrorize(synced, o);
