@@ -312,7 +312,7 @@ namespace LiveryStudio
             if (exportResult == null)
             { if (ui.Button(new Rect(left, win.yMax - 43, 124, 30), "Save ZIP...", NativeFileDialog.Available ? "Choose where to save it" : "Saves it in PluginData/Exports", false, exportZip != null, Theme.Accent)) SaveArchive(); }
             else if (ui.Button(new Rect(left, win.yMax - 43, 124, 30), "Open folder"))
-            { try { OpenLocalFolder(Path.GetDirectoryName(exportResult)); } catch (Exception e) { explorerNotice = "Cannot open export folder: " + e.Message; CloseExport(); } }
+            { try { OpenLocalFolder(Path.GetDirectoryName(exportResult)); } catch (Exception e) { if (explorerOpen) explorerNotice = "Cannot open export folder: " + e.Message; else Warn("Cannot open export folder: " + e.Message); CloseExport(); } }
             // Cancel and Done both close the window; only the label differs.
             if (ui.Button(new Rect(win.xMax - 144, win.yMax - 43, 128, 30), exportResult == null ? "Cancel" : "Done")) CloseExport();
         }
