@@ -109,7 +109,7 @@ namespace LiveryStudio
                 // supplies its end.
                 for (int n = 0; n < 12; n++)
                 {
-                    float u = n / CrispBudgetMs, u2 = u * u, u3 = u2 * u;
+                    float u = n / 12f, u2 = u * u, u3 = u2 * u;
                     outline.Add((2 * u3 - 3 * u2 + 1) * a + (u3 - 2 * u2 + u) * ta + (-2 * u3 + 3 * u2) * b + (u3 - u2) * tb);
                 }
             }
@@ -599,7 +599,7 @@ namespace LiveryStudio
             // partIndex.Count fit.
             int[,] pixelsOf = new int[partIndex.Count + 1, 4];
             for (int view = 0; view < 4; view++)
-                foreach (int id in owner[view])
+                if (owner[view] != null) foreach (int id in owner[view])
                     if (id != 0) pixelsOf[id, view]++;
 
             int hiddenSides = 0;
