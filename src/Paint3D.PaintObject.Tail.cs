@@ -822,7 +822,7 @@ namespace LiveryStudio
             {
                 o.shape = (int)F(node, "shape", 0f);
                 o.points = FreeShape.Read(node.GetValue("points"));
-                if (o.shape == MaxRepeat && o.points == null)
+                if (IsFree(o) && o.points == null)
                 {
                     return null;
                 }
