@@ -813,7 +813,7 @@ namespace LiveryStudio
             Widgets.Outline(panel, Widgets.C(Theme.Hover), 1f);
             Widgets.Label(new Rect(panel.x + 10, panel.y + 6, panel.width - 44, 24),
                 matching ? "Match points" : pinning ? "Pins" : "Fit to this aircraft",
-                Theme.Text, MaxMaterials, true, TextAnchor.MiddleLeft, false);
+                Theme.Text, 13, true, TextAnchor.MiddleLeft, false);
             if (ui.IconButton(new Rect(panel.xMax - 32, panel.y + 6, 24, 24), Icon.Close, "Close", false, true, false))
             {
                 fitPanel = false;
@@ -855,7 +855,7 @@ namespace LiveryStudio
             {
                 float half = (panel.width - 20f) / 2f;
                 Rect one = new Rect(panel.x + 8, y, half, 26);
-                Rect two = new Rect(panel.x + CrispBudgetMs + half, y, half, 26);
+                Rect two = new Rect(panel.x + 12 + half, y, half, 26);
                 if (ui.Button(one, "1  Paint", "Move and resize the whole livery", fitStep == 1, true) && fitStep != 1)
                     SetFitStep(1);
                 if (ui.Button(two, "2  Markings (" + paintObjects.Count + ")", "Put each marking where it belongs", fitStep == 2, paintObjects.Count > 0) && fitStep != 2)
