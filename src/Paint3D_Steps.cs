@@ -396,6 +396,7 @@ namespace LiveryStudio
             }
             WithSameFileCheck(delegate
             {
+                Commit();
                 string title = painter.SafeTitle;
                 // `Chain` runs the save steps and then the craft steps under one bar. The title is
                 // read after the name checks, so it is the name that was settled.
