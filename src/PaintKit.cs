@@ -424,7 +424,7 @@ namespace LiveryStudio
             if (rules != null && Array.IndexOf(rules, MeshKey(part, meshName)) >= 0)
             {
                 Mesh empty = UnityEngine.Object.Instantiate(source);
-                empty.SetTriangles(new int[0], 0);
+                for (int s = 0; s < empty.subMeshCount; s++) empty.SetTriangles(new int[0], s);
                 return empty;
             }
             bool studioSurface = rules != null && Array.IndexOf(rules, StudioSurfaceRule) >= 0;
@@ -437,7 +437,7 @@ namespace LiveryStudio
             if (studioSurface && renderer != null && Paint3D.GlassRenderer(renderer) && (!glassRules || !Paint3D.CanopyRenderer(part, renderer)))
             {
                 Mesh empty = UnityEngine.Object.Instantiate(source);
-                empty.SetTriangles(Array.Empty<int>(), 0);
+                for (int s = 0; s < empty.subMeshCount; s++) empty.SetTriangles(Array.Empty<int>(), s);
                 return empty;
             }
             // These tests repeat three branches of IsGlassTriangle; the paint-glass token turns
@@ -454,7 +454,7 @@ namespace LiveryStudio
             // glass and hide rules trim.
             int view = Array.IndexOf(LiveryPainter.ViewNames, liveryLayer);
             bool type57 = !paintGlass && meshName == "body" && source.vertexCount == 442 && partName == "Type-57-Cockpit";
-            if (glass == null && view < 0 && !type57 && hidden == null) return null;
+            if (glass == null && view < 0 && !type57 && hidden == null && (paintGlass || CanopyMask(source, meshName, partName) == null)) return null;
             bool capped = !liveryFullSkin && (partName.StartsWith("proceduralTank") || partName == "MPR.Cockpit.F104");
             bool orderedCap = !studioSurface && liveryOrder >= 0 && !partName.StartsWith("B9.Aero.Wing.Procedural.") && partName != "straightslat";
             capped |= orderedCap;
@@ -472,11 +472,15 @@ namespace LiveryStudio
             Vector3[] normals = source.normals;
             int[] tris = source.triangles;
             var kept = new List<int>(tris.Length);
+            var keptSub = new List<int>(tris.Length / 3);
+            int sub = 0;
+            int subEnd = source.subMeshCount > 0 ? (int)source.GetIndexCount(0) : tris.Length;
             bool hasUv = uvs.Length == vertices.Length;
             var bentVertices = new HashSet<int>();
             bool[] canopy = paintGlass ? null : CanopyMask(source, meshName, partName, tris);
             for (int i = 0; i < tris.Length; i += 3)
             {
+                while (i >= subEnd && sub + 1 < source.subMeshCount) subEnd += (int)source.GetIndexCount(++sub);
                 Vector3 center = (vertices[tris[i]] + vertices[tris[i + 1]] + vertices[tris[i + 2]]) / 3f;
                 Vector2 uvCenter = hasUv ? (uvs[tris[i]] + uvs[tris[i + 1]] + uvs[tris[i + 2]]) / 3f : Vector2.one;
                 int first = tris[i];
@@ -544,10 +548,22 @@ namespace LiveryStudio
                 kept.Add(tris[i]);
                 kept.Add(tris[i + 1]);
                 kept.Add(tris[i + 2]);
+                keptSub.Add(sub);
             }
             // Only the index list changes, so vertex arrays stay those of the source.
             Mesh trimmed = UnityEngine.Object.Instantiate(source);
-            trimmed.SetTriangles(kept, 0);
+            for (int s = 0; s < trimmed.subMeshCount; s++)
+            {
+                var subTris = new List<int>();
+                for (int k = 0; k < keptSub.Count; k++)
+                {
+                    if (keptSub[k] != s) continue;
+                    subTris.Add(kept[k * 3]);
+                    subTris.Add(kept[k * 3 + 1]);
+                    subTris.Add(kept[k * 3 + 2]);
+                }
+                trimmed.SetTriangles(subTris, s);
+            }
             if (orderedCap)
             {
                 // Views 0 and 1 keep the part of each triangle whose world normal is at least 0.52
@@ -650,7 +666,7 @@ namespace LiveryStudio
             var outUvs = new List<Vector2>();
             var outTangents = new List<Vector4>();
             var outTris = new List<int>();
-            int[] tris = mesh.GetTriangles(0);
+            int[] tris = mesh.triangles;
             for (int i = 0; i < tris.Length; i += 3)
             {
                 CapVertex[] corners = { Read(tris[i]), Read(tris[i + 1]), Read(tris[i + 2]) };
