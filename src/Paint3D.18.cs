@@ -173,7 +173,7 @@ public sealed partial class Paint3D : MonoBehaviour
             var icon = new Rect(box.x + MaskHeading, y + 4, 36, 36);
             Widgets.Fill(icon, Theme.Button);
             ui.DrawIcon(new Rect(icon.x + 7, icon.y + 7, MaskHeading, MaskHeading), line.Icon, Widgets.C(Theme.Text));
-            Widgets.Label(new Rect(box.x + 74, y, box.width - 96, 44), line.Text, Theme.Text, MaxMaterials, false, TextAnchor.MiddleLeft, true);
+            Widgets.Label(new Rect(box.x + 74, y, box.width - 96, 44), line.Text, Theme.Text, HeadingFontSize, false, TextAnchor.MiddleLeft, true);
             // Each guide line takes 56 px of the fixed 360 px panel.
             y += 56;
         }

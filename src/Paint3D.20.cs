@@ -768,7 +768,7 @@ namespace LiveryStudio {
         /// <summary>
         /// The number of views, each with its own paint arrays.
         /// </summary>
-        private const int PAL = 4;
+        private const int ViewCount = 4;
         private const int MaxRepeatRows = 8;
         // ------------------------------------------------------------------
         // Layer list, layer move and renaming
@@ -1013,7 +1013,7 @@ namespace LiveryStudio {
         /// <summary>The longer side of a picker thumbnail, in pixels.</summary>
         private const int ThumbPixels = 192;
         /// <summary>The indent of a library category under the library in the picker's places.</summary>
-        private const int PaintUndoLimit = 16;
+        private const int CategoryIndent = 16;
         /// <summary>Starts the key of a font from a file; keys without it are the computer's fonts.</summary>
         private const string FilePrefix = "file:";
         private const string PictureFilter = "Pictures|*.png;*.jpg;*.jpeg;*.bmp;*.tga;*.gif";
@@ -1072,8 +1072,8 @@ namespace LiveryStudio {
         private const float FitRow = 28f;
         /// <summary>2: the largest interface size and brush size, and a guide line's width.</summary>
         private const float UiLargest = 2f;
-        /// <summary>13: the font size of picker headings and the guide's lines.</summary>
-        private const int MaxMaterials = 13;
+        /// <summary>The font size of picker and fit panel headings and of the guide's lines.</summary>
+        private const int HeadingFontSize = 13;
         /// <summary>
         /// 100: the most copies in a repeat row, the shape index of a free shape, the drag code of a
         /// whole box, the length of a search, and the shortcut list's height without rows.

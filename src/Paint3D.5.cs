@@ -599,7 +599,7 @@ namespace LiveryStudio
                         // below it; Inside on both sides stops Decals Old from matching Decals.
                         bool here = inLibrary && !showRecent &&
                             Inside(Path.GetFullPath(browseDir)).StartsWith(Inside(Path.GetFullPath(cat)), StringComparison.OrdinalIgnoreCase);
-                        if (Place(Path.GetFileName(cat), null, here, true, PaintUndoLimit, ref y))
+                        if (Place(Path.GetFileName(cat), null, here, true, CategoryIndent, ref y))
                         { BrowseImageFolder(cat, true); return true; }
                     }
                 }
@@ -638,7 +638,7 @@ namespace LiveryStudio
 
             if (showRecent)
             {
-                Widgets.Label(new Rect(x, y, whereW, FitRow), "Recently used", Theme.Text, MaxMaterials, true, TextAnchor.MiddleLeft, false);
+                Widgets.Label(new Rect(x, y, whereW, FitRow), "Recently used", Theme.Text, HeadingFontSize, true, TextAnchor.MiddleLeft, false);
             }
             else if (inLibrary)
             {
@@ -666,13 +666,13 @@ namespace LiveryStudio
                 {
                     string name = i == 0 ? "Library" : Path.GetFileName(crumbs[i]);
                     bool last = i == crumbs.Count - 1;
-                    float cw = Widgets.TextWidth(name, MaxMaterials, last) + 16;
+                    float cw = Widgets.TextWidth(name, HeadingFontSize, last) + 16;
                     Rect r = new Rect(cx, y, Mathf.Min(cw, x + whereW - cx), FitRow);
                     if (!last && ui.Over(r)) Widgets.Fill(r, Theme.Hover);
-                    Widgets.Label(r, name, last ? Theme.Text : Theme.Dim, MaxMaterials, last, TextAnchor.MiddleCenter, false);
+                    Widgets.Label(r, name, last ? Theme.Text : Theme.Dim, HeadingFontSize, last, TextAnchor.MiddleCenter, false);
                     if (!last && ui.Clicked(r)) { BrowseImageFolder(crumbs[i], true); return true; }
                     cx += cw;
-                    if (!last) { Widgets.Label(new Rect(cx, y, 16, FitRow), "›", Theme.Dim, MaxMaterials, false, TextAnchor.MiddleCenter, false); cx += 16; }
+                    if (!last) { Widgets.Label(new Rect(cx, y, 16, FitRow), "›", Theme.Dim, HeadingFontSize, false, TextAnchor.MiddleCenter, false); cx += 16; }
                 }
             }
             else
@@ -725,8 +725,8 @@ namespace LiveryStudio
                 // search headings have none and do not react to clicks.
                 bool openable = item.Path != null;
                 if (openable && ui.Over(tile)) Widgets.Fill(tile, Theme.Hover);
-                float tw = Widgets.TextWidth(item.Label, MaxMaterials, true);
-                Widgets.Label(new Rect(tile.x + 6, tile.y, tw + 4, tile.height), item.Label, Theme.Text, MaxMaterials, true, TextAnchor.MiddleLeft, false);
+                float tw = Widgets.TextWidth(item.Label, HeadingFontSize, true);
+                Widgets.Label(new Rect(tile.x + 6, tile.y, tw + 4, tile.height), item.Label, Theme.Text, HeadingFontSize, true, TextAnchor.MiddleLeft, false);
                 Widgets.Label(new Rect(tile.x + tw + 18, tile.y, tile.width - tw - 24f, tile.height),
                     item.Note + (openable ? "   Open ›" : ""), Theme.Dim, 12, false, TextAnchor.MiddleLeft, false);
                 Widgets.Fill(new Rect(tile.x, tile.yMax, tile.width, 1f), Theme.Border);

@@ -145,7 +145,7 @@ namespace LiveryStudio
             bool own = stroke == null;
             if (own) BeginStroke();
             long painted = 0;
-            for (int v = 0; v < PAL; v++)
+            for (int v = 0; v < ViewCount; v++)
             {
                 bool[] glass = autoGlassAt[v];
                 List<int> panes = autoGlass[v];
@@ -259,7 +259,7 @@ namespace LiveryStudio
         private SurfaceFill.Region MaskedPatch(Pick p)
         {
             if (!Masked(p)) return null;
-            var patch = new SurfaceFill.Region { Mask = new bool[PAL][], Box = new int[PAL][] };
+            var patch = new SurfaceFill.Region { Mask = new bool[ViewCount][], Box = new int[ViewCount][] };
             var waiting = new Queue<int>();
             Action<int, int> take = (v, i) =>
             {

@@ -63,7 +63,7 @@ namespace LiveryStudio
             float pad = x + 10f;
             float top = panel.y + 6f;
             float inner = panel.width - 20f;
-            Widgets.Label(new Rect(pad, top, inner, 24f), CamoLayer, Theme.Text, MaxMaterials, true);
+            Widgets.Label(new Rect(pad, top, inner, 24f), CamoLayer, Theme.Text, HeadingFontSize, true);
             if (ui.Button(new Rect(pad + inner - 60, top, 60, MaskHeading), "Reset",
                 "Restore every camouflage setting to its default.", false, true, null))
                 ResetCamoCard();

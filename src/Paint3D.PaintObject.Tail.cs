@@ -734,7 +734,7 @@ namespace LiveryStudio
             {
                 kind = ObjKind.Text;
             }
-            // Whole numbers are read through F and cast, and the view is clamped into 0..PAL-1 so
+            // Whole numbers are read through F and cast, and the view is clamped into 0..ViewCount-1 so
             // it can index frames and the per-view arrays.
             PaintObject o = new PaintObject
             {
@@ -747,7 +747,7 @@ namespace LiveryStudio
                 name = node.GetValue("name") ?? "Object",
                 renamed = B(node, "renamed", false),
                 visible = B(node, "visible", true),
-                view = Mathf.Clamp((int)F(node, "view", 0f), 0, PAL - 1)
+                view = Mathf.Clamp((int)F(node, "view", 0f), 0, ViewCount - 1)
             };
             o.hasSymmetry = node.HasValue("symPivot") && node.HasValue("symDirection");
             if (o.hasSymmetry)
@@ -1003,7 +1003,7 @@ namespace LiveryStudio
             // Every view is marked once at the end rather than once per object.
             if (paintObjects.Count > 0)
             {
-                for (int v = 0; v < PAL; v++) MarkAll(v);
+                for (int v = 0; v < ViewCount; v++) MarkAll(v);
             }
         }
 
@@ -1014,7 +1014,7 @@ namespace LiveryStudio
         private void ResetLineRects()
         {
             softCover.Clear();
-            for (int v = 0; v < PAL; v++) { lrx0[v] = int.MaxValue; lry0[v] = int.MaxValue; lrx1[v] = -1; lry1[v] = -1; }
+            for (int v = 0; v < ViewCount; v++) { lrx0[v] = int.MaxValue; lry0[v] = int.MaxValue; lrx1[v] = -1; lry1[v] = -1; }
         }
 
         /// <summary>
@@ -1032,11 +1032,11 @@ namespace LiveryStudio
         {
             // Copies one row at a time in row-major layout with row width cw[v]. For example, with
             // cw 1024 and a rectangle from x 10 to 19 on row 5, 10 values are copied from index
-            // 5130. Views whose stash has no entry under active.id*PAL+v are left as they are.
+            // 5130. Views whose stash has no entry under active.id*ViewCount+v are left as they are.
             softCover.Clear();
-            for (int v = 0; v < PAL; v++)
+            for (int v = 0; v < ViewCount; v++)
             {
-                int key = active.id * PAL + v;
+                int key = active.id * ViewCount + v;
                 if (lrx1[v] >= 0 && stroke != null && stroke.px.ContainsKey(key))
                 {
                     int mw = cw[v], x0 = lrx0[v], w = lrx1[v] - x0 + 1;

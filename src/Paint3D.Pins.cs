@@ -813,7 +813,7 @@ namespace LiveryStudio
             Widgets.Outline(panel, Widgets.C(Theme.Hover), 1f);
             Widgets.Label(new Rect(panel.x + 10, panel.y + 6, panel.width - 44, 24),
                 matching ? "Match points" : pinning ? "Pins" : "Fit to this aircraft",
-                Theme.Text, 13, true, TextAnchor.MiddleLeft, false);
+                Theme.Text, HeadingFontSize, true, TextAnchor.MiddleLeft, false);
             if (ui.IconButton(new Rect(panel.xMax - 32, panel.y + 6, 24, 24), Icon.Close, "Close", false, true, false))
             {
                 fitPanel = false;
