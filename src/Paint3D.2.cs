@@ -548,7 +548,7 @@ namespace LiveryStudio
             Vector3 at = MirrorPoint(source.point, null);
             Vector3 n = Symmetry.Reflect(source.normal, MirrorNormal);
             RaycastHit rh;
-            if (!Physics.Raycast(new Ray(at + n * 0.3f + Shift, -n), out rh, 0.6f, 1 << 28, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(new Ray(at + n * 0.3f + Shift, -n), out rh, 0.6f, 1 << CloneLayer, QueryTriggerInteraction.Ignore))
                 return false;
             int v = frames[0].ViewOf(n);
             hit = new Pick { point = rh.point - Shift, normal = n, view = v, uv = UV(frames[v], rh.point - Shift) };

@@ -749,7 +749,7 @@ namespace LiveryStudio
 			// Casts back from 40 units toward the viewer over 80 units, hitting layer-28 colliders
 			// only and ignoring triggers. Shift is added for the physics scene and taken off the
 			// result.
-			if (!Physics.Raycast(spot + toViewer * 40f + Shift, -toViewer, out hit, 80f, 1 << 28, QueryTriggerInteraction.Ignore))
+			if (!Physics.Raycast(spot + toViewer * 40f + Shift, -toViewer, out hit, 80f, 1 << CloneLayer, QueryTriggerInteraction.Ignore))
 				return false;
 			// The point is lifted 0.006 along the surface normal so the outline sits just above
 			// the paint.
@@ -769,7 +769,7 @@ namespace LiveryStudio
 			for (int tries = 0; tries < 4; tries++)
 			{
 				RaycastHit hit;
-				if (!Physics.Raycast(centre + direction * reach + normal * (radius + ProfileStep) + Shift, -normal, out hit, radius * 2f + 0.5f, 1 << 28, QueryTriggerInteraction.Ignore))
+				if (!Physics.Raycast(centre + direction * reach + normal * (radius + ProfileStep) + Shift, -normal, out hit, radius * 2f + 0.5f, 1 << CloneLayer, QueryTriggerInteraction.Ignore))
 				{
 					// On a miss, the reach is shrunk by SplinterBaseScale before the next try.
 					reach *= SplinterBaseScale;

@@ -677,7 +677,7 @@ namespace LiveryStudio
                 RaycastHit cast;
                 Clone clone;
                 if (!Physics.Raycast(new Ray(middle + away * (size * 2f + 0.4f) + Shift, -away), out cast,
-                    size * 2f + 0.4f, 1 << 28, QueryTriggerInteraction.Ignore)
+                    size * 2f + 0.4f, 1 << CloneLayer, QueryTriggerInteraction.Ignore)
                     || !byCollider.TryGetValue(cast.collider, out clone) || !parts.Contains(clone.part)) continue;
                 Vector3 flat = cast.point - Shift - middle;
                 ring[i] = new Vector2(Vector3.Dot(flat, right), Vector3.Dot(flat, normal));

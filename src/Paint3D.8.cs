@@ -444,7 +444,7 @@ namespace LiveryStudio
             world = default;
             // Casts up to 500 units against the single physics layer in the mask, ignoring
             // triggers; a collider not in byCollider counts as a miss.
-            if (!Physics.Raycast(PolyRay(normalised), out RaycastHit hit, 500, 1 << 28, QueryTriggerInteraction.Ignore) || !byCollider.ContainsKey(hit.collider)) return false;
+            if (!Physics.Raycast(PolyRay(normalised), out RaycastHit hit, 500, 1 << CloneLayer, QueryTriggerInteraction.Ignore) || !byCollider.ContainsKey(hit.collider)) return false;
             // Stored points have Shift subtracted; other code adds it back when comparing with the
             // rendered scene.
             world = hit.point - Shift; return true;

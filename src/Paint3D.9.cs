@@ -353,7 +353,7 @@ namespace LiveryStudio
             {
                 RaycastHit hit;
                 // Only colliders on layer 28 within 1000 units count, and triggers are ignored.
-                if (!Physics.Raycast(ray, out hit, 1000f, 1 << 28, QueryTriggerInteraction.Ignore)) return float.MaxValue;
+                if (!Physics.Raycast(ray, out hit, 1000f, 1 << CloneLayer, QueryTriggerInteraction.Ignore)) return float.MaxValue;
                 Clone clone;
                 if (byCollider.TryGetValue(hit.collider, out clone) && clone.glass)
                 {
@@ -639,7 +639,7 @@ namespace LiveryStudio
             clone = null;
             triangle = -1;
             RaycastHit hit;
-            if (!Physics.Raycast(ViewRay(normalised), out hit, 500f, 1 << 28, QueryTriggerInteraction.Ignore)) return false;
+            if (!Physics.Raycast(ViewRay(normalised), out hit, 500f, 1 << CloneLayer, QueryTriggerInteraction.Ignore)) return false;
             if (!byCollider.TryGetValue(hit.collider, out clone)) return false;
             triangle = hit.triangleIndex;
             return true;
