@@ -788,7 +788,7 @@ namespace LiveryStudio
         void BakeObjectPixels(PaintObject o)
         {
             // Each painted view is snapshotted before the object is drawn into px and mi at full
-            // resolution (step 1). Marking then refreshes the display.
+            // resolution. Marking then refreshes the display.
             for (int v = 0; v < 4; v++)
             {
                 if (!PaintsView(o, v)) continue;
