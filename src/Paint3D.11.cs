@@ -38,8 +38,8 @@ namespace LiveryStudio
             if (r.height < 20f) { return; }
             float rowW = r.width - 24f;
             // The list area is at least 48 px so the 40 px empty-list hint at y 122 fits. For
-            // example, 3 rules take 3 * CloneLayer.
-            float listH = Mathf.Max(48, rules.Count * CloneLayer);
+            // example, 3 rules take 3 * FitRow.
+            float listH = Mathf.Max(48, rules.Count * FitRow);
             // The content height of 214 + listH covers the section under the list, which ends at
             // 130 + listH + 26 + 26 = 182 + listH, plus a margin.
             maskListScroll = BeginScroll(r, maskListScroll, 214f + listH);
@@ -64,12 +64,12 @@ namespace LiveryStudio
                     "Choose Whole surface, then click a part of the aircraft.", Theme.Dim,
                     12, false, TextAnchor.UpperLeft, true);
             }
-            // Each row is 24 px tall and CloneLayer apart. The label leaves 94 px for the 84 px
+            // Each row is 24 px tall and FitRow apart. The label leaves 94 px for the 84 px
             // Unmask button at the right edge, and the hover hint shows the full label when it is
             // clipped.
             for (int i = 0; i < rules.Count; i++)
             {
-                float rowY = 122 + i * CloneLayer;
+                float rowY = 122 + i * FitRow;
                 string text = GeometryMaskLabel(rules[i]);
                 Rect label = new Rect(4f, rowY, rowW - 94f, 24f);
                 Widgets.Label(label, text);

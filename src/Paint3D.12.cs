@@ -137,10 +137,10 @@ namespace LiveryStudio
             float actY = box.y + box.h - 38 + 4;
             Widgets.Fill(new Rect(box.x, actY - 5, box.w, 1), Theme.Border);
             // pair is the left edge of the five right-hand buttons (5 × 32 = 160 pixels), inset by
-            // CrispBudgetMs, the same inset the new-layer button uses on the left.
-            float pair = box.x + box.w - CrispBudgetMs - 160;
+            // 12, the same inset the new-layer button uses on the left.
+            float pair = box.x + box.w - 12f - 160;
             // New layers stop at 8, the same cap that Duplicate paint layer checks.
-            if (ui.IconButton(new Rect(box.x + CrispBudgetMs, actY, 32, 32), Icon.NewLayer,
+            if (ui.IconButton(new Rect(box.x + 12f, actY, 32, 32), Icon.NewLayer,
                               "New paint layer", false, sheets.Count < 8))
                 AddSheet();
             if (selected != null)

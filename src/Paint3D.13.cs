@@ -41,10 +41,10 @@ namespace LiveryStudio
             status = "Report written to KSP.log (search for [Studio] report).";
         }
         /// <summary>
-        /// True only for a non-null shape whose shape index equals MaxRepeat; null or any other
-        /// kind gives false.
+        /// True only for a non-null shape whose shape index equals ShapeGeometry.Custom; null or any
+        /// other kind gives false.
         /// </summary>
-        private static bool IsFree(PaintObject o) { return o != null && o.kind == ObjKind.Shape && o.shape == MaxRepeat; }
+        private static bool IsFree(PaintObject o) { return o != null && o.kind == ObjKind.Shape && o.shape == ShapeGeometry.Custom; }
         /// <summary>
         /// Outside the legacy case, the picture's up direction at this rotation in the source view
         /// is reflected through the plane normal, and the angle that gives that direction in the
@@ -642,7 +642,7 @@ namespace LiveryStudio
             {
                 // The handle keeps the mouse's distance from the row's centre; every
                 // member follows the new box, its art scaled the same
-                float factor = Mathf.Clamp((mouse - rowCentre).magnitude / Mathf.Max(1f, (rowPress - rowCentre).magnitude), ProfileStep, 10f);
+                float factor = Mathf.Clamp((mouse - rowCentre).magnitude / Mathf.Max(1f, (rowPress - rowCentre).magnitude), 0.1f, 10f);
                 MarkObject(o);
                 o.widthM = Mathf.Clamp(rowWidth * factor, 0.05f, 30f);
                 o.heightM = Mathf.Clamp(rowHeight * factor, 0.05f, 30f);

@@ -96,7 +96,7 @@ namespace LiveryStudio
                 Line(a, b, q, 2f); Line(b, c, q, 2f); Line(c, d, q, 2f); Line(d, a, q, 2f);
             }
             else Line(a, c, q, 2f);
-            GUI.Label(new Rect(c.x + CrispBudgetMs, c.y - CrispBudgetMs, 220, MaskHeading), repeatSpan.magnitude.ToString("0.00", CultureInfo.InvariantCulture) + " m");
+            GUI.Label(new Rect(c.x + 12f, c.y - 12f, 220, MaskHeading), repeatSpan.magnitude.ToString("0.00", CultureInfo.InvariantCulture) + " m");
         }
 
         // ----------------------------------------------------- linked copies: unlinking
@@ -217,7 +217,7 @@ namespace LiveryStudio
             // The object gets a fresh id, and pairId is cleared so it cannot inherit the
             // template's link.
             PaintObject o = templates[2].Copy(); o.id = nextObjectId++; o.pairId = 0;
-            o.shape = MaxRepeat; o.points = fitted; o.src = null;
+            o.shape = ShapeGeometry.Custom; o.points = fitted; o.src = null;
             o.view = freeStart.view; o.normal = freeStart.normal;
             o.rotation = o.cropL = o.cropR = o.cropT = o.cropB = 0;
             o.flipH = o.flipV = false; o.mat = CurrentMaterial();
@@ -295,7 +295,7 @@ namespace LiveryStudio
                         if (o.flipH) corners[n] = 1f - corners[n];
                         if (o.flipV) corners[n + 1] = 1f - corners[n + 1];
                     }
-                    o.points = corners; o.shape = MaxRepeat; o.flipH = o.flipV = false;
+                    o.points = corners; o.shape = ShapeGeometry.Custom; o.flipH = o.flipV = false;
                     o.cropL = o.cropR = o.cropT = o.cropB = 0; o.lockAspect = false;
                 }, false);
                 o.src = null;
@@ -497,7 +497,7 @@ namespace LiveryStudio
             if (!freeHeld && view.Contains(freePointer))
             {
                 Line(prev, freePointer, new ColorU(1.0f, 1.0f, 1.0f, 0.6f), 1f);
-                if (freePoints.Count >= 2) Line(freePointer, first, new ColorU(1.0f, 1.0f, 1.0f, CopySlack), 1f);
+                if (freePoints.Count >= 2) Line(freePointer, first, new ColorU(1.0f, 1.0f, 1.0f, 0.3f), 1f);
             }
             for (int n = 0; n < freePoints.Count; n++) Dot(FreeScreen(freePoints[n], view), 3.5f, ColorU.white);
             // The first corner turns green once the shape can close and grows from 5 to 7 when the

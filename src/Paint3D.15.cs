@@ -276,7 +276,7 @@ namespace LiveryStudio
 
         /// <summary>
         /// Builds the on-screen move box for the facing view. The content centre is moved by pivot,
-        /// move, scale and turn. The size is scaled, with ProfileStep as the minimum. The centre is
+        /// move, scale and turn. The size is scaled, with 0.1 as the minimum. The centre is
         /// raised along the normal by SurfaceHeight so the box lies on the model. Returns false
         /// when no move is open or no view has content.
         /// </summary>
@@ -292,8 +292,8 @@ namespace LiveryStudio
 
             var content = xfContent[view];
             var moved = Placement.Move(new P2(content.center.x, content.center.y), PivotIn(view), MoveIn(view), xfScale, xfTurn[view]);
-            box.W = Mathf.Max(ProfileStep, content.width * xfScale);
-            box.H = Mathf.Max(ProfileStep, content.height * xfScale);
+            box.W = Mathf.Max(0.1f, content.width * xfScale);
+            box.H = Mathf.Max(0.1f, content.height * xfScale);
             box.Rotation = xfTurn[view];
             var frame = frames[view];
             centre = frame.centre + frame.right * moved.x + frame.up * moved.y + frame.normal * SurfaceHeight(view, moved.x, moved.y);
@@ -329,7 +329,7 @@ namespace LiveryStudio
 
         /// <summary>
         /// Picks the handle closest to the pointer within CloseRadius. With none in reach,
-        /// sheetDrag takes MaxRepeat, which DragSheet treats as moving the whole box. The press is
+        /// sheetDrag takes WholeBoxDrag, which DragSheet treats as moving the whole box. The press is
         /// refused if the pointer ray misses the view plane.
         /// </summary>
         private bool SheetDown(Vector2 mouse, Vector2 normalised, Rect view)
@@ -352,7 +352,7 @@ namespace LiveryStudio
 
             // Keeps the state at the press, so each drag step is measured from the press rather
             // than added step by step.
-            sheetDrag = handle < 0 ? MaxRepeat : handle;
+            sheetDrag = handle < 0 ? WholeBoxDrag : handle;
             sheetView = sheetFrame;
             sheetPress = centre;
             sheetPressLocal = local;
@@ -363,7 +363,7 @@ namespace LiveryStudio
         }
 
         /// <summary>
-        /// Three drag modes apply to the view and plane fixed at the press. MaxRepeat moves the
+        /// Three drag modes apply to the view and plane fixed at the press. WholeBoxDrag moves the
         /// box. Handle 8 turns it. Any other handle scales it.
         /// </summary>
         private void DragSheet(Vector2 normalised, bool shift)
@@ -371,7 +371,7 @@ namespace LiveryStudio
             if (sheetDrag < 0 || !PlanePoint(sheetView, sheetPress, normalised, out var local)) return;
 
             var frame = frames[sheetView];
-            if (sheetDrag == MaxRepeat)
+            if (sheetDrag == WholeBoxDrag)
             {
                 // The plane offset since the press becomes a world move along the frame's right
                 // and up, added to the move at the press. The scale is left as it is.

@@ -203,10 +203,10 @@ namespace LiveryStudio
                     Nudge(shift ? -0.1f : -0.01f, 0f);
                     return;
                 case Command.NudgeRight:
-                    Nudge(shift ? ProfileStep : 0.01f, 0f);
+                    Nudge(shift ? 0.1f : 0.01f, 0f);
                     return;
                 case Command.NudgeUp:
-                    Nudge(0f, shift ? ProfileStep : 0.01f);
+                    Nudge(0f, shift ? 0.1f : 0.01f);
                     return;
                 case Command.NudgeDown:
                     Nudge(0f, shift ? -0.1f : -0.01f);

@@ -134,7 +134,7 @@ namespace LiveryStudio
                 });
                 x += tipWidth + gap;
 
-                ui.Number("brushSize", new Rect(x, y + 2, slider, 24), "Size", ref size, new Widgets.Range(0.02f, UiLargest, " m", "0.00", 1, true), 38);
+                ui.Number("brushSize", new Rect(x, y + 2, slider, 24), "Size", ref size, new Widgets.Range(0.02f, 2f, " m", "0.00", 1, true), 38);
                 x += slider + gap;
                 // A Soft tip has no hardness control, so the controls after it move left by one
                 // slider plus gap.
@@ -490,7 +490,7 @@ namespace LiveryStudio
                 }
                 else
                 {
-                    ui.Number("maskSize", new Rect(x, y + 2, 190, 24), "Size", ref size, new Widgets.Range(0.02f, UiLargest, " m", "0.00", 1, true), 40);
+                    ui.Number("maskSize", new Rect(x, y + 2, 190, 24), "Size", ref size, new Widgets.Range(0.02f, 2f, " m", "0.00", 1, true), 40);
                     x += 200;
                 }
                 // Moving from Polygon to another area mode calls CancelPoly, so an unfinished
@@ -562,13 +562,13 @@ namespace LiveryStudio
             if (width <= 24) return;
             float fill = width - 24;
             // The height is at least 30; otherwise it is the wrapped text height, rounded up, plus
-            // CrispBudgetMs.
-            float height = Mathf.Max(30, Mathf.Ceil(Widgets.TextHeight(warning, fill, 13, true)) + CrispBudgetMs);
+            // 12.
+            float height = Mathf.Max(30, Mathf.Ceil(Widgets.TextHeight(warning, fill, 13, true)) + 12f);
             // The box is centred horizontally in the view and sits 48 px below its top, filled
             // with a fixed, nearly opaque colour.
             Rect box = new Rect(view.center.x - width / 2, view.y + 48, width, height);
             Widgets.Fill(box, new Color(0.55f, 0.30f, 0.05f, 0.96f));
-            Widgets.Label(new Rect(box.x + CrispBudgetMs, box.y, fill, height),
+            Widgets.Label(new Rect(box.x + 12f, box.y, fill, height),
                 warning, Theme.Text, 13, true, TextAnchor.MiddleCenter, true);
         }
 

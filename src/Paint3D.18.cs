@@ -170,14 +170,14 @@ public sealed partial class Paint3D : MonoBehaviour
         var box = ModalFrame(640, 360, page.Title);
         float y = box.y + 54;
         foreach (var line in page.Lines) {
-            var icon = new Rect(box.x + MaskHeading, y + 4, 36, 36);
+            var icon = new Rect(box.x + 22f, y + 4, 36, 36);
             Widgets.Fill(icon, Theme.Button);
             ui.DrawIcon(new Rect(icon.x + 7, icon.y + 7, MaskHeading, MaskHeading), line.Icon, Widgets.C(Theme.Text));
             Widgets.Label(new Rect(box.x + 74, y, box.width - 96, 44), line.Text, Theme.Text, HeadingFontSize, false, TextAnchor.MiddleLeft, true);
             // Each guide line takes 56 px of the fixed 360 px panel.
             y += 56;
         }
-        var countArea = new Rect(box.x + MaskHeading, box.yMax - 42, 120, 30);
+        var countArea = new Rect(box.x + 22f, box.yMax - 42, 120, 30);
         Widgets.Dim(countArea, "Page " + (guidePage + 1) + " of " + Learn.Guide.Length);
         bool last = guidePage >= Learn.Guide.Length - 1;
         if (ui.Button(new Rect(box.xMax - 434, box.yMax - 42, 130, 30), "Close guide", null, false, true, null)) { guidePage = -1; return; }
@@ -199,7 +199,7 @@ public sealed partial class Paint3D : MonoBehaviour
         // 3 fill the left column and 4 to 6 the right one, 310 px across.
         int columnRows = (all.Count + 1) / 2;
         // The panel height grows by 22 px for each row in a column.
-        var box = ModalFrame(640, MaxRepeat + columnRows * 22, "Keyboard shortcuts");
+        var box = ModalFrame(640, 100 + columnRows * 22, "Keyboard shortcuts");
         for (int i = 0; i < all.Count; i++) {
             float x = box.x + 20 + i / columnRows * 310;
             float y = box.y + 48 + i % columnRows * 22;
@@ -304,7 +304,7 @@ public sealed partial class Paint3D : MonoBehaviour
                 own.enabled = true;
             }
             var look = frames[v];
-            target = new RenderTexture(cw[v], ch[v], RecentLimit);
+            target = new RenderTexture(cw[v], ch[v], 24);
             softLight = false;
             cam.targetTexture = target;
             cam.orthographic = true;
@@ -312,7 +312,7 @@ public sealed partial class Paint3D : MonoBehaviour
             // frame exactly fill the render target.
             cam.orthographicSize = look.height * 0.5f;
             cam.aspect = look.width / look.height;
-            cam.nearClipPlane = ProfileStep;
+            cam.nearClipPlane = 0.1f;
             cam.farClipPlane = 200f;
             // The camera sits 80 units out along the view normal and looks back against it, with
             // the frame's up as its up.

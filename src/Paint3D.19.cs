@@ -114,7 +114,7 @@ namespace LiveryStudio
                 below += hist[level];
                 if (below >= total / 4) { skin = level; break; }
             }
-            return pixels.FindAll(i => Luma(look[i]) < skin * SplinterBaseScale);
+            return pixels.FindAll(i => Luma(look[i]) < skin * 0.75f);
         }
         /// <summary>
         /// Integer weighted brightness, 0.3 red, 0.6 green, 0.1 blue; pure white gives 2550 / 10 =
@@ -561,7 +561,7 @@ namespace LiveryStudio
                 // Brush and eraser outlines stay aligned to the copy's view frame; other tools
                 // rotate with the computed spin.
                 Vector3 pw = tool == Tool.Brush || tool == Tool.Eraser ? f.right : Symmetry.PictureUp(f.right, f.up, spin - 90f), ph = tool == Tool.Brush || tool == Tool.Eraser ? f.up : Symmetry.PictureUp(f.right, f.up, spin);
-                DrawPlacementRectangle(h.point, pw, ph, new Rect(-w / 2f, -hh / 2f, w, hh), view, new Color(.4f, .9f, 1f, SplinterBaseScale));
+                DrawPlacementRectangle(h.point, pw, ph, new Rect(-w / 2f, -hh / 2f, w, hh), view, new Color(.4f, .9f, 1f, 0.75f));
             }
         }
         /// <summary>

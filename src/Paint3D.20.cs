@@ -550,8 +550,7 @@ namespace LiveryStudio {
         // ------------------------------------------------------------------
         /// <summary>
         /// The layer the preview clones, their overlays, the camera, the light and the material
-        /// ball live on; the studio's raycasts test it alone (1 &lt;&lt; 28). It also serves as the
-        /// 28-pixel spacing of list rows.
+        /// ball live on; the studio's raycasts test it alone (1 &lt;&lt; 28).
         /// </summary>
         private const int CloneLayer = 28;
         // ------------------------------------------------------------------
@@ -762,7 +761,8 @@ namespace LiveryStudio {
         /// </summary>
         private const float CloseRadius = 10f;
         /// <summary>
-        /// The widest a round neighbour may be, in host radii, and still continue its shell.
+        /// How much finer than its view's canvas a flat object's own pixels must be to get a crisp
+        /// picture.
         /// </summary>
         private const float CrispLeastGain = 1.4f;
         /// <summary>
@@ -1006,8 +1006,7 @@ namespace LiveryStudio {
         private Vector2 fontScroll;
         private GUIStyle sampleStyle;
         /// <summary>
-        /// Pictures kept in the recent list. The same value is the depth-buffer bits of the fill
-        /// views' render textures and the count of ring rays.
+        /// Pictures kept in the recent list.
         /// </summary>
         private const int RecentLimit = 24;
         /// <summary>The longer side of a picker thumbnail, in pixels.</summary>
@@ -1055,32 +1054,23 @@ namespace LiveryStudio {
         private RenderTexture ballRt;
         private Vector2 propertyScroll;
         /// <summary>
-        /// 12: the side panels' inset, the picker's margins, the warning's padding, and the count of
-        /// steps a Hermite span is cut into.
+        /// The milliseconds a frame may spend making crisp pictures.
         /// </summary>
         private const float CrispBudgetMs = 12f;
-        /// <summary>
-        /// 0.3: the alpha of a closing rubber-band line, the preview's specular grey, and a
-        /// tolerance in metres or host radii.
-        /// </summary>
-        private const float CopySlack = 0.3f;
-        /// <summary>22: a list heading's height and a row icon's hit box.</summary>
+        /// <summary>A list heading's height, and the side of a row icon's box.</summary>
         private const float MaskHeading = 22f;
-        /// <summary>0.1: the Shift nudge in metres, the camera's near plane, and a small threshold.</summary>
+        /// <summary>The finest step, in metres, at which a profile is sampled.</summary>
         private const float ProfileStep = 0.1f;
-        /// <summary>28: a row of controls, and a panel header.</summary>
+        /// <summary>The height of a row of controls, and of a panel header.</summary>
         private const float FitRow = 28f;
-        /// <summary>2: the largest interface size and brush size, and a guide line's width.</summary>
+        /// <summary>The largest interface size.</summary>
         private const float UiLargest = 2f;
         /// <summary>The font size of picker and fit panel headings and of the guide's lines.</summary>
         private const int HeadingFontSize = 13;
-        /// <summary>
-        /// 100: the most copies in a repeat row, the shape index of a free shape, the drag code of a
-        /// whole box, the length of a search, and the shortcut list's height without rows.
-        /// </summary>
+        /// <summary>The most copies in a repeat row.</summary>
         private const int MaxRepeat = 100;
-        /// <summary>95: the width of the thumbnail-size control and of a camouflage button.</summary>
-        private const int CrispLimit = 95;
+        /// <summary>The drag code of a move of the whole box, apart from the knob codes 0 to 8.</summary>
+        private const int WholeBoxDrag = 100;
 
         /// <summary>
         /// Draws a 26-pixel row and moves y down by 28, which leaves a 2-pixel gap between rows. A

@@ -224,9 +224,9 @@ namespace LiveryStudio
 		void LookFrom(Vector3 n)
 		{
 			// The yaw looks back along the normal: (1,0,0) gives atan2(-1,-0) = -90°. The pitch is
-			// asin of y, capped at ±80°. Where |y| exceeds SplinterBaseScale the yaw is set to 0,
+			// asin of y, capped at ±80°. Where |y| exceeds 0.75 the yaw is set to 0,
 			// since x and z are then too small to give a steady angle.
-			Look(Mathf.Abs(n.y) > SplinterBaseScale ? 0f : Mathf.Atan2(-n.x, -n.z) * Mathf.Rad2Deg, Mathf.Clamp(Mathf.Asin(Mathf.Clamp(n.y, -1f, 1f)) * Mathf.Rad2Deg, -80f, 80f));
+			Look(Mathf.Abs(n.y) > 0.75f ? 0f : Mathf.Atan2(-n.x, -n.z) * Mathf.Rad2Deg, Mathf.Clamp(Mathf.Asin(Mathf.Clamp(n.y, -1f, 1f)) * Mathf.Rad2Deg, -80f, 80f));
 		}
 
 		void DrawMatchMarks(Rect view)
@@ -477,7 +477,7 @@ namespace LiveryStudio
 			// The fuller sample is used only if the font has every character of "054".
 			string sample = MissingLetters(file, "054").Length == 0 ? "AB 054" : "Abc";
 			int w, h;
-			float[] a = file.Font.Text(new[] { sample }, MaskHeading, 0f, 1f, 0, 2f, false, false, out w, out h);
+			float[] a = file.Font.Text(new[] { sample }, 22f, 0f, 1f, 0, 2f, false, false, out w, out h);
 			Color32[] px = new Color32[w * h];
 			// Alpha comes from the glyph coverage over a fixed light grey. Rows are written in
 			// reverse because a Texture2D's first row is its bottom.
@@ -554,7 +554,7 @@ namespace LiveryStudio
 			fontScroll = BeginScroll(listArea, fontScroll, all.Count * 34f);
 			for (int i = 0; i < all.Count; i++)
 			{
-				Rect row = new Rect(4f, i * 34f, listArea.width - MaskHeading, 32f);
+				Rect row = new Rect(4f, i * 34f, listArea.width - 22f, 32f);
 				// Rows outside the visible scroll window are skipped, so long system lists stay
 				// cheap.
 				if (row.yMax < fontScroll.y || row.y > fontScroll.y + listArea.height)
@@ -648,7 +648,7 @@ namespace LiveryStudio
 			footprintCopies.Clear();
 			if (tool != Tool.Protect || protect)
 				footprintCopies.AddRange(SymmetryCopies(p));
-			// The main outline is white. Copies are cyan with SplinterBaseScale as their alpha.
+			// The main outline is white. Copies are cyan with 0.75 as their alpha.
 			Footprint(p, ball, stamping, stampRotation, view, new Color(1f, 1f, 1f, 0.85f));
 			foreach (Pick q in footprintCopies)
 			{
@@ -658,7 +658,7 @@ namespace LiveryStudio
 				// Brush outlines aren't rotated. A stamp copy is turned round the ring when radial
 				// symmetry is on, and mirrored otherwise.
 				float qr = !stamping ? 0f : RadialOn ? Turned(p.view, stampRotation, q.view, RingAngle(p.point, q.point), null) : MirroredRotation(p.view, stampRotation, q.view, MirrorNormal, true);
-				Footprint(q, ball, stamping, qr, view, new Color(0.4f, 0.9f, 1f, SplinterBaseScale));
+				Footprint(q, ball, stamping, qr, view, new Color(0.4f, 0.9f, 1f, 0.75f));
 			}
 		}
 
@@ -717,7 +717,7 @@ namespace LiveryStudio
 				if (on && WrapPointVisible(outPoint) && hadPrev && (outPoint - prev).sqrMagnitude < Mathf.Max(0.01f, reach * reach * 0.5f))
 				{
 					GuideLine(prev, outPoint, view, new Color(0f, 0f, 0f, 0.4f), 3.5f);
-					GuideLine(prev, outPoint, view, colour, UiLargest);
+					GuideLine(prev, outPoint, view, colour, 2f);
 				}
 				// prev always moves on, but hadPrev only holds after a usable point.
 				hadPrev = on && WrapPointVisible(outPoint);
@@ -769,10 +769,10 @@ namespace LiveryStudio
 			for (int tries = 0; tries < 4; tries++)
 			{
 				RaycastHit hit;
-				if (!Physics.Raycast(centre + direction * reach + normal * (radius + ProfileStep) + Shift, -normal, out hit, radius * 2f + 0.5f, 1 << CloneLayer, QueryTriggerInteraction.Ignore))
+				if (!Physics.Raycast(centre + direction * reach + normal * (radius + 0.1f) + Shift, -normal, out hit, radius * 2f + 0.5f, 1 << CloneLayer, QueryTriggerInteraction.Ignore))
 				{
-					// On a miss, the reach is shrunk by SplinterBaseScale before the next try.
-					reach *= SplinterBaseScale;
+					// On a miss, the reach is shrunk by 0.75 before the next try.
+					reach *= 0.75f;
 					continue;
 				}
 				Vector3 q = hit.point - Shift;
@@ -784,8 +784,8 @@ namespace LiveryStudio
 				if (Mathf.Abs(asked - radius) < radius * 0.04f)
 					return true;
 				// Radius 0.1 with a hit at 0.125 sets reach to 0.1 × 0.1 / 0.125 = 0.08. The
-				// result is kept between 0.15 and UiLargest times the radius.
-				reach = Mathf.Clamp(reach * radius / Mathf.Max(0.0001f, asked), radius * 0.15f, radius * UiLargest);
+				// result is kept between 0.15 and 2 times the radius.
+				reach = Mathf.Clamp(reach * radius / Mathf.Max(0.0001f, asked), radius * 0.15f, radius * 2f);
 			}
 			return inside;
 		}

@@ -487,12 +487,12 @@ namespace LiveryStudio
             Rect window = ModalFrame(W, H, filesForArchive ? "Choose a livery ZIP" : filesForFont ? "Choose a font file" : filesForStamp ? "Choose a stamp picture" : "Choose an image");
 
             // The left column: where you can start from.
-            if (DrawPlaces(new Rect(window.x + CrispBudgetMs, window.y + 46, 190f, window.height - 104))) return;
+            if (DrawPlaces(new Rect(window.x + 12f, window.y + 46, 190f, window.height - 104))) return;
 
             // The header row: where you are, the search, and the thumbnail size.
             float x0 = window.x + 190f + 24f;   // the browse column
             float y0 = window.y + 46;
-            float bw = window.xMax - CrispBudgetMs - x0;
+            float bw = window.xMax - 12f - x0;
             // Each Draw helper returns true after it has switched place, and this frame stops
             // drawing, so nothing is drawn from the old layout.
             if (DrawWhere(x0, y0, bw)) return;
@@ -630,10 +630,10 @@ namespace LiveryStudio
         bool DrawWhere(float x, float y, float width)
         {
             // The search box gets a third of the width, capped at 260, so a width of 786 gives
-            // 260; the size selector takes CrispLimit only in picture mode, and the place line
+            // 260; the size selector takes 95 only in picture mode, and the place line
             // gets the rest less 16.
             float searchW = Mathf.Min(260f, width * 0.34f);
-            float scaleW = PicturesWanted ? CrispLimit : 0;
+            float scaleW = PicturesWanted ? 95 : 0;
             float whereW = width - searchW - scaleW - 16f;
 
             if (showRecent)
@@ -693,7 +693,7 @@ namespace LiveryStudio
             // The search box, with a hint while it is empty.
             float rightEdge = x + width - scaleW - (scaleW > 0 ? 8 : 0);
             // The query is kept untrimmed in the box; DrawFileDialog trims it for matching.
-            libraryQuery = ui.TextBox("librarySearch", new Rect(rightEdge - searchW, y, searchW, FitRow), libraryQuery, MaxRepeat);
+            libraryQuery = ui.TextBox("librarySearch", new Rect(rightEdge - searchW, y, searchW, FitRow), libraryQuery, 100);
             // The hint is drawn over the empty box and names the scope the search will actually
             // cover.
             if (libraryQuery.Length == 0)
@@ -756,7 +756,7 @@ namespace LiveryStudio
                 if (!fileThumbs.TryGetValue(file, out th) && Event.current.type == EventType.Repaint)
                     thumbQueue.Enqueue(file);
 
-                Rect preview = new Rect(tile.x + 6, tile.y + 6, tile.width - CrispBudgetMs, tile.height - (thumbSize == 0 ? 12 : 30));
+                Rect preview = new Rect(tile.x + 6, tile.y + 6, tile.width - 12f, tile.height - (thumbSize == 0 ? 12 : 30));
                 Widgets.Fill(preview, StampPreviewBackground);
                 // A null thumbnail, pending or failed, leaves only the plain preview background.
                 if (th != null)
@@ -764,7 +764,7 @@ namespace LiveryStudio
 
                 // Small tiles have no room for a name; the larger ones show it underneath.
                 if (thumbSize > 0)
-                    Widgets.Label(new Rect(tile.x + 4, tile.yMax - MaskHeading, tile.width - 8, 20),
+                    Widgets.Label(new Rect(tile.x + 4, tile.yMax - 22f, tile.width - 8, 20),
                         Path.GetFileNameWithoutExtension(file), Theme.Text, 11, false,
                         TextAnchor.MiddleCenter, false);
             }
@@ -926,19 +926,18 @@ namespace LiveryStudio
                 // along is how far the peer's box centre lies from mouth along that axis after
                 // removing Shift, and reach is the box's half-extent projected onto the axis.
                 float along = Vector3.Dot(hb.center - Shift - mouth, radial), reach = Mathf.Abs(radial.x) * hb.extents.x + Mathf.Abs(radial.y) * hb.extents.y + Mathf.Abs(radial.z) * hb.extents.z;
-                // probe steps back from the box centre toward mouth by reach times
-                // SplinterBaseScale, keeping the sign of along: along 3, reach 2 and a factor of
-                // 0.5 give probe 2.
-                float probe = along - Mathf.Sign(along) * reach * SplinterBaseScale;
+                // probe steps back from the box centre toward mouth by reach times 0.75, keeping
+                // the sign of along: along 3 and reach 2 give probe 1.5.
+                float probe = along - Mathf.Sign(along) * reach * 0.75f;
                 Vector3 point; float outer;
                 // When SampleShell finds a surface, its result alone decides: the point must lie
-                // within host.radius times CopySlack of the axis, and outer must be between 0.65
-                // and CrispLeastGain radii.
+                // within host.radius times 0.3 of the axis, and outer must be between 0.65
+                // and 1.4 radii.
                 if (SampleShell(peer, mouth + radial * probe, host.radius, out point, out outer))
-                    return Vector3.ProjectOnPlane(point - mouth, radial).magnitude <= host.radius * CopySlack && outer >= host.radius * 0.65f && outer <= host.radius * CrispLeastGain;
+                    return Vector3.ProjectOnPlane(point - mouth, radial).magnitude <= host.radius * 0.3f && outer >= host.radius * 0.65f && outer <= host.radius * 1.4f;
             }
             // The fallback accepts a single paintable clone centred within 0.3 radii of the axis,
-            // nearly round, and sized between 0.65 and CrispLeastGain radii. Nearly round means
+            // nearly round, and sized between 0.65 and 1.4 radii. Nearly round means
             // its smaller extent is at least 0.72 of the larger: with radius 1.25, extents 1.0 and
             // 0.9 pass both tests.
             foreach (Clone duplicate in PaintClones(peer))
@@ -946,7 +945,7 @@ namespace LiveryStudio
                 Bounds b = duplicate.mesh.bounds; Transform t = duplicate.tf;
                 float offset = Vector3.ProjectOnPlane(t.TransformPoint(b.center) - Shift - mouth, frames[0].up).magnitude;
                 float a = ScaledExtent(t, b.extents, frames[0].right), n = ScaledExtent(t, b.extents, frames[0].normal);
-                if (offset <= host.radius * 0.30f && Mathf.Min(a, n) >= 0.72f * Mathf.Max(a, n) && Mathf.Min(a, n) >= host.radius * 0.65f && Mathf.Max(a, n) <= host.radius * CrispLeastGain) return true;
+                if (offset <= host.radius * 0.30f && Mathf.Min(a, n) >= 0.72f * Mathf.Max(a, n) && Mathf.Min(a, n) >= host.radius * 0.65f && Mathf.Max(a, n) <= host.radius * 1.4f) return true;
             }
             return false;
         }

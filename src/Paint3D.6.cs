@@ -170,7 +170,7 @@ namespace LiveryStudio
         /// Makes two probes. The first casts from 50 units out along the view's normal, onto
         /// whatever is outermost at the image centre. If that yields no wrap, the second casts
         /// along the object's own stored normal from 0.22 above it. The second hit counts only if
-        /// it lies within CopySlack of the centre in the view plane.
+        /// it lies within 0.3 of the centre in the view plane.
         /// </summary>
         bool FindWrapUnder(PaintObject o, bool allowWing, out WrapSpot spot)
         {
@@ -184,7 +184,7 @@ namespace LiveryStudio
                 return true;
 
             if (Raycast(new Ray(o.world + Shift + o.normal * 0.22f, -o.normal), out hit)
-                && Vector3.ProjectOnPlane(hit.point - o.world, normal).magnitude < CopySlack)
+                && Vector3.ProjectOnPlane(hit.point - o.world, normal).magnitude < 0.3f)
                 return TryWrap(hit, allowWing, out spot);
             return false;
         }
@@ -515,7 +515,7 @@ namespace LiveryStudio
         ImageWrap FindImageWrap(Pick pick)
         {
             if (pick.clone == null) return NoWrap("no paintable surface there");
-            if (Mathf.Abs(Vector3.Dot(pick.normal, frames[0].up)) > SplinterBaseScale) return NoWrap("the surface there faces along the craft's length axis");
+            if (Mathf.Abs(Vector3.Dot(pick.normal, frames[0].up)) > 0.75f) return NoWrap("the surface there faces along the craft's length axis");
             Part part = pick.clone.part;
             Vector3 length = frames[0].up;
             if (Mathf.Abs(Vector3.Dot(part.transform.up, length)) < 0.97f)
@@ -547,7 +547,7 @@ namespace LiveryStudio
                 persistentId = part.persistentId, craftId = part.craftID, partName = part.partInfo.name, profiled = true
             };
             WrapMap map = MapImage(found, pick.point, pick.view);
-            if (Vector3.Dot(map.radial, Vector3.ProjectOnPlane(pick.normal, length).normalized) < SplinterBaseScale)
+            if (Vector3.Dot(map.radial, Vector3.ProjectOnPlane(pick.normal, length).normalized) < 0.75f)
                 return NoWrap("that spot on " + part.partInfo.title + " isn't on its round shell");
             // Probes the shell 0.55 radius each way along the arc; the arc coordinate is x when it
             // runs horizontally.
@@ -655,7 +655,7 @@ namespace LiveryStudio
         }
 
         /// <summary>
-        /// Casts RecentLimit rays inward around a ring in the right/normal plane, on layer 28 only
+        /// Casts 24 rays inward around a ring in the right/normal plane, on layer 28 only
         /// and ignoring triggers, and keeps hits on the given parts. A circle fit is accepted if
         /// its radius change and centre shift are within tolerance. Otherwise, with at least 8
         /// hits, the clamped median distance is used and the centre does not move.
@@ -666,7 +666,7 @@ namespace LiveryStudio
             next = size;
             Vector3 right = frames[0].right;
             Vector3 normal = frames[0].normal;
-            Vector2[] ring = new Vector2[RecentLimit];
+            Vector2[] ring = new Vector2[WrapMap.RingSamples];
             bool[] hit = new bool[ring.Length];
             List<float> ranges = new List<float>();
             for (int i = 0; i < ring.Length; i++)
@@ -714,8 +714,8 @@ namespace LiveryStudio
             Shell shell;
             if (!shells.TryGetValue(key, out shell))
             {
-                Vector2[] ring = new Vector2[RecentLimit];
-                bool[] hit = new bool[RecentLimit];
+                Vector2[] ring = new Vector2[WrapMap.RingSamples];
+                bool[] hit = new bool[WrapMap.RingSamples];
                 for (int i = 0; i < ring.Length; i++)
                 {
                     float a = i * Mathf.PI * 2f / ring.Length;

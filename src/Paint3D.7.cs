@@ -310,10 +310,10 @@ namespace LiveryStudio
             // from the order of the local declaration.
             if (!GroupBounds(group, view, out w, out e, out s, out n)) return false;
             var frame = frames[view];
-            // Width and height are never below ProfileStep, so a layer with no extent still gets a
+            // Width and height are never below 0.1, so a layer with no extent still gets a
             // box that can be grabbed.
-            box.W = Mathf.Max(ProfileStep, e - w);
-            box.H = Mathf.Max(ProfileStep, n - s);
+            box.W = Mathf.Max(0.1f, e - w);
+            box.H = Mathf.Max(0.1f, n - s);
             // The centre is the middle of the bounds, lifted onto the model's surface at that
             // spot.
             centre = frame.centre + frame.right * ((w + e) / 2f) + frame.up * ((s + n) / 2f)
@@ -396,7 +396,7 @@ namespace LiveryStudio
                 }
                 if (point < 0) return false;
                 // A warp drag is coded as 200 plus the point index, which keeps it apart from box
-                // knobs 0 to 8 and from MaxRepeat. DragGroup and EndGroupDrag test for values of
+                // knobs 0 to 8 and from WholeBoxDrag. DragGroup and EndGroupDrag test for values of
                 // 200 and above.
                 groupDrag = 200 + point;
                 groupView = v;
@@ -440,8 +440,8 @@ namespace LiveryStudio
             var anyPicture = FirstPicture(group);
             if (anyPicture == null) return false;
 
-            // MaxRepeat marks a move of the whole face, distinct from knob codes 0 to 8.
-            groupDrag = (handle < 0) ? MaxRepeat : handle;
+            // WholeBoxDrag marks a move of the whole face, distinct from knob codes 0 to 8.
+            groupDrag = (handle < 0) ? WholeBoxDrag : handle;
             groupView = v;
             groupMoved = false;
             groupPress = centre;
@@ -478,7 +478,7 @@ namespace LiveryStudio
             if (!groupMoved) { groupMoved = true; gestureOpen = false; }
             var f2 = frames[groupView];
             P2 offset = point - groupPressLocal;
-            if (groupDrag == MaxRepeat)
+            if (groupDrag == WholeBoxDrag)
             {
                 // The offset on the plane is turned into a world vector along the frame's right
                 // and up axes and added to the starting move.
@@ -654,12 +654,12 @@ namespace LiveryStudio
                 // A row counts as visible if any of its pictures is visible, and as moved if any
                 // of them is Placed.
                 foreach (var p in all2) { visible |= p.visible; moved |= p.Placed; }
-                var row = new Rect(Paint3D.MaskHeading, y, w - 20, rowHeight - 2);
+                var row = new Rect(22f, y, w - 20, rowHeight - 2);
                 if (group == name) Widgets.Fill(row, Theme.AccentSoft);
                 else if (ui.Over(row)) Widgets.Fill(row, Theme.Hover);
 
                 // Hide / show.
-                var show = new Rect(Paint3D.FitRow, y + 5, Paint3D.MaskHeading, Paint3D.MaskHeading);
+                var show = new Rect(28f, y + 5, Paint3D.MaskHeading, Paint3D.MaskHeading);
                 ui.DrawIcon(new Rect(show.x + 2, show.y + 2, 18, 18), visible ? Icon.Eye : Icon.EyeOff,
                             Widgets.C(visible ? Theme.Text : Theme.Dim));
                 ui.Hint(show, visible ? "Hide this layer (also when applying)" : "Show this layer");

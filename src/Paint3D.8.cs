@@ -29,7 +29,7 @@ namespace LiveryStudio
             Rect win = ModalFrame(w, h, "Livery explorer");
             float left = win.x + 16, y = win.y + 46;
             Widgets.Label(new Rect(left, y, 55, FitRow), "Search");
-            string search = ui.TextBox("liverySearch", new Rect(left + 56, y, w - 320, FitRow), explorerQuery, MaxRepeat, false);
+            string search = ui.TextBox("liverySearch", new Rect(left + 56, y, w - 320, FitRow), explorerQuery, 100, false);
             // A changed query resets the scroll so the shorter filtered list is not viewed from a
             // stale offset.
             if (search != explorerQuery) { explorerQuery = search; explorerScroll = Vector2.zero; }

@@ -385,7 +385,7 @@ namespace LiveryStudio
             if (!polyClosed && hovering && polyDrag < 0)
             {
                 Line(pts[pts.Count - 1], freePointer, new Color(1, 1, 1, 0.6f), 1f);
-                if (pts.Count >= 2) Line(freePointer, pts[0], new Color(1, 1, 1, CopySlack), 1f);
+                if (pts.Count >= 2) Line(freePointer, pts[0], new Color(1, 1, 1, 0.3f), 1f);
             }
             int hover = hovering ? PolyPointAt(freePointer, view) : -1;
             for (int i = 0; i < pts.Count; i++)
@@ -742,8 +742,8 @@ namespace LiveryStudio
         {
             findingPicked = index;
             var finding = findings[index];
-            // A normal shorter than the ProfileStep threshold falls back to looking along up.
-            Vector3 view = finding.Normal.sqrMagnitude < ProfileStep ? Vector3.up : finding.Normal;
+            // A normal shorter than the 0.1 threshold falls back to looking along up.
+            Vector3 view = finding.Normal.sqrMagnitude < 0.1f ? Vector3.up : finding.Normal;
             // For normal (0, 0, 1), yaw is atan2(0, -1) = 180° and pitch is 0. Pitch is clamped to
             // ±80°.
             Look(Mathf.Atan2(-view.x, -view.z) * Mathf.Rad2Deg,

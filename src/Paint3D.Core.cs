@@ -330,7 +330,7 @@ namespace LiveryStudio
             Quaternion turn = Quaternion.Euler(Mathf.Clamp(pitch, -85f, 85f), yaw, 0f);
             cam.transform.rotation = turn;
             cam.transform.position = target - turn * Vector3.forward * dist;
-            cam.nearClipPlane = Mathf.Max(ProfileStep, dist * 0.01f);
+            cam.nearClipPlane = Mathf.Max(0.1f, dist * 0.01f);
             cam.farClipPlane = Mathf.Max(200f, dist + craftBounds.size.magnitude * 2f);
         }
 

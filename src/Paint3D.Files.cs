@@ -29,13 +29,13 @@ namespace LiveryStudio
         }
 
         /// <summary>
-        /// The picker's left column, as DrawFileDialog lays it out: 190 wide, CrispBudgetMs inside
+        /// The picker's left column, as DrawFileDialog lays it out: 190 wide, 12 inside
         /// the centred window and under its header.
         /// </summary>
         private Rect PlacesArea()
         {
             float w = Mathf.Min(1000f, layout.Width - 32f), h = Mathf.Min(700f, layout.Height - 24f);
-            return new Rect((layout.Width - w) / 2f + CrispBudgetMs, (layout.Height - h) / 2f + 46f, 190f, h - 104f);
+            return new Rect((layout.Width - w) / 2f + 12f, (layout.Height - h) / 2f + 46f, 190f, h - 104f);
         }
 
         /// <summary>

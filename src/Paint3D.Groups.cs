@@ -46,7 +46,7 @@ namespace LiveryStudio
 
         /// <summary>
         /// Of the views the group has pictures on (any view for null), the one turned most toward
-        /// the camera. -1 when none faces it by at least ProfileStep, or the group has no picture:
+        /// the camera. -1 when none faces it by at least 0.1, or the group has no picture:
         /// callers test for that before indexing frames.
         /// </summary>
         private int FacingView(string g)
@@ -58,7 +58,7 @@ namespace LiveryStudio
             {
                 if (g != null && Pictures(g, v).Count == 0) continue;
                 float facing = Vector3.Dot(frames[v].normal, toward);
-                if (facing >= ProfileStep && facing > most) { most = facing; best = v; }
+                if (facing >= 0.1f && facing > most) { most = facing; best = v; }
             }
             return best;
         }

@@ -700,7 +700,7 @@ namespace LiveryStudio
         private void DrawWrappedCopies(ImageWrap wrap, Pick anchor, WrapSpot spot, ObjectTransform.Box box, Rect view, bool spanFlat, bool rings)
         {
             if (wrap == null || wrap.part == null) return;
-            Color colour = new Color(.4f, .9f, 1f, SplinterBaseScale);
+            Color colour = new Color(.4f, .9f, 1f, 0.75f);
             WrapMap map = MapImage(wrap, spot.anchor.point, spot.anchor.view);
             Vector3 up = WrappedImageUp(wrap, spot.anchor.point, spot.anchor.view, box.Rotation);
             Vector3 drift = map.Right * spot.offset.x + map.Up * spot.offset.y;

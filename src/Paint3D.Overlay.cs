@@ -178,10 +178,10 @@ namespace LiveryStudio
             else
             {
                 // Splinter and flow styles get four buttons, each 71 wide, including Baseline.
-                // Other styles get three buttons, each CrispLimit wide. Each button is 5 narrower
+                // Other styles get three buttons, each 95 wide. Each button is 5 narrower
                 // than its slot to leave a gap.
                 bool scattered = splinter || FlowMode;
-                float act = scattered ? 71f : CrispLimit;
+                float act = scattered ? 71f : 95f;
                 // Shuffle steps the seed by one and wraps at the top: seed 5 becomes 6, and 999 %
                 // 999 + 1 gives 1, keeping it in 1..999.
                 if (ui.Button(new Rect(pad, top, act - 5, 26f), "Shuffle",
@@ -439,9 +439,9 @@ namespace LiveryStudio
             // A press inside the box on no handle grabs the whole box to move it.
             if (handle < 0 && (p.x < b[0] || p.x > b[1] || p.y < b[2] || p.y > b[3]))
                 return false;
-            // MaxRepeat as the handle marks a move of the whole box, which DragFitBox and
+            // WholeBoxDrag as the handle marks a move of the whole box, which DragFitBox and
             // EndFitBoxDrag check.
-            BeginFitDrag(handle >= 0 ? handle : MaxRepeat, v, null, b, FitPlane(v), p);
+            BeginFitDrag(handle >= 0 ? handle : WholeBoxDrag, v, null, b, FitPlane(v), p);
             return true;
         }
 
@@ -476,7 +476,7 @@ namespace LiveryStudio
             if (!fitDragged && (p - fitPress).Length < SameSpot) return;
             fitDragged = true;
             LiveryFrame f = frames[fitDragView];
-            if (fitDrag == MaxRepeat) { fitMove = p - fitPress; status = "Moving the whole livery."; return; }
+            if (fitDrag == WholeBoxDrag) { fitMove = p - fitPress; status = "Moving the whole livery."; return; }
             float[] b = fitDragBox;
             P2 h = BoxPoint(b, fitDrag), o = BoxPoint(b, ObjectTransform.Opposite(fitDrag));
             // now is where the grabbed handle would be, measured from the opposite handle, because
@@ -542,7 +542,7 @@ namespace LiveryStudio
             // A move keeps the scale at one. A uniform corner scales all three directions.
             // Otherwise each factor goes to the world axis its frame axis lies along: with right
             // along world x, fitSx 1.2 gives (1.2, 1, 1).
-            if (handle != MaxRepeat)
+            if (handle != WholeBoxDrag)
                 scale = fitDragAll ? Vector3.one * fitSx
                     : Vector3.one + Abs(f.right) * (fitSx - 1f) + Abs(f.up) * (fitSy - 1f);
             // The anchor is turned back into a world point in the plane of the drag, and the move
@@ -788,8 +788,8 @@ namespace LiveryStudio
             Pin near = null; float best = 13f;
             foreach (Pin q in pins)
             {
-                // Pins on views turned away from the camera past ProfileStep cannot be grabbed.
-                if (Vector3.Dot(frames[q.View].normal, -cam.transform.forward) < ProfileStep) continue;
+                // Pins on views turned away from the camera past 0.1 cannot be grabbed.
+                if (Vector3.Dot(frames[q.View].normal, -cam.transform.forward) < 0.1f) continue;
                 Vector2 s;
                 if (!ToView(view, PinWorld(q), out s)) continue;
                 float dist = (s - mouse).magnitude;

@@ -127,7 +127,7 @@ namespace LiveryStudio
                 // 10 px, and the other handles 8 px.
                 int l = i == 8 ? 6 : i < 4 ? 5 : 4;
                 Color oldColour = GUI.color;
-                GUI.color = cropMode ? new Color(1f, 0.5f, ProfileStep) : i == 8 ? new Color(0.3f, 1f, 0.5f) : Color.white;
+                GUI.color = cropMode ? new Color(1f, 0.5f, 0.1f) : i == 8 ? new Color(0.3f, 1f, 0.5f) : Color.white;
                 GUI.DrawTexture(new Rect(h.x - l, h.y - l, l * 2f, l * 2f), Texture2D.whiteTexture);
                 GUI.color = oldColour;
             }

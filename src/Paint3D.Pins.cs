@@ -158,7 +158,7 @@ namespace LiveryStudio
 
         /// <summary>
         /// Drawn only on Repaint while pinning. A pin is skipped when its view faces away from the
-        /// camera by more than ProfileStep, measured as the dot product of the view normal with the
+        /// camera by more than 0.1, measured as the dot product of the view normal with the
         /// direction toward the camera.
         /// </summary>
         void DrawPins(Rect view)
@@ -166,7 +166,7 @@ namespace LiveryStudio
             if (!pinning || Event.current.type != EventType.Repaint || rt == null) return;
             foreach (Pin pin in pins)
             {
-                if (Vector3.Dot(frames[pin.View].normal, -cam.transform.forward) < ProfileStep) continue;
+                if (Vector3.Dot(frames[pin.View].normal, -cam.transform.forward) < 0.1f) continue;
                 Vector2 at, from;
                 if (!ToView(view, PinWorld(pin), out at)) continue;
                 // A line from the pin's start is drawn only once it has moved more than 0.03. The

@@ -400,7 +400,7 @@ namespace LiveryStudio
             ballCam.clearFlags = CameraClearFlags.SolidColor;
             ballCam.backgroundColor = new Color(0.16f, 0.19f, 0.24f);
             ballCam.fieldOfView = 30f;
-            ballCam.nearClipPlane = ProfileStep;
+            ballCam.nearClipPlane = 0.1f;
             // Ten metres reach the ball and stop far short of the clones.
             ballCam.farClipPlane = 10f;
             ballCam.allowHDR = false;

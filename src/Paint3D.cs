@@ -366,7 +366,7 @@ namespace LiveryStudio
             if (painter == null) throw new InvalidOperationException("Open the Livery Painter first");
             var parts = painter.Parts;
 
-            yield return new WorkStep(SameSpot, "Preparing the paint canvases", false, false);
+            yield return new WorkStep(0.02f, "Preparing the paint canvases", false, false);
             for (var v = 0; v < 4; v++)
             {
                 frames[v] = painter.FrameOf(v);
@@ -388,7 +388,7 @@ namespace LiveryStudio
                 for (var i = 0; i < depth[v].Length; i++) depth[v][i] = float.MinValue;
                 preview[v] = PaintKit.NewCanvas(cw[v], ch[v]);
             }
-            yield return new WorkStep(ProfileStep, "Restoring paint", false, false);
+            yield return new WorkStep(0.1f, "Restoring paint", false, false);
             StartSheets();
             // LoadExisting runs only when LoadSheets reports that it restored nothing.
             if (!LoadSheets(painter)) LoadExisting(painter);
@@ -499,7 +499,7 @@ namespace LiveryStudio
                     for (var v = 0; v < 4; v++)
                     {
                         skinMats[v] = new Material(shader) { mainTexture = preview[v], renderQueue = 3000 };
-                        skinMats[v].SetColor("_SpecColor", new Color(CopySlack, CopySlack, CopySlack, 1f));
+                        skinMats[v].SetColor("_SpecColor", new Color(0.3f, 0.3f, 0.3f, 1f));
                         skinMats[v].SetFloat("_Shininess", 0.4f);
                     }
                     info.skin = skinMats;
@@ -551,7 +551,7 @@ namespace LiveryStudio
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = new Color(0.16f, 0.19f, 0.24f);
             cam.fieldOfView = 32f;
-            cam.nearClipPlane = ProfileStep;
+            cam.nearClipPlane = 0.1f;
             cam.farClipPlane = 200f;
             cam.allowHDR = false;
             cam.renderingPath = RenderingPath.Forward;
@@ -581,9 +581,9 @@ namespace LiveryStudio
             }
 
             yield return new WorkStep(0.82f, "Drawing the imported livery", false, false);
-            // Each fraction p from UnderlaySteps moves the bar from 0.82 by ProfileStep * p.
+            // Each fraction p from UnderlaySteps moves the bar from 0.82 by 0.1 * p.
             foreach (var p in UnderlaySteps())
-                yield return new WorkStep(0.82f + ProfileStep * p, "Drawing the imported livery", false, false);
+                yield return new WorkStep(0.82f + 0.1f * p, "Drawing the imported livery", false, false);
             // Each view is flushed in its own step, reporting 0.93, 0.945, 0.96 and 0.975.
             for (var v = 0; v < 4; v++)
             {
