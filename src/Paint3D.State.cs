@@ -1065,7 +1065,10 @@ namespace LiveryStudio {
         private const float FitRow = 28f;
         /// <summary>The largest interface size.</summary>
         private const float UiLargest = 2f;
-        /// <summary>The font size of picker and fit panel headings and of the guide's lines.</summary>
+        /// <summary>
+        /// The font size of the picker's, fit panel's and camouflage card's headings, and of the
+        /// guide's lines.
+        /// </summary>
         private const int HeadingFontSize = 13;
         /// <summary>The most copies in a repeat row.</summary>
         private const int MaxRepeat = 100;
