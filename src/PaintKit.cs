@@ -454,7 +454,9 @@ namespace LiveryStudio
             // glass and hide rules trim.
             int view = Array.IndexOf(LiveryPainter.ViewNames, liveryLayer);
             bool type57 = !paintGlass && meshName == "body" && source.vertexCount == 442 && partName == "Type-57-Cockpit";
-            if (glass == null && view < 0 && !type57 && hidden == null && (paintGlass || CanopyMask(source, meshName, partName) == null)) return null;
+            int[] tris = source.triangles;
+            bool[] canopy = paintGlass ? null : CanopyMask(source, meshName, partName, tris);
+            if (glass == null && view < 0 && !type57 && hidden == null && canopy == null) return null;
             bool capped = !liveryFullSkin && (partName.StartsWith("proceduralTank") || partName == "MPR.Cockpit.F104");
             bool orderedCap = !studioSurface && liveryOrder >= 0 && !partName.StartsWith("B9.Aero.Wing.Procedural.") && partName != "straightslat";
             capped |= orderedCap;
@@ -470,14 +472,12 @@ namespace LiveryStudio
             Vector3[] vertices = source.vertices;
             Vector2[] uvs = source.uv;
             Vector3[] normals = source.normals;
-            int[] tris = source.triangles;
             var kept = new List<int>(tris.Length);
             var keptSub = new List<int>(tris.Length / 3);
             int sub = 0;
             int subEnd = source.subMeshCount > 0 ? (int)source.GetIndexCount(0) : tris.Length;
             bool hasUv = uvs.Length == vertices.Length;
             var bentVertices = new HashSet<int>();
-            bool[] canopy = paintGlass ? null : CanopyMask(source, meshName, partName, tris);
             for (int i = 0; i < tris.Length; i += 3)
             {
                 while (i >= subEnd && sub + 1 < source.subMeshCount) subEnd += (int)source.GetIndexCount(++sub);
